@@ -1,0 +1,18 @@
+using Zenvitor.Media.AVS;
+using Zenvitor.Utils.IO;
+using Zenvitor.VideoEditor.Utils;
+using IniParser;
+using IniParser.Parser;
+using Splat;
+using System.Windows;
+
+namespace Zenvitor.VideoEditor.Model
+{
+    /// <summary>
+    /// None is 0, so a DlcState field that was never assigned reads as None.
+    /// </summary>
+    internal enum DlcState
+    {
+        None, Downloading, Valid
+    }
+}

@@ -1,0 +1,11 @@
+using GuiLabs.Undo;
+
+namespace Zenvitor.VideoEditor.Undo
+{
+    class TextToAudioAction
+    {
+        public TextToAudioAction()
+        {
+        }
+    }
+}

@@ -1,0 +1,23 @@
+namespace Zenvitor.VideoEditor.View
+{
+    /// <summary>
+    /// The value 2 is skipped, so casting 2 gives an unnamed value.
+    /// </summary>
+    public enum DialogButton
+    {
+        /// <summary>
+        /// None is -1, so an unassigned DialogButton is OK, not None.
+        /// </summary>
+        None = -1,
+        OK = 0,
+        OKCancel = 1,
+        YesNoCancel = 3,
+        YesNo = 4,
+        Cancel = 5,
+        OKCancelDontAskMore = 6,
+        BuyOk = 7,
+        BuyCancel = 8,
+        OpenFolder = 9,
+        UploadShowMore = 10
+    }
+}
