@@ -247,6 +247,34 @@ namespace Zenvitor.VideoEditor
 		internal static string AppName { get; set; }
 
 
+		/// <summary>
+		/// Install flavour from Config.ini [Main]; must stay above AppType, which reads it. Null
+		/// when the config cannot be loaded.
+		/// </summary>
+		internal static AppInstallInfo AppInfo { get; } = LoadAppInfo();
+
+		internal sealed class AppInstallInfo
+		{
+			public string Type { get; set; }
+			public string PackageType { get; set; }
+			public string PurchaseType { get; set; }
+		}
+
+		private static AppInstallInfo LoadAppInfo()
+		{
+			try
+			{
+				ConfigFiles.Load();
+				return new AppInstallInfo { Type = ConfigFiles.AppType, PackageType = ConfigFiles.PackageType, PurchaseType = ConfigFiles.PurchaseType };
+			}
+			catch (Exception e)
+			{
+				// AnotarLogger is declared further down, so it is not assigned yet here.
+				log4net.LogManager.GetLogger(typeof(App)).Error("Load config", e);
+				return null;
+			}
+		}
+
 		internal static string AppType { get; } = AppInfo?.Type ?? "";
 
 		internal static string PackageType { get; } = AppInfo?.PackageType;

@@ -307,7 +307,7 @@ namespace Zenvitor.VideoEditor.Adorners
             App.ActionManager.RecordAction(au);
 
             // Playback is paused before any item position changes.
-            Zenvitor.VideoEditor.Services.PlayerService.SetPlaying(isPlaying: false);
+            Zenvitor.VideoEditor.Services.PlayerService.SetPlaying(1, false);
 
             Tracks.ForEach(track =>
             {

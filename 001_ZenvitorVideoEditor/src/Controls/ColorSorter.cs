@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using Xceed.Wpf.Toolkit;
 
 namespace Zenvitor.VideoEditor.Controls
 {

@@ -7,6 +7,7 @@ namespace Zenvitor.VideoEditor.Converters
     using System.Collections.Generic;
 
     using Infrastructure.Extension;
+    using Zenvitor.Infrastructure.Extension;
 
     class FrameSizeToRatioConverter : IValueConverter
     {

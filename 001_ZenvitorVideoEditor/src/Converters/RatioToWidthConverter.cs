@@ -6,6 +6,7 @@ namespace Zenvitor.VideoEditor.Converters
     using System.Globalization;
 
     using Infrastructure.Extension;
+    using Zenvitor.Infrastructure.Extension;
 
     /// <summary>
     /// The 'Second'(Ratio) to Width(pixels) converter

@@ -12,6 +12,7 @@ using Zenvitor.CommUtilities.Native;
 using Zenvitor.VideoEditor.Controls;
 using IniParser;
 using IniParser.Model;
+using Xceed.Wpf.Toolkit;
 
 namespace Zenvitor.VideoEditor.Globals
 {

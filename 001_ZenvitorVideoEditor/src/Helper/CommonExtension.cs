@@ -437,7 +437,7 @@ namespace Zenvitor.VideoEditor.Helper
         {
             // RecordAction is left true after this method returns. Disposing the transaction ends
             // it, so the changes made inside action form a single undo step.
-            App.ActionManager.RecordAction = true;
+            App.ActionManager.IsRecording = true;
             undoTransaction = GuiLabs.Undo.Transaction.Create(App.ActionManager, false);
             action();
             if (undoTransaction != null)

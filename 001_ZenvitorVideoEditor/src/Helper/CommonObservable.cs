@@ -43,9 +43,9 @@ namespace Zenvitor.VideoEditor.Helper
             CommandOpenFile = ReactiveCommand.CreateFromTask<string>(CommandOpenFileImpl);
             CommandOpenUrl = ReactiveCommand.CreateFromTask<string>(CommandOpenUrlImpl);
             CommandOpenFolder = ReactiveCommand.CreateFromTask<string>(CommandOpenFolderImpl);
-            CommandSelectFolder = ReactiveCommand.CreateFromObservable<string, string>(o => o.GetFolderPath());
-            CommandSelectFile = ReactiveCommand.CreateFromObservable<string, string[]>(o => o.GetOpenFilePaths(true));
-            CommandSaveAsFile = ReactiveCommand.CreateFromObservable<string, KeyValuePair<string, string>>(o => FileAssociation.Instance.FilterMediaSaveAs.GetSaveAsFilePath(null, Convert.ToString(o), true));
+            CommandSelectFolder = ReactiveCommand.CreateFromObservable<string, string>(o => RxExt.GetFolderPath(o));
+            CommandSelectFile = ReactiveCommand.CreateFromObservable<string, string[]>(o => RxExt.GetOpenFilePaths(o, true));
+            CommandSaveAsFile = ReactiveCommand.CreateFromObservable<string, KeyValuePair<string, string>>(o => RxExt.GetSaveAsFilePath(FileAssociation.Instance.FilterMediaSaveAs, null, Convert.ToString(o), true));
             CommandCloseWindow = ReactiveCommand.CreateFromTask<Window>(CommandCloseWindowImpl);
             CommandShutdownSystem = ReactiveCommand.CreateFromTask(CommandShutdownSystemImpl);
         }

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
+using Zenvitor.Infrastructure.Extension;
 
 namespace Zenvitor.VideoEditor.Helper
 {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows.Markup;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
+using Zenvitor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

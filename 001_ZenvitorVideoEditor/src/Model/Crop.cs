@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using Reactive.Bindings;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System.Windows;
@@ -15,6 +14,7 @@ using Expression = System.Linq.Expressions.Expression;
 
 namespace Zenvitor.VideoEditor.Model
 {
+    using Reactive.Bindings;
     class Crop : SegmentBase, IDesignerEx
     {
 

@@ -3,7 +3,6 @@ using Zenvitor.VideoEditor.Localization.Helper;
 using Zenvitor.VideoEditor.Model.Track;
 using Newtonsoft.Json;
 using ReactiveUI;
-using Reactive.Bindings;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -16,6 +15,7 @@ using ReactiveUI.Fody.Helpers;
 using Splat;
 
 namespace Zenvitor.VideoEditor.Model {
+    using Reactive.Bindings;
     [Serializable]
     internal class DescriptionBase : IReactiveObject, IEnableLogger, IContextMenu, ISelectable, IDisposable {
         protected readonly CancellationTokenSource Canceller;
@@ -26,7 +26,7 @@ namespace Zenvitor.VideoEditor.Model {
             // Disposing Disposer cancels Canceller through this wrapper, which ends every
             // subscription bound to Canceller.Token.
             Disposer = new CompositeDisposable(new CancellationDisposable(Canceller));
-            AddToTrackCommand = ReactiveCommand.CreateFromTask(AddToTrackCommandImp).DisposeWith(Disposer);
+            AddToTrackCommand = ReactiveUI.ReactiveCommand.CreateFromTask(AddToTrackCommandImp).DisposeWith(Disposer);
             // The language singleton keeps this item referenced until the token is cancelled, so
             // only Dispose detaches it.
             LanguageManager.Instance.CurrentLanguageChanged
@@ -127,10 +127,10 @@ namespace Zenvitor.VideoEditor.Model {
             await Task.Yield();
         }
 
-        public event ReactiveUI.PropertyChangingEventHandler PropertyChanging;
+        public event System.ComponentModel.PropertyChangingEventHandler PropertyChanging;
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public void RaisePropertyChanging(ReactiveUI.PropertyChangingEventArgs args) {
+        public void RaisePropertyChanging(System.ComponentModel.PropertyChangingEventArgs args) {
             PropertyChanging?.Invoke(this, args);
         }
 

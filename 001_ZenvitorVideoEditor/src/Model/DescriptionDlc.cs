@@ -67,7 +67,7 @@ namespace Zenvitor.VideoEditor.Model
                 {
                     return Name;
                 }
-                return Path.GetFileNameWithoutExtension(Name);
+                return System.IO.Path.GetFileNameWithoutExtension(Name);
             }
             // Assigned values are discarded, because the name is always computed from Name.
             set
@@ -163,9 +163,9 @@ namespace Zenvitor.VideoEditor.Model
                     Directory.CreateDirectory(CoverFolder);
                 }
 
-                string extension = Path.GetExtension(BaseItem.Filename);
-                string originCoverName = Path.GetFileNameWithoutExtension(BaseItem.Filename);
-                OriginalDownPath = Path.Combine(CoverFolder, originCoverName + BaseItem.Uniqid + extension);
+                string extension = System.IO.Path.GetExtension(BaseItem.Filename);
+                string originCoverName = System.IO.Path.GetFileNameWithoutExtension(BaseItem.Filename);
+                OriginalDownPath = System.IO.Path.Combine(CoverFolder, originCoverName + BaseItem.Uniqid + extension);
             }
         }
 

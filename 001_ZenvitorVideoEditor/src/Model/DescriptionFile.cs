@@ -4,7 +4,7 @@ using Zenvitor.CommUtilities.Native;
 using Zenvitor.VideoEditor.Components.MVVMLight.Command;
 using Zenvitor.VideoEditor.Globals;
 using Zenvitor.VideoEditor.Helper;
-using Zenvitor.VideoEditor.Helper.BehaviorHelper;
+using static Zenvitor.VideoEditor.Helper.BehaviorHelper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Localization.Helper;
@@ -18,7 +18,6 @@ using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
-using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 using Reactive.Bindings.TinyLinq;
 using ServiceStack;
@@ -40,6 +39,7 @@ using System.Windows.Threading;
 
 namespace Zenvitor.VideoEditor.Model
 {
+    using Reactive.Bindings;
     /// <summary>
     /// A media library entry backed by a ConvertTask and the FileInfo of its file. It supplies the
     /// detail list, numeric sort keys, the context menu and cloud upload.
@@ -327,7 +327,7 @@ namespace Zenvitor.VideoEditor.Model
                 // analyzed again only if its cover or thumbnail is missing.
                 if (Task.VideoCount == 0 && Task.AudioCount == 0)
                 {
-                    AnalyzeFile(FileInfo.FullName, isReplace: false, destPath: "");
+                    AnalyzeFile(FileInfo.FullName);
                     needRefresh = true;
                 }
                 Refresh();
@@ -338,7 +338,7 @@ namespace Zenvitor.VideoEditor.Model
                         if (!File.Exists(EntityCover) || !File.Exists(EntityThumbnail))
                         {
                             Console.WriteLine("124:" + FileInfo.FullName);
-                            AnalyzeFile(FileInfo.FullName, isReplace: false, destPath: "");
+                            AnalyzeFile(FileInfo.FullName);
                         }
                     }
                 }

@@ -23,11 +23,11 @@ using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.ViewModel;
 using log4net;
 using Newtonsoft.Json;
-using Reactive.Bindings;
 using ReactiveUI;
 
 namespace Zenvitor.VideoEditor.Model
 {
+    using Reactive.Bindings;
     /// <summary>
     /// 可下载的文件，包含以下来源
     /// R:Record, B:BackGround, I:Image, A:Audio, O:OverLay, L:License, F:Effect, T:Title

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
+using AsyncLock = Zenvitor.Infrastructure.Extension.AsyncLock;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -79,6 +80,21 @@ namespace Zenvitor.VideoEditor.Model
         public ReactiveCommand CollectionCommand { get; set; }
 
         protected IScheduler EventLoopScheduler;
+
+        public DescriptionMaterialBase()
+        {
+        }
+
+        public DescriptionMaterialBase(CloudItem cloudItem, string coverFolder, IScheduler scheduler)
+        {
+            Initialize();
+            CoverFolder = coverFolder;
+            if (!Directory.Exists(CoverFolder))
+                Directory.CreateDirectory(CoverFolder);
+            EventLoopScheduler = scheduler;
+            BaseItem = cloudItem;
+            SetPropertyChanged(scheduler);
+        }
 
         public virtual void Initialize()
         {

@@ -15,6 +15,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
+using AsyncLock = Zenvitor.Infrastructure.Extension.AsyncLock;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -140,7 +141,7 @@ namespace Zenvitor.VideoEditor.Model
             {
                 // DisplayName always comes from Name without its extension. Assigned values are
                 // ignored.
-                return Path.GetFileNameWithoutExtension(Name);
+                return System.IO.Path.GetFileNameWithoutExtension(Name);
             }
             set { }
         }
@@ -329,11 +330,11 @@ namespace Zenvitor.VideoEditor.Model
             {
                 Name = BaseItem.Title;
                 this.RaisePropertyChanged(nameof(Tip));
-                string extension = Path.GetExtension(BaseItem.Filename);
-                string name = Path.GetFileNameWithoutExtension(BaseItem.Filename);
+                string extension = System.IO.Path.GetExtension(BaseItem.Filename);
+                string name = System.IO.Path.GetFileNameWithoutExtension(BaseItem.Filename);
                 // The local file name is the file name plus Uniqid. For example "rain.mp4" with
                 // Uniqid "a1b2" gives "raina1b2.mp4" in CoverFolder.
-                this.OriginalDownPath = Path.Combine(CoverFolder, name + BaseItem.Uniqid + extension);
+                this.OriginalDownPath = System.IO.Path.Combine(CoverFolder, name + BaseItem.Uniqid + extension);
                 // This takes the text before the first dot, so "rain.clip.mp4" gives "rain".
                 // Without a dot it is Title plus the first five characters of Resource_id, which
                 // must then be at least five characters long.
@@ -394,7 +395,7 @@ namespace Zenvitor.VideoEditor.Model
                 // When Uniqid is set, the first five hex characters of the cover URL's MD5 hash
                 // are added. A changed URL then gets a new file name, e.g. "rain" + "a1b2" +
                 // "3f9c0" + ".jpg".
-                this.EntityThumbnail = this.EntityCover = Path.Combine(CoverFolder, filename + BaseItem.Uniqid + cache + "." + (!String.IsNullOrWhiteSpace(ext) ? ext : "png"));
+                this.EntityThumbnail = this.EntityCover = System.IO.Path.Combine(CoverFolder, filename + BaseItem.Uniqid + cache + "." + (!String.IsNullOrWhiteSpace(ext) ? ext : "png"));
                 if (!File.Exists(EntityThumbnail))
                 {
                     DownloadThumbnailsCommand.Execute().CatchIgnore().Subscribe();
@@ -568,7 +569,7 @@ namespace Zenvitor.VideoEditor.Model
                              // The file is imported only when the resolved OriginalPath exists and
                              // the media check does not return -1. Otherwise the state returns to
                              // None so the item can be downloaded again.
-                             if (File.Exists(this.OriginalPath) && this.Task.CheckInputMedia() != -1)
+                             if (File.Exists(this.OriginalPath) && ConvertTask.CheckInputMedia(this.Task) != -1)
                              {
                                  Action a = () =>
                                  {
@@ -622,9 +623,9 @@ namespace Zenvitor.VideoEditor.Model
             {
                 // The trailing separator stops a sibling such as "covers2\x" from matching
                 // "covers". An empty CoverFolder means the current directory.
-                var baseFull = Path.GetFullPath(CoverFolder.Length == 0 ? "." : CoverFolder)
-                    .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                var full = Path.GetFullPath(path);
+                var baseFull = System.IO.Path.GetFullPath(CoverFolder.Length == 0 ? "." : CoverFolder)
+                    .TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+                var full = System.IO.Path.GetFullPath(path);
                 return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)
@@ -640,7 +641,7 @@ namespace Zenvitor.VideoEditor.Model
         {
             if (String.IsNullOrWhiteSpace(filePath)) return;
             if (!File.Exists(filePath)) return;
-            var folder = Path.GetDirectoryName(filePath);
+            var folder = System.IO.Path.GetDirectoryName(filePath);
             // Anything that is not a zip is used in place.
             if (CommonFunction.GetSubstrStrForType(filePath).ToUpper() != "ZIP")
             {
@@ -649,7 +650,7 @@ namespace Zenvitor.VideoEditor.Model
             }
             // A zip is expected to unpack into a folder named after the archive, beside it. For
             // example "D:\c\pack7.zip" unpacks to "D:\c\pack7".
-            var dirOfFolder = Path.Combine(folder, Path.GetFileNameWithoutExtension(filePath));
+            var dirOfFolder = System.IO.Path.Combine(folder, System.IO.Path.GetFileNameWithoutExtension(filePath));
 
             if (Directory.Exists(dirOfFolder))
             {

@@ -89,7 +89,7 @@ namespace Zenvitor.VideoEditor.Model
         {
             // Returns Name without its extension. The setter ignores assignments, and the value is
             // not serialized.
-            get => Path.GetFileNameWithoutExtension(Name);
+            get => System.IO.Path.GetFileNameWithoutExtension(Name);
             set { }
         }
 

@@ -20,7 +20,6 @@ using Reactive.Bindings;
 using MaterialType = Zenvitor.Media.AVS.MaterialType;
 using Zenvitor.VideoEditor.Components.MVVMLight.Command;
 using Timer = System.Timers.Timer;
-using Zenvitor.VideoEditor.Model.Effect;
 using GuiLabs.Undo;
 using Reactive.Bindings.Extensions;
 using ReactiveUI;

@@ -36,6 +36,7 @@ using Zenvitor.VideoEditor.Model.Export;
 using Zenvitor.VideoEditor.Services;
 using log4net;
 using Point = System.Windows.Point;
+using SubtitleState = Zenvitor.VideoEditor.SubtitleEdit.SubtitleState;
 
 namespace Zenvitor.VideoEditor.Model
 {

@@ -14,7 +14,6 @@ using Zenvitor.VideoEditor.Converters;
 using Splat;
 using ReactiveUI;
 using Zenvitor.Media.FFMpeg;
-using Zenvitor.Utils.IO;
 using Zenvitor.VideoEditor.Components.Orc.FileAssociation;
 using System.Windows.Interop;
 using Zenvitor.Media.AVS;

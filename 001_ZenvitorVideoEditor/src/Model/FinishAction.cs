@@ -3,7 +3,6 @@ using Zenvitor.VideoEditor.Utils;
 using IniParser;
 using IniParser.Parser;
 using IniParser.Model;
-using Zenvitor.Utils.IO;
 using Splat;
 using System.Windows;
 using System.Windows.Controls;

@@ -11,6 +11,12 @@ namespace Zenvitor.VideoEditor.Model
         Video,
         All,
         DebugSvgImage,
-        Ass
+        Ass,
+        ImportDlc,
+        ExportDlc,
+        DownloadDlc,
+        WebCamera,
+        Text,
+        Unknown = None
     }
 }

@@ -1,5 +1,5 @@
 using Zenvitor.CommUtilities;
-using Zenvitor.CommUtilities.EasyHttp;
+using static Zenvitor.CommUtilities.EasyHttp;
 using Zenvitor.CommUtilities.Native.Helpers;
 using Zenvitor.VideoEditor.Globals;
 using Zenvitor.VideoEditor.Helper;

@@ -10,7 +10,6 @@ using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
-using Reactive.Bindings;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -28,6 +27,7 @@ using Zenvitor.VideoEditor.Converters;
 
 namespace Zenvitor.VideoEditor.Model
 {
+    using Reactive.Bindings;
     internal class SegmentBase : INotifyPropertyChanged, IDesigneable, ISelectable
 
     {

@@ -12,7 +12,6 @@ using Zenvitor.VideoEditor.Extensions;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
 using GuiLabs.Undo;
-using Reactive.Bindings;
 using Zenvitor.Media.AVS;
 using Zenvitor.VideoEditor.CommonMenu;
 using Zenvitor.VideoEditor.LeftPanel.ViewModels.Convert;
@@ -37,6 +36,7 @@ using ReactiveCommand = Reactive.Bindings.ReactiveCommand;
 
 namespace Zenvitor.VideoEditor.Model
 {
+    using Reactive.Bindings;
     /// <summary>
     /// Text overlay segment. Style settings are two-way bound to TextStyle, so editing them edits
     /// that style object. Size, position and the subtitle preview are recomputed whenever any of

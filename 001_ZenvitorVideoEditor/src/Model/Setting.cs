@@ -8,12 +8,12 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Controls;
 using Newtonsoft.Json;
-using Reactive.Bindings;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 
 namespace Zenvitor.VideoEditor.Model
 {
+    using Reactive.Bindings;
     [CLSCompliant(false)]
     public class Setting : ReactiveObjectEx
     {

@@ -17,7 +17,6 @@ using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
-using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 using Reactive.Bindings.Notifiers;
 using System;
@@ -43,6 +42,7 @@ using System.Windows.Threading;
 
 namespace Zenvitor.VideoEditor.Model
 {
+    using Reactive.Bindings;
     internal class SourceFile : SoureBase<DescriptionFile>
     {
         private static ILog AnotarLogger = LogManager.GetLogger("Zenvitor.VideoEditor.Model.SourceFile");

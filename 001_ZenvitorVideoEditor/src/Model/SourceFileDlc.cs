@@ -127,7 +127,7 @@ namespace Zenvitor.VideoEditor.Model
 
             // Download all is enabled only while some item has state None, re-checked on
             // collection changes.
-            DownloadAllCommand = ReactiveCommand.CreateFromTask<string, Unit>(DownloadAllCommandImpl, Items.CollectionChangedAsObservable().Select(args => Items.Any(dlc => dlc.State == DlcState.None))); //全部下载按钮根据item状态判断是否置灰
+            DownloadAllCommand = ReactiveUI.ReactiveCommand.CreateFromTask<string, Unit>(DownloadAllCommandImpl, Items.CollectionChangedAsObservable().Select(args => Items.Any(dlc => dlc.State == DlcState.None))); //全部下载按钮根据item状态判断是否置灰
 
             View = CollectionViewSource.GetDefaultView(Items);
             // Sorted by collection time, newest first, then by OrderIndex.

@@ -17,7 +17,6 @@ using Zenvitor.VideoEditor.Localization.Helper;
 using Zenvitor.VideoEditor.ViewModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
@@ -25,6 +24,7 @@ using ServiceStack;
 
 namespace Zenvitor.VideoEditor.Model
 {
+    using Reactive.Bindings;
     /// <summary>
     /// Text templates merged from three places: the saved list, the cloud catalogue and user-made
     /// JSON files in Text-User.

@@ -18,7 +18,6 @@ using Zenvitor.VideoEditor.Model.Export;
 using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.View;
 using Zenvitor.VideoEditor.ViewModel;
-using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
@@ -26,6 +25,7 @@ using ServiceStack;
 
 namespace Zenvitor.VideoEditor.Model
 {
+    using Reactive.Bindings;
     internal class SourceTrans : SoureBase<DescriptionTrans>
     {
         #region Private Members
@@ -63,7 +63,7 @@ namespace Zenvitor.VideoEditor.Model
         {
             var fileTran = System.IO.File.Exists(ViewModel.SourceCategoryViewModel.PathTrans)
                 ? System.IO.File.ReadAllText(ViewModel.SourceCategoryViewModel.PathTrans)
-                    .JsonFromString<SourceTrans>(converter: null, defaultValueHandling: DefaultValueHandling.Ignore)
+                    .JsonFromString<SourceTrans>(types: null, defaultValueHandling: DefaultValueHandling.Ignore)
                 : null;
             if (fileTran != null)
             {
@@ -335,7 +335,7 @@ namespace Zenvitor.VideoEditor.Model
             
             var spare = System.IO.Path.Combine(App.ResourceDir, "Data\\Trans\\CentralTurn.jpg");
 
-            ApplyTransitionsCommand = ReactiveCommand.CreateFromTask<DescriptionTrans>(ApplyTransitionsCommandImplAsync,
+            ApplyTransitionsCommand = ReactiveUI.ReactiveCommand.CreateFromTask<DescriptionTrans>(ApplyTransitionsCommandImplAsync,
                 canExecute: ApplyTransitionsCanExcute);
 
             var cancel = new CancellationTokenSource();

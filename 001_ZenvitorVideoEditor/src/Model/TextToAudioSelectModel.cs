@@ -6,10 +6,10 @@ using Zenvitor.VideoEditor.ViewModel;
 using Newtonsoft.Json;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
-using Reactive.Bindings;
 
 namespace Zenvitor.VideoEditor.Model
 {
+    using Reactive.Bindings;
    public class TextToAudioSelectModel : ReactiveObjectEx
     {
 

@@ -27,11 +27,12 @@ using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.SubtitleEdit;
 using Zenvitor.VideoEditor.ViewModel;
-using Reactive.Bindings;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
+using PreviewType = Zenvitor.VideoEditor.SubtitleEdit.PreviewType;
 
 namespace Zenvitor.VideoEditor.Services {
+    using Reactive.Bindings;
     internal static class PlayerService {
         private static readonly log4net.ILog AnotarLogger = log4net.LogManager.GetLogger("Zenvitor.VideoEditor.Services.PlayerService");
 
@@ -45,8 +46,8 @@ namespace Zenvitor.VideoEditor.Services {
             // size.
             PlayingSize = PlayingSizeSubject.ToReadOnlyReactiveProperty(Size.Empty, mode: ReactivePropertyMode.DistinctUntilChanged | ReactivePropertyMode.RaiseLatestValueOnSubscribe);
             PreviewingObject = new ReactiveProperty<object>();
-            PreviewCommand = ReactiveCommand.CreateFromTask<object>(PreviewCommandImpl);
-            PreviewAndPlayCommand = ReactiveCommand.CreateFromTask<object>(PreviewAndPlayCommandImpl);
+            PreviewCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(PreviewCommandImpl);
+            PreviewAndPlayCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(PreviewAndPlayCommandImpl);
         }
 
         public static ConcurrentDictionary<int /*id*/, PlayerServer> Servers { get; } = new ConcurrentDictionary<int /*id*/, PlayerServer>();
@@ -421,31 +422,31 @@ namespace Zenvitor.VideoEditor.Services {
                 RenderTimer.AutoReset = true;
 
                 PrevNextEnabled = new Subject<bool>().DisposeWith(Disposer);
-                var internalPrevCommand = ReactiveCommand.Create(PrevCommandImpl, PrevNextEnabled.ObserveOnDispatcher()).DisposeWith(Disposer);
+                var internalPrevCommand = ReactiveUI.ReactiveCommand.Create(PrevCommandImpl, PrevNextEnabled.ObserveOnDispatcher()).DisposeWith(Disposer);
                 var internalPrevSubject = new Subject<int>().DisposeWith(Disposer);
                 // Public Prev/Next only push into subjects. The frame step runs through the
                 // internal command on the UI dispatcher and respects its enabled state.
                 internalPrevSubject.Where(val => val > 0).ObserveOnUIDispatcher().Subscribe(async (b) => {
                     await internalPrevCommand.Execute(Unit.Default);
                 });
-                var internalNextCommand = ReactiveCommand.Create(NextCommandImpl, PrevNextEnabled.ObserveOnDispatcher()).DisposeWith(Disposer);
+                var internalNextCommand = ReactiveUI.ReactiveCommand.Create(NextCommandImpl, PrevNextEnabled.ObserveOnDispatcher()).DisposeWith(Disposer);
                 var internalNextSubject = new Subject<int>().DisposeWith(Disposer);
                 internalNextSubject.Where(val => val > 0).ObserveOnUIDispatcher().Subscribe(async (b) => {
                     await internalNextCommand.Execute(Unit.Default);
                 });
 
-                PrevCommand = ReactiveCommand.Create(() => {
+                PrevCommand = ReactiveUI.ReactiveCommand.Create(() => {
                     internalPrevSubject.OnNext(1);
                 }, PrevNextEnabled.ObserveOnDispatcher()).DisposeWith(Disposer);
 
-                NextCommand = ReactiveCommand.Create(() => {
+                NextCommand = ReactiveUI.ReactiveCommand.Create(() => {
                     internalNextSubject.OnNext(1);
                 }, PrevNextEnabled.ObserveOnDispatcher()).DisposeWith(Disposer);
 
-                StopCommand = ReactiveCommand.Create(StopCommandImpl).DisposeWith(Disposer);
-                PlayOrPauseCommand = ReactiveCommand.Create<bool?>(PlayOrPauseCommandImpl2).DisposeWith(Disposer);
+                StopCommand = ReactiveUI.ReactiveCommand.Create(StopCommandImpl).DisposeWith(Disposer);
+                PlayOrPauseCommand = ReactiveUI.ReactiveCommand.Create<bool?>(PlayOrPauseCommandImpl2).DisposeWith(Disposer);
 
-                TimeEditorCommand = ReactiveCommand.Create(() => {
+                TimeEditorCommand = ReactiveUI.ReactiveCommand.Create(() => {
 
                     // 10,000,000 ticks per second: 1.5 s → 15,000,000 ticks.
                     ProgressSetPoint = new TimeSpan(Convert.ToInt64(Convert.ToDecimal(Progress) * 10000000));

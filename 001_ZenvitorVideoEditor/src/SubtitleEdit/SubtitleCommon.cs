@@ -7,7 +7,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows;
 using System.Windows.Ink;
 using System.Windows.Media;
-using Zenvitor.Infrastructure.Media;
 using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Resource;
 using Zenvitor.VideoEditor.Model.Track;
@@ -19,7 +18,6 @@ using Color = System.Windows.Media.Color;
 using Zenvitor.CommUtilities.Services.Media;
 using Zenvitor.Infrastructure;
 using Zenvitor.VideoEditor.Model.Common;
-using MediaInfo = Zenvitor.Infrastructure.MediaInfo;
 
 namespace Zenvitor.VideoEditor.SubtitleEdit
 {

@@ -6,6 +6,7 @@ namespace Zenvitor.VideoEditor.SubtitleEdit
         /// None is 0, so an unassigned SubtitleState reads as None.
         /// </summary>
         None,
+        Normal = None,
         Add,
         Add2,
         AddSubtitle,

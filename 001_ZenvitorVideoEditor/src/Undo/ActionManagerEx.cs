@@ -13,14 +13,19 @@ namespace Zenvitor.VideoEditor.Undo
     {
         public bool CancelFlag { get; set; }
 
+        public ActionManagerEx(int maxBufferLength) : base(maxBufferLength) { }
+
+        // Every recorded action, also those recorded through the base type, goes through RecordActionEx.
+        public override void RecordAction(IAction action) => RecordActionEx(action);
+
         //同线程顺序执行锁
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void RunWithOutUndo(Action action)
         {
-            // The previous RecordAction value is restored afterwards, so nested calls keep the
+            // The previous IsRecording value is restored afterwards, so nested calls keep the
             // outer setting.
-            var state = RecordAction;
-            RecordAction = false;
+            var state = IsRecording;
+            IsRecording = false;
             try
             {
                 action?.Invoke();
@@ -30,16 +35,16 @@ namespace Zenvitor.VideoEditor.Undo
                 
             }
             
-            RecordAction = state;
+            IsRecording = state;
         }
 
-        public bool RecordAction { get; set; } = true;
+        public bool IsRecording { get; set; } = true;
 
         public void RecordActionEx(IAction action)
         {
             // While recording is off nothing is stored and CancelFlag stays set for the next
             // recorded action.
-            if (RecordAction)
+            if (IsRecording)
             {
                 // CancelFlag is one-shot: only the first action recorded after it is set becomes a
                 // cancel point.
@@ -50,6 +55,11 @@ namespace Zenvitor.VideoEditor.Undo
                 }
                 
                 base.RecordAction(action);
+            }
+            else
+            {
+                // Run, not stored.
+                action.Execute();
             }
         }
 

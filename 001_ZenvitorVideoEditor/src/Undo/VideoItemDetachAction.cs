@@ -27,11 +27,11 @@ namespace Zenvitor.VideoEditor.Undo
                 {
                     // A JSON round trip with full type names gives a deep copy that keeps the
                     // concrete type, so the audio item shares no state with the video.
-                    var item = (DescriptionBase)Helper.JsonExtension.JsonFromString<object>(VideoItem.DescriptionBase.Value.JsonToString(typeNameHandling:TypeNameHandling.All));
+                    var item = (DescriptionBase)Helper.JsonExtension.JsonFromString<object>(VideoItem.DescriptionBase.Value.JsonToString(TypeNameHandling:TypeNameHandling.All));
                     item.TrackType = TrackType.Audio;
 
                     AudioItem = TrackItem.CreateTrackItem(TrackType.Audio, item) as AudioItem;
-                    AudioItem.AudioInfo = (AudioInfo)Helper.JsonExtension.JsonFromString<object>(VideoItem.AudioInfo.JsonToString(typeNameHandling:TypeNameHandling.All));
+                    AudioItem.AudioInfo = (AudioInfo)Helper.JsonExtension.JsonFromString<object>(VideoItem.AudioInfo.JsonToString(TypeNameHandling:TypeNameHandling.All));
                     AudioItem.IsDetached = true;
                     // Speed, width, clip offset and left position are copied so the audio lines up
                     // with the video.

@@ -26,8 +26,8 @@ using WinForms = System.Windows.Forms;
 using Point = System.Windows.Point;
 using Rectangle = System.Drawing.Rectangle;
 using Vector = System.Windows.Vector;
-using PropertyChangingEventHandler = ReactiveUI.PropertyChangingEventHandler;
-using PropertyChangingEventArgs = ReactiveUI.PropertyChangingEventArgs;
+using PropertyChangingEventHandler = System.ComponentModel.PropertyChangingEventHandler;
+using PropertyChangingEventArgs = System.ComponentModel.PropertyChangingEventArgs;
 
 namespace Zenvitor.VideoEditor.View {
     /// <summary>

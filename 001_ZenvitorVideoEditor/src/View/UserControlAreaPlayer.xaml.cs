@@ -10,11 +10,11 @@ using Zenvitor.VideoEditor.ViewModel;
 using ReactiveUI;
 using System.Reactive.Disposables;
 using System.Threading;
-using Reactive.Bindings;
 using Action = System.Action;
 
 namespace Zenvitor.VideoEditor.View
 {
+    using Reactive.Bindings;
     /// <summary>
     ///     Interaction logic for UserControlAreaPlayer.xaml
     /// </summary>

@@ -10,7 +10,6 @@ using log4net;
 using MahApps.Metro.Controls;
 using Newtonsoft.Json;
 using ReactiveUI;
-using Reactive.Bindings;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -23,6 +22,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 namespace Zenvitor.VideoEditor.View
 {
+    using Reactive.Bindings;
 	/// <summary>
 	/// VideoDeisgner.xaml 的交互逻辑
 	/// </summary>

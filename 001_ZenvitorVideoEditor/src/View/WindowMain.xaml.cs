@@ -34,12 +34,12 @@ using log4net;
 using Microsoft.Win32;
 using Microsoft.Windows.Shell;
 using Newtonsoft.Json;
-using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 using ReactiveUI;
 
 namespace Zenvitor.VideoEditor.View
 {
+    using Reactive.Bindings;
 	internal partial class WindowMain : WindowPM
     {
 		public DateTime? Step2Begin { get; }
@@ -271,7 +271,7 @@ namespace Zenvitor.VideoEditor.View
             {
                 timeval = DateTime.Now;
             }
-            App.ActionManager.RecordAction = true;
+            App.ActionManager.IsRecording = true;
 			this.recordingDialog = new RecordingDialog();
 			this.RecordingDialog.Content = this.recordingDialog;
 			MenuManager.Instance.CreateMenusLeftFileRecentOpen();

@@ -38,7 +38,6 @@ using Zenvitor.VideoEditor.Infrastructure.Translate;
 using Zenvitor.VideoEditor.Model.Element.GreenCurtain;
 using Zenvitor.VideoEditor.View;
 using GuiLabs.Undo;
-using Zenvitor.VideoEditor.Infrastructure.Dispatcher;
 using Zenvitor.VideoEditor.Properties;
 using Zenvitor.VideoEditor.Services.Management;
 using Zenvitor.VideoEditor.ViewModel.LeftToolMenu.Panels.FuncEffect;
@@ -58,7 +57,7 @@ using Zenvitor.VideoEditor.DependencyProperties;
 using Zenvitor.VideoEditor.SubtitleEdit;
 using DbViewItem = Zenvitor.VideoEditor.Infrastructure.Database.DbViewItem;
 using static Zenvitor.VideoEditor.DependencyProperties.TimelineAii;
-using Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Services.PlayerService;
 
 namespace Zenvitor.VideoEditor.ViewModel
 {

@@ -7,7 +7,7 @@ using Zenvitor.VideoEditor.Model.Export;
 using Zenvitor.VideoEditor.Model.Popup;
 using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.Profiles;
-using Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Services.PlayerService;
 using Zenvitor.VideoEditor.View;
 using log4net;
 using Microsoft.Win32;
@@ -25,8 +25,6 @@ namespace Zenvitor.VideoEditor.ViewModel
     internal partial class OperatingViewModel : ReactiveObjectEx, IViewFor<PlayerServer>, IActivatable
     {
         private static ILog _log = LogManager.GetLogger(typeof(OperatingViewModel));
-
-        private static log4net.ILog AnotarLogger = log4net.LogManager.GetLogger(typeof(OperatingViewModel).FullName);
 
         private async Task ExportAsync(object o, CancellationToken token)
         {

@@ -29,6 +29,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using SubtitleState = Zenvitor.VideoEditor.SubtitleEdit.SubtitleState;
+using PreviewType = Zenvitor.VideoEditor.SubtitleEdit.PreviewType;
 
 
 namespace Zenvitor.VideoEditor.ViewModel
@@ -360,7 +362,7 @@ namespace Zenvitor.VideoEditor.ViewModel
 
         }
 
-        private async Task DisplayHelpFile(int voiceType)
+        internal async Task TextToAudioByListenTest(int voiceType)
         {
             // The file name is the language short name, or "en" when none is set, followed by the
             // voice type. For example, voice type 10 gives "en10ListenTest.mp3".

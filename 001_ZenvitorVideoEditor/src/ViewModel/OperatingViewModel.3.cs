@@ -25,7 +25,8 @@ using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.Model.VideoFX;
 using Zenvitor.VideoEditor.Navigation;
 using Zenvitor.VideoEditor.Resources;
-using Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Model.Track.TrackItem;
 using Zenvitor.VideoEditor.View;
 using Zenvitor.VideoEditor.View.Export;
 using Zenvitor.VideoEditor.View.Export.Desktop;
@@ -68,13 +69,13 @@ using Zenvitor.VideoEditor.Model.Text;
 using Zenvitor.VideoEditor.View.AudioDub;
 using Zenvitor.VideoEditor.View.Export.Mobile;
 using Zenvitor.VideoEditor.ViewModel.Project;
-using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 
 namespace Zenvitor.VideoEditor.ViewModel
 {
+    using Reactive.Bindings;
     internal partial class OperatingViewModel : ReactiveObjectEx, IViewFor<PlayerServer>, IActivatable
     {
         #region 善后

@@ -18,6 +18,7 @@ using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.Services;
 using Zenvitor.VideoEditor.SubtitleEdit;
 using Zenvitor.VideoEditor.View;
+using SubtitleState = Zenvitor.VideoEditor.SubtitleEdit.SubtitleState;
 
 namespace Zenvitor.VideoEditor.ViewModel
 {

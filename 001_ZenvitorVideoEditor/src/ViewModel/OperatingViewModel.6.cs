@@ -15,7 +15,7 @@ using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Export;
 using Zenvitor.VideoEditor.Model.Preview;
 using Zenvitor.VideoEditor.Model.Track;
-using Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Services.PlayerService;
 using Zenvitor.VideoEditor.Services.TranscodingService;
 using Zenvitor.VideoEditor.View;
 using Newtonsoft.Json;
@@ -388,7 +388,7 @@ namespace Zenvitor.VideoEditor.ViewModel
 
                         // Only the first item of the first subtitle track is sent.
                         MessageBus.Current.SendMessage(
-                            new { Items = new[] { OutputMedia.Current.Value.Items.OfType<SubtitleTrack>().FirstOrDefault().Items.FirstOrDefault() }, InitSourceParams = param, PointPosition = param.PointPosition, ExportPath = path },
+                            new { Items = new[] { OutputMedia.Current.Value.Items.OfType<SubtitleTrack>().FirstOrDefault().Items.FirstOrDefault() }, InitSourceParams = param, PointPosition = param.Position, ExportPath = path },
                             ConstantMessageBus.Current.AttachmentExport);
                     }
                     else

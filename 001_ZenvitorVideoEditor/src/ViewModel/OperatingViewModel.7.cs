@@ -19,19 +19,6 @@ namespace Zenvitor.VideoEditor.ViewModel
     {
         #region field
 
-        /// <summary>
-        /// 是否加载了工程文件，默认false，true:扫描了工程文件
-        /// </summary>
-        private static bool IsLoadTimeline = false;
-
-        /// <summary>
-        /// 是否已经执行EditCommand(Edit快捷键),一次编辑工作中只能执行一次
-        /// </summary>
-        private static bool IsExecuteEdit = false;
-
-        private readonly ILog AnotarLogger =
-            LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-
         #endregion
 
         /// <summary>

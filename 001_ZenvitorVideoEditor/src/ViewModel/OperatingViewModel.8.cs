@@ -8,13 +8,13 @@ using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Export;
 using Zenvitor.VideoEditor.Model.Track;
-using Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Services.PlayerService;
 using Zenvitor.VideoEditor.SubtitleEdit;
 using ReactiveUI;
-using Reactive.Bindings;
 
 namespace Zenvitor.VideoEditor.ViewModel
 {
+    using Reactive.Bindings;
     internal partial class OperatingViewModel : ReactiveObjectEx, IViewFor<PlayerServer>
     {
         private static bool HasDescriptions(List<DescriptionBase> descriptions)

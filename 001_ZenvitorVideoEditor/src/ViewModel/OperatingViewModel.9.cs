@@ -19,6 +19,7 @@ using Keyboard = System.Windows.Input.Keyboard;
 using Zenvitor.VideoEditor.Controls;
 using Zenvitor.VideoEditor.SubtitleEdit;
 using System.Windows.Controls;
+using PreviewType = Zenvitor.VideoEditor.SubtitleEdit.PreviewType;
 
 namespace Zenvitor.VideoEditor.ViewModel
 {

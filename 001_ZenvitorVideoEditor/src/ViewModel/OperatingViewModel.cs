@@ -8,14 +8,14 @@ using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Popup;
 using Zenvitor.VideoEditor.Model.Track;
-using Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Services.PlayerService;
 using Newtonsoft.Json;
-using Reactive.Bindings;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 
 namespace Zenvitor.VideoEditor.ViewModel
 {
+    using Reactive.Bindings;
     internal partial class OperatingViewModel : ReactiveObjectEx, IViewFor<PlayerServer>
     {
         private const string DragDataFormat = "DescriptionBaseToTrack";

@@ -11,7 +11,7 @@ using System.Windows;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Localization.Helper;
 using Zenvitor.VideoEditor.Model;
-using Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Services.PlayerService;
 using Zenvitor.VideoEditor.SubtitleEdit;
 using log4net;
 using Newtonsoft.Json;

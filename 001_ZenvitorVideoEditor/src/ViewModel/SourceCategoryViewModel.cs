@@ -22,10 +22,10 @@ using Zenvitor.VideoEditor.Services;
 using Zenvitor.VideoEditor.View;
 using Newtonsoft.Json;
 using ReactiveUI;
-using Reactive.Bindings;
 
 namespace Zenvitor.VideoEditor.ViewModel
 {
+    using Reactive.Bindings;
     /// <summary>
     /// View model of the material library. It holds one object per category, keeps a single
     /// selection across them, saves each list as JSON under AppdataDir and builds their context
@@ -106,15 +106,15 @@ namespace Zenvitor.VideoEditor.ViewModel
                     Directory.CreateDirectory(ImageCoverFolder);
                 }
             });
-            PreviewMouseDownCommand = ReactiveCommand.CreateFromTask<MouseButtonEventArgs>(PreviewMouseDownCommandImpl);
+            PreviewMouseDownCommand = ReactiveUI.ReactiveCommand.CreateFromTask<MouseButtonEventArgs>(PreviewMouseDownCommandImpl);
 
-            ContextMenuOpeningCommand = ReactiveCommand.CreateFromTask<ContextMenuEventArgs>(ContextMenuOpeningCommandImpl);
+            ContextMenuOpeningCommand = ReactiveUI.ReactiveCommand.CreateFromTask<ContextMenuEventArgs>(ContextMenuOpeningCommandImpl);
 
-            ClickImportCommand = ReactiveCommand.CreateFromTask<object>(ClickImportCommandImpl);
+            ClickImportCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(ClickImportCommandImpl);
 
-            LabelFilterCommand = ReactiveCommand.CreateFromTask<object, Unit>(LabelFilterCommandImpl);
-            Label2FilterCommand = ReactiveCommand.CreateFromTask<object, Unit>(Label2FilterCommandImpl);
-            ContextLocalFileMenuOpeningCommand = ReactiveCommand.CreateFromTask<object, Unit>(ContextLocalFileMenuOpeningCommandImpl);
+            LabelFilterCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object, Unit>(LabelFilterCommandImpl);
+            Label2FilterCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object, Unit>(Label2FilterCommandImpl);
+            ContextLocalFileMenuOpeningCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object, Unit>(ContextLocalFileMenuOpeningCommandImpl);
             App.RefreshOpGlSupport();
 
             // This runs once, on the thread pool, at the first true value of MainLoaded. It loops

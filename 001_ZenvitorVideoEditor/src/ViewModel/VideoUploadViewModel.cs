@@ -8,7 +8,6 @@ using Zenvitor.VideoEditor.Localization.Helper;
 using Zenvitor.VideoEditor.Model;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
-using ReactiveUI.Legacy;
 using Splat;
 using System;
 using System.Collections.Generic;

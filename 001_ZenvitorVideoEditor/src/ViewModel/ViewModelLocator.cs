@@ -5,7 +5,6 @@ using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Localization.Helper;
 using Zenvitor.VideoEditor.Model;
 using ReactiveUI;
-using ReactiveUI.Legacy;
 using Splat;
 using System;
 using System.Reactive.Disposables;
@@ -72,7 +71,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             if (LazyInstance.IsValueCreated)
                 Instance.Dispose();
 
-            Locator.CurrentMutable.Dispose();
+            Locator.GetLocator().Dispose();
 
             //save common property
             Setting.Instance.Save();

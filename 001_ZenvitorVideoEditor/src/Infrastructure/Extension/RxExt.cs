@@ -3,7 +3,6 @@ using Zenvitor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Localization.Helper;
 using ReactiveUI;
-using Reactive.Bindings;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,6 +20,7 @@ using IO = System.IO;
 
 namespace Zenvitor.VideoEditor.Infrastructure.Extension
 {
+    using Reactive.Bindings;
     static partial class RxExt
     {
         /// <summary>

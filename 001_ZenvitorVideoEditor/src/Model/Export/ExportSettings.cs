@@ -3,7 +3,6 @@ using Zenvitor.CommUtilities.Objects;
 using Zenvitor.Infrastructure.Authenticate;
 using Zenvitor.Infrastructure.Extension;
 using Zenvitor.Media.FFMpeg;
-using Zenvitor.Media.MediaInfoLib;
 using Zenvitor.VideoEditor.Globals;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
@@ -50,6 +49,7 @@ using Zenvitor.VideoEditor.SubtitleEdit.Ass;
 
 namespace Zenvitor.VideoEditor.Model.Export
 {
+    using Zenvitor.Media.MediaInfoLib;
     internal class ExportSettings : ReactiveObjectEx
     {
         private static log4net.ILog AnotarLogger = log4net.LogManager.GetLogger("Zenvitor.VideoEditor.Model.Export.ExportSettings");       
@@ -743,19 +743,19 @@ namespace Zenvitor.VideoEditor.Model.Export
                                  {
                                      BehaviorHelper.FunctionUsing.SetData("subtitle_export_format", "ass");
                                      subtitleFile = Path.Combine(Directory, subtitleFileName + '.' + "ass");
-                                     SubtitleCommon.ExportSubtitle(SubtitleType.Ass, subtitleFile, null);
+                                     SubtitleCommon.ExportSubtitle(SubtitleCommon.SubtitleType.Ass, subtitleFile, null);
                                  }
                                  if (IsSelectText)
                                  {
                                      BehaviorHelper.FunctionUsing.SetData("subtitle_export_format", "txt");
                                      subtitleFile = Path.Combine(Directory, subtitleFileName + '.' + "txt");
-                                     SubtitleCommon.ExportSubtitle(SubtitleType.Txt, subtitleFile, null);
+                                     SubtitleCommon.ExportSubtitle(SubtitleCommon.SubtitleType.Txt, subtitleFile, null);
                                  }
                                  if (IsSelectSrt)
                                  {
                                      BehaviorHelper.FunctionUsing.SetData("subtitle_export_format", "srt");
                                      subtitleFile = Path.Combine(Directory, subtitleFileName + '.' + "srt");
-                                     SubtitleCommon.ExportSubtitle(SubtitleType.Srt, subtitleFile, null);
+                                     SubtitleCommon.ExportSubtitle(SubtitleCommon.SubtitleType.Srt, subtitleFile, null);
                                  }
                                  await ExportSubtitle(subtitleFile);
                                  if (!args.Session.IsEnded)

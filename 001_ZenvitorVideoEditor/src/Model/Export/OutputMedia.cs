@@ -17,7 +17,6 @@ using System.Windows.Threading;
 using Zenvitor.Infrastructure.Extension;
 using Zenvitor.Media.FFMpeg;
 using Zenvitor.Media.FFMpeg.Edit;
-using Zenvitor.Media.MediaInfoLib;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
@@ -26,17 +25,19 @@ using Zenvitor.VideoEditor.Model.Popup;
 using Zenvitor.VideoEditor.Model.Project;
 using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.Services;
-using Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Services.PlayerService;
 using Zenvitor.VideoEditor.ViewModel;
 using log4net;
 using Newtonsoft.Json;
-using Reactive.Bindings;
+using ServiceStack;
 using Reactive.Bindings.Extensions;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 
 namespace Zenvitor.VideoEditor.Model.Export
 {
+    using Zenvitor.Media.MediaInfoLib;
+    using Reactive.Bindings;
     /// <summary>
     /// 整个视频工程
     /// </summary>
@@ -110,16 +111,16 @@ namespace Zenvitor.VideoEditor.Model.Export
             MediaEditor = new MediaEditor(MediaType.VideoAudio, new ConvertTask());
 
             RenderingSize = new Size(1280, 720);
-            EditFormatInfoCommand = ReactiveCommand.CreateFromTask(EditFormatInfoCommandImpl)
+            EditFormatInfoCommand = ReactiveUI.ReactiveCommand.CreateFromTask(EditFormatInfoCommandImpl)
                 .DisposeWith(Disposer);
 
-            RefreshListCommand = ReactiveCommand.CreateFromTask(RefreshListCommandImpl)
+            RefreshListCommand = ReactiveUI.ReactiveCommand.CreateFromTask(RefreshListCommandImpl)
                 .DisposeWith(Disposer);
 
-            SetQualityCommand = ReactiveCommand.CreateFromTask<object, System.Reactive.Unit>(SetQualityCommandImpl)
+            SetQualityCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object, System.Reactive.Unit>(SetQualityCommandImpl)
                 .DisposeWith(Disposer);
 
-            ChooseVideoCoverCommand = ReactiveCommand.CreateFromTask(ChooseVideoCoverCommandImp)
+            ChooseVideoCoverCommand = ReactiveUI.ReactiveCommand.CreateFromTask(ChooseVideoCoverCommandImp)
                 .DisposeWith(Disposer);
 
             // Each emission is a fresh array snapshot of Items. This also fires on list property

@@ -8,15 +8,16 @@ using Zenvitor.VideoEditor.Il8nResources;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
+using Zenvitor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Model.Export;
 using Newtonsoft.Json;
 using Zenvitor.Media.Common;
-using Reactive.Bindings;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Reactive.Bindings;
     /// <summary>
     /// A subtitle item whose width and trim offset are bounded by the subtitle file's duration.
     /// innerClipTime mirrors both, in units that GenerateTimeLine divides by 1,000,000.
@@ -148,8 +149,8 @@ namespace Zenvitor.VideoEditor.Model.Track
                 string defaultFile = "";
                 AssContext assContext = new AssContext
                 {
-                    path = TimelineBuilder.UTF8Byte2Value(FileName),
-                    font = TimelineBuilder.UTF8Byte2Value(""),
+                    path = TimelineBuilder.UTF8ByteValue(FileName),
+                    font = TimelineBuilder.UTF8ByteValue(""),
                     offset = Convert.ToSingle(TimeOfStartFrame.Value.TotalSeconds),
                     start = innerClipTime.Start_time / 1000000f,
                     end = (innerClipTime.Clip_duration + innerClipTime.Start_time) / 1000000f

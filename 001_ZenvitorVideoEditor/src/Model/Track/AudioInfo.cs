@@ -1,3 +1,4 @@
+using ReactiveUI;
 namespace Zenvitor.VideoEditor.Model.Track
 {
     using System.Reactive.Linq;
@@ -5,7 +6,6 @@ namespace Zenvitor.VideoEditor.Model.Track
     using Zenvitor.VideoEditor.Infrastructure;
     using Zenvitor.VideoEditor.Infrastructure.Extension;
     using Newtonsoft.Json;
-    using ReactiveUI;
     using ReactiveUI.Fody.Helpers;
     using Reactive.Bindings;
     using System;

@@ -6,12 +6,12 @@ using System.Reactive.Linq;
 using System.Runtime.Serialization;
 using System.Windows;
 using Newtonsoft.Json;
-using Reactive.Bindings;
 using ReactiveUI;
 using Zenvitor.VideoEditor.Infrastructure;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Reactive.Bindings;
     /// <summary>
     /// Track of AudioItems. MaxTrackCount allows at most two of these; their clips are gathered
     /// into TimeLine.AudioTrack.

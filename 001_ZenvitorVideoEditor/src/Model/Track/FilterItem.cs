@@ -26,10 +26,10 @@ using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using Size = System.Windows.Size;
-using Reactive.Bindings;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Reactive.Bindings;
     /// <summary>
     /// Clip on a filter track. Data is either a shader file path or a FiltersEffect value.
     /// </summary>

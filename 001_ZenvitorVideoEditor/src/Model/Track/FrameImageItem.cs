@@ -334,7 +334,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                         maskpath = (DescriptionBase.Value as DescriptionFile).MaskPath;
                     if (!string.IsNullOrWhiteSpace(maskpath))
                     {
-                        sc.maskpath = maskpath.UTF8ByteValue();
+                        sc.maskpath = TimelineBuilder.UTF8ByteValue(maskpath);
                         sc.maskrect = sc.rect;
                     }
 
@@ -566,7 +566,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 }
                 // This mask may be empty. A mask from the description, applied below, overrides
                 // it.
-                sc.maskpath = maskPath.UTF8ByteValue();
+                sc.maskpath = TimelineBuilder.UTF8ByteValue(maskPath);
                 sc.maskrect = new RECTF()
                 {
                     left = (float)left,
@@ -634,7 +634,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                         maskpath = (DescriptionBase.Value as DescriptionFile).MaskPath;
                     if (!string.IsNullOrWhiteSpace(maskpath))
                     {
-                        sc.maskpath = maskpath.UTF8ByteValue();
+                        sc.maskpath = TimelineBuilder.UTF8ByteValue(maskpath);
                         sc.maskrect = sc.rect;
                     }
                 }

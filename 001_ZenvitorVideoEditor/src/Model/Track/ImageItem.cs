@@ -1,6 +1,5 @@
 using Zenvitor.Media.AVS;
 using Zenvitor.Media.FFMpeg;
-using Zenvitor.Media.MediaInfoLib;
 using Zenvitor.VideoEditor.Globals;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
@@ -10,7 +9,6 @@ using Zenvitor.VideoEditor.Services;
 using Zenvitor.VideoEditor.View;
 using Zenvitor.VideoEditor.ViewModel.Workspace;
 using Newtonsoft.Json;
-using Reactive.Bindings;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System;
@@ -27,6 +25,8 @@ using Size = System.Windows.Size;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Zenvitor.Media.MediaInfoLib;
+    using Reactive.Bindings;
   internal class ImageItem : DesignableMediaItem, IMotion
   {
     private GreenCurtainItem greenCurtainItem;

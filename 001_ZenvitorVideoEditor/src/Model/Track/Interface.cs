@@ -1,6 +1,5 @@
 using Zenvitor.Infrastructure;
 using Zenvitor.VideoEditor.Helper;
-using Reactive.Bindings;
 using ReactiveUI;
 using System;
 using System.Collections.Generic;
@@ -15,6 +14,7 @@ using Zenvitor.VideoEditor.Model.WXFFMPEG;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Reactive.Bindings;
     /// <summary>
     /// The numbers are explicit, so reordering the members does not change the value any member
     /// casts to.
@@ -34,6 +34,10 @@ namespace Zenvitor.VideoEditor.Model.Track
         SubVideoTrack = 10,
         Subtitle = 11,
         Ass = 12,
+        NaN = None,
+        StyleMain = Video,
+        Dlc = Image,
+        PipImage = Image,
     }
 
     /// <summary>
@@ -44,7 +48,9 @@ namespace Zenvitor.VideoEditor.Model.Track
     {
         Full,
         Single,
-        Crop
+        Crop,
+        Normal = Full,
+        Studio = Full
     }
 
     /// <summary>

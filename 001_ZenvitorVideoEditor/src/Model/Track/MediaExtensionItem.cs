@@ -11,7 +11,6 @@ using log4net;
 using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using ReactivePropertyConverter = Zenvitor.VideoEditor.Helper.ReactivePropertyConverter;
-using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
@@ -44,11 +43,12 @@ using Point = System.Windows.Point;
 using Color = System.Windows.Media.Color;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
-using ReactiveCommand = ReactiveUI.ReactiveCommand;
 using System.Windows.Interop;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Reactive.Bindings;
+    using ReactiveCommand = ReactiveUI.ReactiveCommand;
     class MediaExtensionItem : MediaItem, IEditableVideo, IEditable, IColorAdjustable, IRotateFlipable, ICropZoomMosaic, IMosaic, IEditableSubVideo, IDesigneable, ISelectable, ITrack
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(MediaExtensionItem));
@@ -72,6 +72,9 @@ namespace Zenvitor.VideoEditor.Model.Track
 
         [JsonIgnore]
         public bool IsInit { get; set; }
+
+        [JsonIgnore]
+        public bool NewText { get; set; }
 
         [JsonIgnore]
         public double InitWidth { get; set; }
@@ -776,7 +779,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
             // The default mask is built through JsonToString/JsonFromString, giving a new object
             // instead of the shared first entry of Masks.
-            Mask.Value = Masks.FirstOrDefault()?.JsonToString().JsonFromString<DescriptionMask>(handling: DefaultValueHandling.Ignore);
+            Mask.Value = Masks.FirstOrDefault()?.JsonToString().JsonFromString<DescriptionMask>(defaultValueHandling: DefaultValueHandling.Ignore);
 
             MouseLeftButtonDown = new ReactiveProperty<MouseButtonEventArgs>();
             MouseLeftButtonDown.Subscribe(observer =>
@@ -1694,6 +1697,27 @@ namespace Zenvitor.VideoEditor.Model.Track
         public bool CanSplit(double progress)
         {
             return false;
+        }
+
+        public void AddItemToTrack(TrackItem item, double start = 0, double duration = 0)
+        {
+            item.TrackLeft.Value = start;
+            if (duration > 0)
+                item.TrackWidth.Value = duration;
+            AddItemsToTrackWithNoAdjuest(new[] { item });
+        }
+
+        // Zoom children are not copied on their own, as they are not split.
+        public void Copy()
+        {
+        }
+
+        public void Paste()
+        {
+        }
+
+        public void ClearCopy()
+        {
         }
 
         public TrackItem CreateTrackItem(DescriptionBase description, decimal? start = null)

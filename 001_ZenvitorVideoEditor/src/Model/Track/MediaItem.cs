@@ -1,3 +1,4 @@
+using ReactiveUI;
 namespace Zenvitor.VideoEditor.Model.Track
 {
     using static Zenvitor.CommUtilities.EasyHttp;
@@ -23,7 +24,6 @@ namespace Zenvitor.VideoEditor.Model.Track
     using Newtonsoft.Json.Converters;
     using Reactive.Bindings;
     using Reactive.Bindings.Extensions;
-    using ReactiveUI;
     using ReactiveUI.Fody.Helpers;
     using System;
     using System.Collections.Concurrent;
@@ -75,6 +75,10 @@ namespace Zenvitor.VideoEditor.Model.Track
         private static FileConverter soundToTextConvert = new FileConverter { Total = 1, IsCancel = false };
 
         private static object convertLock = new object();
+
+        protected MediaItem(DescriptionFileBase descriptionFile) : base(descriptionFile)
+        {
+        }
 
         static MediaItem()
         {
@@ -1200,7 +1204,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                                                     AnotarLogger.Info($"{LogDataCommon}End DescriptionText Convert");
                                                                     // Set after the loop, even when cancel broke out of
                                                                     // it early.
-                                                                    AssCommon.SubtitleState = SubtitleState.ToText;
+                                                                    AssCommon.SubtitleState = SubtitleEdit.SubtitleState.ToText;
                                                                     soundToTextConvert.Progress = soundToTextConvert.Total;
                                                                     if (!args.Session.IsEnded)
                                                                         args.Session.Close(true);

@@ -19,10 +19,10 @@ using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Threading;
 using Zenvitor.VideoEditor.View;
-using Reactive.Bindings;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Reactive.Bindings;
     /// <summary>
     /// A single frame or border overlay. It resolves its image from Data and produces one
     /// full-frame sub-video layer.
@@ -96,7 +96,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         [IgnoreDataMember]
         public object Data { get; }
 
-        public override IEnumerable<MenuItemModel> CreateContextMenu() => CreateDefaultContextMenu(isDeleteable: true);
+        public override IEnumerable<MenuItemModel> CreateContextMenu() => CreateDefaultContextMenu();
 
         public override TimeLine ToTimeLine(Size size, TimeLine timeLine, bool isTrackMuted = false, bool isOutput = false)
         {

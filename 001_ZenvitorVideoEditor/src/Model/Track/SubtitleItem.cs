@@ -1,14 +1,13 @@
 using Zenvitor.Media.AVS;
 using Zenvitor.VideoEditor.Annotations;
 using Zenvitor.VideoEditor.Helper;
-using Zenvitor.VideoEditor.Helper.BehaviorHelper;
+using static Zenvitor.VideoEditor.Helper.BehaviorHelper;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Model.Export;
 using Zenvitor.VideoEditor.SubtitleEdit;
 using Zenvitor.VideoEditor.View;
 using Zenvitor.VideoEditor.ViewModel;
 using Newtonsoft.Json;
-using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 using System;
 using System.ComponentModel;
@@ -28,6 +27,7 @@ using ReactiveUI.Fody.Helpers;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Reactive.Bindings;
     class SubtitleItem : TextItem
     {
         [JsonIgnore]
@@ -128,10 +128,10 @@ namespace Zenvitor.VideoEditor.Model.Track
                 DescriptionBase.Value.TrackType = TrackType.Subtitle;
                 (descriptionBase as DescriptionText).Items.OfType<SegmentText>().ForEach(o=>o.TrackType=TrackType.Subtitle);
             }
-            InsertSubtitleCommand = ReactiveCommand.CreateFromTask<object>(InsertSubtitleCommandImpl).DisposeWith(Disposer);
-            ApplyTextStyle = ReactiveCommand.CreateFromTask<object>(SubtitleStyleCommandImpl).DisposeWith(Disposer);
-            SubtitleTextBoxLoadCommand = ReactiveCommand.CreateFromTask<object>(SubtitleTextBoxLoadCommandImpl).DisposeWith(Disposer);
-            SaveTemplateCommand = ReactiveCommand.CreateFromTask<object>(SaveTemplateCommandImpl).DisposeWith(Disposer);
+            InsertSubtitleCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(InsertSubtitleCommandImpl).DisposeWith(Disposer);
+            ApplyTextStyle = ReactiveUI.ReactiveCommand.CreateFromTask<object>(SubtitleStyleCommandImpl).DisposeWith(Disposer);
+            SubtitleTextBoxLoadCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(SubtitleTextBoxLoadCommandImpl).DisposeWith(Disposer);
+            SaveTemplateCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(SaveTemplateCommandImpl).DisposeWith(Disposer);
 
             if (descriptionBase is DescriptionText desc)
             {

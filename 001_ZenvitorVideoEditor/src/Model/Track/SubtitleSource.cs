@@ -390,7 +390,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 var frontDuration = OutputMedia.Current.Value.Duration.Value;
                 // The state stays Switch unless the insert lengthens the project, which is checked
                 // against frontDuration below.
-                AssCommon.SubtitleState = SubtitleState.Switch;
+                AssCommon.SubtitleState = SubtitleEdit.SubtitleState.Switch;
                 // A null parameter becomes "", so no usage entry is recorded.
                 var strPara = (observer ?? "").ToString();
                 switch (strPara)
@@ -475,11 +475,11 @@ namespace Zenvitor.VideoEditor.Model.Track
                     var _logStr = $"InsertSubtitleCommandImpl  {OutputMedia.Current.Value.Duration.Value} , {frontDuration}";
                     AnotarLogger.Info("" + _logStr);
                     OperatingViewModel.IsLoadTimeline = true;
-                    MediaLib.SetCacheAss();
+                    MediaLib.SetCacheAss("");
                     AssCommon.SetPreviewAss(textItem);
                     if (OutputMedia.Current.Value.Duration.Value != frontDuration)
                     {
-                        AssCommon.SubtitleState = SubtitleState.AddSubtitle;
+                        AssCommon.SubtitleState = SubtitleEdit.SubtitleState.AddSubtitle;
                         _logStr = $"InsertSubtitleCommandImpl  SubtitleState.AddSubtitle";
                         AnotarLogger.Info("" + _logStr);
                     }

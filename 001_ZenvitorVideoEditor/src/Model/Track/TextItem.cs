@@ -10,7 +10,6 @@ using Zenvitor.VideoEditor.ViewModel;
 using GuiLabs.Undo;
 using log4net;
 using Newtonsoft.Json;
-using Reactive.Bindings;
 using ReactiveUI;
 using System;
 using System.Collections.Generic;
@@ -24,6 +23,7 @@ using System.Windows;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Reactive.Bindings;
     internal class TextItem : TrackItem
     {
         [JsonIgnore]

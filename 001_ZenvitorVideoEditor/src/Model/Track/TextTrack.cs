@@ -98,8 +98,8 @@ namespace Zenvitor.VideoEditor.Model.Track
                         {
                             var assContext = new AssContext
                             {
-                                path = AssCommon.CacheName.UTF8Byte2Value(),
-                                font = string.Empty.UTF8Byte2Value(),
+                                path = TimelineBuilder.UTF8ByteValue(AssCommon.CacheName),
+                                font = TimelineBuilder.UTF8ByteValue(string.Empty),
                                 offset = 0,
                                 start = 0,
                                 end = (float)MediaLib.GetAssDuration(AssCommon.CacheName)
@@ -111,7 +111,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
                 // Only the first matching state is handled. The state is reset to None afterwards,
                 // so each edit is handled once.
-                if (AssCommon.SubtitleState == SubtitleState.OpenProject)
+                if (AssCommon.SubtitleState == SubtitleEdit.SubtitleState.OpenProject)
                 {
                     //工程中的文字预览 
                     App.Current.Dispatcher.Invoke((Action)(() =>
@@ -120,23 +120,23 @@ namespace Zenvitor.VideoEditor.Model.Track
                         AssCommon.SetPreviewAss(true, true);
                     }));
                 }
-                else if (AssCommon.SubtitleState == SubtitleState.Add2)
+                else if (AssCommon.SubtitleState == SubtitleEdit.SubtitleState.Add2)
                 {
                     AssCommon.SetPreviewAss(TrackItem.EditingItem.Value as TextItem, false);
                 }
-                else if (AssCommon.SubtitleState == SubtitleState.VideoTrackMove)
+                else if (AssCommon.SubtitleState == SubtitleEdit.SubtitleState.VideoTrackMove)
                 {
                     SubtitleSource.Instance.SourceRefresh1();
                 }
-                else if (AssCommon.SubtitleState == SubtitleState.TextAdd)
+                else if (AssCommon.SubtitleState == SubtitleEdit.SubtitleState.TextAdd)
                 {
                     Application.Current.SafeInvoke(() => { AssCommon.SetPreviewAss(false); });
                 }
-                else if (AssCommon.SubtitleState == SubtitleState.TextMove)
+                else if (AssCommon.SubtitleState == SubtitleEdit.SubtitleState.TextMove)
                 {
                     Application.Current.SafeInvoke(() => { AssCommon.SetPreviewAss(); });
                 }
-                else if (AssCommon.LastPreviewType != PreviewType.Full)
+                else if (AssCommon.LastPreviewType != SubtitleEdit.PreviewType.Full)
                 {
                     Application.Current.SafeInvoke(() => { AssCommon.SetPreviewAss(false); });
                 }
@@ -144,15 +144,15 @@ namespace Zenvitor.VideoEditor.Model.Track
                 {
                     MediaLib.SetPreviewAss("");
                 }
-                AssCommon.SubtitleState = SubtitleState.None;
+                AssCommon.SubtitleState = SubtitleEdit.SubtitleState.None;
                 // Leaving preview mode refreshes the designer once, with LastPreviewType already
                 // Full.
-                if (AssCommon.LastPreviewType == PreviewType.Preview)
+                if (AssCommon.LastPreviewType == SubtitleEdit.PreviewType.Preview)
                 {
-                    AssCommon.LastPreviewType = PreviewType.Full;
+                    AssCommon.LastPreviewType = SubtitleEdit.PreviewType.Full;
                     ViewModelLocator.Instance.WindowMain.SetDesignerSource(-1000, true, false);
                 }
-                AssCommon.LastPreviewType = PreviewType.Full;
+                AssCommon.LastPreviewType = SubtitleEdit.PreviewType.Full;
                 // Appends to any existing AssTrack. Without isOutput nothing is added.
                 timeLine.AssTrack = timeLine.AssTrack == null ? assContexts.ToArray() : timeLine.AssTrack.Concat(assContexts.ToArray()).ToArray();
             }

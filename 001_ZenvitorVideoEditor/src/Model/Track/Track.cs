@@ -759,7 +759,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             {
                 // TypeNameHandling.All writes the concrete type, so Paste can rebuild the right
                 // TrackItem subclass from an object cast.
-                CopyString = copyTrackItems[0].JsonToString(encoding: Newtonsoft.Json.Formatting.None, handling: Newtonsoft.Json.DefaultValueHandling.Ignore, typeHandling: Newtonsoft.Json.TypeNameHandling.All);
+                CopyString = copyTrackItems[0].JsonToString(format: Newtonsoft.Json.Formatting.None, defaultValueHandling: Newtonsoft.Json.DefaultValueHandling.Ignore, TypeNameHandling: Newtonsoft.Json.TypeNameHandling.All);
 
                 var copyMsg = "Copy" + CopyString;
                 AnotarLogger.Debug($"{copyMsg}");
@@ -779,7 +779,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 // Changes made while the item is deserialised are kept out of the undo history.
                 App.ActionManager.RunWithOutUndo(() =>
                 {
-                    item = (TrackItem)CopyString.JsonFromString<object>(handling: Newtonsoft.Json.DefaultValueHandling.Ignore);
+                    item = (TrackItem)CopyString.JsonFromString<object>(defaultValueHandling: Newtonsoft.Json.DefaultValueHandling.Ignore);
                 });
 
                 if (item != null)

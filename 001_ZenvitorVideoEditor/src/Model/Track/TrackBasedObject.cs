@@ -6,11 +6,11 @@ using System.Windows;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Model.Export;
 using Newtonsoft.Json;
-using Reactive.Bindings;
 using ReactiveUI;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Reactive.Bindings;
     static class TrackBasedObject
     {
         private static decimal PlayFPS = App.MemoryAvailable >= 3
@@ -207,6 +207,19 @@ namespace Zenvitor.VideoEditor.Model.Track
             Playing = playing;
             Position = position;
         }
+
+        /// <summary>
+        /// Loads at the timeline pointer, as the callers that pass a position do.
+        /// </summary>
+        public InitSourceParam(string source)
+            : this(source, ViewModel.ViewModelLocator.Instance.AreaOperating.PointPosition)
+        {
+        }
+
+        /// <summary>
+        /// The (int) SourceType the player loads this as.
+        /// </summary>
+        public int SourceType { get; set; }
 
         public string Source { set; get; }
 

@@ -18,25 +18,25 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Zenvitor.Infrastructure.Extension;
 using Zenvitor.Media.FFMpeg;
-using Zenvitor.Media.MediaInfoLib;
 using Zenvitor.VideoEditor.Converters.Types;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Model.Export;
-using Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Services.PlayerService;
 using Zenvitor.VideoEditor.SubtitleEdit;
 using Zenvitor.VideoEditor.View;
 using Zenvitor.VideoEditor.ViewModel;
 using log4net;
 using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
-using Reactive.Bindings;
 using ReactiveUI;
 using Math = System.Math;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Zenvitor.Media.MediaInfoLib;
+    using Reactive.Bindings;
     /// <summary>
     /// 轨道元素基类
     /// </summary>
@@ -331,7 +331,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         /// </summary>    
         [JsonIgnore]
         public static ReactiveCommand<object, Unit> ContentPresenterOnLoaded { get; }
-            = ReactiveCommand.CreateFromTask<object>(ContentPresenterOnLoadedImpl);
+            = ReactiveUI.ReactiveCommand.CreateFromTask<object>(ContentPresenterOnLoadedImpl);
 
 
 
@@ -346,7 +346,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         /// </summary>   
         [JsonIgnore]
         public static ReactiveCommand<object, Unit> SelectThisCommand { get; }
-            = ReactiveCommand.CreateFromTask<object>(SelectThisCommandImpl);
+            = ReactiveUI.ReactiveCommand.CreateFromTask<object>(SelectThisCommandImpl);
 
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         /// </summary> 
         [JsonIgnore]
         public static ReactiveCommand<object, Unit> DeselectThisCommand { get; }
-            = ReactiveCommand.CreateFromTask<object>(DeselectThisCommandImpl);
+            = ReactiveUI.ReactiveCommand.CreateFromTask<object>(DeselectThisCommandImpl);
 
         /// <summary>
         /// Gets the current editing item.
@@ -373,7 +373,10 @@ namespace Zenvitor.VideoEditor.Model.Track
         /// The editing item.
         /// </value>
         [JsonIgnore]
-        public static ReadOnlyReactiveProperty<IEditable> EditingItem { get; }
+        public static ReactiveProperty<IEditable> EditingItem { get; } = new ReactiveProperty<IEditable>();
+
+        [JsonIgnore]
+        public static Subject<Unit> IsEditingItemCancled { get; } = new Subject<Unit>();
 
         /// <summary>
         /// Gets the track designer source.
@@ -382,7 +385,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         /// The track designer source.
         /// </value>
         [JsonIgnore]
-        public static ReactiveProperty<TrackDesign> TrackDesignerSource { get; }
+        public static ReactiveProperty<TrackDesign> TrackDesignerSource { get; } = new ReactiveProperty<TrackDesign>();
 
         /// <summary>
         /// 编辑区是否为空

@@ -10,7 +10,6 @@ using Zenvitor.VideoEditor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.ViewModel;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
-using Reactive.Bindings;
 using System.Reactive.Disposables;
 using System.Runtime.Serialization;
 using Zenvitor.Infrastructure.Extension;
@@ -19,6 +18,7 @@ using Newtonsoft.Json;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Reactive.Bindings;
     internal class TransitionItem : TrackItem
     {
         public TransitionItem() : this(null)

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using Reactive.Bindings;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.Infrastructure.Extension;
@@ -28,6 +27,7 @@ using Newtonsoft.Json;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Reactive.Bindings;
     /// <summary>
     /// Still-image clip on a video track. Adds a motion effect and builds the single-context
     /// preview timeline.
@@ -485,7 +485,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             {
                 mask_name = "";
             }                   
-            context.maskpath = mask_name.UTF8ByteValue();
+            context.maskpath = TimelineBuilder.UTF8ByteValue(mask_name);
             context.maskrect = new RECTF()
             {
                 left = (float)mask_rect_left,

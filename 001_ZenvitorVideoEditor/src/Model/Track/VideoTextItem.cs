@@ -413,7 +413,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         public override void SetDuration(double trackwidth, double trackleft, bool flag = false)
         {
             // OriginalDescriptionFile must be a DescriptionFile here, or this line throws.
-            if ((this.OriginalDescriptionFile as DescriptionFile).MediaType == MediaType.Video)
+            if ((this.OriginalDescriptionFile as DescriptionFile).MediaType == Zenvitor.VideoEditor.Model.MediaType.Video)
             {
                 trackwidth = Math.Min(trackwidth, MaxTrackWidth.Value);
                 if (flag)

@@ -13,10 +13,9 @@ using System.Windows.Threading;
 using Zenvitor.Infrastructure;
 using Zenvitor.Infrastructure.Extension;
 using Zenvitor.Media.FFMpeg;
-using Zenvitor.Media.MediaInfoLib;
 using Zenvitor.VideoEditor.Globals;
 using Zenvitor.VideoEditor.Helper;
-using Zenvitor.VideoEditor.Helper.BehaviorHelper;
+using static Zenvitor.VideoEditor.Helper.BehaviorHelper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Infrastructure.Commands;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
@@ -31,20 +30,24 @@ using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using TaskEx = System.Threading.Tasks.Task;
 using RotateFlipType = System.Drawing.RotateFlipType;
-using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 using Zenvitor.VideoEditor.Model.Export;
-using Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Services.PlayerService;
 using Zenvitor.VideoEditor.Converters.Types;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {
+    using Zenvitor.Media.MediaInfoLib;
+    using Reactive.Bindings;
     /// <summary>
     /// Base for video clips on a track. It holds the crop, mosaic, chroma key, colour and
     /// transition state, and picks the preview type and size used to build timelines.
     /// </summary>
     class VideoTrackBaseItem : MediaExtensionItem, ITransition
     {
+        protected VideoTrackBaseItem(DescriptionFileBase descriptionFile) : base(descriptionFile)
+        {
+        }
 
         /// <summary>
         /// Runtime-only state. JsonIgnore keeps it out of the saved project JSON, as with the other

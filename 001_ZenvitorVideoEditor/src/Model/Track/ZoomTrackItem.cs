@@ -11,7 +11,7 @@ using System.Reactive.Linq;
 using Newtonsoft.Json;
 using Zenvitor.VideoEditor.Model.Export;
 using Zenvitor.VideoEditor.Helper;
-using Zenvitor.VideoEditor.Services.PlayerService;
+using static Zenvitor.VideoEditor.Services.PlayerService;
 using Zenvitor.Infrastructure.Extension;
 using Zenvitor.Infrastructure;
 using Zenvitor.Media.FFMpeg;
@@ -20,7 +20,7 @@ using static Zenvitor.VideoEditor.Globals.Constants;
 using Zenvitor.VideoEditor.Globals;
 using Zenvitor.VideoEditor.Model.History;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
-using Zenvitor.VideoEditor.Helper.BehaviorHelper;
+using static Zenvitor.VideoEditor.Helper.BehaviorHelper;
 using Zenvitor.VideoEditor.Converters.Types;
 using log4net;
 

@@ -11,7 +11,7 @@ namespace Zenvitor.Media.Common
     }
 
     /// <summary>
-    /// 媒体文件可剪切的起止时间，默认0，单位：ms
+    /// 媒体文件可剪切的起止时间，默认0，单位：µs
     /// 用于从视频/音频文件获取指定时间段内的流（ffmpeg -ss -to）
     /// </summary>
     [Serializable]
@@ -22,7 +22,7 @@ namespace Zenvitor.Media.Common
         private long _stop_time;
 
         /// <summary>
-        /// 剪切起始时间点，单位：ms，默认0
+        /// 剪切起始时间点，单位：µs，默认0
         /// </summary>
         public long Start_time 
         { 
@@ -39,7 +39,7 @@ namespace Zenvitor.Media.Common
         }
 
         /// <summary>
-        /// 剪切后的片段长度，单位: ms
+        /// 剪切后的片段长度，单位: µs
         /// </summary>
         public long Clip_duration
         {
@@ -66,7 +66,7 @@ namespace Zenvitor.Media.Common
         }
 
         /// <summary>
-        /// 剪切终止时间点,单位：ms，默认0
+        /// 剪切终止时间点,单位：µs，默认0
         /// 如果提供Start_time,stop_time必须大于它,否则无法保证能剪切得到正确长度的音视频数据
         /// </summary>
         public long Stop_time

@@ -28,7 +28,7 @@ namespace Zenvitor.Media.AVS
         [System.ComponentModel.Description("Nervous")]
         Nervous,
         /// <summary>
-        /// Members count up from None = 100, so Glow is 104 and the enum ends at Sketch = 119. This
+        /// Members count up from None = 100, so Glow is 104 and the enum ends at FrostedGlass = 122. This
         /// range does not overlap TransEffect's 0–60. Inserting a member shifts every later value.
         /// </summary>
         [System.ComponentModel.Description("Glow")]
@@ -107,7 +107,10 @@ namespace Zenvitor.Media.AVS
         /// 素描
         /// </summary>
         [System.ComponentModel.Description("Sketch")]
-        Sketch
+        Sketch,
+        EdgeFeather,
+        OilPainting,
+        FrostedGlass
     }
 
     /// <summary>
@@ -648,7 +651,12 @@ namespace Zenvitor.Media.AVS
         LeftPartToWhole,
         RightPartToWhole,
         UpPartToWhole,
-        DownPartToWhole
+        DownPartToWhole,
+        Fade,
+        LeftToRight,
+        RightToLeft,
+        Bounce,
+        RollOut
     }
 
     /// <summary>
