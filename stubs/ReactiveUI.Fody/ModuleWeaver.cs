@@ -9,7 +9,8 @@ using Mono.Cecil.Rocks;
 /// <summary>
 /// [Reactive] auto-property: the setter becomes this.RaiseAndSetIfChanged(ref backingField, value, name).
 /// [ObservableAsProperty] auto-property: a "$Name" helper field is added and the getter returns its
-/// Value, or the backing field while no helper is set. Properties with their own bodies stay as they are.
+/// Value, or the backing field while no helper is set. Properties with their own bodies, and [Reactive]
+/// ones of classes that are no IReactiveObject, stay as they are.
 /// </summary>
 public class ModuleWeaver : BaseModuleWeaver
 {
@@ -38,7 +39,7 @@ public class ModuleWeaver : BaseModuleWeaver
                 {
                     if (!IsReactiveObject(type))
                     {
-                        WriteError($"{type.FullName}.{property.Name}: [Reactive] needs a class that implements IReactiveObject.");
+                        WriteWarning($"{type.FullName}.{property.Name}: [Reactive] left as it is, the class is no IReactiveObject.");
                         continue;
                     }
                     var call = new GenericInstanceMethod(raiseAndSet);
@@ -58,7 +59,7 @@ public class ModuleWeaver : BaseModuleWeaver
                 if (HasAttribute(property, "ReactiveUI.Fody.Helpers.ObservableAsPropertyAttribute") && property.GetMethod != null)
                 {
                     var fieldType = helperType.MakeGenericInstanceType(property.PropertyType);
-                    var field = new FieldDefinition("$" + property.Name, FieldAttributes.Private, fieldType);
+                    var field = new FieldDefinition("$" + property.Name, FieldAttributes.Private | FieldAttributes.NotSerialized, fieldType);
                     type.Fields.Add(field);
                     var fieldRef = new FieldReference(field.Name, fieldType, self);
                     var value = new MethodReference(getValue.Name, getValue.ReturnType, fieldType) { HasThis = true };

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Input;
-using Zenvitor.VideoEditor.Common.DataStructures;
 using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.SubtitleEdit;

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Export;
-using Zenvitor.VideoEditor.Model.ScreenRecord;
 using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.Services;
 using Zenvitor.VideoEditor.SubtitleEdit;

@@ -2,7 +2,6 @@ using Zenvitor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Annotations;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
-using Zenvitor.VideoEditor.Infrastructure.Toolkit;
 using Zenvitor.VideoEditor.Model.Track;
 using ReactiveUI;
 using Reactive.Bindings.Extensions;

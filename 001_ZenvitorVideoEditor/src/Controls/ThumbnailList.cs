@@ -16,7 +16,6 @@ using System.Windows.Media;
 using ReactiveUI;
 using Zenvitor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
-using Zenvitor.VideoEditor.Model.TimelineSchema;
 using Zenvitor.VideoEditor.SubtitleEdit;
 
 namespace Zenvitor.VideoEditor.Controls

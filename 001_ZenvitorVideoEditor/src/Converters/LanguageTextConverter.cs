@@ -6,23 +6,30 @@ using Zenvitor.VideoEditor.Localization.Helper;
 namespace Zenvitor.VideoEditor.Converters
 {
     /// <summary>
-    /// Text for a menu entry: values are the fixed text, the language key and (only so the
-    /// binding re-runs on a language change) the current language. The fixed text wins; else the
-    /// key's text in the current language; else the key itself.
+    /// Text for a menu entry from the bound values: a fixed text first, then language keys, and
+    /// last the current language (bound only so the text follows a language change). The first
+    /// non-empty value wins; a key gives its text in the current language, or itself when the
+    /// table lacks it.
     /// </summary>
     class LanguageTextConverter : IMultiValueConverter
     {
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
-            var text = values.Length > 0 ? values[0] as string : null;
-            var key = values.Length > 1 ? values[1] as string : null;
-            if (!string.IsNullOrEmpty(text) || string.IsNullOrEmpty(key))
+            for (var i = 0; i < values.Length; i++)
             {
-                return text;
+                if (values[i] is string text && text.Length > 0)
+                {
+                    if (i == 0)
+                    {
+                        return text;
+                    }
+
+                    var localized = LanguageManager.Instance[text];
+                    return string.IsNullOrEmpty(localized) ? text : localized;
+                }
             }
 
-            var localized = LanguageManager.Instance[key];
-            return string.IsNullOrEmpty(localized) ? key : localized;
+            return null;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

@@ -21,16 +21,10 @@ using Zenvitor.VideoEditor.Model.Export;
 using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Windows.Forms;
-using Zenvitor.Model.BehaviorStatic;
 using Zenvitor.VideoEditor.View;
 using System.Reactive.Linq;
-using Zenvitor.Utils.MetaProcess;
-using Zenvitor.VideoEditor.Helper.Converter;
-using Zenvitor.VideoEditor.DataAccess;
-using Zenvitor.VideoEditor.Helper.Passport;
 using System.IO;
 using System.Runtime.InteropServices;
-using Zenvitor.VideoEditor.Extensions;
 using Microsoft.Win32;
 using System.Reactive.Subjects;
 using Zenvitor.CommUtilities;
@@ -38,7 +32,6 @@ using Cursors = System.Windows.Input.Cursors;
 using Application = System.Windows.Application;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using Zenvitor.VideoEditor.Model.Event;
 
 namespace Zenvitor.VideoEditor.Globals
 {
@@ -46,7 +39,7 @@ namespace Zenvitor.VideoEditor.Globals
     /// Process-wide settings and helpers for the editor's background, material limits and
     /// conversion quota. Reached through Instance; the limit and tip flags are static.
     /// </summary>
-    public class GlobalVariable : ReactiveObjectEx
+    public partial class GlobalVariable : ReactiveObjectEx
     {
         private static GlobalVariable _instance;
         /// <summary>

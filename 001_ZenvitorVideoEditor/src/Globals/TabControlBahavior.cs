@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interactivity;
 using Zenvitor.VideoEditor.Model.Track;
-using Zenvitor.VideoEditor.Service;
 
 namespace Zenvitor.VideoEditor.Globals
 {

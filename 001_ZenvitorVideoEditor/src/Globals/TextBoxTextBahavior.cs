@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Interactivity;
 using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Track;
-using Zenvitor.VideoEditor.View.Workspace.Editing;
 
 namespace Zenvitor.VideoEditor.Globals
 {

@@ -15,7 +15,6 @@ namespace Zenvitor.VideoEditor.Globals
     using Zenvitor.VideoEditor.Infrastructure;
     using Zenvitor.VideoEditor.Localization;
     using Zenvitor.VideoEditor.Localization.Helper;
-    using Zenvitor.VideoEditor.Resources.Css;
     using Zenvitor.VideoEditor.Services;
     using Zenvitor.VideoEditor.ViewModel;
     using log4net;

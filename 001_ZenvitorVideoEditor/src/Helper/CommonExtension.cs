@@ -1,6 +1,5 @@
 using Zenvitor.Infrastructure.Api;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
-using Zenvitor.VideoEditor.Resource.Languages;
 using Zenvitor.VideoEditor.Undo;
 using GuiLabs.Undo;
 using System;

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Zenvitor.Infrastructure.Api;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
-using Zenvitor.VideoEditor.Resource.Languages;
 using log4net;
 using ReactiveUI;
 using Zenvitor.Infrastructure.Extension;

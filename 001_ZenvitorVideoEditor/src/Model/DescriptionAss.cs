@@ -1,6 +1,5 @@
 using Zenvitor.Media.AVS;
 using Zenvitor.Media.FFMpeg;
-using Zenvitor.VideoEditor.Exceptions;
 using Zenvitor.VideoEditor.Globals;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Model;

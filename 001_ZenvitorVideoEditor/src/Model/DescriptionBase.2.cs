@@ -22,6 +22,9 @@ namespace Zenvitor.VideoEditor.Model {
         protected readonly CompositeDisposable Disposer;
 
         public DescriptionBase() {
+            // ReactiveUI 20 raises the events of a hand-made IReactiveObject only after these calls.
+            this.SubscribePropertyChangingEvents();
+            this.SubscribePropertyChangedEvents();
             Canceller = new CancellationTokenSource();
             // Disposing Disposer cancels Canceller through this wrapper, which ends every
             // subscription bound to Canceller.Token.

@@ -2,7 +2,6 @@ using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Threading;
 using Zenvitor.Infrastructure.Extension;
-using Zenvitor.VideoEditor.Model.Template;
 using Reactive.Bindings;
 using ReactiveUI.Fody.Helpers;
 

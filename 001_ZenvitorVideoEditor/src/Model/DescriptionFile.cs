@@ -19,7 +19,6 @@ using Newtonsoft.Json;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Reactive.Bindings.Extensions;
-using Reactive.Bindings.TinyLinq;
 using ServiceStack;
 using System;
 using System.Collections.Generic;
@@ -600,7 +599,7 @@ namespace Zenvitor.VideoEditor.Model
 
             if (!ViewModelLocator.Instance.Passport.IsUseNativeCommon)
             {
-                Utils.OpenPurcheUrl(Urls.Instance.ShowMoreUpload);
+                Zenvitor.CommUtilities.Native.Utils.OpenPurcheUrl(Urls.Instance.ShowMoreUpload);
                 return;
             }
 
@@ -712,7 +711,7 @@ namespace Zenvitor.VideoEditor.Model
             {
                 if (!ViewModelLocator.Instance.Passport.IsUseNativeCommon)
                 {
-                    Utils.OpenPurcheUrl(Urls.Instance.ShowMoreUpload);
+                    Zenvitor.CommUtilities.Native.Utils.OpenPurcheUrl(Urls.Instance.ShowMoreUpload);
                     return false;
                 }
 

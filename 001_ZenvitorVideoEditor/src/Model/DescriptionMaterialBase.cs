@@ -10,29 +10,21 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Zenvitor.CommUtilities;
-using Zenvitor.Framework.Extentions;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Reactive.Bindings.Extensions;
 using Zenvitor.Infrastructure;
-using Zenvitor.VideoEditor.Constant;
-using Zenvitor.VideoEditor.Events;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Services;
 using Zenvitor.VideoEditor.ViewModel;
-using Zenvitor.VideoEditor.Extentions;
-using NativeUtilities;
 using Newtonsoft.Json;
 using ServiceStack;
 using Xceed.Wpf.Toolkit;
-using Zenvitor.VideoEditor.Services.Dtos.Oss;
 using Zenvitor.Media.AVS;
 using log4net;
 using ServiceStack.Text;
-using Zenvitor.CommUtilities.Services.Base.Dtos;
 using Zenvitor.CommUtilities.Services.Media;
-using Zenvitor.VideoEditor.Utils;
 
 namespace Zenvitor.VideoEditor.Model
 {
@@ -77,7 +69,7 @@ namespace Zenvitor.VideoEditor.Model
         [JsonIgnore]
         public ReactiveCommand<object, Unit> DownloadCommand2 { get; set; }
         [JsonIgnore]
-        public ReactiveCommand CollectionCommand { get; set; }
+        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> CollectionCommand { get; set; }
 
         protected IScheduler EventLoopScheduler;
 

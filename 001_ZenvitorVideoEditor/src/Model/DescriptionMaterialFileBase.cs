@@ -21,7 +21,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using ReactiveUI.Fody.Helpers;
-using Zenvitor.VideoEditor.Helper.StaticFields;
 using Reactive.Bindings.Extensions;
 using ServiceStack;
 
@@ -106,7 +105,7 @@ namespace Zenvitor.VideoEditor.Model
         public ReactiveCommand<object, Unit> DownloadCommand2 { get; set; }
 
         [JsonIgnore]
-        public ReactiveCommand CollectionCommand { get; set; }
+        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> CollectionCommand { get; set; }
 
         [JsonIgnore]
         [Reactive]

@@ -1,14 +1,11 @@
 using Zenvitor.Infrastructure.Extension;
 using Zenvitor.Media.AVS;
 using Zenvitor.Media.FFMpeg;
-using Zenvitor.VideoEditor.Components.Controls.Extends;
-using Zenvitor.VideoEditor.Components.JetBrains;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Model.Export;
 using Zenvitor.VideoEditor.Model.Track;
-using Zenvitor.VideoEditor.Resources;
 using Zenvitor.VideoEditor.Services;
 using Zenvitor.VideoEditor.ViewModel;
 using Newtonsoft.Json;

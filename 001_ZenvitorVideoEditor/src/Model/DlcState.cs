@@ -1,5 +1,4 @@
 using Zenvitor.Media.AVS;
-using Zenvitor.VideoEditor.Utils;
 using IniParser;
 using IniParser.Parser;
 using Splat;

@@ -1,4 +1,3 @@
-using Zenvitor.VideoEditor.Utils;
 using Zenvitor.VideoEditor.ViewModel;
 using GuiLabs.Undo;
 using IniParser;

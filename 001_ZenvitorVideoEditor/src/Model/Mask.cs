@@ -9,7 +9,6 @@ using Zenvitor.VideoEditor.Infrastructure;
 using System.Reactive.Linq;
 using Reactive.Bindings;
 using ReactiveUI.Fody.Helpers;
-using Undo;
 
 namespace Zenvitor.VideoEditor.Model
 {

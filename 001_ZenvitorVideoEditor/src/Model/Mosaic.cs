@@ -1,4 +1,3 @@
-using Zenvitor.VideoEditor.Enum;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Model.Export;

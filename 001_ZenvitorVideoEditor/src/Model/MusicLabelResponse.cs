@@ -1,4 +1,3 @@
-using Zenvitor.VideoEditor.Resources.PropertyNotifier;
 using ReactiveUI;
 using Reactive.Bindings;
 using System;

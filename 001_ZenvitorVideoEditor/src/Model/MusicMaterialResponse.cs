@@ -1,4 +1,3 @@
-using Zenvitor.VideoEditor.Resources.PropertyNotifier;
 using Newtonsoft.Json;
 using ReactiveUI;
 using Reactive.Bindings;

@@ -1,5 +1,3 @@
-using Aliyun.OSS;
-using Aliyun.OSS.Common;
 using Zenvitor.Media.FFMpeg;
 using Zenvitor.VideoEditor.Helper;
 using IniParser;
@@ -7,7 +5,6 @@ using IniParser.Model;
 using Newtonsoft.Json;
 using System;
 using System.IO;
-using Zenvitor.VideoEditor.Exceptions;
 
 namespace Zenvitor.VideoEditor.Model
 {

@@ -5,13 +5,11 @@ using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Localization.Helper;
-using Zenvitor.VideoEditor.Views;
 using ReactiveUI.Fody.Helpers;
 using System.Reactive.Linq;
 using log4net;
 using Newtonsoft.Json;
 using Reactive.Bindings;
-using static Zenvitor.VideoEditor.Converters.BoolToVisibilityConverter;
 using Zenvitor.Utils.Record;
 using Zenvitor.VideoEditor.Model.Record;
 

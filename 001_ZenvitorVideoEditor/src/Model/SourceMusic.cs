@@ -7,6 +7,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Reactive.Linq;
+using Reactive.Bindings.Extensions;
 using System.Threading;
 using System.Timers;
 using System.Web;

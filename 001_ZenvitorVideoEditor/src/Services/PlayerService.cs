@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Reactive.Disposables;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -35,6 +36,11 @@ namespace Zenvitor.VideoEditor.Services {
     using Reactive.Bindings;
     internal static class PlayerService {
         private static readonly log4net.ILog AnotarLogger = log4net.LogManager.GetLogger("Zenvitor.VideoEditor.Services.PlayerService");
+
+        /// <summary>
+        /// Id of the main (timeline) player in Servers.
+        /// </summary>
+        public const int MainPlayer = 1;
 
         private static DispatcherTimer Timer { get; set; } = new DispatcherTimer(DispatcherPriority.Render);
 

@@ -11,7 +11,6 @@ using log4net;
 using ReactiveUI;
 using Reactive.Bindings.Extensions;
 using Zenvitor.Media.AVS;
-using Zenvitor.VideoEditor.Controls.PreviewControls;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Export;

@@ -8,16 +8,12 @@ using System.Windows;
 using System.Windows.Ink;
 using System.Windows.Media;
 using Zenvitor.VideoEditor.Model;
-using Zenvitor.VideoEditor.Model.Resource;
 using Zenvitor.VideoEditor.Model.Track;
-using Zenvitor.VideoEditor.Utility;
 using Zenvitor.VideoEditor.View;
-using Zenvitor.VideoEditor.View.Tracks;
 using Zenvitor.CommUtilities;
 using Color = System.Windows.Media.Color;
 using Zenvitor.CommUtilities.Services.Media;
 using Zenvitor.Infrastructure;
-using Zenvitor.VideoEditor.Model.Common;
 
 namespace Zenvitor.VideoEditor.SubtitleEdit
 {

@@ -12,12 +12,10 @@ using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.SubtitleEdit;
 using Zenvitor.VideoEditor.ViewModel;
-using Zenvitor.VideoEditor.ViewModel.Track;
 using MahApps.Metro.Controls;
 using ServiceStack;
 using Xceed.Wpf.Toolkit.Core.Utilities;
 using MediaItem = Zenvitor.VideoEditor.Model.Track.MediaItem;
-using Zenvitor.VideoEditor.View.VideoEdit;
 
 namespace Zenvitor.VideoEditor.View
 {

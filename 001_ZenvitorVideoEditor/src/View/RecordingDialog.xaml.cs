@@ -13,7 +13,6 @@ using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Services;
 using Zenvitor.VideoEditor.ViewModel;
 using Task = System.Threading.Tasks.Task;
-using MessageBox = Zenvitor.VideoEditor.Controls.MessageBox;
 
 namespace Zenvitor.VideoEditor.View
 {

@@ -238,9 +238,9 @@ namespace Zenvitor.VideoEditor.View
                         Height = 268
                     };
 
-                    var result = await DialogHostHelper.Show(dialogContainer, (sen, args) =>
+                    var result = await DialogHostHelper.Show(dialogContainer, (MaterialDesignThemes.Wpf.DialogOpenedEventHandler)((sen, args) =>
                     {
-                    });
+                    }));
 
                     // Any other result, including null, falls through to return null.
                     if (result?.ToString() == "Yes")

@@ -57,6 +57,8 @@ namespace Zenvitor.VideoEditor.View {
         }
 
         public UserControlAreaOperating() {
+            this.SubscribePropertyChangingEvents();
+            this.SubscribePropertyChangedEvents();
             InitializeComponent();
 
             _canceller = new CancellationTokenSource();

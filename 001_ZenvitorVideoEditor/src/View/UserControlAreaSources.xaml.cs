@@ -6,7 +6,6 @@ using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Track;
-using Zenvitor.VideoEditor.MyDownload;
 using System.Linq;
 using System.Windows.Threading;
 using System.Reactive.Linq;
@@ -16,8 +15,6 @@ using Zenvitor.VideoEditor.Controls;
 using System.Collections.Generic;
 using Zenvitor.VideoEditor.Globals;
 using ReactiveUI;
-using Zenvitor.CommUtilities.Services.Oss;
-using JKLoader;
 
 namespace Zenvitor.VideoEditor.View
 {

@@ -1,7 +1,5 @@
 using Zenvitor.Infrastructure.Extension;
 using Zenvitor.Media.FFMpeg;
-using Zenvitor.VideoEditor.Enum;
-using Zenvitor.VideoEditor.Event.Event;
 using Zenvitor.VideoEditor.Globals;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;

@@ -115,7 +115,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                             // and Switch drops the old set whenever the tracks or their items
                             // change.
                             return transitions
-                                .Select(transition => ObserveTransition(transition, args))
+                                .Select(transition => WhenTransitionItemChanged(transition, changed => new { changed, args.tracks }))
                                 .Merge()
                                 .Skip(transitions.Length)
                                 .Merge(Observable.Return(args));
@@ -129,7 +129,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                                 .ToArray();
 
                             return transitions
-                                .Select(transition => ObserveTransitionRefresh(transition, args))
+                                .Select(transition => WhenLeftTransitionItemChanged(transition, changed => new { changed, args.tracks }))
                                 .Merge()
                                 .Skip(transitions.Length)
                                 .Merge(Observable.Return(args));
@@ -272,14 +272,13 @@ namespace Zenvitor.VideoEditor.ViewModel
                 .Subscribe(server =>
                 {
                     this.ViewModel = server;
-                    // Progress is a fraction and PointPosition is in hundredths. 0.257 becomes 25,
-                    // which maps back to 0.25.
+                    // Progress is in seconds and PointPosition in frames.
                     this.Bind(
                         server,
                         playerServer => playerServer.Progress, 
                         model => model.PointPosition,
-                        playerProgress => Math.Floor(playerProgress * 100),
-                        modelPointPosition => modelPointPosition / 100);
+                        playerProgress => ProgressToPointPosition(server, playerProgress),
+                        modelPointPosition => PointPositionToProgress(server, modelPointPosition));
                 }, 
                 Canceller.Token);
         }

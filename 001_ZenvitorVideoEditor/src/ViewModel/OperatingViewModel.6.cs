@@ -1,22 +1,17 @@
 using Anotar.Log4Net;
-using Zenvitor.CommUtilities.Native.ScreenRecorder.Record;
 using Zenvitor.Infrastructure.Api;
 using Zenvitor.VideoEditor.Controls;
 using Zenvitor.VideoEditor.Controls.Common;
 using Zenvitor.VideoEditor.Controls.Dialog;
-using Zenvitor.VideoEditor.Effects.Overlay;
 using Zenvitor.VideoEditor.Globals;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
-using Zenvitor.VideoEditor.Infrastructure.Helpers.Device;
 using Zenvitor.VideoEditor.Localization.Helper;
 using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Export;
-using Zenvitor.VideoEditor.Model.Preview;
 using Zenvitor.VideoEditor.Model.Track;
 using static Zenvitor.VideoEditor.Services.PlayerService;
-using Zenvitor.VideoEditor.Services.TranscodingService;
 using Zenvitor.VideoEditor.View;
 using Newtonsoft.Json;
 using ReactiveUI;
@@ -212,6 +207,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     var track = TrackItem.SelectedItems.OfType<MediaItem>().FirstOrDefault();
                     if (track != null)
                     {
+                        SetAllItemGreenCurtainColor(color);
                     }
                 }), token);
             }, token);
@@ -394,7 +390,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     else
                     {
                         MessageBus.Current.SendMessage(false, "IsBusy");
-                        MessageBox.Show(LanguageManager.Instance["NotSubtitle"], CustomMessageBox.MessageBoxButtonStyle.OK, CustomMessageBox.MessageBoxImageStyle.OK);
+                        CustomMessageBox.Show(LanguageManager.Instance["NotSubtitle"], CustomMessageBox.MessageBoxButtonStyle.OK, CustomMessageBox.MessageBoxImageStyle.OK);
                     }
                 }
             }, token);

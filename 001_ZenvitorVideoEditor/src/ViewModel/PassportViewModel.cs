@@ -21,7 +21,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Zenvitor.VideoEditor.Infrastructure.Server.Log;
 using Passport = Zenvitor.CommUtilities.Native.Passport;
 
 namespace Zenvitor.VideoEditor.ViewModel
@@ -94,11 +93,11 @@ namespace Zenvitor.VideoEditor.ViewModel
         public ReactiveCommand<object, bool> RegisterCommand { get; }
         public ReactiveCommand<object, bool> LoginCommand { get; }
 
-        public ReactiveCommand OrderCommand { get; }
+        public ReactiveCommand<object, System.Reactive.Unit> OrderCommand { get; }
 
-        public ReactiveCommand FacebookCommunicationCommand { get; }
+        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> FacebookCommunicationCommand { get; }
 
-        public ReactiveCommand RenewCommand { get; }
+        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RenewCommand { get; }
 
         public ReactiveCommand<object, Unit> ShowWechatGroupCommand { get; }
         public ReactiveCommand<object, Unit> QuestionnaireCommand { get; }

@@ -23,7 +23,7 @@ using System.Windows.Media;
 
 namespace Zenvitor.VideoEditor.ViewModel
 {
-    internal class PlayerViewModel : ReactiveObjectEx
+    internal partial class PlayerViewModel : ReactiveObjectEx
     {
         private readonly Size DefaultEmptySize;
         private readonly PlayerServer _playerServer;

@@ -21,7 +21,7 @@ using Zenvitor.VideoEditor.View;
 
 namespace Zenvitor.VideoEditor.ViewModel
 {
-    internal class RecordingViewMoel : ReactiveObjectEx
+    internal partial class RecordingViewMoel : ReactiveObjectEx
     {
         /// <summary>
         /// Created on first use; the lock makes concurrent first calls share one instance.

@@ -187,6 +187,8 @@ namespace Zenvitor.VideoEditor.ViewModel
                             new Dictionary<string, FileConvertTaskInfo>();
                     }
                 });
+            // The categories must be in Items before the main window reports loaded (see above).
+            CreateItems();
         }
 
         public void CreateItems()

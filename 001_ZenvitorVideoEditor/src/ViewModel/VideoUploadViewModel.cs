@@ -1,5 +1,4 @@
 using Zenvitor.CommUtilities.Native;
-using Zenvitor.CommUtilities.Services.Oss;
 using Zenvitor.CommUtilities.Services.RecCloud;
 using Zenvitor.CommUtilities.Services.RecCloud.Models;
 using Zenvitor.VideoEditor.Components.MVVMLight.Command;

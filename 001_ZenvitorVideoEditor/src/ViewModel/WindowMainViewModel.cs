@@ -133,7 +133,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             FeedbackCommand = OpenUrlCommand(() => Urls.Instance.Support);
             TechnicalSupportCommand = OpenUrlCommand(() => Urls.Instance.Support);
             FormatConversionCommand = OpenUrlCommand(() => App.IsVideoCruise ? Urls.Instance.VideoConvertByVideoCruise : Urls.Instance.OnlineVideoConverterUrl);
-            CheckUpdateCommand = ReactiveUI.ReactiveCommand.Create(() => Updater.Check()).DisposeWith(Disposer);
+            CheckUpdateCommand = ReactiveUI.ReactiveCommand.Create(() => { Updater.Check(); }).DisposeWith(Disposer);
             UseGuideCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(async guide =>
             {
                 var url = GetGuideUrl(Convert.ToString(guide));
@@ -158,6 +158,7 @@ namespace Zenvitor.VideoEditor.ViewModel
 
         public ObservableCollection<HistoryProject> HistoryProjects { get; } = new ObservableCollection<HistoryProject>();
 
+        /// <summary>True while a crash cache waits to be offered for recovery.</summary>
         public ReactiveProperty<bool> HasCacheFile { get; } = new ReactiveProperty<bool>();
 
         /// <summary>What the canvas over the player edits: a TrackDesign, a DescriptionText or a Mosaic.</summary>
@@ -274,7 +275,7 @@ namespace Zenvitor.VideoEditor.ViewModel
         #endregion
 
         /// <summary>
-        /// Once per run: fills the history list and starts auto-save, which writes the crash cache
+        /// Once per run: notes whether a crash cache is waiting, fills the history list and starts auto-save, which writes the crash cache
         /// every Setting.SaveInterval minutes while Setting.AutoSave is on and the project changed.
         /// </summary>
         public void InitMessage()
@@ -285,6 +286,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             }
 
             _messagesInitialized = true;
+            HasCacheFile.Value = File.Exists(CrashedCachePath);
             RefreshHistoryProjects();
             Setting.Instance.AutoSave
                 .CombineLatest(Setting.Instance.SaveInterval, (on, minutes) => on
@@ -512,7 +514,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 }
 
                 ViewModelLocator.Instance.AreaPlayer.SaveState = 0;
-                AssCommon.SubtitleState = SubtitleState.OpenProject;
+                AssCommon.SubtitleState = SubtitleEdit.SubtitleState.OpenProject;
                 MessageBus.Current.SendMessage(new InitSourceParam("Open project", 0), "InitSource");
             }
             finally

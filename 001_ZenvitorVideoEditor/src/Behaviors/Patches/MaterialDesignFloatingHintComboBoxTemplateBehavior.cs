@@ -10,7 +10,6 @@ using System.Windows.Interactivity;
 
 using MahApps.Metro.Controls;
 
-using Zenvitor.Utils.Extension;
 
 namespace Zenvitor.VideoEditor.Behaviors.Patches
 {

@@ -1,6 +1,5 @@
 using Zenvitor.VideoEditor.Model;
 using Zenvitor.VideoEditor.Model.Track;
-using Zenvitor.VideoEditor.Resource;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using Zenvitor.CommUtilities.Native;
 using Zenvitor.VideoEditor.Annotations;
 using Zenvitor.VideoEditor.Infrastructure;
+using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 
 namespace Zenvitor.VideoEditor.Localization.Helper

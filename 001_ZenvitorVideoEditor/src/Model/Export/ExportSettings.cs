@@ -1,6 +1,4 @@
 using Zenvitor.CommUtilities.Native;
-using Zenvitor.CommUtilities.Objects;
-using Zenvitor.Infrastructure.Authenticate;
 using Zenvitor.Infrastructure.Extension;
 using Zenvitor.Media.FFMpeg;
 using Zenvitor.VideoEditor.Globals;
@@ -45,7 +43,6 @@ using ServiceStack;
 using ServiceStack.Text;
 using Point = System.Windows.Point;
 using RSize = System.Windows.Size;
-using Zenvitor.VideoEditor.SubtitleEdit.Ass;
 
 namespace Zenvitor.VideoEditor.Model.Export
 {
@@ -927,7 +924,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                         BehaviorHelper.SourceMaterialOutputCount.SetData("TextCount", textcount);
                         // The render runs only if source initialisation returns 0 and the timeline
                         // is not empty. Otherwise result stays -1 and "Failed" is returned.
-                        if (outputMedia.MediaEditor.Init_Source() == 0 && TimelineBuilder.IfNotEmpty(outputTimeLine))
+                        if (outputMedia.MediaEditor.Init_Source(false) == 0 && TimelineBuilder.IfNotEmpty(outputTimeLine))
                         {
                             fileExport.Progress = 0;
                             // When publishing, out_file is swapped to the render target only while

@@ -20,9 +20,7 @@ using Zenvitor.Media.FFMpeg.Edit;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
-using Zenvitor.VideoEditor.Messenger;
 using Zenvitor.VideoEditor.Model.Popup;
-using Zenvitor.VideoEditor.Model.Project;
 using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.Services;
 using static Zenvitor.VideoEditor.Services.PlayerService;
@@ -232,12 +230,12 @@ namespace Zenvitor.VideoEditor.Model.Export
 
 
         [JsonIgnore]
-        public ReactiveCommand EditFormatInfoCommand { get; }
+        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> EditFormatInfoCommand { get; }
         [JsonIgnore]
-        public ReactiveCommand RefreshListCommand { get; }
+        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RefreshListCommand { get; }
 
         [JsonIgnore]
-        public ReactiveCommand ChooseVideoCoverCommand { get; }
+        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ChooseVideoCoverCommand { get; }
 
         [JsonIgnore]
         public ReactiveCommand<object, System.Reactive.Unit> SetQualityCommand { get; }

@@ -1,7 +1,7 @@
 using System;
 using System.Reactive.Disposables;
 using System.Threading.Tasks;
-using Zenvitor.Utils.Record.Rec;
+using static Zenvitor.Utils.Record.Rec;
 using Reactive.Bindings;
 
 namespace Zenvitor.VideoEditor.Model.Record

@@ -7,7 +7,6 @@ using Zenvitor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Helper;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Infrastructure.Extension;
-using Zenvitor.VideoEditor.View.Modal;
 using Newtonsoft.Json;
 using Rect = System.Windows.Rect;
 using Size = System.Windows.Size;

@@ -7,7 +7,6 @@ using Zenvitor.VideoEditor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.Model.Export;
 using Zenvitor.VideoEditor.Services;
 using Zenvitor.VideoEditor.View;
-using Zenvitor.VideoEditor.ViewModel.Workspace;
 using Newtonsoft.Json;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;

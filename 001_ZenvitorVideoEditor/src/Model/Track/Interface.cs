@@ -185,6 +185,26 @@ namespace Zenvitor.VideoEditor.Model.Track
         Mosaic Mosaic { get; }
     }
 
+    internal interface IEditableVideo : IEditable
+    {
+    }
+
+    internal interface IEditableVideoImage : IEditableVideo
+    {
+    }
+
+    internal interface IEditableSubVideo : IEditable, IMosaic
+    {
+    }
+
+    public interface IFilterData
+    {
+    }
+
+    public interface IFrei0rParam
+    {
+    }
+
     internal interface ICropZoomMosaic : IMosaic
     {
         ReactiveProperty<Rect> CropViewbox { get; }

@@ -306,7 +306,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         public string TempUpsideFilePath { get; set; }
 
         [JsonIgnore]
-        public ReactiveCommand VideoUpsideDownCommand
+        public ReactiveCommand<object, System.Reactive.Unit> VideoUpsideDownCommand
         {
             get;
         }

@@ -41,7 +41,6 @@ namespace Zenvitor.VideoEditor.Model.Track
     using System.Windows.Controls;
     using System.Windows.Media;
     using System.Windows.Media.Imaging;
-    using WpfHandyControls;
     using HorizontalAlignment = System.Windows.HorizontalAlignment;
 
     internal abstract class MediaItem : TrackItem, IMediaItem
@@ -106,7 +105,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
         [JsonIgnore] public BehaviorHelper MediaItemBehavior { get; set; }
 
-        public ReactiveUI.ReactiveCommand VoiceHeightenCommand { get; }
+        public ReactiveUI.ReactiveCommand<object, System.Reactive.Unit> VoiceHeightenCommand { get; }
         #endregion
 
         public virtual void SetGreenCurtainDefultValue()

@@ -1,10 +1,7 @@
 using GuiLabs.Undo;
 
 using Zenvitor.VideoEditor.Model.Track;
-using Zenvitor.VideoEditor.Utils;
 using Zenvitor.VideoEditor.View;
-using Zenvitor.VideoEditor.View.Base;
-using Zenvitor.VideoEditor.View.Track;
 using Zenvitor.VideoEditor.ViewModel;
 using log4net;
 using Reactive.Bindings;

@@ -1,5 +1,4 @@
 using Zenvitor.VideoEditor.View;
-using Zenvitor.VideoEditor.View.Base;
 using System;
 using System.Collections.Generic;
 using System.Linq;

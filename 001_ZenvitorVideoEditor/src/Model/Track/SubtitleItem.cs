@@ -65,15 +65,15 @@ namespace Zenvitor.VideoEditor.Model.Track
         #endregion
         #region Command
         [JsonIgnore]
-        public ReactiveCommand InsertSubtitleCommand { get; }
+        public ReactiveCommand<object, System.Reactive.Unit> InsertSubtitleCommand { get; }
         [JsonIgnore]
-        public ReactiveCommand ApplyTextStyle { get; }
+        public ReactiveCommand<object, System.Reactive.Unit> ApplyTextStyle { get; }
         [JsonIgnore]
         public ListBox StyleListBox { get; set; }
         [JsonIgnore]
-        public ReactiveCommand SubtitleTextBoxLoadCommand { get; }
+        public ReactiveCommand<object, System.Reactive.Unit> SubtitleTextBoxLoadCommand { get; }
         [JsonIgnore]
-        public ReactiveCommand SaveTemplateCommand { get; }
+        public ReactiveCommand<object, System.Reactive.Unit> SaveTemplateCommand { get; }
         [JsonIgnore]
         public TextBox SubtitleTextBox { get; set; }
 

@@ -24,7 +24,6 @@ using Zenvitor.VideoEditor.Model.Export;
 using System.IO;
 using System.Windows.Media.Animation;
 using System.Reactive;
-using Zenvitor.VideoEditor.Languages;
 using Zenvitor.VideoEditor.View;
 using Zenvitor.VideoEditor.SubtitleEdit;
 
@@ -60,9 +59,9 @@ namespace Zenvitor.VideoEditor.Model.Track
             .FirstOrDefault();
 
         [JsonIgnore]
-        public ReactiveUI.ReactiveCommand CurrentSubtitleCommand { get; }
+        public ReactiveUI.ReactiveCommand<object, System.Reactive.Unit> CurrentSubtitleCommand { get; }
         [JsonIgnore]
-        public ReactiveUI.ReactiveCommand InsertSubtitleCommand { get; }
+        public ReactiveUI.ReactiveCommand<object, System.Reactive.Unit> InsertSubtitleCommand { get; }
 
 
         [Reactive,JsonIgnore]

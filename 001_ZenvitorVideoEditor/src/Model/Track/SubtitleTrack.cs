@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using Zenvitor.VideoEditor.Utility;
 
 namespace Zenvitor.VideoEditor.Model.Track
 {

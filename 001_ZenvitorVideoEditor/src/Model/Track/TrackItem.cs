@@ -537,7 +537,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         /// </summary>
         /// <value>The reset command.</value>
         [JsonIgnore]
-        public ReactiveCommand ResetCommand { get; }
+        public ReactiveCommand<Unit, Unit> ResetCommand { get; }
 
         /// <summary>
         /// Gets the edit state.
@@ -591,7 +591,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             StartTime = new ReactiveProperty<decimal>().DisposeWith(Disposer);
             Duration = new ReactiveProperty<decimal>().DisposeWith(Disposer);
             TimeOfStartFrame = new ReactiveProperty<TimeSpan>().DisposeWith(Disposer);
-            ResetCommand = ReactiveCommand
+            ResetCommand = ReactiveUI.ReactiveCommand
                 .CreateFromTask(async token =>
                 {
                     await Task.Run(() =>

@@ -17,11 +17,8 @@ using Zenvitor.VideoEditor.Model.Export;
 using System.Runtime.InteropServices;
 using System.Drawing;
 using Zenvitor.VideoEditor.Globals;
-using Zenvitor.VideoEditor.Infrastructure.Business;
-using Zenvitor.VideoEditor.Infrastructure.Export;
 using Zenvitor.VideoEditor.Services;
 using Vector = System.Windows.Vector;
-using Zenvitor.VideoEditor.Motion;
 using Zenvitor.Media.AVS;
 using Newtonsoft.Json;
 

@@ -7,7 +7,6 @@ using Zenvitor.VideoEditor.Model.Export;
 using Zenvitor.VideoEditor.Undo;
 using Zenvitor.VideoEditor.View;
 using Zenvitor.VideoEditor.ViewModel;
-using Zenvitor.VideoEditor.ViewModel.EditItem;
 using GuiLabs.Undo;
 using Newtonsoft.Json;
 using ReactiveUI;

@@ -53,13 +53,11 @@ namespace Zenvitor.CommUtilities.Native
 
         private static string _dataDirectory;
 
-        /// <summary>
-        /// dataDirectory holds the installation id; null means %APPDATA%\Zenvitor\&lt;app name&gt;.
-        /// </summary>
+        /// <summary>dataDirectory holds the installation id; null means Config.UserAppDataPath.</summary>
         public static void Init(CommAppInfo appInfo, CommProductInfo productInfo, CommWindowInfo windowInfo, string dataDirectory)
         {
             if (appInfo == null) throw new ArgumentNullException(nameof(appInfo));
-            _dataDirectory = dataDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Zenvitor", appInfo.Name ?? "Common");
+            _dataDirectory = dataDirectory ?? Config.UserAppDataPath;
             appInfo.GUID = string.IsNullOrEmpty(appInfo.GUID) ? LoadInstallId() : appInfo.GUID;
             CommAppInfo = appInfo;
             CommProductInfo = productInfo ?? new CommProductInfo();

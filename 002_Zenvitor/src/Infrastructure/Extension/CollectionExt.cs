@@ -38,6 +38,25 @@ namespace Zenvitor.Infrastructure.Extension
             }
         }
 
+        /// <summary>True when the sequence is null, empty, or holds only nulls and blank strings.</summary>
+        public static bool IsNullOrWhiteSpace<T>(this IEnumerable<T> source)
+        {
+            return source == null || source.All(item => item == null || (item is string text && string.IsNullOrWhiteSpace(text)));
+        }
+
+        /// <summary>The position of the first item equal to value, or -1.</summary>
+        public static int IndexOf<T>(this IEnumerable<T> source, T value)
+        {
+            var comparer = EqualityComparer<T>.Default;
+            int index = 0;
+            foreach (var item in source)
+            {
+                if (comparer.Equals(item, value)) return index;
+                index++;
+            }
+            return -1;
+        }
+
         /// <summary>Adds the items in order; a null sequence adds nothing.</summary>
         public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
         {
@@ -46,6 +65,11 @@ namespace Zenvitor.Infrastructure.Extension
             {
                 collection.Add(item);
             }
+        }
+
+        public static void AddRange<T>(this ICollection<T> collection, params T[] items)
+        {
+            AddRange(collection, (IEnumerable<T>)items);
         }
 
         /// <summary>Adds the items that the collection does not hold yet (nor added earlier in this call).</summary>

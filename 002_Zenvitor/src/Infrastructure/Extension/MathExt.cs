@@ -20,6 +20,8 @@ namespace Zenvitor.Infrastructure.Extension
 
         public static bool IsZero(this double value) => Math.Abs(value) < 10.0 * Epsilon;
 
+        public static bool IsNaN(this double value) => double.IsNaN(value);
+
         public static bool GreaterThanOrClose(this double value1, double value2) => value1 > value2 || value1.ApproxEquals(value2);
 
         public static bool LessThanOrClose(this double value1, double value2) => value1 < value2 || value1.ApproxEquals(value2);

@@ -12,6 +12,12 @@ namespace Zenvitor.Infrastructure.Extension
             old?.Dispose();
         }
 
+        /// <summary>Disposes the object if there is one.</summary>
+        public static void SafeRelease(this IDisposable obj)
+        {
+            obj?.Dispose();
+        }
+
         /// <summary>True for boxed integral and floating-point numbers.</summary>
         public static bool IsNumeric(this object value)
         {
