@@ -186,6 +186,14 @@ namespace Zenvitor.VideoEditor
 
 		public static bool IsEvritra => false;
 
+		public static bool IsEaseUS => false;
+
+		public static bool IsAceThinker => false;
+
+		public static bool IsLenovo => false;
+
+		public static bool IsGalnoTra => false;
+
 		public static bool IsAffOEM => AppType.ToLower().StartsWith("aff");
 
 		public static bool IsTabao => false;
@@ -207,6 +215,8 @@ namespace Zenvitor.VideoEditor
 		public static string RegionName => IsChineseRegion ? "zh" : "en";
 
 		public static bool IsApowerrecInvoke { get; set; }
+
+		public static bool IsPrivevelInvoke { get; set; }
 
 		public static string SetupGuid { get; set; }
 
@@ -439,12 +449,12 @@ namespace Zenvitor.VideoEditor
 					{
 						if (TrackItem.EditingItem.Value is MediaExtensionItem)
 						{
-							MessageBus.Current.SendMessage<InitSourceParam>(null, nameof(TrackEvenTriger.EditOnTrack));
+							MessageBus.Current.SendMessage<InitSourceParam>(null, "EditOnTrack");
                         }
                     }
 					else
 					{
-						MessageBus.Current.SendMessage<InitSourceParam>(null, nameof(TrackEvenTriger.InitSource));
+						MessageBus.Current.SendMessage<InitSourceParam>(null, "InitSource");
 					}
 					CommandManager.InvalidateRequerySuggested();
 					SubtitleEdit.AssCommon.SetCacheAss(TrackItem.TrackDesignerSource.Value, false);
@@ -458,12 +468,12 @@ namespace Zenvitor.VideoEditor
 					{
 						if (TrackItem.EditingItem.Value is MediaExtensionItem)
 						{
-							MessageBus.Current.SendMessage<InitSourceParam>(null, nameof(TrackEvenTriger.EditOnTrack));
+							MessageBus.Current.SendMessage<InitSourceParam>(null, "EditOnTrack");
 						}
 					}
 					else
 					{
-						MessageBus.Current.SendMessage<InitSourceParam>(null, nameof(TrackEvenTriger.InitSource));
+						MessageBus.Current.SendMessage<InitSourceParam>(null, "InitSource");
 					}
 					CommandManager.InvalidateRequerySuggested();
 					SubtitleEdit.AssCommon.SetCacheAss(TrackItem.TrackDesignerSource.Value, false);
@@ -751,7 +761,7 @@ namespace Zenvitor.VideoEditor
 								Caption = mo["Caption"],
 								v = $"{mo["NumberOfLogicalProcessors"]} @ {mo["NumberOfEnabledCore"]}({mo["NumberOfCores"]})"
 							}
-						}));
+						}).ToArray());
 					col.OfType<ManagementBaseObject>().Select(mo => mo["Name"]?.ToString()).ToList().ForEach(o => BehaviorHelper.FunctionUsing.SetData("cpu_info", o) );
 				}
 			}
@@ -820,7 +830,7 @@ namespace Zenvitor.VideoEditor
 								Architecture = mo["OSArchitecture"] ?? IntPtr.Size * 8,
 								CodeSet = mo["CodeSet"] ?? Thread.CurrentThread.CurrentCulture,
 							}
-						}));
+						}).ToArray());
 				}
 			}
 			catch

@@ -96,6 +96,15 @@ namespace GuiLabs.Undo
             CollectionChanged?.Invoke(this, EventArgs.Empty);
         }
 
+        /// <summary>Forgets the whole history and any open transactions.</summary>
+        public void Clear()
+        {
+            _undo.Clear();
+            _redo.Clear();
+            TransactionStack.Clear();
+            CollectionChanged?.Invoke(this, EventArgs.Empty);
+        }
+
         private void Run(IAction action, Action step)
         {
             CurrentAction = action;

@@ -93,7 +93,7 @@ namespace Zenvitor.VideoEditor.Controls
         /// </summary>
         private void Ruler_Loaded(object sender, RoutedEventArgs e)
         {
-            MediaItem.FrameRate.ToUnit()
+            TrackBasedObject.FrameRate.ToUnit()
                 .Merge(ScrollViewer.Events().ScrollChanged.ToUnit())
                 .Merge(ViewModelLocator.Instance.AreaOperating
                     .WhenAnyValue(vm => vm.ViewBoxWidth).ToUnit())
@@ -290,7 +290,7 @@ namespace Zenvitor.VideoEditor.Controls
 
                 double width = viewboxWidth;
                 double actualWidth = totalWidth;
-                double fps = Convert.ToDouble(MediaItem.FrameRate.Value);
+                double fps = Convert.ToDouble(TrackBasedObject.FrameRate.Value);
 
                 // For example, TotalWidth 3000 and ViewBoxWidth 1000 give 30, which rounds up to
                 // 32 frames per minor tick.

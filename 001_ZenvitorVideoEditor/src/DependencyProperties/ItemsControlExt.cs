@@ -159,9 +159,9 @@ namespace Zenvitor.VideoEditor.DependencyProperties
             {
                 // Removing any earlier selection adorner keeps a changed command from stacking a
                 // second box on the panel.
-                foreach (var adorner in existingAdorners.Where(adorner => (adorner as AdornerContainer)?.Name == "SelectionBoxAdorner").ToArray())
+                foreach (var old in existingAdorners.Where(adorner => (adorner as AdornerContainer)?.Name == "SelectionBoxAdorner").ToArray())
                 {
-                    adornerLayer.Remove(adorner);
+                    adornerLayer.Remove(old);
                 }
             }
             // A null command only removes the old box and sets up no new one.

@@ -170,7 +170,7 @@ namespace Zenvitor.VideoEditor.Globals
         internal static bool JudgeDescriptionText(DescriptionBase descriptionBase, ITrack track)
         {
             //搜索轨道使用的素材
-            var descriptionFile = (descriptionBase as DescriptionText)?.CaptionFile;
+            DescriptionBase descriptionFile = (descriptionBase as DescriptionText)?.CaptionFile;
 
             if (!track.Match(descriptionBase))
             {
@@ -305,6 +305,15 @@ namespace Zenvitor.VideoEditor.Globals
             var duration = TextDurationCalculat(textLength);
             var result = await AudioTextConvertlimit(duration);
             return (int)Math.Ceiling(result);
+        }
+
+        /// <summary>
+        /// DrateVan builds: conversion is allowed while the account has any voice-text quota left.
+        /// </summary>
+        public static async Task<bool> DrateVanConvertlimit()
+        {
+            await Task.Factory.StartNew(() => ViewModelLocator.Instance.Passport.RefreshVipInfo());
+            return ViewModelLocator.Instance.Passport.VoiceTextDuration > 0;
         }
 
         public static double TextDurationCalculat(int textLength)
@@ -553,7 +562,7 @@ namespace Zenvitor.VideoEditor.Globals
                 // 2073600 is 1920*1080. Larger images and rotated or flipped ones are re-rendered
                 // with a size argument: 1080 for landscape, 1440 otherwise. Others are rendered
                 // with 0.
-                if (task.in_reso_w * task.in_reso_h > 2073600 || task.in_rotate_flip != ROTATE_FLIP.NONE) //超过1920*1080
+                if (task.in_reso_w * task.in_reso_h > 2073600 || task.in_rotate_flip != System.Drawing.RotateFlipType.RotateNoneFlipNone) //超过1920*1080
                 {
                     task.in_file = App.BackGroundPictureDir + "\\" +
                                    imageFileName.GetMD5HashString(true, true) + "jpg";

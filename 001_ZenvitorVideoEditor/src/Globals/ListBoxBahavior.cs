@@ -26,7 +26,7 @@ namespace Zenvitor.VideoEditor.Globals
 
             if (sender is ListBox)
             {
-                (((sender as ListBox).DataContext as SubtitleItem).StyleListBox = sender as ListBox);
+                ((sender as ListBox).DataContext as SubtitleItem).StyleListBox = sender as ListBox;
             }
         }
 

@@ -22,10 +22,10 @@ namespace Zenvitor.VideoEditor.Helper
         {
             public override object MultiConvert(object[] values, Type targetType, object parameter, CultureInfo culture)
             {
-                var goalWidth = Convert.ToDouble(values.ElementAtOrDefault(0));
-                var actualWidth = Convert.ToDouble(values.ElementAtOrDefault(1));
-                var goalHeight = Convert.ToDouble(values.ElementAtOrDefault(2));
-                var actualHeight = Convert.ToDouble(values.ElementAtOrDefault(3));
+                var goalWidth = System.Convert.ToDouble(values.ElementAtOrDefault(0));
+                var actualWidth = System.Convert.ToDouble(values.ElementAtOrDefault(1));
+                var goalHeight = System.Convert.ToDouble(values.ElementAtOrDefault(2));
+                var actualHeight = System.Convert.ToDouble(values.ElementAtOrDefault(3));
                 var arg1 = goalWidth / actualWidth;
                 var arg2 = goalHeight / actualHeight;
                 if (double.IsNaN(arg1) || double.IsInfinity(arg1)) arg1 = 1;

@@ -238,7 +238,7 @@ namespace Zenvitor.VideoEditor.Model
             List<CloudItem> cloudItems = new List<CloudItem> { };
             int totalCount = 0;
             string accessToken = ViewModel.ViewModelLocator.Instance.Passport.ApiToken;
-            int userId = ViewModel.ViewModelLocator.Instance.Passport.UserId;
+            var userId = ViewModel.ViewModelLocator.Instance.Passport.UserId;
             MaterialData json = await RecCloudMaterialService.GetCloudMaterialInfo(accessToken, perPage, page).ConfigureAwait(false);          
             if (json != null && json.Items != null)
             {

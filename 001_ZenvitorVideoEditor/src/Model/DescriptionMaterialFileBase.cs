@@ -191,7 +191,7 @@ namespace Zenvitor.VideoEditor.Model
         {
             DownloadThumbnailsCommand = ReactiveCommand.CreateFromTask(DownloadThumbnailsCommandImpl1);
             DownloadCommand = ReactiveCommand.CreateFromTask(DownloadCommandImpl);
-            DownloadCommand2 = ReactiveCommand.CreateFromTask(DownloadCommandImpl2);
+            DownloadCommand2 = ReactiveCommand.CreateFromTask<object, Unit>(DownloadCommandImpl2);
             CollectionCommand = ReactiveCommand.Create(CollectionCommandImpl);
         }
 

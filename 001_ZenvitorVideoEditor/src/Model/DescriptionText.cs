@@ -702,23 +702,23 @@ namespace Zenvitor.VideoEditor.Model
                         // source applied to 2 segments copies only indexes 0 and 1.
                         if (tempDescription.Items.Count > i)
                         {
-                            ((Items[i] as SegmentText).FontFamily.Value = segmentText.FontFamily.Value);
-                            ((Items[i] as SegmentText).FontSize.Value = segmentText.FontSize.Value);
-                            ((Items[i] as SegmentText).Alignment.Value = segmentText.Alignment.Value);
-                            ((Items[i] as SegmentText).TextOpacity.Value = segmentText.TextOpacity.Value);
-                            ((Items[i] as SegmentText).IsBold.Value = segmentText.IsBold.Value);
-                            ((Items[i] as SegmentText).IsItalic.Value = segmentText.IsItalic.Value);
-                            ((Items[i] as SegmentText).IsUnderline.Value = segmentText.IsUnderline.Value);
-                            ((Items[i] as SegmentText).SolidBrush.Value = segmentText.SolidBrush.Value);
-                            ((Items[i] as SegmentText).ShowInvertedImage.Value = segmentText.ShowInvertedImage.Value);
-                            ((Items[i] as SegmentText).Effect.Value = segmentText.Effect.Value);
-                            ((Items[i] as SegmentText).TextSpace.Value = segmentText.TextSpace.Value);
-                            ((Items[i] as SegmentText).LineSpace.Value = segmentText.LineSpace.Value);
-                            ((Items[i] as SegmentText).FillType.Value = segmentText.FillType.Value);
-                            ((Items[i] as SegmentText).Angle.Value = segmentText.Angle.Value);
-                            ((Items[i] as SegmentText).GradientStartColor.Value = segmentText.GradientStartColor.Value);
-                            ((Items[i] as SegmentText).GradientEndColor.Value = segmentText.GradientEndColor.Value);
-                            ((Items[i] as SegmentText).MotionProperty.Value = segmentText.MotionProperty.Value);
+                            (Items[i] as SegmentText).FontFamily.Value = segmentText.FontFamily.Value;
+                            (Items[i] as SegmentText).FontSize.Value = segmentText.FontSize.Value;
+                            (Items[i] as SegmentText).Alignment.Value = segmentText.Alignment.Value;
+                            (Items[i] as SegmentText).TextOpacity.Value = segmentText.TextOpacity.Value;
+                            (Items[i] as SegmentText).IsBold.Value = segmentText.IsBold.Value;
+                            (Items[i] as SegmentText).IsItalic.Value = segmentText.IsItalic.Value;
+                            (Items[i] as SegmentText).IsUnderline.Value = segmentText.IsUnderline.Value;
+                            (Items[i] as SegmentText).SolidBrush.Value = segmentText.SolidBrush.Value;
+                            (Items[i] as SegmentText).ShowInvertedImage.Value = segmentText.ShowInvertedImage.Value;
+                            (Items[i] as SegmentText).Effect.Value = segmentText.Effect.Value;
+                            (Items[i] as SegmentText).TextSpace.Value = segmentText.TextSpace.Value;
+                            (Items[i] as SegmentText).LineSpace.Value = segmentText.LineSpace.Value;
+                            (Items[i] as SegmentText).FillType.Value = segmentText.FillType.Value;
+                            (Items[i] as SegmentText).Angle.Value = segmentText.Angle.Value;
+                            (Items[i] as SegmentText).GradientStartColor.Value = segmentText.GradientStartColor.Value;
+                            (Items[i] as SegmentText).GradientEndColor.Value = segmentText.GradientEndColor.Value;
+                            (Items[i] as SegmentText).MotionProperty.Value = segmentText.MotionProperty.Value;
                             (Items[i] as SegmentText).BackgroundDataStyle.SetPropertyValue(segmentText.BackgroundDataStyle);
                             (Items[i] as SegmentText).ShadowDataStyle.SetPropertyValue(segmentText.ShadowDataStyle);
                             (Items[i] as SegmentText).StrokeDataStyle.SetPropertyValue(segmentText.StrokeDataStyle);
@@ -731,7 +731,7 @@ namespace Zenvitor.VideoEditor.Model
                         var segmentVideo = descriptionText.Items[i] as SegmentColorVideo;
                         if (tempDescription.Items.Count > i)
                         {
-                            ((Items[i] as SegmentColorVideo).FillBrush.Value = segmentVideo.FillBrush.Value);
+                            (Items[i] as SegmentColorVideo).FillBrush.Value = segmentVideo.FillBrush.Value;
                             (Items[i] as SegmentColorVideo).FillColor = segmentVideo.FillColor;
                         }
                     }
@@ -757,20 +757,20 @@ namespace Zenvitor.VideoEditor.Model
                         var segmentText = tempDescription.Items[i] as SegmentText;
                         if (this.Items.Count > i)
                         {
-                            ((Items[i] as SegmentText).FontFamily.Value = segmentText.FontFamily.Value);
-                            ((Items[i] as SegmentText).FontSize.Value = segmentText.FontSize.Value);
-                            ((Items[i] as SegmentText).Alignment.Value = segmentText.Alignment.Value);
-                            ((Items[i] as SegmentText).TextOpacity.Value = segmentText.TextOpacity.Value);
-                            ((Items[i] as SegmentText).IsBold.Value = segmentText.IsBold.Value);
-                            ((Items[i] as SegmentText).IsItalic.Value = segmentText.IsItalic.Value);
-                            ((Items[i] as SegmentText).IsUnderline.Value = segmentText.IsUnderline.Value);
-                            ((Items[i] as SegmentText).SolidBrush.Value = segmentText.SolidBrush.Value);
-                            ((Items[i] as SegmentText).ShowInvertedImage.Value = segmentText.ShowInvertedImage.Value);
-                            ((Items[i] as SegmentText).Effect.Value = segmentText.Effect.Value);
-                            ((Items[i] as SegmentText).FillType.Value = segmentText.FillType.Value);
-                            ((Items[i] as SegmentText).GradientStartColor.Value = segmentText.GradientStartColor.Value);
-                            ((Items[i] as SegmentText).GradientEndColor.Value = segmentText.GradientEndColor.Value);
-                            ((Items[i] as SegmentText).MotionProperty.Value = segmentText.MotionProperty.Value);
+                            (Items[i] as SegmentText).FontFamily.Value = segmentText.FontFamily.Value;
+                            (Items[i] as SegmentText).FontSize.Value = segmentText.FontSize.Value;
+                            (Items[i] as SegmentText).Alignment.Value = segmentText.Alignment.Value;
+                            (Items[i] as SegmentText).TextOpacity.Value = segmentText.TextOpacity.Value;
+                            (Items[i] as SegmentText).IsBold.Value = segmentText.IsBold.Value;
+                            (Items[i] as SegmentText).IsItalic.Value = segmentText.IsItalic.Value;
+                            (Items[i] as SegmentText).IsUnderline.Value = segmentText.IsUnderline.Value;
+                            (Items[i] as SegmentText).SolidBrush.Value = segmentText.SolidBrush.Value;
+                            (Items[i] as SegmentText).ShowInvertedImage.Value = segmentText.ShowInvertedImage.Value;
+                            (Items[i] as SegmentText).Effect.Value = segmentText.Effect.Value;
+                            (Items[i] as SegmentText).FillType.Value = segmentText.FillType.Value;
+                            (Items[i] as SegmentText).GradientStartColor.Value = segmentText.GradientStartColor.Value;
+                            (Items[i] as SegmentText).GradientEndColor.Value = segmentText.GradientEndColor.Value;
+                            (Items[i] as SegmentText).MotionProperty.Value = segmentText.MotionProperty.Value;
                         }
                     }
                     else if (descriptionText.Items[i] is SegmentColorVideo)
@@ -778,7 +778,7 @@ namespace Zenvitor.VideoEditor.Model
                         var segmentVideo = tempDescription.Items[i] as SegmentColorVideo;
                         if (tempDescription.Items.Count > i)
                         {
-                            ((Items[i] as SegmentColorVideo).FillBrush.Value = segmentVideo.FillBrush.Value);
+                            (Items[i] as SegmentColorVideo).FillBrush.Value = segmentVideo.FillBrush.Value;
                             (Items[i] as SegmentColorVideo).FillColor = segmentVideo.FillColor;
                         }
                     }
@@ -1302,7 +1302,7 @@ namespace Zenvitor.VideoEditor.Model
             Size renderingSize = Track.TrackItem.ItemRenderingSize.Value;
             // A channel layout equal to "momo" gives 1 channel, and any other value gives 2.
             Helper.MediaLib.TimelineSet((int)TrackBasedObject.FrameRate.Value, (int)renderingSize.Width, (int)renderingSize.Height, OutputMedia.Current.Value.MediaEditor.Out_Convert_task.out_samplerate,
-                OutputMedia.Current.Value.MediaEditor.Out_Convert_task.out_channel_layout == "momo" ? 1 : 2);
+                OutputMedia.Current.Value.MediaEditor.Out_Convert_task.out_channel_layout == "momo" ? 1 : 2, 0);
             TimeLine timeline = new TimeLine();
             var item = (TextItem)TrackItem.CreateTrackItem(TrackType.Text, descriptionText);
             item.Render(null);
@@ -1386,7 +1386,7 @@ namespace Zenvitor.VideoEditor.Model
             // together with the item size.
             OutputMedia.Current.Value.RenderingSize = renderingSize;
             Helper.MediaLib.TimelineSet((int)TrackBasedObject.FrameRate.Value, (int)renderingSize.Width, (int)renderingSize.Height, OutputMedia.Current.Value.MediaEditor.Out_Convert_task.out_samplerate,
-                OutputMedia.Current.Value.MediaEditor.Out_Convert_task.out_channel_layout == "momo" ? 1 : 2);
+                OutputMedia.Current.Value.MediaEditor.Out_Convert_task.out_channel_layout == "momo" ? 1 : 2, 0);
             TimeLine timeline = new TimeLine();
             var item = (TextItem)TrackItem.CreateTrackItem(TrackType.Text, descriptionText);
             item.Render(null);

@@ -44,6 +44,8 @@ namespace Zenvitor.VideoEditor.Model
         [Newtonsoft.Json.JsonIgnore]
         public Reactive.Bindings.ReactiveCommand AddCommand { get; } = new Reactive.Bindings.ReactiveCommand();
         [Newtonsoft.Json.JsonIgnore]
+        public Reactive.Bindings.ReactiveCommand<MosaicItem> RemoveCommand { get; } = new Reactive.Bindings.ReactiveCommand<MosaicItem>();
+        [Newtonsoft.Json.JsonIgnore]
         public Reactive.Bindings.ReactiveProperty<double> Width { get; } = new Reactive.Bindings.ReactiveProperty<double>(1);
         [Newtonsoft.Json.JsonIgnore]
         public Reactive.Bindings.ReactiveProperty<double> Height { get; } = new Reactive.Bindings.ReactiveProperty<double>(1);
@@ -99,6 +101,12 @@ namespace Zenvitor.VideoEditor.Model
                 });
                 InitItemNotify(item);
                 item.SetDeLogoParameter();
+            });
+            RemoveCommand.Subscribe(item =>
+            {
+                App.ActionManager.RecordAction(new Undo.RemoveItemAction<MosaicItem>(Items.Add, s1 => Items.Remove(s1), item));
+                if (Current.Value == item)
+                    Current.Value = null;
             });
             Items.CollectionChanged += Items_CollectionChanged;
             // When nothing is selected, CacheSegment keeps the last region, or a placeholder if
@@ -172,7 +180,7 @@ namespace Zenvitor.VideoEditor.Model
                 {
                     Items.ForEach(item =>
                     {
-                        if (TrackItem.EditingItem.Value != null)
+                        if (Track.TrackItem.EditingItem.Value != null)
                         {
                             item.ActualLeft.Value = item.ActualLeft.Value + item.Offset.X - crop.Left.Value;
                             item.ActualTop.Value = item.ActualTop.Value + item.Offset.Y - crop.Top.Value;

@@ -1430,7 +1430,7 @@ namespace Zenvitor.VideoEditor.Model
                                 { "import_time", convertTask.IsImageType? 0.ToString() :(convertTask.duration / 1000000.0).ToString() },
                 });
                 //图片转换，图片太大的话，设置最长的边为App.IsSupport2K ? 2560 : 1920；
-                if (convertTask.IsImageType && ((checked(convertTask.in_reso_w * convertTask.in_reso_h > (App.IsSupport2K ? 2560 : 1920) * (App.IsSupport2K ? 1440 : 1080))) || convertTask.in_rotate_flip != RotateFlipTypeCP.RotateNoneFlipNone))
+                if (convertTask.IsImageType && ((checked(convertTask.in_reso_w * convertTask.in_reso_h > (App.IsSupport2K ? 2560 : 1920) * (App.IsSupport2K ? 1440 : 1080))) || convertTask.in_rotate_flip != System.Drawing.RotateFlipType.RotateNoneFlipNone))
                 {
                     // The cache name uses the same path-plus-write-time MD5 as the thumbnail, so
                     // an unchanged file always maps to the same cached jpg.

@@ -369,7 +369,7 @@ namespace Zenvitor.VideoEditor.Model
 
             // Snapshot first, because downloading changes State. Downloads are started without
             // awaiting, so they run at the same time.
-            Items.Where(material => material.State == DlcState.None).ToArray().ForEach(DownloadItem);
+            Items.Where(material => material.State == DlcState.None).ToArray().ForEach(material => DownloadItem(material));
 
 
 

@@ -246,7 +246,7 @@ namespace Zenvitor.VideoEditor.Model
                                         }
                                         else
                                         {
-                                            transItem.SetHostData(isLeftHost: true, leftBaseItem: videoItem, rightBaseItem: preitem, ignoreError: true);
+                                            transItem.SetHostData(isHalf: true, leftHost: videoItem, host: preitem, isSetHostTrans: true);
                                             // The position is the later clip's width minus half
                                             // the transition width. For example, a 300-wide clip
                                             // and a 60-wide transition give 270.

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using Zenvitor.VideoEditor.Converters;
+using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 
 namespace Zenvitor.VideoEditor.Model

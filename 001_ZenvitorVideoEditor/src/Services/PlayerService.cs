@@ -34,6 +34,7 @@ using PreviewType = Zenvitor.VideoEditor.SubtitleEdit.PreviewType;
 
 namespace Zenvitor.VideoEditor.Services {
     using Reactive.Bindings;
+    using Reactive.Bindings.Extensions;
     internal static class PlayerService {
         private static readonly log4net.ILog AnotarLogger = log4net.LogManager.GetLogger("Zenvitor.VideoEditor.Services.PlayerService");
 
@@ -407,6 +408,7 @@ namespace Zenvitor.VideoEditor.Services {
             /// position of the next NewPlayImpl, which then sets it to -1.
             /// </summary>
             public static int SinglePreviewMark { get; set; }
+            public enum PreviewState { None, PreviewSingle }
             public static float AdjustProcess { get; set; }
             #endregion
             #region Constructors

@@ -1952,6 +1952,21 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
         }
 
         /// <summary>
+        /// 清除所有预览框: hides the edit box of every text item.
+        /// </summary>
+        internal static void SetAllEditBoxVisib()
+        {
+            OutputMedia.Current.Value.Items.OfType<TextTrack>()?.ForEach(track =>
+            {
+                track.Items.OfType<TextItem>()?.ForEach(textItem => textItem.SetEditBoxVisib(false));
+            });
+            OutputMedia.Current.Value.Items.OfType<VideoTrack>()?.ForEach(track =>
+            {
+                track.Items.OfType<VideoTextItem>()?.ForEach(textItem => textItem.SetEditBoxVisib(false));
+            });
+        }
+
+        /// <summary>
         /// 设置段属性修改状态
         /// </summary>
         /// <param name="trackItem"></param>

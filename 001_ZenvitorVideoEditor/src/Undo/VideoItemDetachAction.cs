@@ -53,7 +53,7 @@ namespace Zenvitor.VideoEditor.Undo
 
                 if (AudioTrack != null && AudioItem != null)
                 {
-                    AudioTrack.AddItemToTrack(AudioItem, true, VideoItem.TrackLeft.Value, isNeedOffset:true, isRecordAction: true);
+                    AudioTrack.AddItemToTrack(AudioItem, true, VideoItem.TrackLeft.Value, withoutUndo: false);
                 }
                 
             }

@@ -1,8 +1,5 @@
 namespace Zenvitor.VideoEditor.View
 {
-    /// <summary>
-    /// The value 2 is skipped, so casting 2 gives an unnamed value.
-    /// </summary>
     public enum DialogButton
     {
         /// <summary>
@@ -11,6 +8,7 @@ namespace Zenvitor.VideoEditor.View
         None = -1,
         OK = 0,
         OKCancel = 1,
+        Close = 2,
         YesNoCancel = 3,
         YesNo = 4,
         Cancel = 5,

@@ -147,6 +147,9 @@ namespace Zenvitor.VideoEditor.View
                     case DialogButton.Cancel:
                         cancelbt.Visibility = Visibility.Visible;
                         break;
+                    case DialogButton.Close:
+                        closebt.Visibility = Visibility.Visible;
+                        break;
                     case DialogButton.OKCancel:
                         okbt.Visibility = Visibility.Visible;
                         cancelbt.Visibility = Visibility.Visible;

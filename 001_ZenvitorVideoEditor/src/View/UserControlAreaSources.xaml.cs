@@ -104,7 +104,7 @@ namespace Zenvitor.VideoEditor.View
                     var model = (sender as FrameworkElement).DataContext as DescriptionText;
                     // A subtitle style that can still be downloaded only starts its download on
                     // click. Returning here skips mouse capture, so no drag follows.
-                    if (model.CanDownload || model.State == DownloadStates.Unstart)
+                    if (model.CanDownload || model.State == DlcState.None)
                     {
                         model.DownloadCommand.Execute(null);
                         return;

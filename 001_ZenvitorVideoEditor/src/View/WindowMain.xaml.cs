@@ -18,7 +18,6 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using Zenvitor.CommUtilities.Native;
 using Zenvitor.CommUtilities.Native.Passport;
-using Zenvitor.VideoEditor.Controls.Dialog;
 using Zenvitor.VideoEditor.Controls.Windows;
 using Zenvitor.VideoEditor.Globals;
 using Zenvitor.VideoEditor.Helper;

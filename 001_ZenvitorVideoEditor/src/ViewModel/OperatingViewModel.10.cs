@@ -60,7 +60,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 return;
             }
 
-            Services.PlayerService.SetPlaying(PlayerState.Pause, false);
+            Services.PlayerService.SetPlaying(Services.PlayerService.MainPlayer, false);
             // Copy must run before delete, because the delete removes the items the copy reads.
             await CopyCommand.Execute(o);
             await DeleteCommand.Execute(null);

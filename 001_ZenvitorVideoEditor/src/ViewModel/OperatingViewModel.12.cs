@@ -54,11 +54,11 @@ namespace Zenvitor.VideoEditor.ViewModel
             if (outputMedia.IsEmpty?.Value != true)
             {
                 string msg = "Preview Begin...";
-                AnotarLogger.Info(CommonExtension.Anotar + msg);
+                AnotarLogger.Info(string.Empty + msg);
                 ConvertTask task = outputMedia.Preview();
                 if (task is not null)
                 {
-                    double maxduration = outputMedia.Items.Max(o => o.RemainRightTime);
+                    double maxduration = outputMedia.Items.Max(o => o.TotalDuration);
                     var frameRate = Convert.ToDouble(TrackBasedObject.FrameRate.Value);
                     // The timeline width is 4/3 of the longest item end, but never less than 480
                     // seconds' worth of frames. At 25 fps the floor is 12000, so an end of 18000
@@ -87,7 +87,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     var trackitem = TrackItem.EditingItem.Value as TrackItem;
                     // When the editing item passes the MathExt.IsClampNeqR range check against its
                     // left edge and width, playback restarts from that item's left edge.
-                    if (trackitem is not null && trackitem.TrackLeft != -1 && MathExt.IsClampNeqR(Convert.ToInt64(position - trackitem.TrackLeft.Value), 0, Convert.ToInt64(trackitem.TrackWidth.Value)))
+                    if (trackitem is not null && trackitem.TrackLeft.Value != -1 && MathExt.IsClampNeqR(Convert.ToInt64(position - trackitem.TrackLeft.Value), 0, Convert.ToInt64(trackitem.TrackWidth.Value)))
                     {
                         position = trackitem.TrackLeft.Value;
                     }
@@ -107,7 +107,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                         if (double.IsNaN(position))
                         {
                             msg = $"ERROR : position NaN! position value = {position}, FrameRate value = {TrackBasedObject.FrameRate.Value}, maxduration={maxduration}";
-                            AnotarLogger.Error(CommonExtension.Anotar + msg);
+                            AnotarLogger.Error(string.Empty + msg);
                             position = 0.5;
                         }
                         // Frames become microseconds for the player: position / frame rate *
@@ -118,7 +118,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     catch (Exception e)
                     {
                         msg = $"ERROR :position value = {position}, FrameRate value = {TrackBasedObject.FrameRate.Value},maxduration={maxduration} \n {e.ToString()} ";
-                        AnotarLogger.Error(CommonExtension.Anotar + msg);
+                        AnotarLogger.Error(string.Empty + msg);
                     }
                     return;
                 }
@@ -216,7 +216,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             catch (Exception)
             {
                 string msg = $"SetEditingTask: {trackItem}{Environment.NewLine}{trackItem.AbsoluteLeft}, {trackItem.TrackWidth.Value}, {this.PointPosition}";
-                AnotarLogger.Warn(CommonExtension.Anotar + msg);
+                AnotarLogger.Warn(string.Empty + msg);
                 return;
             }
             var outputMedia = OutputMedia.Current.Value;
@@ -337,7 +337,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             else if (AssCommon.SubtitleState == SubtitleState.ToText)
             {
                 string msg = "SubtitleState.ToText start";
-                AnotarLogger.Info(CommonExtension.Anotar + msg);
+                AnotarLogger.Info(string.Empty + msg);
                 AssCommon.SubtitleState = SubtitleState.None;
 
                 AssCommon.SetPreviewAss(trackItem as TextItem, true);
@@ -351,7 +351,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 var _currentPosition = Convert.ToDecimal(this.pointPosition) / TrackBasedObject.FrameRate.Value * 1000000;
                 PlayerService.SetTask(ViewModelLocator.Instance.WindowMain.windowId, OutputMedia.Current.Value.MediaEditor.Out_Convert_task, false, true, Convert.ToInt64(_currentPosition));
                 msg = "SubtitleState.ToText end";
-                AnotarLogger.Info(CommonExtension.Anotar + msg);
+                AnotarLogger.Info(string.Empty + msg);
                 return;
             }
 

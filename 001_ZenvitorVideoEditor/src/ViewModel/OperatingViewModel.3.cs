@@ -198,6 +198,8 @@ namespace Zenvitor.VideoEditor.ViewModel
 
         public ReactiveProperty<bool> IsEmptyByHidden { get; set; }
 
+        public ReactiveProperty<bool> IsPlayingOutputVideo { get; } = new ReactiveProperty<bool>();
+
         public ReactiveCommand<DescriptionBase> AddToTrackCommand { get; }
 
         public ReactiveCommand<object, Unit> EditCommand { get; }
@@ -415,7 +417,7 @@ namespace Zenvitor.VideoEditor.ViewModel
 
                     // The drag-drop edit runs on the picked-up item whether or not a press was
                     // recorded.
-                    var item = TrackItem.GetPickUpItem();
+                    var item = TrackItemMoveController.DragingTrackItems.FirstOrDefault();
                     if (item == null) return;
 
                     if (DragDropEditCommand.Instance.CanExecute(item))
@@ -450,7 +452,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             // above.
             switch (trackItem)
             {
-                case TextItem textItem:
+                case TextItem textItem when !(textItem is SubtitleItem):
                     //清除所有预览框
                     AssCommon.SetAllEditBoxVisib();
                     //动态字幕编辑时不应该能点击预览区域或滑动预览区域更改框框选择
@@ -476,7 +478,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     textItem.IsEditActivated.Value = true;
 
                     if (EditingItem.Value is TextItem)
-                        textItem.State.Value = EditState.Edit;
+                        textItem.State.Value = EditState.Normal;
 
                     break;
 
@@ -505,7 +507,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     subtitleItem.IsEditActivated.Value = true;
 
                     if (EditingItem.Value is SubtitleItem)
-                        subtitleItem.State.Value = EditState.Edit;
+                        subtitleItem.State.Value = EditState.Normal;
 
                     break;
 
@@ -558,9 +560,6 @@ namespace Zenvitor.VideoEditor.ViewModel
                         }
                     });
 
-                    // Gaps are updated only after the panel's storyboards finish, so the tiles are
-                    // measured in their final positions.
-                    await UIExt.WhenAllStoryboardComplete(this.View.CustomEventPanel);
                     await Task.Run(async () => { await layoutItem.UpdateTileGap(); });
 
                     if (isEmptyLayoutGaps)
@@ -579,9 +578,9 @@ namespace Zenvitor.VideoEditor.ViewModel
                         {
                             Model = new LayoutModel(layoutItem)
                         };
-                        // During export or auto-save the layout is loaded as media and is not
-                        // marked as being edited.
-                        if (!IsExportingOrAutoSaving)
+                        // During export the layout is loaded as media and is not marked as being
+                        // edited.
+                        if (!TrackItem.IsExporting)
                         {
                             layoutItem.IsEditingLayout = true;
                             await this.InitSource((int) SourceType.LayoutControl, layoutParam);
@@ -589,12 +588,11 @@ namespace Zenvitor.VideoEditor.ViewModel
                         else
                             await this.InitSource((int) SourceType.LayoutMedia, layoutParam);
                         //Reset Layout Gap
-                        if (layoutItem.MaterialItemCollection?.Count > 1 && param.SourceType !=
-                            (int) SourceType.LayoutMedia)
+                        if (layoutItem.MaterialItemCollection?.Count > 1 && !TrackItem.IsExporting)
                             await layoutItem.UpdateTileGap();
 
                         // After loading as a control, every tile starts inactive.
-                        if (param.SourceType == (int) SourceType.LayoutControl)
+                        if (!TrackItem.IsExporting)
                         {
                             foreach (var tileItem in layoutItem.MaterialItemCollection.TileMaterialItems)
                                 tileItem.IsActive.Value = false;
@@ -608,13 +606,13 @@ namespace Zenvitor.VideoEditor.ViewModel
 
                         // A layout with no usable materials clears the player source and shows the
                         // empty mask.
-                        await this.EmptySource(null);
+                        Services.PlayerService.Reset(Services.PlayerService.MainPlayer);
                     }
 
                     break;
                 }
 
-                case MediaExtensionItem exMediaItem:
+                case MediaExtensionItem exMediaItem when !(exMediaItem is DesignableMediaItem):
 
                     //清除所有预览框
                     AssCommon.SetAllEditBoxVisib();
@@ -644,17 +642,17 @@ namespace Zenvitor.VideoEditor.ViewModel
                         if (!exMediaItem.IsSelected.Value)
                         {
                             TrackItem.EditingItem.Value = exMediaItem;
-                            TrackItem.EditingItem.Value.IsSelected.Value = true;
+                            exMediaItem.IsSelected.Value = true;
                         }
 
-                        exMediaItem.State.Value = EditState.Edit;
+                        exMediaItem.State.Value = EditState.Normal;
                     }
                     else if (EditingItem.Value is TextItem)
                     {
                         if (!exMediaItem.IsSelected.Value)
                         {
                             TrackItem.EditingItem.Value = exMediaItem;
-                            TrackItem.EditingItem.Value.IsSelected.Value = true;
+                            exMediaItem.IsSelected.Value = true;
                         }
                     }
                     else if (EditingItem.Value is SubtitleItem)
@@ -662,7 +660,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                         if (!exMediaItem.IsSelected.Value)
                         {
                             TrackItem.EditingItem.Value = exMediaItem;
-                            TrackItem.EditingItem.Value.IsSelected.Value = true;
+                            exMediaItem.IsSelected.Value = true;
                         }
                     }
                     else
@@ -672,7 +670,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                         if (!exMediaItem.IsSelected.Value)
                         {
                             TrackItem.EditingItem.Value = exMediaItem;
-                            TrackItem.EditingItem.Value.IsSelected.Value = true;
+                            exMediaItem.IsSelected.Value = true;
 
                             IsEmptyByHidden.Value = false;
                             TrackItem.IsEditing.Value = true;
@@ -705,7 +703,7 @@ namespace Zenvitor.VideoEditor.ViewModel
 
                     if (EditingItem.Value is VideoTextItem)
                     {
-                        designItem.State.Value = EditState.Edit;
+                        designItem.State.Value = EditState.Normal;
                     }
                     else if (EditingItem.Value is TextItem)
                     {
@@ -742,7 +740,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     {
                         if (trackItemOther.State.Value != EditState.Scale && trackItemOther.State.Value !=
                             EditState.Rotation)
-                            trackItemOther.State.Value = EditState.Edit;
+                            trackItemOther.State.Value = EditState.Normal;
                     }
                     else if (EditingItem.Value is TextItem)
                     {
@@ -871,8 +869,8 @@ namespace Zenvitor.VideoEditor.ViewModel
                     break;
             }
 
-            await this.SetSourceMedia(Model.Export.OutputMedia.Current.Value.OutputInfo.Value.Source);
-            EffectPlayer.CallSetSourceMedia(GetOutVideoResourceModel(outputMedia));
+            await this.InternalInitSourceCommandImpl(Model.Export.OutputMedia.Current.Value.OutputInfo.Value.Source, Canceller.Token);
+            EffectPlayer.CallSetSourceMedia(outputMedia.OutputInfo.Value.Source?.ResourceModel);
             GlobalPlayer.Instance.AudioItems.Clear();
             IsPlayingOutputVideo.Value = true;
         }

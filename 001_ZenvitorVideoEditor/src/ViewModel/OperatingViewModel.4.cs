@@ -62,21 +62,6 @@ namespace Zenvitor.VideoEditor.ViewModel
             }, token, System.Windows.Threading.DispatcherPriority.Normal); }
         }
 
-        private static async Task SelectAllCommandImpl(object o, CancellationToken token)
-        {
-            await Task.Run(async () =>
-            {
-                OutputMedia.Current.Value.Items.ForEach(track => track.SelectAll());
-
-                if (TrackItem.SelectedItems.Any())
-                {
-                    // The interpolated {0} is the literal 0, so a first selected item at left 120
-                    // yields "0:select:120".
-                    await PlayerService.SetImage(param: $"{0}:select:{TrackItem.SelectedItems.FirstOrDefault()?.TrackLeft.Value}");
-                }
-            }, token);
-        }
-
         private async Task AutoFitCommandImpl(object o, CancellationToken token)
         {
             await Task.Run(() =>
@@ -280,13 +265,13 @@ namespace Zenvitor.VideoEditor.ViewModel
                 {
                     if (TrackItem.ToEditItem.Value is VideoTextItem)
                     {
-                        AssCommon.SetEditBoxVisib(TrackItem.ToEditItem.Value);
+                        AssCommon.SetEditBoxVisib(TrackItem.ToEditItem.Value, false);
                         AssCommon.SetPreviewAss();
                         MediaLib.SetCacheAss("");
                     }
                     else if(TrackItem.ToEditItem.Value is TextItem) 
                     { 
-                        AssCommon.SetEditBoxVisib(TrackItem.ToEditItem.Value);
+                        AssCommon.SetEditBoxVisib(TrackItem.ToEditItem.Value, false);
 
                         if (AssCommon.IsSegmentProperytyChange(TrackItem.ToEditItem.Value))
                         {

@@ -224,15 +224,15 @@ namespace Zenvitor.VideoEditor.ViewModel
                 }
                 OutputMedia.Current.Value.Items.OfType<AudioTrack>().ForEach(async track =>
                 {
-                    // Without selected text, items on audio tracks whose key contains this marker
-                    // are deselected.
-                    if (track.Key.Contains("TTS__3,36_"))
+                    // Without selected text, items on the track that takes text-to-speech audio are
+                    // deselected.
+                    if (track is RecordingTrack)
                     {
                         track.Items.ToList().ForEach(item =>
                         {
-                            if (item.IsSelected)
+                            if (item.IsSelected.Value)
                             {
-                                item.IsSelected = false;
+                                item.IsSelected.Value = false;
                             }
                         });
                     }
@@ -248,14 +248,14 @@ namespace Zenvitor.VideoEditor.ViewModel
                             bool DelText = false;
                             track.Items.ToList().ForEach(item2 =>
                             {
-                                if (item2.IsSelected == true && item2 is MediaExtensionItem)
+                                if (item2.IsSelected.Value == true && item2 is MediaExtensionItem)
                                 {
                                     DelText = true;
                                 }
                             });
                             if (DelText)
                             {
-                                item.IsSelected = false;
+                                item.IsSelected.Value = false;
                             }
                         }
                     });
@@ -270,14 +270,14 @@ namespace Zenvitor.VideoEditor.ViewModel
                             bool DelText = false;
                             track.Items.ToList().ForEach(item2 =>
                             {
-                                if (item2.IsSelected == true && item2 is MediaExtensionItem)
+                                if (item2.IsSelected.Value == true && item2 is MediaExtensionItem)
                                 {
                                     DelText = true;
                                 }
                             });
                             if (DelText)
                             {
-                                item.IsSelected = false;
+                                item.IsSelected.Value = false;
                             }
                         }
                     });
@@ -298,14 +298,14 @@ namespace Zenvitor.VideoEditor.ViewModel
                     // Selected text items shorter than 0.8 are taken out of the shared selection
                     // and counted instead of converted. A single notice covering all of them is
                     // shown once the tracks have been scanned.
-                    if (item.IsSelected == true && ((TextItem)item).Duration < 0.8)
+                    if (item.IsSelected.Value == true && ((TextItem)item).Duration.Value < 0.8M)
                     {
                         TrackItem.SelectedItems.Remove(item);
-                        item.IsSelected = false;
+                        item.IsSelected.Value = false;
                         lengthOutRemoveCount++;
                         return;
                     }
-                    if (item is TextItem && item.IsSelected)
+                    if (item is TextItem && item.IsSelected.Value)
                     {
                         textlist.Add(item);
                     }
@@ -400,69 +400,49 @@ namespace Zenvitor.VideoEditor.ViewModel
                     {
                         DialogButton = View.DialogButton.Cancel,
                     },
-                    (o, d) =>
+                    (object o, MaterialDesignThemes.Wpf.DialogOpenedEventArgs d) =>
                     {
                         Task.Run(async () =>
                         {
                             // The conversion loop is queued onto the UI dispatcher, because it
                             // updates the items and shows dialogs.
-                            VideoEditor.Infrastructure.Extension.UIExt.SafeInvoke(Application.Current, new Action(() =>
+                            VideoEditor.Infrastructure.Extension.UIExt.SafeInvoke(Application.Current, new Action(async () =>
                             {
                                 if (paramstest != null)
                                 {
+                                    // The seconds the user agreed to, shown when they run out.
+                                    var timeLimit = canConvertTime;
                                     foreach (var t in textlist)
                                     {
                                         // Cancellation is checked between items only. An item
                                         // already being converted is finished first.
                                         if (tokenSource.IsCancellationRequested)
                                         {
-                                            d.Cancel();
+                                            d.Session.Close(false);
                                             break;
                                         }
-                                        t.AudioStatus = "";
-                                        var audioFilePath = App.TextAudioTempPath + t.Id + $"{GlobalVariable.AudioSourceSuffix(t.AudioSourceType, GlobalVariable.AudioType.mp3)}";
-                                        var result = GlobalVariable.TextToAudioConvert(((TextItem)t).GetTextData(), audioFilePath, paramstest, t.AudioSourceType);
-                                        // RetCode 0 is success. Codes 2 and -3 show a message and
-                                        // end the whole loop. Any other non-zero code skips only
-                                        // this item and the loop continues with the next one.
-                                        if (result.RetCode == 0)
+                                        // TextItem.TextToAudio puts the speech on the recording
+                                        // track and returns the seconds charged, or a failure
+                                        // code. Codes -4 (no time left) and -3 show a message and
+                                        // end the whole loop. Any other failure skips only this
+                                        // item and the loop continues with the next one.
+                                        var retCode = await ((TextItem)t).TextToAudio(paramstest, canConvertTime);
+                                        if (retCode > 0)
                                         {
                                             convertCount++;
-                                            // Empty text still counts as converted: both audio
-                                            // paths are cleared and the status is set to "0". For
-                                            // non-empty text, the net path and status are set only
-                                            // when the output file actually exists.
-                                            if (((TextItem)t).GetTextData().Length >= 1)
-                                            {
-                                                ((TextItem)t).PreviewAudioLocalPath = audioFilePath;
-                                                if (File.Exists(audioFilePath))
-                                                {
-                                                    ((TextItem)t).PreviewAudioNetPath = audioFilePath;
-                                                    ((TextItem)t).AudioStatus = "0";
-                                                }
-                                            }
-                                            else
-                                            {
-                                                ((TextItem)t).PreviewAudioLocalPath = "";
-                                                ((TextItem)t).PreviewAudioNetPath = "";
-                                                ((TextItem)t).AudioStatus = "0";
-                                            }
-                                            ((TextItem)t).ToAudioPercent = 100;
-                                            // Marks the item as converted. This happens only on
-                                            // the success path.
-                                            t.IsTextToAudio = true;
+                                            canConvertTime -= retCode;
                                         }
                                         else
                                         {
-                                            if (result.RetCode == 2)
+                                            if (retCode == -4)
                                             {
-                                                lastErrorType = result.RetCode;
+                                                lastErrorType = retCode;
                                                 var content2 = new TextBlock
                                                 {
                                                     Width = 560,
                                                     TextWrapping = TextWrapping.Wrap,
                                                     TextAlignment = TextAlignment.Center,
-                                                    Text = Localization.Helper.LanguageManager.Instance["size_limited"] + result.RetMsg + Localization.Helper.LanguageManager.Instance["seconds"],
+                                                    Text = Localization.Helper.LanguageManager.Instance["size_limited"] + timeLimit + Localization.Helper.LanguageManager.Instance["seconds"],
                                                     HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                                                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
                                                 };
@@ -475,9 +455,9 @@ namespace Zenvitor.VideoEditor.ViewModel
                                                 Helper.DialogHostHelper.Show(dialogContainer);
                                                 break;
                                             }
-                                            else if (result.RetCode == -3)
+                                            else if (retCode == -3)
                                             {
-                                                lastErrorType = result.RetCode;
+                                                lastErrorType = retCode;
                                                 //提示转换失败（弹出框含一个 Label 提示文字和 OK 按钮）
                                                 var content = new TextBlock
                                                 {
@@ -498,18 +478,18 @@ namespace Zenvitor.VideoEditor.ViewModel
                                                 break;
                                             }
                                         }
-                                        textToSoundConvert.Current += point;
+                                        textToSoundConvert.Progress += point;
                                     }
                                     // The bar is forced to the full value even when the loop ended
                                     // early on an error or cancellation. This lets the progress
                                     // dialog finish.
-                                    textToSoundConvert.Current = textToSoundConvert.Total;
-                                    // Allows the progress dialog to close after the loop.
-                                    d.IsCloseCanceled = false;
+                                    textToSoundConvert.Progress = textToSoundConvert.Total;
+                                    // Closes the progress dialog after the loop.
+                                    if (!d.Session.IsEnded) d.Session.Close(true);
                                 }
                                 try
                                 {
-                                    if (tokenSource.IsCancellationRequested) d.Cancel();
+                                    if (tokenSource.IsCancellationRequested) d.Session.Close(false);
                                 }
                                 catch (Exception ex)
                                 {
@@ -522,7 +502,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             }
 
             // A conversion failure is reported again here only when nothing converted and the last
-            // error recorded was -3. A size-limit stop (2) gets no second message.
+            // error recorded was -3. A time-limit stop (-4) gets no second message.
             if (convertCount == 0)
             {
                 if (lastErrorType == -3)
@@ -813,7 +793,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 if (item != null)
                 {
                     BehaviorHelper.Edit.SetData("EditDuration", 1);
-                    item.SetDurationFillTrack();
+                    item.IsFillTrack.Value = true;
                     // After filling the track, the editor is refreshed only if this item is the
                     // current edit target.
                     if (TrackItem.ToEditItem.Value == item)

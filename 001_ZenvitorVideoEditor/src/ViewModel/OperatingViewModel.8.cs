@@ -101,7 +101,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             // pos is compared against Duration multiplied by FrameRate. With a Duration of 10 and
             // a FrameRate of 30, a pos of 299 passes and 300 fails. Any item being edited blocks
             // the check regardless of position.
-            return outputMedia.Duration.Value * TrackBasedObject.FrameRate.Value > pos && editItem == null;
+            return (double)(outputMedia.Duration.Value * TrackBasedObject.FrameRate.Value) > pos && editItem == null;
         }
 
         private static void RecordSliderAdjustment(object sender)

@@ -227,7 +227,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 Model.Track.TrackItem.EditingItem.Value as Model.Track.TrackItem != null
                 && (Model.Track.TrackItem.EditingItem.Value as Model.Track.TrackItem).State
                         .Value !=
-                    SEBaseModel.STATE.Finish
+                    Model.Track.EditState.None
                 && !cmd.Contains("Rebuild"))
             {
                 var textitem = Model.Track.TrackItem.EditingItem.Value as
@@ -248,7 +248,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 var localTime = Convert.ToInt64(time);
                 Services.PlayerService.SetTask(1,
                     OutputMedia.Current.Value.MediaEditor.Out_Convert_task, false,
-                    bPlay: true, localTime, 0, null);
+                    true, localTime, 0, null);
                 return;
             }
 

@@ -250,7 +250,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 };
 
                 var str = $"Passport.Initialized && IsLogin={IsLogin}, IsExpired={IsExpired}, IsActivated={IsActivated}";
-                AnotarLogger.Info(Bo.LogInfo.ForMethod(str));
+                AnotarLogger.Info(str);
 
                 // Computed here once, then recomputed on every language change and activation
                 // change.
@@ -300,11 +300,11 @@ namespace Zenvitor.VideoEditor.ViewModel
             catch (Exception ex)
             {
                 var str = $"Initialized passport.";
-                AnotarLogger.Fatal(Bo.LogInfo.ForMethod(str), ex);
+                AnotarLogger.Fatal(str, ex);
             }
             // Logged outside the try so the state is reported even after a failed setup.
             var str1 = $"Passport.Initialized && IsLogin={IsLogin}, IsExpired={IsExpired}, IsActivated={IsActivated}, CommType={IsUseNativeCommon}";
-            AnotarLogger.Info(Bo.LogInfo.ForMethod(str1));
+            AnotarLogger.Info(str1);
         }
 
         public void RefreshVipInfo()
@@ -439,7 +439,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 catch (Exception ex)
                 {
                     var str = $"ShowReminder.";
-                    AnotarLogger.Fatal(Bo.LogInfo.ForMethod(str), ex);
+                    AnotarLogger.Fatal(str, ex);
                 }
                 return result;
             }, token);

@@ -623,7 +623,7 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
                             }
                             if (UIExt.ScreenSize != null)
                             {
-                                maxSizeValue = UIExt.ScreenSize.Value;
+                                maxSizeValue = (Size)UIExt.ScreenSize.Value;
                             }
                         }
 
@@ -779,7 +779,7 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
                         }
                         if (UIExt.ScreenSize != null)
                         {
-                            maxSizeValue = UIExt.ScreenSize.Value;
+                            maxSizeValue = (Size)UIExt.ScreenSize.Value;
                         }
                     }
 

@@ -48,6 +48,31 @@ namespace Zenvitor.VideoEditor.Infrastructure.Media
         public SubtitleRecordModel Model { get; set; }
     }
 
+    /// <summary>
+    /// A player request that carries the video source it loads.
+    /// </summary>
+    internal class VideoSourceParam : InitSourceParam
+    {
+        public VideoSourceParam(string source, double position, bool playing = false)
+            : base(source, position, playing)
+        {
+        }
+
+        public SourceModel Model { get; set; }
+    }
+
+    /// <summary>
+    /// What the output player shows: the source model, or in Target mode the rendered output.
+    /// </summary>
+    internal class OutputInfo
+    {
+        public RenderMode RendarMode { get; set; }
+
+        public SourceModel InputModel { get; set; }
+
+        public SourceModel Source { get; set; }
+    }
+
     internal class ImageTransition
     {
         public string Name { get; set; }

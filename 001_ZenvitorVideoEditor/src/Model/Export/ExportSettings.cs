@@ -1420,7 +1420,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                     }
                     case "CancelPublish":// cancel publish
                     {
-                            uploadVm?.StopCommand.Execute();
+                            uploadVm?.StopCommand.Execute(null);
                             fileExport.Step = StepType.CancelPublish;
                         break;
                     }
@@ -1703,8 +1703,8 @@ namespace Zenvitor.VideoEditor.Model.Export
                 string actionName = Convert.ToString(args.Parameter);
                 switch (actionName)
                 {
-                    case "cancel":
-                        uploadVm.StopCommand.Execute();
+                    case "Cancel":
+                        uploadVm.StopCommand.Execute(null);
                         tokenSource.Cancel();
                         // Only a cancel marks the upload as unsuccessful.
                         isSuccess = false;

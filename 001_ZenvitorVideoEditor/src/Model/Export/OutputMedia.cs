@@ -228,6 +228,9 @@ namespace Zenvitor.VideoEditor.Model.Export
         [JsonIgnore]
         public string VideoCover { get; set; }
 
+        [JsonIgnore]
+        public ReactiveProperty<Infrastructure.Media.OutputInfo> OutputInfo { get; } = new ReactiveProperty<Infrastructure.Media.OutputInfo>(new Infrastructure.Media.OutputInfo());
+
 
         [JsonIgnore]
         public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> EditFormatInfoCommand { get; }
@@ -729,6 +732,14 @@ namespace Zenvitor.VideoEditor.Model.Export
             var msg = "MakeTimeLineEmpty LoadTimeLine";
             AnotarLogger.Info(msg);
             TimelineBuilder.LoadTimeLine(new TimeLine());
+        }
+
+        /// <summary>
+        /// The rendered output, which the player shows in Target mode.
+        /// </summary>
+        public ConvertTask GetTargetResourceFileModel()
+        {
+            return MediaEditor.Out_Convert_task;
         }
 
         private void UpdateBehavior()

@@ -34,7 +34,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         public AssItem():this(null)
         {
         }
-        protected internal AssItem([NotNull] DescriptionBase descriptionBase) : base(descriptionBase, TrackType.Ass)
+        protected internal AssItem([NotNull] DescriptionBase descriptionBase) : base(descriptionBase, (int)TrackType.Ass)
         {
             // Any file description is read as DescriptionAss. OriginalDuration holds its duration
             // in seconds, and the subscribers below turn it into widths.
@@ -193,7 +193,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     timeLine.VideoTrack = new[] { videoContext };
                     timeLine.AssTrack = new[] { assContext };
 
-                    MediaLib.TimelineSet(Convert.ToInt32(TrackBasedObject.FrameRate.Value), Convert.ToInt32(size.Width), Convert.ToInt32(size.Height));
+                    MediaLib.TimelineSet(Convert.ToInt32(TrackBasedObject.FrameRate.Value), Convert.ToInt32(size.Width), Convert.ToInt32(size.Height), 0, 0, 0);
                 }
             }
             catch (Exception ex)

@@ -157,7 +157,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         public override TimeLine SetPreview()
         {
             TimeLine timeLine = new TimeLine();
-            Size size = this.TrackBasedObject.FrameSize.Value;
+            Size size = TrackBasedObject.FrameSize.Value;
 
             return this.GenerateTimeLine(PreviewType.Single, size, timeLine);
         }

@@ -59,7 +59,7 @@ namespace Zenvitor.VideoEditor.Model.Track
       }
       set
       {
-        ReactivePropertyExtensions.RaiseAndSetIfChanged<ImageItem, GreenCurtainItem>(this, ref this.greenCurtainItem, value, nameof (GreenCurtainItem));
+        this.RaiseAndSetIfChanged(ref this.greenCurtainItem, value, nameof (GreenCurtainItem));
       }
     }
 
@@ -211,10 +211,10 @@ namespace Zenvitor.VideoEditor.Model.Track
           size = OutputMedia.Current.Value.RenderingSize;
         // In this branch the preview is carried by VideoTrack, and SubVideoContext is left empty.
         this.SubVideoContext = new SubVideoContext();
-        // && binds tighter than ||, so this means (Crop preview in Single state) or AdjustColor in
+        // && binds tighter than ||, so this means (Crop preview in Normal state) or AdjustColor in
         // any preview. Height is fixed at 720 and width follows the crop's aspect: a 1920x1080
         // crop gives 720*1920/1080 = 1280. The division truncates, and a zero-height crop throws.
-        if (previewType == PreviewType.Crop && this.State.Value == EditState.Single || this.State.Value == EditState.AdjustColor)
+        if (previewType == PreviewType.Crop && this.State.Value == EditState.Normal || this.State.Value == EditState.AdjustColor)
         {
           Rectangle rect = this.BuildCropStruct(pixelSize);
           int width1 = checked (720 * rect.Width) / rect.Height;
@@ -270,7 +270,7 @@ namespace Zenvitor.VideoEditor.Model.Track
           rectf.bottom = 1f;
           videoContext.crop = rectf;
         }
-        else if (previewType == PreviewType.Crop && this.State.Value == EditState.Single || this.State.Value == EditState.AdjustColor)
+        else if (previewType == PreviewType.Crop && this.State.Value == EditState.Normal || this.State.Value == EditState.AdjustColor)
         {
           videoContext.mosaic = this.BuildMosaicStruct(new Size((double) rectangle.Width, (double) rectangle.Height), new Size(), false);
           videoContext.mosaicCtx = this.BuildMosaicContextStruct();
@@ -304,14 +304,14 @@ namespace Zenvitor.VideoEditor.Model.Track
         // start+duration). The zoom rectangle is scaled to the preview size, moved into
         // crop-relative space and normalised by the crop size. A crop at (100,50) 800x600 with a
         // zoom at (300,200) 400x300 gives 0.25..0.75 on both axes.
-        if (previewType == PreviewType.Crop && this.TrackItem.ToEditItem.Value is ZoomTrackItem)
+        if (previewType == PreviewType.Crop && TrackItem.ToEditItem.Value is ZoomTrackItem)
         {
-          TimeSpan timeOfStartFrame = this.TrackItem.ToEditItem.Value.TimeOfStartFrame.Value;
+          TimeSpan timeOfStartFrame = TrackItem.ToEditItem.Value.TimeOfStartFrame.Value;
           videoContext.header.start = (float) timeOfStartFrame.TotalSeconds;
           float start = videoContext.header.start;
-          timeOfStartFrame = this.TrackItem.ToEditItem.Value.TimeOfDuration;
+          timeOfStartFrame = TrackItem.ToEditItem.Value.TimeOfDuration;
           videoContext.header.end = start + (float) timeOfStartFrame.TotalSeconds;
-          ZoomTrackItem toEditItem = this.TrackItem.ToEditItem.Value as ZoomTrackItem;
+          ZoomTrackItem toEditItem = TrackItem.ToEditItem.Value as ZoomTrackItem;
           Rectangle rectangle1 = toEditItem.ZoomItem.AbsoluteWaterMark.Rect.Scale(this.PixelSize, pixelSize).ToRectangle();
           checked { rectangle1.Offset(0 - rectangle.Left, 0 - rectangle.Top); }
           ZoomContext zoomContext = new ZoomContext();
@@ -423,14 +423,14 @@ namespace Zenvitor.VideoEditor.Model.Track
       rectf2.top = (float) (rectangle.Top / pixelSize.Height);
       rectf2.bottom = (float) (checked (rectangle.Top + rectangle.Height) / pixelSize.Height);
       subVideoContext1.crop = rectf2;
-      if (previewType == PreviewType.Crop && this.TrackItem.ToEditItem.Value is ZoomTrackItem)
+      if (previewType == PreviewType.Crop && TrackItem.ToEditItem.Value is ZoomTrackItem)
       {
-        TimeSpan timeOfStartFrame = this.TrackItem.ToEditItem.Value.TimeOfStartFrame.Value;
+        TimeSpan timeOfStartFrame = TrackItem.ToEditItem.Value.TimeOfStartFrame.Value;
         subVideoContext1.header.start = (float) timeOfStartFrame.TotalSeconds;
         float start = subVideoContext1.header.start;
-        timeOfStartFrame = this.TrackItem.ToEditItem.Value.TimeOfDuration;
+        timeOfStartFrame = TrackItem.ToEditItem.Value.TimeOfDuration;
         subVideoContext1.header.end = start + (float) timeOfStartFrame.TotalSeconds;
-        ZoomTrackItem toEditItem = this.TrackItem.ToEditItem.Value as ZoomTrackItem;
+        ZoomTrackItem toEditItem = TrackItem.ToEditItem.Value as ZoomTrackItem;
         Rectangle rectangle1 = toEditItem.ZoomItem.AbsoluteWaterMark.Rect.Scale(this.PixelSize, pixelSize).ToRectangle();
         checked { rectangle1.Offset(0 - rectangle.Left, 0 - rectangle.Top); }
         ZoomContext zoomContext = new ZoomContext();

@@ -190,7 +190,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     var action = new AddItemAction<List<TrackItem>>(AddRange, RemoveRange, newitems.ToList());
                     App.ActionManager.RecordAction(action);
 
-                    SelectThisCommand.Execute(newitems.FirstOrDefault())
+                    TrackItem.SelectThisCommand.Execute(newitems.FirstOrDefault())
                         .Subscribe();
                 }
                 
@@ -226,7 +226,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             {
                 canConvertDragingItems.ForEach(dragingItem =>
                 {
-                    var item = CreateTrackItemDirect(Type, dragingItem.DescriptionBase.Value);
+                    var item = TrackItem.CreateTrackItemDirect(Type, dragingItem.DescriptionBase.Value);
                     (item as MediaExtensionItem).CopyFrom(dragingItem as MediaExtensionItem);
                     convertDragingVideoItem.Add(item);
                 });
@@ -245,7 +245,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
         public void AddZoom(double pointPosition)
         {
-            var item = (DesignableMediaItem) SelectedItems.OfType<DesignableMediaItem>().FirstOrDefault();
+            var item = (DesignableMediaItem) TrackItem.SelectedItems.OfType<DesignableMediaItem>().FirstOrDefault();
             if (item != null)
             {
 
@@ -255,7 +255,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 if (!(item.TrackLeft.Value <= (pointPosition - 1.0) && (pointPosition - 1.0) < item.TrackLeft.Value + item.TrackWidth.Value))
                     pointPosition -= item.TrackWidth.Value;
 
-                SelectThisCommand.Execute(item).Subscribe();
+                TrackItem.SelectThisCommand.Execute(item).Subscribe();
 
                 // The zoom is placed at an offset from the item's left edge, so 120 - 100 gives
                 // 20.

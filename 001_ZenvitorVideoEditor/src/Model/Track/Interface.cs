@@ -65,6 +65,18 @@ namespace Zenvitor.VideoEditor.Model.Track
         Mosaic = 4,
         GreenCurtain = 5,
         AdjustColor = 6,
+        Scale = 7,
+        Rotation = 8,
+    }
+
+    /// <summary>
+    /// RotateCommand's parameters for the two flips (the same numbers as RotateFlipCommand's);
+    /// any other value is an angle in degrees.
+    /// </summary>
+    public enum RotateType
+    {
+        HorizontalFlip = 3,
+        VerticalFlip = 4,
     }
 
     /// <summary>

@@ -346,7 +346,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                       {
                                           // Playback is stopped before the native conversion reads
                                           // the source file.
-                                          PlayerService.GetInstance().StopPlay();
+                                          PlayerService.GetInstance(1).StopPlay();
 
                                           // The progress callback is registered before each
                                           // conversion so that the shared fileUpsideDown converter
@@ -1229,7 +1229,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             // The time is the offset into the clip times Speed, plus the trimmed start, divided by
             // 1,000,000. Example: 2 s into the clip at speed 1.5 with Start_time 4,000,000 gives
             // 7.
-            var timeOffset = Convert.ToSingle(this.FrameToSecond(progress - TrackLeft.Value) * Speed.Value + innerClipTime.Start_time / 1000000f);
+            var timeOffset = Convert.ToSingle(this.FrameToSecond(progress - TrackLeft.Value) * (double)Speed.Value + innerClipTime.Start_time / 1000000f);
             var convertedFile = System.IO.Path.Combine(tempDir,
                     string.Format("{0}_{1}.jpg",
                                   System.IO.Path.GetFileNameWithoutExtension(FileName), timeOffset));

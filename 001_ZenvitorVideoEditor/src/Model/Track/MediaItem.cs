@@ -545,6 +545,9 @@ namespace Zenvitor.VideoEditor.Model.Track
 
         private static log4net.ILog AnotarLogger = log4net.LogManager.GetLogger("Zenvitor.VideoEditor.Model.Track.MediaItem");
 
+        // Prefix of this clip's log lines: the clip type and its file.
+        private string LogDataCommon => $"{GetType().Name} {FileName}: ";
+
 
         protected override void Reset()
         {
@@ -770,7 +773,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                         async (sender, args) =>
                                         {
                                             soundToTextConvert.Progress = 0;
-                                            PlayerService.SetPlaying(EditState.Initial);
+                                            PlayerService.SetPlaying(1);
                                             var extractAudioPath =
                                                 await Task.Factory.StartNew(() => OutputAudio(allowedSeconds));
                                             // 0.1 marks the local export as done. Service progress
@@ -1037,7 +1040,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                                 // earlier run.
                                                 soundToTextConvert.ConvertFailed = false;
                                                 soundToTextConvert.Progress = 0;
-                                                PlayerService.SetPlaying(EditState.Initial);
+                                                PlayerService.SetPlaying(1);
                                                 var extractAudioPath =
                                                     await Task.Factory.StartNew(() => OutputAudio(allowedSeconds));
                                                 soundToTextConvert.Progress = 0.1;

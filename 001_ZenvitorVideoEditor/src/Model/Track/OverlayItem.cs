@@ -299,7 +299,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                         MediaLib.TimelineSet(
                             (int)TrackBasedObject.FrameRate.Value,
                             (int)size.Width, (int)size.Height, 0, 0, GlobalVariable.Instance.BackgroundColorLast,
-                            false, backgroundimage: GlobalVariable.Instance.BackgroundPicturePathLast);
+                            false, bgimage: GlobalVariable.Instance.BackgroundPicturePathLast);
                     }
                 }
             }

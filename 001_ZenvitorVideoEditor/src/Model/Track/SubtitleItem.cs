@@ -272,7 +272,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     o =>
                     {
                         TrackLeftOrder = this.TrackLeft.Value;
-                        var rate = Convert.ToDouble(this.TrackBasedObject.FrameRate.Value);
+                        var rate = Convert.ToDouble(TrackBasedObject.FrameRate.Value);
                         var startPosition = this.TrackLeft.Value/rate;
                         var endPosition = (this.TrackLeft.Value + this.TrackWidth.Value)/rate;
                         TimeSpan start = TimeSpan.FromSeconds(startPosition);
@@ -585,7 +585,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                            desc.TrackType = TrackType.Subtitle;
                            textItem = (SubtitleItem)CreateTrackItem(TrackType.Subtitle, desc);
                            var signgleSectionDuration = Setting.Instance.TitleTime.TotalSeconds *
-                                                        Convert.ToDouble(this.TrackBasedObject.FrameRate.Value);
+                                                        Convert.ToDouble(TrackBasedObject.FrameRate.Value);
                            // The width is clamped to one default section: TitleTime seconds ×
                            // frame rate. For example, 3 s at 25 fps is 75 frames. A gap of 30
                            // gives 30, while a gap of 0, a negative gap or one over 75 gives 75.
@@ -649,9 +649,9 @@ namespace Zenvitor.VideoEditor.Model.Track
                 // passed in.
                 o.MaxHeight.Value = OutputMedia.Current.Value.RenderingSize.Height - 20;
             });
-            // A disabled item clears its text contexts. Both paths hand back the timeline
-            // unchanged.
-            if (State.Value != TrackItemState.Enabled)
+            // In any non-default edit state the item clears its text contexts. Both paths hand
+            // back the timeline unchanged.
+            if (State.Value != default(EditState))
             {
                 TextContexts = new SubVideoContext[0];
                 return timeLine;

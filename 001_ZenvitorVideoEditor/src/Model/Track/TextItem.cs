@@ -30,6 +30,12 @@ namespace Zenvitor.VideoEditor.Model.Track
         private static FileConverter textToSoundConvert = new FileConverter() { Total = 1 };
 
         public bool IsSubtitle { get; set; }  = true;
+
+        /// <summary>
+        /// True while this text is open in the editing panel.
+        /// </summary>
+        [JsonIgnore]
+        public ReactiveProperty<bool> IsEditActivated { get; } = new ReactiveProperty<bool>();
         #region 将文字转语音
         [JsonIgnore]
         public MenuItemModel TextToAudioMenuItem { get; set; }
@@ -297,7 +303,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
         public override TimeLine SetPreview()
         {
-            var size = FrameSize.Value;
+            var size = TrackBasedObject.FrameSize.Value;
             var timeLine = new TimeLine();
             return GenerateTimeLine(PreviewType.Single, size, timeLine);
         }
@@ -427,7 +433,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 int color = String.IsNullOrEmpty(descriptionText.Caption) ? 0 : Common.Color16ToInt(descriptionText.Caption);
                 // The checked block makes an out-of-range frame rate or size throw
                 // OverflowException instead of passing a wrapped int.
-                checked { MediaLib.TimelineSet((int)FrameRate.Value, (int)size.Width, (int)size.Height, 0, 0, color, false, ""); }
+                checked { MediaLib.TimelineSet((int)TrackBasedObject.FrameRate.Value, (int)size.Width, (int)size.Height, 0, 0, color, false, ""); }
                 timeLine.SubVideoTrack = textContexts;
             }
             return timeLine;

@@ -379,6 +379,12 @@ namespace Zenvitor.VideoEditor.Model.Track
         public static Subject<Unit> IsEditingItemCancled { get; } = new Subject<Unit>();
 
         /// <summary>
+        /// True while an item is open in the player for editing.
+        /// </summary>
+        [JsonIgnore]
+        public static ReactiveProperty<bool> IsEditing { get; } = new ReactiveProperty<bool>();
+
+        /// <summary>
         /// Gets the track designer source.
         /// </summary>
         /// <value>
@@ -1273,8 +1279,8 @@ namespace Zenvitor.VideoEditor.Model.Track
             }
             // The offset into the clip is passed as FrameToSecond times 1,000,000, so 1.2 s
             // becomes 1,200,000. Zoom clips always pass a fixed value instead.
-            PlayerServer.SetTask(
-                PlayerServer.Preview,
+            SetTask(
+                1,
                 ToSourcePreviewTask(),
                 false, null,
                 this is ZoomTrackItem ? 2000000 : Convert.ToInt64(CommonExtension.FrameToSecond(this, passCount - clipLeft) * 1000000),

@@ -51,7 +51,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             TimeSetDuration.Value=TimeOfDuration;
             // Converts the duration to a width in frames: ticks × frame rate ÷ ticks per second,
             // e.g. 1.5 s at 30 fps gives 45.
-            TimeSetDuration.WhenAnyValue(value=>value.Value).Subscribe(value=>{ SetTranDurantion(Convert.ToDouble(value.Ticks* FrameRate.Value / TimeSpan.TicksPerSecond));
+            TimeSetDuration.WhenAnyValue(value=>value.Value).Subscribe(value=>{ SetTranDurantion(Convert.ToDouble(value.Ticks* TrackBasedObject.FrameRate.Value / TimeSpan.TicksPerSecond));
                 
             });
             // A description without TransEffect data yields the default TransEffect value.
@@ -90,7 +90,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             // frames.
             MinTrackWidth = 2;
             MaxTrackWidth.Value =
-                Convert.ToDouble(new decimal(10) * FrameRate.Value);
+                Convert.ToDouble(new decimal(10) * TrackBasedObject.FrameRate.Value);
         }
         public override IEnumerable<MenuItemModel> CreateContextMenu()
         {
@@ -172,7 +172,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 trackWidth = Math.Min((LeftHost.TrackWidth.Value - LeftHostUsedWidth) * 2, trackWidth);
                 trackWidth = Math.Min((Host.TrackWidth.Value - HostUsedWidth) * 2, trackWidth);
                 //将其和宽控制在设定范围之内
-                trackWidth =Math.Min((double)FrameRate.Value * 10, trackWidth);
+                trackWidth =Math.Min((double)TrackBasedObject.FrameRate.Value * 10, trackWidth);
                 trackWidth=Math.Max(2, trackWidth);
                 if(trackWidth==0)
                 {
@@ -234,7 +234,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 //避免调整Transition的宽度超出两边VideoTrackItem的宽度；调整了宽度的话应该将Left设置正确
                 trackWidth = Math.Min(videoItem.TrackWidth.Value - videoUsedWidth, trackWidth);
                 //将其和宽控制在设定范围之内
-                trackWidth = Math.Min((double)FrameRate.Value * 10, trackWidth);
+                trackWidth = Math.Min((double)TrackBasedObject.FrameRate.Value * 10, trackWidth);
                 trackWidth = Math.Max(2, trackWidth);
                 // With LeftHost the item starts at that clip's start; with Host it ends at that
                 // clip's end.

@@ -150,7 +150,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 }
             }, Canceller.Token);
             // A null motion counts as default(MotionEffectType) when compared with None.
-            HasMotion = Motion.Select(motion => ((motion?.Data as MotionEffectType?) ?? default(MotionEffectType)) != MotionEffectType.None)
+            Motion.Select(motion => ((motion?.Data as MotionEffectType?) ?? default(MotionEffectType)) != MotionEffectType.None)
                 .ToPropertyEx(this, item => item.HasMotion)
                 .DisposeWith(Disposer);
         }

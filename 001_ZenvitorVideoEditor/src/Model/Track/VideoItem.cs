@@ -42,12 +42,19 @@ namespace Zenvitor.VideoEditor.Model.Track
                     .ToReadOnlyReactiveProperty(false, ReactivePropertyMode.DistinctUntilChanged | ReactivePropertyMode.RaiseLatestValueOnSubscribe).DisposeWith(Disposer);
             this.AudioDetachMenuItem = new MenuItemModel(false)
             {
-                TextKey = nameof(Language.audio_detach),
+                TextKey = "audio_detach",
                 Command = AudioDetachCommand
             };
         }
 
         #endregion
+
+        /// <summary>
+        /// The timeline label ("video" and the clip's number on the first video track).
+        /// </summary>
+        [JsonIgnore]
+        [ReactiveUI.Fody.Helpers.Reactive]
+        public string TrackToolTip { get; set; }
 
         #region override
 

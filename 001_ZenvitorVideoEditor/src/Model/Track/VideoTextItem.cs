@@ -234,10 +234,10 @@ namespace Zenvitor.VideoEditor.Model.Track
 
             var structCropSize = BuildCropStruct(resolutionSize);
 
-            // Edit states other than Normal and Split get the uncropped frame with default colour.
-            // Normal applies the crop with default colour, and Split applies the crop with the
+            // Edit states other than Normal and Crop get the uncropped frame with default colour.
+            // Normal applies the crop with default colour, and Crop applies the crop with the
             // Convert colour values.
-            if (State.Value != EditState.Normal && State.Value != EditState.Split)
+            if (State.Value != EditState.Normal && State.Value != EditState.Crop)
             {
                 VideoContext.rotateFlip = RotateFlip.Value;
                 VideoContext.crop = new RECTF { left = 0, right = 1, top = 0, bottom = 1 };

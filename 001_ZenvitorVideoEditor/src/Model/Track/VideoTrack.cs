@@ -15,6 +15,7 @@ using Reactive.Bindings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Windows;
 
 namespace Zenvitor.VideoEditor.Model.Track
@@ -90,7 +91,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 {
                     // The maximum is at least 10 frames' worth. With frame rate 25 and neighbours
                     // of 100 and 300, it becomes max(250, 100) = 250.
-                    preitem.TransitionItem.MaxTrackWidth.Value = Convert.ToInt64(Math.Max(10 * Convert.ToDouble(FrameRate.Value), Math.Min(preitem.TrackWidth.Value, trackitem.TrackWidth.Value)));
+                    preitem.TransitionItem.MaxTrackWidth.Value = Convert.ToInt64(Math.Max(10 * Convert.ToDouble(TrackBasedObject.FrameRate.Value), Math.Min(preitem.TrackWidth.Value, trackitem.TrackWidth.Value)));
                     double dTrackwidth = Math.Min(preitem.TransitionItem.TrackWidth.Value, trackitem.TrackWidth.Value);
                     preitem.TransitionItem.SetDuration(dTrackwidth);
                     // Both neighbours get the same minimum width, at most 4, so neither can shrink

@@ -214,7 +214,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         internal override void Preview(double left = 0, double width = 0)
         {
             base.Preview(left, width);
-            var player = PlayerService.GetInstance();
+            var player = Services.PlayerService.GetInstance(1);
             Crop.ImageSource.Value = player?.Source;
             Mosaic.ImageSource.Value = player?.Source;
         }
@@ -435,7 +435,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
             task.out_reso_w = Convert.ToInt32(size.Width);
             task.out_reso_h = Convert.ToInt32(size.Height);
-            task.out_framerate = Convert.ToInt32(this.TrackBasedObject.FrameRate.Value);
+            task.out_framerate = Convert.ToInt32(TrackBasedObject.FrameRate.Value);
 
             return this is VideoImageItem ? MediaType.Video : MediaType.VideoAudio;
         }

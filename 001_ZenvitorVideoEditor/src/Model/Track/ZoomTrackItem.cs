@@ -89,7 +89,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
                 //捕捉图片
                 MediaLib.TimelineSet(
-                    (int)this.TrackBasedObject.FrameRate.Value,
+                    (int)TrackBasedObject.FrameRate.Value,
                     (int)media.PixelSize.Width,
                     (int)media.PixelSize.Height,
                     0, 0, 0, false);
@@ -128,7 +128,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 // is the middle of the loaded timeline.
                 if (!File.Exists(imageDestpath))
                 {
-                    PlayerService.GetInstance().StopPlay();
+                    Services.PlayerService.GetInstance(1).StopPlay();
 
                     if (HostItem.FileName.ToLower().Contains(".flv"))
                     {
@@ -154,7 +154,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             else
             {
                 // Reuses the cached image; playback is still stopped as on the capture path.
-                PlayerService.GetInstance().StopPlay();
+                Services.PlayerService.GetInstance(1).StopPlay();
                 var bitmapSource = new SvgImageSourceConverter(false, false).ConvertFrom(this.captureImageSource) as System.Windows.Media.ImageSource;
 
                 this.ZoomItem.ImageSource.Value = bitmapSource;

@@ -67,6 +67,12 @@ namespace Zenvitor.Infrastructure.Extension
             }
         }
 
+        /// <summary>The sequence followed by the given items.</summary>
+        public static IEnumerable<T> Concat<T>(this IEnumerable<T> source, params T[] items)
+        {
+            return Enumerable.Concat(source, items);
+        }
+
         public static void AddRange<T>(this ICollection<T> collection, params T[] items)
         {
             AddRange(collection, (IEnumerable<T>)items);
