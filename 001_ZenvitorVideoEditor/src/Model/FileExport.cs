@@ -28,6 +28,15 @@ namespace Zenvitor.VideoEditor.Model
 
         public static FileExport Instance => LazyInstance.Value;
 
+        private FileExport()
+        {
+            // The dialog text follows the step.
+            this.WhenAnyValue(export => export.Step)
+                .Select(GetDescription)
+                .Switch()
+                .ToPropertyEx(this, export => export.Text);
+        }
+
         #endregion
 
         #region Backing Fields
