@@ -22,6 +22,32 @@ namespace Zenvitor.VideoEditor.Helper
         /// </summary>
         private static object uploadLock = new object();
         private static readonly ILog AnotarLogger = LogManager.GetLogger(typeof(BehaviorHelper));
+
+        static BehaviorHelper()
+        {
+            Format = new FormatBehvior();
+            FunctionUsing = new FunctionUsingBehvior();
+            MaterialDuration = new MaterialDurationBehvior();
+            UseMaterial = new UseMaterialBehvior();
+            Edit = new EditBehvior();
+            UndoRedo = new UndoRedoBehvior();
+            OutputSetting = new OutputSettingBehvior();
+            PopupTips = new PopupTipsBehvior();
+            TrackItem = new TrackItemBehvior();
+            Record = new RecordBehvior();
+            Time = new TimeBehvior();
+            TextAudioConvert = new TextAudioConvertBehvior();
+            SourceMaterialOutputCount = new SourceMaterialOutputCountBehvior();
+            PictureMotionPreview = new PictureMotionPreviewBehvior();
+            MusicClub = new MusicClubBehvior();
+            Rename = new RenameBehvior();
+            CustomTemplate = new CustomTemplateBehvior();
+            OpenGL = new OpenGLBehvior();
+            Waring = new WaringBehvior();
+            GreenCurtain = new GreenCurtainBehvior();
+            Funnel = new FunnelBehvior();
+            Upload = new UploadBehvior();
+        }
         /// <summary>
         /// 字幕导出格式行为收集
         /// </summary>

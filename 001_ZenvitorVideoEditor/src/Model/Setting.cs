@@ -300,6 +300,7 @@ namespace Zenvitor.VideoEditor.Model
             if (Recent.Contains(path))
             {
                 Recent.Remove(path);
+                MenuManager.Instance.CreateMenusLeftFileRecentOpen();
             }
         }
     }

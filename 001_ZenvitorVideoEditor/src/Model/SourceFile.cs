@@ -931,7 +931,7 @@ namespace Zenvitor.VideoEditor.Model
                                             ViewRefresh();
                                         }));
                                         MessageBus.Current.SendMessage(firstFile, "LocateSources");
-                                        PlayerService.PreviewCommand.Execute(firstFile);
+                                        PlayerService.PreviewCommand.Execute(firstFile).Subscribe();
                                     });
                                 }
                                 if (ViewModelLocator.Instance.WindowMain.ShouldShowGuide.Value)
@@ -1683,11 +1683,11 @@ namespace Zenvitor.VideoEditor.Model
                     BehaviorHelper.FunctionUsing.SetData("import_from_phone", "1");
                     if (LanguageManager.Instance.Current.LongName.ToLower() == "chinesesimplified")
                     {
-                        CommonObservable.Instance.CommandOpenUrl.Execute("http://web.phonelink-cn.example/");
+                        CommonObservable.Instance.CommandOpenUrl.Execute("http://web.phonelink-cn.example/").Subscribe();
                     }
                     else
                     {
-                        CommonObservable.Instance.CommandOpenUrl.Execute("http://web.phonelink.example/");
+                        CommonObservable.Instance.CommandOpenUrl.Execute("http://web.phonelink.example/").Subscribe();
                     }
                 }
             }, token, DispatcherPriority.Normal);

@@ -360,7 +360,9 @@ namespace Zenvitor.VideoEditor.Model
                 LabelItems.ForEach(item => item.SetTitleName());
             }, cancel.Token);
 
-            IsVideoTrackForbidden.Subscribe(o => SetApplyTransitionsCanExcute());
+            // Skip(1): the first value arrives while SourceCategoryViewModel is still being built,
+            // and SetApplyTransitionsCanExcute reads that view model through the locator.
+            IsVideoTrackForbidden.Skip(1).Subscribe(o => SetApplyTransitionsCanExcute());
         }
 
 

@@ -42,6 +42,7 @@ namespace Zenvitor.VideoEditor.View
             // becomes its View.
             VM = RecordingViewMoel.Instance;
             VM.View = this;
+            DataContext = VM;
             AdjustViewLocation = AdjustLocation;
             LanguageManager.Instance.CurrentLanguageChanged.Subscribe(o =>
             {

@@ -334,6 +334,7 @@ namespace Zenvitor.VideoEditor.View {
         }
 
         private void TrackItemsControl_OnPreviewMouseMove(object sender, MouseEventArgs e) {
+            ((ICommand)VM?.PreviewMouseMoveCommand)?.Execute(e);
             if (Mouse.LeftButton == MouseButtonState.Pressed) {
                 var now = new Point(e.GetPosition(ScrollViewerTime).X, e.GetPosition(TrackItemsControl).Y);
                 CaculateScrollOffset(now);
@@ -410,10 +411,20 @@ namespace Zenvitor.VideoEditor.View {
         private void ScrollViewerTime_MouseDown(object sender, MouseButtonEventArgs e) {
             // Pressing inside the viewer stops auto-fitting; releasing resumes it.
             _isAutoFitting = false;
+            // Clip selection and ruler seeks run in the view model.
+            ((ICommand)VM?.PreviewMouseDownCommand)?.Execute(e);
         }
 
         private void ScrollViewerTime_MouseUp(object sender, MouseButtonEventArgs e) {
             _isAutoFitting = true;
+            ((ICommand)VM?.PreviewMouseUpCommand)?.Execute(e);
+        }
+
+        /// <summary>
+        /// Fills MenuManager.MenusEdit, the timeline's context menu, for the selected clips.
+        /// </summary>
+        private void TrackItemsControl_OnContextMenuOpening(object sender, ContextMenuEventArgs e) {
+            ((ICommand)VM?.ContextMenuOpeningCommand)?.Execute(e);
         }
 
         /// <summary>
@@ -433,7 +444,7 @@ namespace Zenvitor.VideoEditor.View {
                 // Two presses within 500 ms count as a double-click. Edits opened less than 1000
                 // ms apart are ignored, so a triple-click does not open the editor twice.
                 if (e.Timestamp - mouseClick <= 500 && e.Timestamp - mouseClickDiff > 1000) {
-                    VM.EditMarkPointCommand?.Execute();
+                    VM.EditMarkPointCommand?.Execute().Subscribe();
                     mouseClickDiff = e.Timestamp;
                 }
                 mouseClick = e.Timestamp;

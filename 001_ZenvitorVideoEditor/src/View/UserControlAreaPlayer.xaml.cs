@@ -26,9 +26,6 @@ namespace Zenvitor.VideoEditor.View
 
         public UserControlAreaPlayer()
         {
-            InitializeComponent();
-            ComboFrameSize.Visibility = Visibility.Hidden;
-
             _canceller = new CancellationTokenSource();
             _disposer = new CompositeDisposable
             {
@@ -36,7 +33,12 @@ namespace Zenvitor.VideoEditor.View
             };
 
             //用于区分原先的播放界面与目前播放界面
+            // Set before InitializeComponent: the full-screen toggle binds to it, and this
+            // property raises no change notification.
             IsFullscreenPlay = new ReactiveProperty<bool>().DisposeWith(_disposer);
+
+            InitializeComponent();
+            ComboFrameSize.Visibility = Visibility.Hidden;
 
             var events = this.Events();
 

@@ -344,6 +344,43 @@ namespace Zenvitor.VideoEditor.View
 
         }
 
+        /// <summary>
+        /// Hands each drag event to the SourceFile property of the same name, which checks the
+        /// files and imports them on the drop.
+        /// </summary>
+        private void Library_FileDrag(object sender, DragEventArgs e)
+        {
+            var file = (DataContext as SourceCategoryViewModel)?.File;
+            if (file == null) return;
+            var target = e.RoutedEvent == PreviewDragEnterEvent ? file.PreviewDragEnter
+                : e.RoutedEvent == PreviewDragOverEvent ? file.PreviewDragOver
+                : e.RoutedEvent == PreviewDropEvent ? file.PreviewDrop : file.Drop;
+            target.Value = e;
+        }
+
+        /// <summary>
+        /// A click in the library clears the timeline selection; one on a list's empty area also
+        /// clears that list's selection and plays the timeline again.
+        /// </summary>
+        private void Library_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            ((ICommand)(DataContext as SourceCategoryViewModel)?.PreviewMouseDownCommand)?.Execute(e);
+        }
+
+        /// <summary>
+        /// Fills MenuManager.MenusEdit, the library's context menu: a local file's own menu, or the
+        /// menu of the selected item or of the list.
+        /// </summary>
+        private void Library_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+        {
+            var viewModel = DataContext as SourceCategoryViewModel;
+            ((ICommand)viewModel?.ContextMenuOpeningCommand)?.Execute(e);
+            if ((e.OriginalSource as FrameworkElement)?.DataContext is DescriptionFile file)
+            {
+                ((ICommand)viewModel?.ContextLocalFileMenuOpeningCommand)?.Execute(file);
+            }
+        }
+
         private void TrackMove_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if ((sender as FrameworkElement).DataContext is TransitionItem)

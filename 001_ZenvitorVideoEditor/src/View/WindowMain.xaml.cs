@@ -87,6 +87,7 @@ namespace Zenvitor.VideoEditor.View
 			};
             this.MinimizeMainWindowCommand = ReactiveUI.ReactiveCommand.Create(() => SystemCommands.MinimizeWindow(this), null, null);
 			this.InitObservers();
+			this.CreateTrayIcon();
 			this.KeyDown += new KeyEventHandler(this.WindowMain_KeyDown);
 			this.KeyUp += new KeyEventHandler(this.WindowMain_KeyUp);
 			WindowMain.GetOperateinglocation = delegate
@@ -123,6 +124,43 @@ namespace Zenvitor.VideoEditor.View
 			}
 		}
 
+		/// <summary>
+		/// The tray icon, which stays while the window is hidden on close (MinOnClosing): a double
+		/// click shows the window, the menu lists MenuManager.MenusTray in the current language.
+		/// </summary>
+		private void CreateTrayIcon()
+		{
+			var tray = new System.Windows.Forms.NotifyIcon
+			{
+				Icon = CommNative.CommWindowInfo.Icon,
+				Text = this.Title,
+				ContextMenuStrip = new System.Windows.Forms.ContextMenuStrip(),
+				Visible = true
+			};
+			tray.DoubleClick += (s, e) => ViewModelLocator.Instance.WindowMain.ShowMainWindowCommand.Execute(null);
+			tray.ContextMenuStrip.Opening += (s, e) =>
+			{
+				tray.ContextMenuStrip.Items.Clear();
+				foreach (var item in MenuManager.Instance.MenusTray)
+				{
+					tray.ContextMenuStrip.Items.Add(item.IsSeparator ? (System.Windows.Forms.ToolStripItem)new System.Windows.Forms.ToolStripSeparator()
+						: new System.Windows.Forms.ToolStripMenuItem(LanguageManager.Instance[item.TextKey], null, (o, a) => item.Command?.Execute(item.CommandParameter)));
+				}
+				// An empty strip starts cancelled; it has items now.
+				e.Cancel = false;
+			};
+			this.Closed += (s, e) => tray.Dispose();
+		}
+
+		/// <summary>
+		/// Runs the opened entry's SubmenuOpened (the edit menu refreshes from the selection, the AI
+		/// tools entry notes that it was opened).
+		/// </summary>
+		private void Menu_OnSubmenuOpened(object sender, RoutedEventArgs e)
+		{
+			((e.OriginalSource as FrameworkElement)?.DataContext as MenuItemModel)?.SubmenuOpened?.Execute(null);
+		}
+
 		private void WindowMain_KeyUp(object sender, KeyEventArgs e)
 		{
 			if (e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl)
@@ -146,7 +184,7 @@ namespace Zenvitor.VideoEditor.View
 			}
 			if (e.Key == Key.M)
 			{
-				ViewModelLocator.Instance?.AreaOperating?.MarkDownPointCommand.Execute(null);
+				ViewModelLocator.Instance?.AreaOperating?.MarkDownPointCommand.Execute(null).Subscribe();
 			}
 		}
 

@@ -843,7 +843,8 @@ namespace Zenvitor.VideoEditor.ViewModel
         private async Task PlayOutputVideo(OutputMedia outputMedia, InitSourceParam param)
         {
             Console.WriteLine("PlayOutputVideo Init source " + param + ", " + outputMedia);
-            await this.InitSource(param.SourceType, param);
+            // Many "InitSource" messages carry no param; EventDrivenAsync then uses the pointer.
+            await this.InitSource(param?.SourceType ?? 0, param);
 
             // Non-video sources stop after initialisation.
             if (!(param is VideoSourceParam videoParam)) return;

@@ -68,9 +68,10 @@ namespace Zenvitor.VideoEditor.ViewModel
             var canSplitSelected = Observable.CombineLatest(position, timelineChanged, media, CanSplitSelectedAt);
             var canMark = Observable.CombineLatest(position, timelineChanged, media, TrackItem.EditingItem, IsBeforeEndWithoutEditItem);
             CanRecording = Observable.CombineLatest(
-                this.WhenAnyValue(model => model.PointPosition, model => model.IsDubbing, Tuple.Create),
+                this.WhenAnyValue(model => model.PointPosition, model => model.IsDubbing, model => model.CanRecordAudio, (p, d, c) => Tuple.Create(p, d)),
                 timelineChanged, media, CanRecordAudioAtPosition);
-            var canDub = CanRecording.CombineLatest(this.WhenAnyValue(model => model.IsDubbing), (can, dubbing) => can || dubbing);
+            // Without a recording device the command stays enabled, so DubbingCommandImpl can say so.
+            var canDub = CanRecording.CombineLatest(this.WhenAnyValue(model => model.IsDubbing, model => model.CanRecordAudio, (dubbing, device) => dubbing || !device), (can, other) => can || other);
             var canPaste = this.WhenAnyValue(model => model.CopiedItemsData).Select(IsNotBlank);
 
             AddToTrackCommand = new ReactiveCommand<DescriptionBase>().DisposeWith(Disposer);

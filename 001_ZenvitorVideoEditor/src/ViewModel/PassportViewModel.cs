@@ -535,7 +535,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             // skips the click recording and the purchase-type routing below.
             if (App.IsRecCloudVersion)
             {
-                _ = CommonObservable.Instance.CommandOpenUrl.Execute(CommProductInfo.GetUrlWithLoginInfo(RecCloudService.PurchaseUrl, UserId, ApiToken));
+                CommonObservable.Instance.CommandOpenUrl.Execute(CommProductInfo.GetUrlWithLoginInfo(RecCloudService.PurchaseUrl, UserId, ApiToken)).Subscribe();
                 return;
             }
 
@@ -573,7 +573,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 case "1":        //只有订阅
                 default:
                     if (App.IsSimpleOem || App.PurchaseType == "3")
-                        ShowActiveCommand?.Execute();
+                        ShowActiveCommand?.Execute().Subscribe();
                     else
                     {
                         if (App.PackageType == "3")
@@ -583,7 +583,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                                 Account.ShowExchangeCodeWindow();
                             }
                             else
-                                ShowActiveCommand?.Execute();
+                                ShowActiveCommand?.Execute().Subscribe();
                         }
                         else
                         {

@@ -237,7 +237,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 ViewModelLocator.Instance.Passport.ApiToken);
             if (param.ToString() == "Open")
             {
-                CommonObservable.Instance.CommandOpenUrl.Execute(url);
+                CommonObservable.Instance.CommandOpenUrl.Execute(url).Subscribe();
             }
             else if (param.ToString() == "Copy")
             {

@@ -116,6 +116,8 @@ namespace Zenvitor.VideoEditor.ViewModel
             {
                 App.TheExitWay = "exit_by_tray";
                 Setting.Instance.ExitByTray = true;
+                // From the tray the window may be hidden; the save question shows in it.
+                ShowMainWindow();
                 Application.Current.MainWindow?.Close();
             }).DisposeWith(Disposer);
 

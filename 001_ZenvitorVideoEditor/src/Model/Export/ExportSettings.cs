@@ -560,7 +560,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                 default: break;
             }
             BehaviorHelper.Upload.SetData("UploadInfo", platformName);
-            await Task.Run(() => { CommonObservable.Instance.CommandOpenUrl.Execute(url); });
+            await Task.Run(() => { CommonObservable.Instance.CommandOpenUrl.Execute(url).Subscribe(); });
             await Task.Yield();
         }
 

@@ -38,6 +38,9 @@ namespace Zenvitor.VideoEditor.Model.Track
         protected internal AudioItem([NotNull] DescriptionFileBase descriptionFile) : base(descriptionFile)
         {
             this.AudioInfo = new AudioInfo();
+            // As for a video clip: the audio track's output and speech-to-text take only clips with audio.
+            this.HasAudio = this.DescriptionBase.Select(des => des != null && (des as DescriptionFileBase).HasAudio)
+                .ToReadOnlyReactiveProperty(false, ReactivePropertyMode.DistinctUntilChanged | ReactivePropertyMode.RaiseLatestValueOnSubscribe);
         }
 
 

@@ -36,13 +36,12 @@ namespace Zenvitor.VideoEditor.Model.Track
              
         }
         
-        [Reactive] public override GreenCurtainItem GreenCurtainItem { get; set; }
+        [Reactive] public override GreenCurtainItem GreenCurtainItem { get; set; } = new GreenCurtainItem();
         [JsonIgnore]
         protected MenuItemModel AudioDetachMenuItem { get; set; }
 
         public FrameImageItem([NotNull] DescriptionFileBase descriptionFile) : base(descriptionFile)
         {
-            GreenCurtainItem = new GreenCurtainItem();
             AudioInfo = new AudioInfo();
             // True only while the description reports audio and the audio is not detached.
             // Subscribers see changes only, plus the current value as soon as they subscribe.

@@ -77,6 +77,34 @@ namespace Zenvitor.VideoEditor.Model.Track
 
         protected MediaItem(DescriptionFileBase descriptionFile) : base(descriptionFile)
         {
+            speedParts = new[] { 0.2m, 0.5m, 1m, 2m, 4m, 8m };
+            FrontFilePath = "";
+            MediaItemBehavior = new BehaviorHelper();
+            CurrentAudioEffectType = new ReactiveProperty<int>().DisposeWith(Disposer);
+            DescriptionBase.Where(p => (p as DescriptionFileBase)?.Task != null).Subscribe(Content_Changed);
+            State.Skip(1).Subscribe(Content_Changeds);
+            this.WhenAnyValue(item => item.AudioInfo.IsMuted).Skip(1).Subscribe(OnNext);
+            this.WhenAnyValue(item => item.AudioInfo.Volume.Value).Skip(1).Merge(CurrentAudioEffectType.Skip(1)).Subscribe(OnTaskChanged);
+
+            MenuToTextCommand = new Reactive.Bindings.ReactiveCommand().DisposeWith(Disposer);
+            MenuToTextCommand.Where(_ => CanToText()).Subscribe(MenuToText);
+            MenuExtractAccompanimentCommand = new Reactive.Bindings.ReactiveCommand().DisposeWith(Disposer);
+            MenuExtractAccompanimentCommand.Where(CanExtractAccompaniment).Subscribe(MenuExtractAccompaniment);
+            // Voice enhance is a VIP feature: without activation the VIP prompt shows instead.
+            VoiceHeightenCommand = ReactiveUI.ReactiveCommand.Create<object>(_ =>
+            {
+                if (!CanVoiceHeighten()) return;
+                if (ViewModelLocator.Instance.Passport.IsActivated) VoiceHeighten();
+                else VoiceHeightenVipLimit();
+            });
+
+            MuteMenuItem = new MenuItemModel { TextKey = "mute", Command = ReactiveUI.ReactiveCommand.Create(MuteCommandImpl) };
+            ToTextMenuItem = new MenuItemModel { TextKey = "audio_to_text", Command = MenuToTextCommand };
+            VoiceHeightenItem = new MenuItemModel { TextKey = "voice_heighten", Command = VoiceHeightenCommand };
+            RemoveMotionMenuItem = new MenuItemModel { TextKey = "remove_motion", Command = ReactiveUI.ReactiveCommand.Create(RemoveMotionCommandImpl) };
+            GreenCurtainMenuItem = new MenuItemModel { TextKey = "green_curtain", Command = ViewModelLocator.Instance.AreaOperating.GreenCurtainCommand, CommandParameter = this };
+            FadeInoutMenuItem = new MenuItemModel { TextKey = "fade_inout", Command = ViewModelLocator.Instance.AreaOperating.EditCommand, CommandParameter = this };
+            ExtracAccompanimentMenuItem = new MenuItemModel { TextKey = "extract_accompaniment", Command = MenuExtractAccompanimentCommand };
         }
 
         static MediaItem()
@@ -87,9 +115,9 @@ namespace Zenvitor.VideoEditor.Model.Track
         }
         #region
 
-        [JsonIgnore] public ObservableConcurrentDictionary<long, ImageSource> ElementThumbnails { get; }
+        [JsonIgnore] public ObservableConcurrentDictionary<long, ImageSource> ElementThumbnails { get; } = new ObservableConcurrentDictionary<long, ImageSource>();
 
-        [JsonIgnore] public ObservableConcurrentDictionary<long, byte> ElementWaves { get; }
+        [JsonIgnore] public ObservableConcurrentDictionary<long, byte> ElementWaves { get; } = new ObservableConcurrentDictionary<long, byte>();
 
         [JsonIgnore]
         public ReadOnlyReactiveProperty<bool> HasAudio { get; set; }
@@ -101,7 +129,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         public bool IsVoiceHeighten { get; set; }
 
         [Reactive]
-        public virtual GreenCurtainItem GreenCurtainItem { get; set; }
+        public virtual GreenCurtainItem GreenCurtainItem { get; set; } = new GreenCurtainItem();
 
         [JsonIgnore] public BehaviorHelper MediaItemBehavior { get; set; }
 
@@ -268,7 +296,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         [JsonIgnore]
         public bool IsMediaTrackItem { get; set; }
         [JsonConverter(typeof(ReactivePropertyConverter))]
-        public ReactiveProperty<decimal> Speed { get; }
+        public ReactiveProperty<decimal> Speed { get; } = new ReactiveProperty<decimal>(1m).AddUndoRedo();
 
         [JsonIgnore]
         public decimal SpeedProperty { get; set; }
@@ -361,7 +389,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         public Zenvitor.Media.FFMpeg.ConvertTask ConvertTask { get; set; }
 
         [JsonIgnore]
-        public ReactiveProperty<decimal> OriginalDuration { get; }
+        public ReactiveProperty<decimal> OriginalDuration { get; } = new ReactiveProperty<decimal>();
 
         /// <summary>
         /// The width in frames divided by FrameRate gives the same units as OriginalDuration.
@@ -1305,7 +1333,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                         MessageBus.Current.SendMessage(new InitSourceParam("MediaItem convert end", ViewModelLocator.Instance.AreaOperating.PointPosition), "InitSource");
                         MessageBus.Current.SendMessage(new LocateTrackPara(LocateTextTrack, LocateTextTrackItem), "LocateTrack");
                         SubtitleSource.IsRefresh = true;
-                        ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(LocateTextTrackItem);
+                        ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(LocateTextTrackItem).Subscribe();
 
                         // Focus is delayed 700 ms so the edit view started above exists before its
                         // text box is focused.

@@ -478,7 +478,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         /// <summary>
         /// The progress
         /// </summary>
-        public static ReadOnlyReactiveProperty<TimeSpan> Progress { get; } = _progress;
+        public static ReadOnlyReactiveProperty<TimeSpan> Progress { get; } = _progressSubject.ToReadOnlyReactiveProperty();
 
         /// <summary>
         /// The offset of the bottom slider
@@ -559,6 +559,15 @@ namespace Zenvitor.VideoEditor.Model.Track
         #endregion
 
         #region Lifecycle
+        static TrackItem()
+        {
+            SelectedItems = new ReactiveList<TrackItem>();
+            EditingVideoItem = new ReactiveProperty<IEditableVideo>();
+            ItemRenderingSize = new ReactiveProperty<Size>();
+            // Whatever is set as the edit target becomes the editing item.
+            ToEditItem.Subscribe(item => EditingItem.Value = item);
+        }
+
         /// <summary>
         /// Initializes a new instance of the <see cref="TrackItem"/> class.
         /// </summary>

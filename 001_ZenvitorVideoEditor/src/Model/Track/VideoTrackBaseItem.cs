@@ -43,6 +43,8 @@ namespace Zenvitor.VideoEditor.Model.Track
     {
         protected VideoTrackBaseItem(DescriptionFileBase descriptionFile) : base(descriptionFile)
         {
+            TrackItemsBelow = new List<TrackItem>();
+            IsColorControlOpen = new ReactiveProperty<bool>().DisposeWith(Disposer);
         }
 
         /// <summary>
@@ -88,7 +90,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         public Reactive.Bindings.ReactiveCommand<object> ImageEnhanceCommand { get; } = new Reactive.Bindings.ReactiveCommand();
 
         [Reactive]
-        public override GreenCurtainItem GreenCurtainItem { get; set; }
+        public override GreenCurtainItem GreenCurtainItem { get; set; } = new GreenCurtainItem();
         
         [Reactive]
         public bool VideoUpsideDownEnable { get; set; } = false;
