@@ -252,7 +252,7 @@ namespace Zenvitor.VideoEditor.Globals
             }
 
             // The reminder may activate the passport, so activation is checked again afterwards.
-            ViewModelLocator.Instance.Passport.ShowReminderCommand.Execute(null);
+            ViewModelLocator.Instance.Passport.ShowReminderCommand.Execute(null).Subscribe();
             if (ViewModelLocator.Instance.Passport.IsActivated)
             {
                 return true;

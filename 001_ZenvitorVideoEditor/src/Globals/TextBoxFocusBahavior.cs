@@ -44,7 +44,7 @@ namespace Zenvitor.VideoEditor.Globals
                 {
 
                     if ((subtitle as SubtitleItem).IsExecuteSelect)
-                        TrackItem.SelectThisCommand.Execute(subtitle as TextItem);
+                        TrackItem.SelectThisCommand.Execute(subtitle as TextItem).Subscribe();
 
                 }
             }

@@ -495,7 +495,7 @@ namespace Zenvitor.VideoEditor.Globals
             // original address on the clipboard without them.
             if (operatingModel == "Open")
             {
-                CommonObservable.Instance.CommandOpenUrl.Execute(newurl);
+                CommonObservable.Instance.CommandOpenUrl.Execute(newurl).Subscribe();
             }
             else if (operatingModel == "Copy")
             {

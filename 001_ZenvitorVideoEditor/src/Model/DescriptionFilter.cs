@@ -177,7 +177,7 @@ namespace Zenvitor.VideoEditor.Model
 
             if (isLeftClick)
             {
-                Services.PlayerService.PreviewCommand.Execute(this);
+                Services.PlayerService.PreviewCommand.Execute(this).Subscribe();
             }
         }
 

@@ -166,7 +166,7 @@ namespace Zenvitor.VideoEditor.Model
             base.SetFilePath(fileFolderPath, false);
             // A download started by left click goes straight to preview.
             if (isLeftClick)
-                PlayerService.PreviewCommand.Execute(this);
+                PlayerService.PreviewCommand.Execute(this).Subscribe();
         }
 
         public override Zenvitor.Media.AVS.MaterialType GetMaterialType()

@@ -44,7 +44,7 @@ namespace Zenvitor.VideoEditor.Model
     class DescriptionText : DescriptionMaterialBase
     {
         private string displayName;
-        public static string Folder { get; set; }
+        public static string Folder { get; set; } = ViewModel.SourceCategoryViewModel.TextCoverFolder;
         public static string CustomFolder => App.ResourceDir + @"\Text-User";
         private DescriptionText tempDescription;
         public static DescriptionText DefultDiscriptionText { get; set; }
@@ -645,7 +645,7 @@ namespace Zenvitor.VideoEditor.Model
             // when the download finishes.
             if ((CanDownload || State != DlcState.Valid) && isDownMaterial)
             {
-                DownloadCommand.Execute(null);
+                DownloadCommand.Execute(null).Subscribe();
                 return;
             }
             // CurrentOperate is reset before the operation runs, so a later download finish has
@@ -654,11 +654,11 @@ namespace Zenvitor.VideoEditor.Model
             switch (materialOperate)
             {
                 case MaterialOperate.AddToTrack:
-                    descriptionBase.AddToTrackCommand.Execute(); break;
+                    descriptionBase.AddToTrackCommand.Execute().Subscribe(); break;
                 case MaterialOperate.Preview:
-                    PlayerService.PreviewCommand.Execute(descriptionBase); break;
+                    PlayerService.PreviewCommand.Execute(descriptionBase).Subscribe(); break;
                 case MaterialOperate.PreviewAndPlay:
-                    PlayerService.PreviewAndPlayCommand.Execute(descriptionBase); break;
+                    PlayerService.PreviewAndPlayCommand.Execute(descriptionBase).Subscribe(); break;
                 default:
                     break;
             }
@@ -1352,7 +1352,7 @@ namespace Zenvitor.VideoEditor.Model
             // The rendering size is restored only after the capture. The player output is reset
             // and the editing ASS cache is rebuilt, because the one-off timeline replaced them.
             Track.TrackItem.ItemRenderingSize.Value = itemRenderingSize;
-            ViewModelLocator.Instance.AreaOperating.SetPlayOutputCommand.Execute();
+            ViewModelLocator.Instance.AreaOperating.SetPlayOutputCommand.Execute().Subscribe();
             if (Track.TrackItem.EditingItem.Value != null && Track.TrackItem.EditingItem.Value as TextItem != null)
                 AssCommon.SetCacheAss(Track.TrackItem.TrackDesignerSource.Value, false);
         }
@@ -1428,7 +1428,7 @@ namespace Zenvitor.VideoEditor.Model
             MediaLib.CapturePicture("custom", path, (float)(videoDuration / 2), 0);
             Track.TrackItem.ItemRenderingSize.Value = itemRenderingSize;
             OutputMedia.Current.Value.RenderingSize = outputSize;
-            ViewModelLocator.Instance.AreaOperating.SetPlayOutputCommand.Execute();
+            ViewModelLocator.Instance.AreaOperating.SetPlayOutputCommand.Execute().Subscribe();
             AssCommon.SetPreviewAss();
             if (Track.TrackItem.EditingItem.Value != null && Track.TrackItem.EditingItem.Value as TextItem != null)
                 AssCommon.SetCacheAss(Track.TrackItem.TrackDesignerSource.Value, false);

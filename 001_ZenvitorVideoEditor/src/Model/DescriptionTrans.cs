@@ -237,7 +237,7 @@ namespace Zenvitor.VideoEditor.Model
             {
                
                     // A download started by left click previews the transition straight away.
-                    PlayerService.PreviewCommand.Execute(this);
+                    PlayerService.PreviewCommand.Execute(this).Subscribe();
                 
 
             }

@@ -307,7 +307,7 @@ namespace Zenvitor.VideoEditor.Model
                             TrackItem track = trackDesigner.RelationItems[this];
                             if (track != null)
                             {
-                                ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(track);
+                                ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(track).Subscribe();
                             }
                         }
                     }
@@ -341,11 +341,11 @@ namespace Zenvitor.VideoEditor.Model
                                     if ((TrackItem.EditingItem.Value != null) &&
                                         !ReferenceEquals(TrackItem.EditingItem.Value, track))
                                     {
-                                        ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(track);
+                                        ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(track).Subscribe();
                                     }
                                     else
                                     {
-                                        TrackItem.SelectThisCommand.Execute(track);
+                                        TrackItem.SelectThisCommand.Execute(track).Subscribe();
                                     }
                                 }
                                 else
@@ -353,7 +353,7 @@ namespace Zenvitor.VideoEditor.Model
                                     if ((TrackItem.EditingItem.Value != null) &&
                                         !ReferenceEquals(TrackItem.EditingItem.Value, track))
                                     {
-                                        TrackItem.SelectThisCommand.Execute(track);
+                                        TrackItem.SelectThisCommand.Execute(track).Subscribe();
                                     }
                                 }
 

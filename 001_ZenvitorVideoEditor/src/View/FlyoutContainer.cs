@@ -436,7 +436,7 @@ namespace Zenvitor.VideoEditor.View
             // The close must come first so its EndCancel ends the old session before BeginCancel.
             if (!(Data is SubtitleItem) || !(Instance.DataContext is SubtitleItem))
             {
-                CloseDialogCommand.Execute(null, null);
+                CloseDialogCommand.Execute(null, Instance);
                 // This blocks the UI thread for 100 ms on every Show except a subtitle-to-subtitle
                 // switch.
                 Thread.Sleep(100);//解决字幕界面保存无效的问题
@@ -459,6 +459,11 @@ namespace Zenvitor.VideoEditor.View
             if (Data is MediaItem)
             {
                 Instance.AudioEffectType = (Data as MediaItem).CurrentAudioEffectType.Value;
+            }
+            // Cancel puts this copy back on the clip.
+            if (Data is GreenCurtainItem)
+            {
+                BackupGreenCurtain = Data.ToJson().FromJson<GreenCurtainItem>();
             }
             if (Data is SubtitleItem)
             {

@@ -106,7 +106,7 @@ namespace Zenvitor.VideoEditor.View
                     // click. Returning here skips mouse capture, so no drag follows.
                     if (model.CanDownload || model.State == DlcState.None)
                     {
-                        model.DownloadCommand.Execute(null);
+                        model.DownloadCommand.Execute(null).Subscribe();
                         return;
                     }
                 }

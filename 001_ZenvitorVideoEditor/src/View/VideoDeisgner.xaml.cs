@@ -232,7 +232,7 @@ namespace Zenvitor.VideoEditor.View
 						var baseitem = AssCommon.GetTextItem(vmt);
 						if (baseitem != null)
 						{
-							TrackItem.SelectThisCommand.Execute(vmt);
+							TrackItem.SelectThisCommand.Execute(vmt).Subscribe();
 							(baseitem.DescriptionBase.Value as DescriptionText).Current.Value = item;
 							item.IsSelected.Value = true;
 							item.IsDesignSelected.Value = true;
@@ -254,7 +254,7 @@ namespace Zenvitor.VideoEditor.View
 						var baseitem = AssCommon.GetTextItem(vmt);
 						if (baseitem != null)
 						{
-							TrackItem.SelectThisCommand.Execute(vmt);
+							TrackItem.SelectThisCommand.Execute(vmt).Subscribe();
 							(baseitem.DescriptionBase.Value as DescriptionText).Current.Value = item;
 							item.IsSelected.Value = true;
 							item.IsDesignSelected.Value = true;
@@ -266,7 +266,7 @@ namespace Zenvitor.VideoEditor.View
 				{
 					if (item != null && itemoffsetRect.IntersectsWith(item.WaterMark.Rect))
 					{
-						TrackItem.SelectThisCommand.Execute(item);
+						TrackItem.SelectThisCommand.Execute(item).Subscribe();
 						item.IsSelected.Value = true;
 						return;
 					}
@@ -275,7 +275,7 @@ namespace Zenvitor.VideoEditor.View
 				{
 					if (item != null && offsetRect.IntersectsWith(item.WaterMark.Rect))
 					{
-						TrackItem.SelectThisCommand.Execute(item);
+						TrackItem.SelectThisCommand.Execute(item).Subscribe();
 						item.IsSelected.Value = true;
 						return;
 					}

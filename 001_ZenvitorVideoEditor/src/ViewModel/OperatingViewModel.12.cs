@@ -187,9 +187,10 @@ namespace Zenvitor.VideoEditor.ViewModel
             {
                 return;
             }
-            // An item already in an editing state previews the whole output, paused, at the
-            // pointer, unless editing is disabled.
-            if (trackItem.State.Value != EditState.Normal)
+            // An item that is not being edited (state None) previews the whole output, paused,
+            // at the pointer, unless editing is disabled. The tool states below (crop, mosaic,
+            // green screen, colour) preview the clip on its own.
+            if (trackItem.State.Value == EditState.None)
             {
                 if (!IsDisabledEditing)
                 {

@@ -162,7 +162,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     {
                         if (o != null)
                         {
-                            EditCommand.Execute(o);
+                            EditCommand.Execute(o).Subscribe();
                         }
                     });
 

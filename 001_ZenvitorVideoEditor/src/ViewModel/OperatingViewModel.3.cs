@@ -957,7 +957,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     // selection call.
                     TrackItem.SelectThisCommand.Execute(
                         (videoTrackItem as VideoTrackBaseItem)?.TrackItemsBelow.Concat(
-                            new[] {videoTrackItem}));
+                            new[] {videoTrackItem})).Subscribe();
                 }
             }
         }

@@ -338,7 +338,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             {
                 if (CanSplit)
                 {
-                    SplitCommand.Execute(o);
+                    SplitCommand.Execute(o).Subscribe();
                 }
             }), token, DispatcherPriority.Normal);
         }

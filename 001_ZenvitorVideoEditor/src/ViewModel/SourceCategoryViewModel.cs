@@ -166,7 +166,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     var temp = Dlc.Items.FirstOrDefault(item => item.IsSelected.Value);
                     if (dlc == temp)
                     {
-                        PlayerService.PreviewCommand.Execute(dlc);
+                        PlayerService.PreviewCommand.Execute(dlc).Subscribe();
                     }
                 });
             // FileConvertTaskDictionary stays null until this background read finishes. Without

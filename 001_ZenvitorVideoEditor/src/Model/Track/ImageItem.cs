@@ -113,7 +113,7 @@ namespace Zenvitor.VideoEditor.Model.Track
       ((IObservable<DescriptionMotion>) this.PreviewMotionCommand).Subscribe<DescriptionMotion>((Action<DescriptionMotion>) (motion =>
       {
         // Preview goes through ApplyMotionCommand, so previewing also sets Motion.
-        this.ApplyMotionCommand.Execute((object) motion);
+        this.ApplyMotionCommand.Execute((object) motion).Subscribe();
         PlayerService.TryContinuePlay();
       })).DisposeWith<IDisposable>(this.Disposer);
     }

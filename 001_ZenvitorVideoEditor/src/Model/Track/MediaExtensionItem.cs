@@ -301,7 +301,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
         public double CutTrackWidth { get; set; }
 
-        public static string Folder { get; set; }
+        public static string Folder { get; set; } = App.TempDir;
 
         public string TempUpsideFilePath { get; set; }
 
@@ -800,7 +800,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     if (observer.Timestamp - mouseClick <= 500 && observer.Timestamp - mouseClickDiff > 1000)
                     {
                         mouseClickDiff = observer.Timestamp;
-                        ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(this);
+                        ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(this).Subscribe();
                     }
                     else
                     {
@@ -814,11 +814,11 @@ namespace Zenvitor.VideoEditor.Model.Track
 
                         if (!IsSelected.Value)
                         {
-                            TrackItem.SelectThisCommand.Execute(this);
+                            TrackItem.SelectThisCommand.Execute(this).Subscribe();
                         }
                         else if (TrackItem.EditingItem.Value != null && !Equals(TrackItem.EditingItem.Value, this))
                         {
-                            TrackItem.SelectThisCommand.Execute(this);
+                            TrackItem.SelectThisCommand.Execute(this).Subscribe();
                         }
 
                         if (TrackItem.EditingItem.Value != null)

@@ -77,7 +77,6 @@ namespace Zenvitor.VideoEditor.Model.Track
 
         protected MediaItem(DescriptionFileBase descriptionFile) : base(descriptionFile)
         {
-            speedParts = new[] { 0.2m, 0.5m, 1m, 2m, 4m, 8m };
             FrontFilePath = "";
             MediaItemBehavior = new BehaviorHelper();
             CurrentAudioEffectType = new ReactiveProperty<int>().DisposeWith(Disposer);

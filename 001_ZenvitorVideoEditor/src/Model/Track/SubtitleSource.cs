@@ -331,7 +331,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         public void SelectedEdit()
         {
             TrackItem _selectedItem = CurrentTextTrack.Items.FirstOrDefault(o=>o.IsSelected.Value);
-            ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(_selectedItem);
+            ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(_selectedItem).Subscribe();
         }
         public void SubtitleMoveRefresh()
         {
@@ -488,7 +488,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     {
                         //当点击文字类型时，获取焦点
                         ViewModelLocator.Instance.AreaOperating.IsSubtitleFouce = true;
-                        ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(textItem);
+                        ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(textItem).Subscribe();
                         Observable.Timer(TimeSpan.FromMilliseconds(170)).ObserveOnUIDispatcher().Subscribe(p =>
                         {
                             MessageBus.Current.SendMessage(new LocateTrackPara(textTrack, textItem), "LocateTrack");
@@ -507,7 +507,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         /// Parameters that are not a TextItem are passed on as null.
         /// </summary>
         private async Task CurrentSubtitleCommandImpl(object observer, CancellationToken token) => await UIExt.SafeInvokeAsync(Application.Current, new Action(() => {
-            TrackItem.SelectThisCommand.Execute(observer as TextItem);
+            TrackItem.SelectThisCommand.Execute(observer as TextItem).Subscribe();
         }), token);
 
         /// <summary>
@@ -534,7 +534,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 if (_rightTrack != null)
                 {
                     ViewModelLocator.Instance.AreaOperating.IsSubtitleFouce = true;
-                    ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(_rightTrack);
+                    ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(_rightTrack).Subscribe();
                     return;
                 }
                 else
@@ -543,7 +543,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     if (_rightTrack != null)
                     {
                         ViewModelLocator.Instance.AreaOperating.IsSubtitleFouce = true;
-                        ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(_rightTrack);
+                        ViewModelLocator.Instance.AreaOperating.EditCommand.Execute(_rightTrack).Subscribe();
                     }
                 }
             }
