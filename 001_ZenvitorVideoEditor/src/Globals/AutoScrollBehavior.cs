@@ -25,6 +25,9 @@ namespace Zenvitor.VideoEditor.Globals
         {
             var listbox = sender as ListBox;
             SubtitleSource.Instance.SubtitleListBox = listbox;
+            // A list being shown is rebuilt from the subtitle track.
+            SubtitleSource.IsRefresh = true;
+            SubtitleSource.Instance.SourceRefresh();
             if (listbox.SelectedItem != null)
             {
                 // This is deferred so pending layout runs first. UpdateLayout then builds item

@@ -595,6 +595,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                        });
 
                        sitems.AddItemToTrack(textItem,ViewModelLocator.Instance.AreaOperating.PointPosition);
+                       SubtitleSource.Instance.SourceRefresh();
                }, token, DispatcherPriority.Normal);
         }
 

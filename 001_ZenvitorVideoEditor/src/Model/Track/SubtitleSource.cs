@@ -474,6 +474,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     var _logStr = $"InsertSubtitleCommandImpl  {OutputMedia.Current.Value.Duration.Value} , {frontDuration}";
                     AnotarLogger.Info("" + _logStr);
                     OperatingViewModel.IsLoadTimeline = true;
+                    SourceRefresh();
                     MediaLib.SetCacheAss("");
                     AssCommon.SetPreviewAss(textItem);
                     if (OutputMedia.Current.Value.Duration.Value != frontDuration)
