@@ -52,6 +52,14 @@ namespace Zenvitor.VideoEditor.View
             #endregion
 
             FlayoutHost.Content = FlyoutContainer.Instance;
+            // The operating view model names what the side panel edits: the item (a text item edits its
+            // text), its green screen, its colour, its crop or its mosaic.
+            ReactiveUI.MessageBus.Current.Listen<TrackItem>("EditOnTrack").Where(item => item != null).ObserveOn(this).Subscribe(item =>
+                FlyoutContainer.Show(item is TextItem && !(item is SubtitleItem) ? item.DescriptionBase.Value : item, !(item is TextItem), item, true, item is TextItem));
+            ReactiveUI.MessageBus.Current.Listen<TrackItem>("GreenCurtain").OfType<MediaItem>().ObserveOn(this).Subscribe(item => FlyoutContainer.Show(item.GreenCurtainItem, false, item));
+            ReactiveUI.MessageBus.Current.Listen<MediaExtensionItem>("AdjustColor").Where(item => item != null).ObserveOn(this).Subscribe(item => FlyoutContainer.Show(item, true, item));
+            ReactiveUI.MessageBus.Current.Listen<Crop>("CropOnTrack").Where(crop => crop != null).ObserveOn(this).Subscribe(crop => FlyoutContainer.Show(crop));
+            ReactiveUI.MessageBus.Current.Listen<Mosaic>("MosaicOnTrack").Where(mosaic => mosaic != null).ObserveOn(this).Subscribe(mosaic => FlyoutContainer.Show(mosaic));
 
             // ObserveOn(this) delivers on this control's dispatcher, so ScrollIntoView runs on the
             // UI thread. If no list named "listbox" is found, nothing scrolls.
