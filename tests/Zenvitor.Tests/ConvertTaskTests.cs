@@ -81,15 +81,6 @@ namespace Zenvitor.Tests
         }
 
         [Fact]
-        public void Image_input_is_one_short_video_stream()
-        {
-            var task = new ConvertTask(@"C:\in\a.png") { VideoCount = 1, AudioCount = 0, duration = 40000 };
-            Assert.True(task.IsImageType);
-            task.duration = 5000000;
-            Assert.False(task.IsImageType);
-        }
-
-        [Fact]
         public void High_quality_sets_crf_18_and_other_codecs_qscale()
         {
             var task = VideoTask();

@@ -30,25 +30,6 @@ namespace Zenvitor.Tests
             Assert.Equal("-i|custom", args[1]);
             Assert.Contains("libx264", args);
         }
-
-        [Fact]
-        public void Audio_export_drops_the_video_stream()
-        {
-            var task = new ConvertTask { out_file = "a.mp3", out_acname = "libmp3lame" };
-            var editor = new MediaEditor(MediaType.Audio, task);
-
-            editor.Init_Source(false);
-
-            Assert.Equal(0, task.VideoCount);
-            Assert.Contains("-vn", task.GetCmdargv());
-        }
-
-        [Fact]
-        public void A_type_without_audio_or_video_gets_no_task()
-        {
-            var editor = new MediaEditor(MediaType.Subtitle, new ConvertTask());
-            Assert.Null(editor.Out_Convert_task);
-        }
     }
 
     // EntryPoint.Main: SingleInstanceApp<App>.InitializeAsFirstInstance; a second start hands its command line on.

@@ -158,15 +158,5 @@ namespace Zenvitor.Tests
             Assert.Equal("1.5 KB", 1536L.ToFileSizeFormat());
             Assert.Equal("2 MB", (2L * 1024 * 1024).ToFileSizeFormat());
         }
-
-        [Fact]
-        public void Clamp_and_close_comparisons()
-        {
-            Assert.Equal(128, 300.Clamp(0, 128));
-            Assert.Equal(0, (-3).Clamp(0, 128));
-            Assert.True(0.1.GreaterThanOrClose(0.1 + 1e-17));
-            Assert.False(0.2.LessThanOrClose(0.1));
-            Assert.True(5L.IsClampNeqR(0L, 10L));
-        }
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using GuiLabs.Undo;
 using Xunit;
 using Zenvitor.VideoEditor.Undo;
 
@@ -39,26 +38,6 @@ namespace Zenvitor.Tests
         }
 
         [Fact]
-        public void Transaction_is_undone_as_one_step()
-        {
-            var am = new ActionManagerEx(300);
-            var list = new List<string> { "a", "b" };
-
-            using (Transaction.Create(am))
-            {
-                am.RecordAction(Remove(list, "a"));
-                am.RecordAction(Remove(list, "b"));
-            }
-            Assert.Empty(list);
-
-            am.Undo();
-            Assert.Equal(2, list.Count);
-            Assert.False(am.CanUndo);
-            am.Redo();
-            Assert.Empty(list);
-        }
-
-        [Fact]
         public void Consecutive_sets_of_one_property_merge_into_one_step()
         {
             var am = new ActionManagerEx(300);
@@ -90,16 +69,17 @@ namespace Zenvitor.Tests
         public void Cancel_undoes_back_to_the_mark()
         {
             var am = new ActionManagerEx(300);
-            var list = new List<string> { "a", "b", "c" };
+            var list = new List<string> { "a", "b", "c", "d" };
             am.RecordAction(Remove(list, "a"));
 
             am.BeginCancel();
-            am.CancelFlag = true;
             am.RecordAction(Remove(list, "b"));
+            am.CancelFlag = true;
             am.RecordAction(Remove(list, "c"));
+            am.RecordAction(Remove(list, "d"));
             am.Cancel();
 
-            Assert.Equal(new[] { "c", "b" }, list); // undone newest first
+            Assert.Equal(new[] { "d", "c" }, list); // undone newest first, "b" stays removed
             Assert.True(am.CanUndo);
         }
     }

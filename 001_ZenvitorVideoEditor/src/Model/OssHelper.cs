@@ -1,3 +1,5 @@
+using Aliyun.OSS;
+using Aliyun.OSS.Common;
 using Zenvitor.Media.FFMpeg;
 using Zenvitor.VideoEditor.Helper;
 using IniParser;
@@ -5,6 +7,7 @@ using IniParser.Model;
 using Newtonsoft.Json;
 using System;
 using System.IO;
+using Zenvitor.VideoEditor.Exceptions;
 
 namespace Zenvitor.VideoEditor.Model
 {

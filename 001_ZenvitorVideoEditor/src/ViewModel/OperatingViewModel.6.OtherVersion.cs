@@ -197,13 +197,13 @@ namespace Zenvitor.VideoEditor.ViewModel
 
                         // Only the first item of the first subtitle track is sent.
                         MessageBus.Current.SendMessage(
-                            new { Items = new[] { OutputMedia.Current.Value.Items.OfType<SubtitleTrack>().FirstOrDefault().Items.FirstOrDefault() }, InitSourceParams = param, PointPosition = param.Position, ExportPath = path },
+                            new { Items = new[] { OutputMedia.Current.Value.Items.OfType<SubtitleTrack>().FirstOrDefault().Items.FirstOrDefault() }, InitSourceParams = param, PointPosition = param.PointPosition, ExportPath = path },
                             ConstantMessageBus.Current.AttachmentExport);
                     }
                     else
                     {
                         MessageBus.Current.SendMessage(false, "IsBusy");
-                        CustomMessageBox.Show(LanguageManager.Instance["NotSubtitle"], CustomMessageBox.MessageBoxButtonStyle.OK, CustomMessageBox.MessageBoxImageStyle.OK);
+                        MessageBox.Show(LanguageManager.Instance["NotSubtitle"], CustomMessageBox.MessageBoxButtonStyle.OK, CustomMessageBox.MessageBoxImageStyle.OK);
                     }
                 }
             }, token);
