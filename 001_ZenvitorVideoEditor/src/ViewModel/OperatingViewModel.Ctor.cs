@@ -61,7 +61,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 .StartWith(Unit.Default);
             var position = this.WhenAnyValue(model => model.PointPosition);
             var notEmpty = IsEmpty.Select(Negate);
-            var hasSelection = timelineChanged.Select(_ => TrackItem.SelectedItems.Any(IsItemSelected));
+            var hasSelection = timelineChanged.Select(_ => TrackItem.SelectedItems.Any());
 
             var canSplit = Observable.CombineLatest(position, timelineChanged, media, CanSplitAt);
             canSplit.Subscribe(value => CanSplit = value, Canceller.Token);
@@ -91,7 +91,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             CropCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(CropCommandImpl);
             ZoomCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(ZoomCommandImpl);
             MosaicCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(MosaicCommandImpl);
-            CutCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(CutCommandImpl, canSplitSelected);
+            CutCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(ExecuteCopyCommand, hasSelection);
             CopyCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(CopyCommandImpl, hasSelection);
             PasteCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>((o, token) => PasteAsync(), canPaste);
             TextCutCommand = ReactiveUI.ReactiveCommand.CreateFromTask<object>(TextCutCutCommandImpl);

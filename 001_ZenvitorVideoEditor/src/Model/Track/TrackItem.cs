@@ -812,6 +812,18 @@ namespace Zenvitor.VideoEditor.Model.Track
                 Command = ViewModelLocator.Instance.AreaOperating.DeleteCommand,
                 InputGestureText = "Del",
             });
+            CopyMenuItem = (CopyMenuItem ?? new MenuItemModel
+            {
+                TextKey = "copy",
+                Command = ViewModelLocator.Instance.AreaOperating.CopyCommand,
+                InputGestureText = "Ctrl+C",
+            });
+            PasteMenuItem = (PasteMenuItem ?? new MenuItemModel
+            {
+                TextKey = "paste",
+                Command = ViewModelLocator.Instance.AreaOperating.PasteCommand,
+                InputGestureText = "Ctrl+V",
+            });
             EditMenuItem = (EditMenuItem ?? new MenuItemModel
             {
                 TextKey = "edit",
@@ -845,6 +857,18 @@ namespace Zenvitor.VideoEditor.Model.Track
                 TextKey = "delete",
                 Command = ViewModelLocator.Instance.AreaOperating.DeleteCommand,
                 InputGestureText = "Del",
+            });
+            CopyMenuItem = (CopyMenuItem ?? new MenuItemModel
+            {
+                TextKey = "copy",
+                Command = ViewModelLocator.Instance.AreaOperating.CopyCommand,
+                InputGestureText = "Ctrl+C",
+            });
+            PasteMenuItem = (PasteMenuItem ?? new MenuItemModel
+            {
+                TextKey = "paste",
+                Command = ViewModelLocator.Instance.AreaOperating.PasteCommand,
+                InputGestureText = "Ctrl+V",
             });
             EditTimeMenuItem = (EditTimeMenuItem ?? new MenuItemModel
             {
