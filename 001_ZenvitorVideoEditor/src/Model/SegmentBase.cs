@@ -156,7 +156,7 @@ namespace Zenvitor.VideoEditor.Model
                 TextStyles.Insert(0, whiteStyle);
             }
 
-            string customStyleDir = Path.Combine(App.ResourceDir, "Data\\Text\\\\CustomStyle");
+            string customStyleDir = App.CustomStylePath;
             if (Directory.Exists(customStyleDir))
             {
                 List<TextStyle> customStyles = Directory.EnumerateFiles(customStyleDir, "*.json", SearchOption.TopDirectoryOnly)

@@ -121,6 +121,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 var selectSubtitle = SubtitleSource.Instance.Items.Where(subtitleItem => subtitleItem.IsSelected.Value).FirstOrDefault();
                 var fourSubtitleLeft = selectSubtitle?.TrackLeft.Value ?? 0;
                 OutputMedia.Current.Value.Items.ForEach(track => track.Delete());
+                SubtitleSource.Instance.SourceRefresh();
                 SubtitleSource.Instance.DeleteSubtitleOperate(fourSubtitleLeft);
                 // Command availability depends on the selection that just changed.
                 CommandManager.InvalidateRequerySuggested();

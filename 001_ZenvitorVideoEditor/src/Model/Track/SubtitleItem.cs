@@ -554,6 +554,8 @@ namespace Zenvitor.VideoEditor.Model.Track
                            }
                        }
                        SubtitleItem textItem = null;
+                       // Opening a project empties the list and the default style read below.
+                       SubtitleSource.Instance.SourceRefresh();
                        // Building the item is kept out of undo history. The item is added to the
                        // track only after this block.
                        App.ActionManager.RunWithOutUndo(() =>
