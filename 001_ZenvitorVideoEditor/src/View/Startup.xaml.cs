@@ -248,7 +248,7 @@ namespace Zenvitor.VideoEditor.View
                         // Item2 is deserialized only after the user accepts. Item1 may still name
                         // a missing file.
                         return Tuple.Create(
-                            files?.Item1, files?.Item2?.JsonFromString<OutputMedia>());
+                            files?.Item1, WindowMainViewModel.ReadProject(files?.Item2));
                     }
                 }
             

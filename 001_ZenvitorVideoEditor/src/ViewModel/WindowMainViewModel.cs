@@ -458,7 +458,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             {
                 if (File.Exists(path))
                 {
-                    media = ProjectFile.Read(path).JsonFromString<OutputMedia>();
+                    media = ReadProject(ProjectFile.Read(path));
                 }
             }
             catch (Exception e)
@@ -478,6 +478,23 @@ namespace Zenvitor.VideoEditor.ViewModel
             LoadProject(media, path, true);
             BehaviorHelper.Time.SetData("OpenProject", (DateTime.Now - start).TotalSeconds.ToString());
             return true;
+        }
+
+        /// <summary>
+        /// Reads a project's JSON while IsOpenProjecting is set, so the tracks being read (a hidden
+        /// one, for instance) leave the open project alone.
+        /// </summary>
+        public static OutputMedia ReadProject(string json)
+        {
+            IsOpenProjecting = true;
+            try
+            {
+                return json.JsonFromString<OutputMedia>();
+            }
+            finally
+            {
+                IsOpenProjecting = false;
+            }
         }
 
         /// <summary>
