@@ -38,10 +38,11 @@ namespace MaterialDesignThemes.Wpf
 
         public bool IsCancelled { get; private set; }
 
-        /// <summary>Keeps the dialog open.</summary>
+        /// <summary>Keeps the dialog open; its session is open again at once, so the handler may still close it.</summary>
         public void Cancel()
         {
             IsCancelled = true;
+            Session.IsEnded = false;
         }
     }
 
@@ -141,11 +142,12 @@ namespace MaterialDesignThemes.Wpf
             if (session != _session || session.IsEnded)
                 return;
             var args = new DialogClosingEventArgs(session, parameter);
-            _closingHandler?.Invoke(this, args);
-            // The handler may cancel, or may itself have closed the session with another parameter.
-            if (args.IsCancelled || session.IsEnded)
-                return;
+            // Ended while the handler runs, as in the real DialogHost, so a handler that closes the
+            // session itself is not called again; a cancel opens it again (DialogClosingEventArgs.Cancel).
             session.IsEnded = true;
+            _closingHandler?.Invoke(this, args);
+            if (args.IsCancelled)
+                return;
             var result = _result;
             _session = null;
             _closingHandler = null;

@@ -226,9 +226,9 @@ namespace Zenvitor.VideoEditor.ViewModel
 
         private static bool IsWithinTextLimit(TextItem selectedTextItem)
         {
-            // CheckLimited returning true means the text is over the limit, so the result is
-            // inverted. The call waits synchronously on the task.
-            return !selectedTextItem.CheckLimited(selectedTextItem.GetTextData()).Result;
+            // CheckLimited returns true for valid text (1 to 500 characters). The call waits
+            // synchronously on the task.
+            return selectedTextItem.CheckLimited(selectedTextItem.GetTextData()).Result;
         }
     }
 }
