@@ -504,7 +504,7 @@ namespace Zenvitor.VideoEditor.Model
                     TextKey = "add_to_track",
                     IconNormal= "pack://application:,,,/Resources/Source/right-addTrack-normal.svg",
                     IconHover= "pack://application:,,,/Resources/Source/right-addTrack-hover.svg",
-                    Command = new RelayCommand<SourceFile>( source => { source?.AddSelectedItemsToTrack(null, false); }, source => source?.Items?.Where(item => item?.IsSelected.Value == true)?.Any(item => OutputMedia.Current.Value?.Items?.Any(trk => trk?.Match(item, ViewModelLocator.Instance.AreaOperating.PointPosition) ?? false) == false) ?? false),
+                    Command = new RelayCommand<SourceFile>( source => { source?.AddSelectedItemsToTrack(null, false); }, source => source?.Items?.Where(item => item?.IsSelected.Value == true)?.Any(item => OutputMedia.Current.Value?.Items?.Any(trk => trk?.Match(item, ViewModelLocator.Instance.AreaOperating.PointPosition) ?? false) == true) ?? false),
                     CommandParameter = ViewModelLocator.Instance.AreaSource.File
                 },
                 new MenuItemModel(false)

@@ -75,6 +75,7 @@ namespace Zenvitor.VideoEditor.Model
 
         public DescriptionMaterialBase()
         {
+            Initialize();
         }
 
         public DescriptionMaterialBase(CloudItem cloudItem, string coverFolder, IScheduler scheduler)

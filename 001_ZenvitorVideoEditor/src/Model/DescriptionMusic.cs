@@ -254,7 +254,7 @@ namespace Zenvitor.VideoEditor.Model
                     {
                         var timeline = OutputMedia.Current.Value; 
                         return timeline?.Items?.Any(trk => trk.Match(item, ViewModelLocator.Instance.AreaOperating.PointPosition)  == true) ?? false;
-                    }) !=true),
+                    }) ==true),
                     CommandParameter = ViewModelLocator.Instance.AreaSource.Music
                 },
                 new MenuItemModel(false)

@@ -6,6 +6,7 @@ using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Windows;
+using Zenvitor.VideoEditor.Globals;
 using Zenvitor.VideoEditor.Infrastructure;
 using Zenvitor.VideoEditor.Model.Track;
 using Zenvitor.VideoEditor.ViewModel;
@@ -156,6 +157,8 @@ namespace Zenvitor.VideoEditor.Model
                 var position = new Point(ViewModelLocator.Instance.AreaOperating.PointPosition, 0);
                 TrackItemMoveController.CreateDropItemsAndPutDown(descriptions, position, true, true, isRightClickOnDlc);
             });
+            GlobalVariable.StrikeTip("");
+            GlobalVariable.StrikeVipTip();
         }
     }
 }

@@ -318,7 +318,8 @@ namespace Zenvitor.VideoEditor.ViewModel
         private async Task<Unit> Label2FilterCommandImpl(object value, CancellationToken token)
         {
             // Expects the view model itself as the parameter; any other value does nothing. For
-            // the file category, the dlc sub-list is always the one refreshed.
+            // the file category, the dlc sub-list is always the one refreshed, and the selection
+            // is cleared, so the menu of a sub-list never takes a file still selected in another.
             var items = value as SourceCategoryViewModel;
             if (items != null)
             {
@@ -326,6 +327,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 {
                     if (items.Current.Value is SourceFile)
                     {
+                        items.Current.Value.ClearSelection();
                         (items.Current.Value as SourceFile).DlcFile.Label2DataRefresh();
                     }
                     else
@@ -913,7 +915,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                         var target = args.Source as DependencyObject;
                         var visualTree = target.FindVisualAncestorsByType<ListBox>().FirstOrDefault();
                         var isFile = visualTree?.ItemsSource == File.View;
-                        var isDlc = visualTree?.ItemsSource == Dlc.Items;
+                        var isDlc = visualTree?.ItemsSource == Dlc.View;
                         var isTrans = visualTree?.ItemsSource == Trans.View;
                         var isMusic = visualTree?.ItemsSource == Music.View;
                         var isFilter = visualTree?.ItemsSource == Filter.View;
@@ -925,8 +927,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                         // Maps the list under the mouse to a menu type: 1 file, 2 dlc, 3 trans, 4
                         // music, 5 filter, 6 overlay, 7 text, 8 file dlc, 9 background image, 10
                         // cloud dlc. With no ListBox ancestor, every test is false and type 0
-                        // gives the default menu. The Dlc list is matched by its Items collection,
-                        // the others by their View.
+                        // gives the default menu.
                         MenuManager.Instance.CreateMenusEdit(
                             GetDisabledMenus(isTrans ? 3 :
                             isDlc ? 2 : 
