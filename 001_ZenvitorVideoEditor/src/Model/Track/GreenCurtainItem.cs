@@ -43,6 +43,10 @@ namespace Zenvitor.VideoEditor.Model.Track
 
         public ChromeKeyContext GetChromeKeyContext()
         {
+            if (!UseEffect)
+            {
+                return GetDefultChromeKeyContext();
+            }
             return new ChromeKeyContext
             {
                 color = Color,

@@ -69,6 +69,7 @@ namespace Zenvitor.VideoEditor.Model.Track
     protected internal ImageItem(DescriptionFileBase descriptionFile)
       : base(descriptionFile)
     {
+      this.GreenCurtainItem = new GreenCurtainItem();
       this.PreviewMotionCommand = new ReactiveCommand<DescriptionMotion>();
       this.ApplyMotionCommand = ReactiveUI.ReactiveCommand.CreateFromObservable<object, DescriptionMotion>((Func<object, IObservable<DescriptionMotion>>) (o => Observable.Return<DescriptionMotion>(o as DescriptionMotion)), (IObservable<bool>) null, (IScheduler) null).DisposeWith<ReactiveCommand<object, DescriptionMotion>>(this.Disposer);
       // DistinctUntilChanged skips notifications when the same motion is set again.

@@ -96,7 +96,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         [IgnoreDataMember]
         public object Data { get; }
 
-        public override IEnumerable<MenuItemModel> CreateContextMenu() => CreateDefaultContextMenu();
+        public override IEnumerable<MenuItemModel> CreateContextMenu() => CreateDefaultContextMenu(true);
 
         public override TimeLine ToTimeLine(Size size, TimeLine timeLine, bool isTrackMuted = false, bool isOutput = false)
         {

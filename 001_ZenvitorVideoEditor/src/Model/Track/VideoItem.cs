@@ -256,7 +256,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                         State.Value == EditState.Normal ? GlobalVariable.Instance.BackgroundPicturePathLast : "");
                 }
 
-                if ((previewType == PreviewType.Crop && State.Value == EditState.Crop) || State.Value == EditState.AdjustColor)
+                if ((previewType == PreviewType.Crop && (State.Value == EditState.Crop || State.Value == EditState.None)) || State.Value == EditState.AdjustColor)
                 {
                     var cropStruct = this.BuildCropStruct(xImgSize);
 
@@ -367,11 +367,12 @@ namespace Zenvitor.VideoEditor.Model.Track
 
             var cropSize = this.BuildCropStruct(xImgSize);
 
-            // In Crop and Normal the user's crop, colours and chroma key are applied. Other
-            // editing states show neutral values except for the feature being edited: AdjustColor
-            // keeps the crop and Mosaic keeps the colours.
+            // At rest (None), in Crop and in Normal the user's crop, colours and chroma key are
+            // applied. Other editing states show neutral values except for the feature being
+            // edited: AdjustColor keeps the crop and Mosaic keeps the colours.
             if (this.State.Value != EditState.Crop &&
-                this.State.Value != EditState.Normal)
+                this.State.Value != EditState.Normal &&
+                this.State.Value != EditState.None)
             {
                 if (previewType == PreviewType.Crop || this.State.Value == EditState.Mosaic)
                 {

@@ -45,6 +45,8 @@ namespace Zenvitor.VideoEditor.Model.Track
         {
             TrackItemsBelow = new List<TrackItem>();
             IsColorControlOpen = new ReactiveProperty<bool>().DisposeWith(Disposer);
+            // Each time a file description arrives, the fitted size is worked out again.
+            DescriptionBase.OfType<DescriptionFileBase>().Subscribe(InitSizeTest);
         }
 
         /// <summary>
