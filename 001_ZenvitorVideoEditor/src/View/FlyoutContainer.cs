@@ -499,6 +499,7 @@ namespace Zenvitor.VideoEditor.View
             Instance.savebt.Visibility = cansave && !IsSubitleItem ? Visibility.Visible : Visibility.Collapsed;
             Instance.savebt2.Visibility = cansave && IsSubitleItem ? Visibility.Visible : Visibility.Collapsed;
             instance.useToAllCb.Visibility = cansave && !IsSubitleItem ? Visibility.Visible : Visibility.Collapsed;
+            Instance.subtitleButton.Visibility = IsSubitleItem ? Visibility.Visible : Visibility.Collapsed;
             if (Data is MediaExtensionItem && !(Data is Zenvitor.VideoEditor.Model.Track.VideoTextItem))
             {
                 var mediaextenitem = Data as MediaExtensionItem;

@@ -3,6 +3,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Zenvitor.VideoEditor.Localization.Helper;
 using Zenvitor.VideoEditor.Services;
@@ -162,6 +163,18 @@ namespace Zenvitor.VideoEditor.View
             else
             {
                 ViewModelLocator.Instance.WindowMain.OrderCommand.Execute(null);
+            }
+        }
+
+        /// <summary>
+        /// While the key-colour picker is on, a click on the preview picks the colour under the
+        /// cursor.
+        /// </summary>
+        private void PlayerView_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (ViewModelLocator.Instance.AreaOperating.IsDraw)
+            {
+                ViewModelLocator.Instance.AreaOperating.SetDrawColorCommand.Execute(null).Subscribe();
             }
         }
     }
