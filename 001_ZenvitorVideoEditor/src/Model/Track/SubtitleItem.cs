@@ -554,8 +554,12 @@ namespace Zenvitor.VideoEditor.Model.Track
                            }
                        }
                        SubtitleItem textItem = null;
-                       // Opening a project empties the list and the default style read below.
-                       SubtitleSource.Instance.SourceRefresh();
+                       // Opening a project clears the default style read below; it is taken
+                       // from the current style again, as applying a template does.
+                       if (SubtitleSource.Instance.DefultDescriptionTextStyle == null)
+                       {
+                           SubtitleSource.Instance.DefultDescriptionTextStyle = SubtitleSource.Instance.GetCurrentDescriptionStyle() as DescriptionText;
+                       }
                        // Building the item is kept out of undo history. The item is added to the
                        // track only after this block.
                        App.ActionManager.RunWithOutUndo(() =>
