@@ -540,6 +540,17 @@ namespace Zenvitor.VideoEditor.ViewModel
             {
                 IsOpenProjecting = false;
             }
+
+            // Clip sizes are skipped while the project is read; they are worked out now that it is
+            // the open project.
+            if (isLoaded)
+            {
+                foreach (var item in media.Items.SelectMany(track => track.Items).OfType<MediaExtensionItem>())
+                {
+                    if (item.DescriptionBase.Value is DescriptionFileBase des)
+                        item.InitSize(des);
+                }
+            }
         }
 
         /// <summary>

@@ -1189,6 +1189,7 @@ namespace Zenvitor.VideoEditor.Model.Export
 
                         case "PublishSuccessful":// Publish success
                         {
+                            args.Cancel();// Cancel close dialog, so the success step shows
                             // upload output media to platform
                             if (FormatType == FormatType.Platform)
                             {
