@@ -307,7 +307,7 @@ namespace Zenvitor.VideoEditor.Model
         }
         public override bool Contains(object item)
         {
-            return item is DescriptionFile && Items.Contains(item as DescriptionFile);
+            return item is DescriptionFile && Items.Contains(item as DescriptionFile) || DlcFile.Contains(item) || BackGroundSourceImage.Contains(item);
         }
         public void LabelItemsCountChange()
         {

@@ -109,10 +109,13 @@ namespace Zenvitor.VideoEditor.Model
         }
 
         /// <summary>
-        /// Switches the top label (LabelItems2): the sub labels, the view and the counts follow it.
+        /// Switches the top label (LabelItems2): the sub labels, the view and the counts follow it,
+        /// starting again from the "all" sub label.
         /// </summary>
         public virtual void Label2DataRefresh()
         {
+            musicLabelType = -1;
+            LabelItems.ForEach(label => label.IsChecked = label.BaseItem?.Id == -1);
             MusicLabelCurrent2.Value = LabelItems2.FirstOrDefault(o => o.IsChecked);
             LabelView?.Refresh();
             View?.Refresh();

@@ -220,12 +220,12 @@ namespace Zenvitor.VideoEditor.View
                     DataObject dragData = new DataObject();
                     var descbaselist = new List<DescriptionBase>();
                     
-                    // SourceFile lists are enumerated through their View, other sources through
-                    // Items.
+                    // SourceFile lists are enumerated through the list being dragged from (the local
+                    // files or a sub-list), other sources through Items.
                     dynamic source = (this.DataContext as SourceCategoryViewModel).Current.Value;
                     if (source is SourceFile)
                     {
-                        source = (source as SourceFile).View;
+                        source = (sender as ListBox)?.ItemsSource ?? (source as SourceFile).View;
                     }
                     else
                     {

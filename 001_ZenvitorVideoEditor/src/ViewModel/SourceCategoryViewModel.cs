@@ -241,6 +241,8 @@ namespace Zenvitor.VideoEditor.ViewModel
                 // clears the others.
                 Observable.Merge(new IObservable<DescriptionBase>[] {
                     File?.Current.OfType<DescriptionBase>(),
+                    File?.DlcFile.Current,
+                    File?.BackGroundSourceImage.Current,
                     Text.Current,
                     SourceOverLay.Current,
                     Filter.Current,
