@@ -298,6 +298,12 @@ namespace Zenvitor.VideoEditor.ViewModel
             }
         }
 
+        /// <summary>
+        /// The track heads move opposite to the timeline's vertical scroll.
+        /// </summary>
+        [DebugShow(IsHidden = true)]
+        public double RevertVerticalOffset => -VerticalOffset;
+
         [ObservableAsProperty]
         public bool IsDraggedIn { get; }
 
