@@ -299,7 +299,7 @@ namespace Zenvitor.VideoEditor.View {
                         ScrollViewerTime.ScrollToHorizontalOffset(offset);
                     }
                     if (!double.IsNaN(vector.Y)) {
-                        VScrollBar.Value += vector.Y;
+                        ScrollViewerTime.ScrollToVerticalOffset(ScrollViewerTime.VerticalOffset + vector.Y);
                     }
                 }, _canceller.Token);
 
@@ -324,7 +324,7 @@ namespace Zenvitor.VideoEditor.View {
                 RulerTime.DoMouseWheel(e);
             } else {// 轨道内部垂直位移，比较符合习惯
                 // One wheel notch (delta 120) moves 48 px; wheeling up decreases the value.
-                VScrollBar.Value -= e.Delta*0.4;
+                ScrollViewerTime.ScrollToVerticalOffset(ScrollViewerTime.VerticalOffset - e.Delta*0.4);
             }
         }
 
