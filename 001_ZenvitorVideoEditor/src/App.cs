@@ -492,6 +492,10 @@ namespace Zenvitor.VideoEditor
 			}
 
 
+			// The text library list is found by its selection (the library lists share one template, so a list is
+			// loaded once for all its tabs); AfterDownload of a text template selects it again.
+			EventManager.RegisterClassHandler(typeof(Controls.ListBoxEx), Selector.SelectionChangedEvent, new RoutedEventHandler(ListboxValue_Loaded));
+
 			JsConfig.EscapeUnicode = true;
 
 			Task.Run(() =>
