@@ -495,6 +495,17 @@ namespace Zenvitor.VideoEditor
 			// The text library list is found by its selection (the library lists share one template, so a list is
 			// loaded once for all its tabs); AfterDownload of a text template selects it again.
 			EventManager.RegisterClassHandler(typeof(Controls.ListBoxEx), Selector.SelectionChangedEvent, new RoutedEventHandler(ListboxValue_Loaded));
+			// The rename boxes (a popup whose child is the TextBox) take the focus when opened and close on Enter.
+			EventManager.RegisterClassHandler(typeof(System.Windows.Controls.Primitives.Popup), FrameworkElement.LoadedEvent, new RoutedEventHandler((popup, args) =>
+			{
+				if (!((popup as System.Windows.Controls.Primitives.Popup).Child is TextBox)) return;
+				(popup as System.Windows.Controls.Primitives.Popup).Opened -= Popup_OnOpened;
+				(popup as System.Windows.Controls.Primitives.Popup).Opened += Popup_OnOpened;
+			}));
+			EventManager.RegisterClassHandler(typeof(TextBox), UIElement.KeyDownEvent, new KeyEventHandler((box, args) =>
+			{
+				if ((box as TextBox).Parent is System.Windows.Controls.Primitives.Popup) Textbox_OnKeyDown(box, args);
+			}));
 
 			JsConfig.EscapeUnicode = true;
 
