@@ -299,7 +299,7 @@ namespace Zenvitor.VideoEditor.View {
                         ScrollViewerTime.ScrollToHorizontalOffset(offset);
                     }
                     if (!double.IsNaN(vector.Y)) {
-                        ScrollViewerTime.ScrollToVerticalOffset(ScrollViewerTime.VerticalOffset + vector.Y);
+                        VScrollBar.Value += vector.Y;
                     }
                 }, _canceller.Token);
 
@@ -324,7 +324,7 @@ namespace Zenvitor.VideoEditor.View {
                 RulerTime.DoMouseWheel(e);
             } else {// 轨道内部垂直位移，比较符合习惯
                 // One wheel notch (delta 120) moves 48 px; wheeling up decreases the value.
-                ScrollViewerTime.ScrollToVerticalOffset(ScrollViewerTime.VerticalOffset - e.Delta*0.4);
+                VScrollBar.Value -= e.Delta*0.4;
             }
         }
 
@@ -433,6 +433,11 @@ namespace Zenvitor.VideoEditor.View {
         protected override void OnMouseDown(MouseButtonEventArgs e) {
             base.OnMouseDown(e);
             cutPoint.SelectedItem = null;
+        }
+
+        private void cutPoint_SelectionChanged(object sender, SelectionChangedEventArgs e) {
+            if (cutPoint.SelectedItem != null)
+                VM.MarkPointChangedCommand?.Execute().Subscribe();
         }
 
         private void cutPoint_LostFocus(object sender, RoutedEventArgs e) {
