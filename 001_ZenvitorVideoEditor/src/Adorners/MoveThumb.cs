@@ -151,6 +151,7 @@ namespace Zenvitor.VideoEditor.Adorners
                         }
                         segment.Left.Value = ExternLocations[index].X + deltaHorizontal;
                         segment.Top.Value = ExternLocations[index].Y + deltaVertical;
+                        index++;
                     }
                     else if (segment is IDesigneable)
                     {
@@ -252,6 +253,7 @@ namespace Zenvitor.VideoEditor.Adorners
             isGridLine = false;
             // Every value set until mouse up goes into this transaction, so the whole drag is one
             // undoable step. It must exist before the first position change.
+            temp?.Dispose();
             temp = Transaction.Create(App.ActionManager, false);
             var parent = MahApps.Metro.Controls.TreeHelper.TryFindParent<Viewbox>(this);
             if (parent != null)
