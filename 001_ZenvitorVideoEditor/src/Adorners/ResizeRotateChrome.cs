@@ -49,6 +49,9 @@ namespace Zenvitor.VideoEditor.Adorners
             {
                 return;
             }
+            this.PreviewMouseLeftButtonDown -= MoveThumb_MouseDown;
+            this.PreviewMouseMove -= MoveThumb_MouseMove;
+            this.PreviewMouseUp -= MoveThumb_MouseUp;
             this.PreviewMouseLeftButtonDown += MoveThumb_MouseDown;
             this.PreviewMouseMove += MoveThumb_MouseMove;
             this.PreviewMouseUp += MoveThumb_MouseUp;
@@ -99,6 +102,7 @@ namespace Zenvitor.VideoEditor.Adorners
         private void BeginResize()
         {
             // Every property change until disposal joins this transaction.
+            temp?.Dispose();
             temp = GuiLabs.Undo.Transaction.Create(App.ActionManager, false);
             designerItem = this;
             var viewbox = designerItem.TryFindParent<Viewbox>();
@@ -188,7 +192,7 @@ namespace Zenvitor.VideoEditor.Adorners
         {
             if (Mouse.LeftButton == MouseButtonState.Pressed)
             {
-                if (designerItem == null)
+                if (designerItem == null || temp == null)
                 {
                     this.BeginResize();
                     return;
