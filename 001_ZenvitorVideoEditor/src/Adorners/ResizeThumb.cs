@@ -59,6 +59,12 @@ namespace Zenvitor.VideoEditor.Adorners
         /// </summary>
         void ResizeThumb_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+              this.PreviewMouseLeftButtonDown -= MoveThumb_MouseDown;
+              this.PreviewMouseMove -= MoveThumb_MouseMove;
+              this.PreviewMouseUp -= MoveThumb_MouseUp;
+              DragStarted -= ResizeThumb_DragStarted;
+              DragDelta -= ResizeThumb_DragDelta;
+              DragCompleted -= ResizingItemDragCompleted;
               if (Segment?.Angle == null)
               {
                   this.PreviewMouseLeftButtonDown += new MouseButtonEventHandler(MoveThumb_MouseDown);
@@ -199,8 +205,8 @@ namespace Zenvitor.VideoEditor.Adorners
                 }
             }
 
-            // These read .Value without null checks. ScaleX, ScaleY, Left, Top and Angle must be
-            // set before a drag starts.
+            // These read .Value without null checks. ScaleX, ScaleY, Left and Top must be set
+            // before a drag starts; a missing Angle counts as 0.
             oldscalex = Segment.ScaleX.Value;
             oldscaley = Segment.ScaleY.Value;
             oldleft = Segment.Left.Value;
@@ -208,7 +214,7 @@ namespace Zenvitor.VideoEditor.Adorners
             oldwatermark = Segment.WaterMark;
             
            
-            angle = Segment.Angle.Value;
+            angle = Segment.Angle?.Value ?? 0;
 
             // The remainder keeps the sign, so -450 becomes -90. Sin and cos give the same result
             // either way.
@@ -258,7 +264,7 @@ namespace Zenvitor.VideoEditor.Adorners
 
       /// <summary>
       /// The DataContext is either the segment itself or a FrameworkElement whose DataContext is
-      /// the segment. Anything else makes the second branch throw NullReferenceException.
+      /// the segment. Anything else, including null, gives null.
       /// </summary>
       public IDesigneable Segment
       {
@@ -268,7 +274,7 @@ namespace Zenvitor.VideoEditor.Adorners
               {
                  return this.DataContext as IDesigneable ;
               }
-              return (this.DataContext as FrameworkElement).DataContext as IDesigneable; 
+              return (this.DataContext as FrameworkElement)?.DataContext as IDesigneable; 
           }
       }
 
@@ -603,7 +609,7 @@ namespace Zenvitor.VideoEditor.Adorners
                     double strokeScale;
                     if (s > 1)
                     {
-                        strokeScale = 1 + s / 5;
+                        strokeScale = 1 + (s - 1) * 2 / 5;
                     }
                     else
                     {
