@@ -56,6 +56,10 @@ namespace Zenvitor.VideoEditor.Adorners
             // presses anywhere on it reach the handlers.
             this.Background = System.Windows.Media.Brushes.Transparent;
             this.Loaded += new RoutedEventHandler(this.TrackMoveThumb_Loaded);
+            this.MouseDown += new MouseButtonEventHandler(this.MoveThumb_MouseDown);
+            this.MouseMove += new MouseEventHandler(this.MoveThumb_MouseMove);
+            this.MouseUp += new MouseButtonEventHandler(this.MoveThumb_MouseUp);
+            this.PreviewMouseRightButtonDown += new MouseButtonEventHandler(this.TrackMoveThumb_PreviewMouseRightButtonDown);
         }
 
         private ListBox List { get; set; }
@@ -345,9 +349,9 @@ namespace Zenvitor.VideoEditor.Adorners
                         });
                         ExternRectsDic[track] = new List<Rect>() 
                         {
-                            new Rect(new Point(initoffset, 0), new Size(initoffset, 10))
+                            new Rect(new Point(initoffset, 0), new Size(offset - initoffset, 10))
                         };
-                        track.StaticTrackItems.Where(item => item.TrackLeft.Value >= initoffset).ForEach(item => item.TrackLeft.Value += initoffset);
+                        track.StaticTrackItems.Where(item => item.TrackLeft.Value >= initoffset).ForEach(item => item.TrackLeft.Value += offset - initoffset);
                     }
 
                     foreach (Zenvitor.VideoEditor.Model.Track.VideoTrackBaseItem videotrackItem in track.Items)
