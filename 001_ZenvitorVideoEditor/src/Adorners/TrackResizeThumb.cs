@@ -44,6 +44,10 @@ namespace Zenvitor.VideoEditor.Adorners
 
         private void ResizeThumb_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            PreviewMouseLeftButtonDown -= MoveThumb_MouseDown;
+            MouseMove -= MoveThumb_MouseMove;
+            MouseUp -= MoveThumb_MouseUp;
+            PreviewMouseDoubleClick -= OnMouseDoubleClick;
             PreviewMouseLeftButtonDown += MoveThumb_MouseDown;
             MouseMove += MoveThumb_MouseMove;
             MouseUp += MoveThumb_MouseUp;
@@ -238,8 +242,9 @@ namespace Zenvitor.VideoEditor.Adorners
                         }
                         else if (HorizontalAlignment == HorizontalAlignment.Left)
                         {
-                            // A delta beyond the old width is pulled back to leave one unit.
-                            if (deltaHorizontal > oldwidth)
+                            // A delta that would leave less than one unit is pulled back to
+                            // leave one unit.
+                            if (deltaHorizontal > oldwidth - 1)
                             {
                                 deltaHorizontal = oldwidth - 1;
                             }
@@ -277,7 +282,7 @@ namespace Zenvitor.VideoEditor.Adorners
                                 deltaHorizontal = minleft - this.oldleft;
                             }
 
-                            if (deltaHorizontal > this.oldwidth)
+                            if (deltaHorizontal > this.oldwidth - 1)
                             {
                                 deltaHorizontal = this.oldwidth - 1;
                             }
