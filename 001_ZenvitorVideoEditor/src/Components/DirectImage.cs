@@ -45,7 +45,10 @@ namespace Zenvitor.VideoEditor.Components
                 {
                     // If the front buffer cannot be locked within one second, this frame is
                     // skipped.
-                    if (TryLock(new Duration(TimeSpan.FromSeconds(1))))
+                    var locked = TryLock(new Duration(TimeSpan.FromSeconds(1)));
+                    try
+                    {
+                    if (locked)
                     {
                             // If the surface has changed, then update the back buffer pointer
                             if (Surfaceptr != surfaceptr)
@@ -59,8 +62,12 @@ namespace Zenvitor.VideoEditor.Components
 
                             //Invalidate Rect
                             AddDirtyRect(new Int32Rect(0, 0, PixelWidth, PixelHeight));
-                            Unlock();
                         
+                    }
+                    }
+                    finally
+                    {
+                        Unlock();
                     }
                 }
                 catch (Exception e)
