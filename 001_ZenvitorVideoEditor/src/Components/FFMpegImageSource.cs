@@ -170,7 +170,19 @@ namespace Zenvitor.VideoEditor.Components
             // frames cannot interleave.
             lock (_renderLock)
             {
-                FillBuffer(buffer);
+                // The read lock keeps ReleaseResources from freeing the source surface during the copy.
+                this._surfaceLock.EnterReadLock();
+                try
+                {
+                    if (_sourceSurface != null)
+                    {
+                        FillBuffer(buffer);
+                    }
+                }
+                finally
+                {
+                    this._surfaceLock.ExitReadLock();
+                }
                 StretchSurface();
             }
 
