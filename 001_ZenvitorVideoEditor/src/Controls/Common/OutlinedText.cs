@@ -28,17 +28,18 @@ namespace Zenvitor.VideoEditor.Controls.Common
             this.TextChanged += OutlinedText_TextChanged;
             this.MouseDoubleClick += OutlinedText_MouseDoubleClick;
             this.InvalidateVisual();
-            DependencyPropertyDescriptor dependencyPropertyDescriptor = DependencyPropertyDescriptor.FromProperty(TextBox.FontSizeProperty, typeof(OutlinedText));
-            if (dependencyPropertyDescriptor != null)
+        }
+
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+            // The caret size is only set here, so it stays at 0 until FontSize changes for the
+            // first time.
+            if (e.Property == TextBox.FontSizeProperty)
             {
-                // The caret size is only set here, so it stays at 0 until FontSize changes for the
-                // first time.
-                dependencyPropertyDescriptor.AddValueChanged(this, (p1, p2) =>
-                {
-                    this.CarentWidth = 2;
-                    // For example, FontSize 18 gives a caret 20 high.
-                    this.CarentHeight = this.FontSize * 10 / 9;
-                });
+                this.CarentWidth = 2;
+                // For example, FontSize 18 gives a caret 20 high.
+                this.CarentHeight = this.FontSize * 10 / 9;
             }
         }
 
