@@ -20,8 +20,7 @@ namespace Zenvitor.VideoEditor.Controls.Common
             Pen pen = new Pen(Fill, 2);
             if (SnapsToDevicePixels)
             {
-                // Rendering throws whenever SnapsToDevicePixels is true.
-                throw new NotSupportedException("SnapsToDevicePixels must be false.");
+                // Ticks are drawn the same way whether or not SnapsToDevicePixels is true.
             }
 
             // Now we draw our ticks
@@ -31,9 +30,8 @@ namespace Zenvitor.VideoEditor.Controls.Common
             // Maximum 2 and frequency 0.5 give 5 ticks spaced a quarter of the width apart.
             for (double pos = 0; pos <= range; pos += TickFrequency)
             {
-                // pos counts from 0, not from Minimum. When Minimum is not 0, the first tick is
-                // one step in from the left.
-                if (Minimum == pos)
+                // pos counts from 0, not from Minimum, so the first tick is always at the left edge.
+                if (pos == 0)
                 {
                     drawPos = 0;
                 }
