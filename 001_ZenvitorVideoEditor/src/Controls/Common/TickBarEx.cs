@@ -228,7 +228,7 @@ namespace Zenvitor.VideoEditor.Controls.Common
             var xGuidelines = snapsToDevicePixels ? new DoubleCollection() : null;
             var yGuidelines = snapsToDevicePixels ? new DoubleCollection() : null;
 
-            if (Placement == TickBarPlacement.Top || Placement == TickBarPlacement.Right)
+            if (Placement == TickBarPlacement.Left || Placement == TickBarPlacement.Right)
             {
                 var tickFrequency = TickFrequency;
                 if (tickFrequency > 0)
@@ -312,9 +312,12 @@ namespace Zenvitor.VideoEditor.Controls.Common
                 }
                 else if (tickFrequency > 0)
                 {
-                    var start = Math.Floor(((visualTop - reversedOffset.X)/takenSpace + Minimum)/tickFrequency)*
+                    // The scale is negative unless reversed, so the larger value may be at the top.
+                    var topValue = (visualTop - reversedOffset.Y)/takenSpace + Minimum;
+                    var bottomValue = (visualBottom - reversedOffset.Y)/takenSpace + Minimum;
+                    var start = Math.Floor(Math.Min(topValue, bottomValue)/tickFrequency)*
                                 tickFrequency;
-                    var end = Math.Ceiling(((visualBottom - reversedOffset.X)/takenSpace + Minimum)/tickFrequency)*
+                    var end = Math.Ceiling(Math.Max(topValue, bottomValue)/tickFrequency)*
                               tickFrequency;
                     for (var tick = start; tick < end; tick += tickFrequency)
                     {
