@@ -209,26 +209,26 @@ namespace Zenvitor.VideoEditor.Controls
             // leaves handlers on old parts or subscribes twice.
             if (incrementButton != null)
             {
-                incrementButton.MouseLeftButtonDown -= new MouseButtonEventHandler(IncrementButton_MouseLeftButtonDown);
+                incrementButton.RemoveHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(IncrementButton_MouseLeftButtonDown));
             }
 
             incrementButton = GetTemplateChild(PART_IncrementButton) as Button;
 
             if (incrementButton != null)
             {
-                incrementButton.MouseLeftButtonDown += new MouseButtonEventHandler(IncrementButton_MouseLeftButtonDown);
+                incrementButton.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(IncrementButton_MouseLeftButtonDown), true);
             }
 
             if (decrementButton != null)
             {
-                decrementButton.MouseLeftButtonDown -= new MouseButtonEventHandler(DecrementButton_MouseLeftButtonDown);
+                decrementButton.RemoveHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(DecrementButton_MouseLeftButtonDown));
             }
 
             decrementButton = GetTemplateChild(PART_DecrementButton) as Button;
 
             if (decrementButton != null)
             {
-                decrementButton.MouseLeftButtonDown += new MouseButtonEventHandler(DecrementButton_MouseLeftButtonDown);
+                decrementButton.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(DecrementButton_MouseLeftButtonDown), true);
             }
         }
 
