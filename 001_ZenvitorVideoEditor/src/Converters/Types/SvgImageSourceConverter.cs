@@ -117,7 +117,7 @@ namespace Zenvitor.VideoEditor.Converters.Types
                 }
                 else
                 {
-                    switch (Path.GetExtension(uri.LocalPath)?.ToLowerInvariant())
+                    switch (Path.GetExtension(uri.IsAbsoluteUri ? uri.LocalPath : uri.OriginalString)?.ToLowerInvariant())
                     {
                         case ".svg":
                             isSvgOrXaml = true;
@@ -344,7 +344,7 @@ namespace Zenvitor.VideoEditor.Converters.Types
 
                         // The retry decodes with Encoding.Default, the system ANSI code page on
                         // .NET Framework.
-                        using (StreamReader sr = new StreamReader(stream, System.Text.Encoding.Default))
+                        using (StreamReader sr = new StreamReader(stream, System.Text.Encoding.Default, true, 1024, true))
                         {
                             //暴力的方法兼顾编码问题：先用改回来的reader载入，然后把剩下的东西转成memorystrema，这样就不会有编码问题了
                             using (XmlReader reader = XmlReader.Create(sr, new XmlReaderSettings
@@ -376,8 +376,8 @@ namespace Zenvitor.VideoEditor.Converters.Types
                 var svg = doc?.Elements().FirstOrDefault(element => string.Equals(element.Name.LocalName, "svg", StringComparison.OrdinalIgnoreCase));
                 if (svg != null)
                 {
-                    double width = Convert.ToDouble(svg.Attribute("width")?.Value);
-                    double height = Convert.ToDouble(svg.Attribute("height")?.Value);
+                    double.TryParse(svg.Attribute("width")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double width);
+                    double.TryParse(svg.Attribute("height")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double height);
 
                     if (width > 0d && height > 0d)
                     {
