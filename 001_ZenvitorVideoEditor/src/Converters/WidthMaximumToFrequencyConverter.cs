@@ -20,7 +20,7 @@ namespace Zenvitor.VideoEditor.Converters
             double p = System.Convert.ToDouble(parameter, culture);
             double w = System.Convert.ToDouble(values[0], culture); // width
             double m = System.Convert.ToDouble(values[1], culture); // maximum
-            double frameRate = System.Convert.ToDouble(System.Convert.ToDecimal(values[2], culture));
+            double frameRate = System.Convert.ToDouble(values[2], culture);
 
             // Missing or invalid inputs fall back to 1, and frame rate falls back to 25.
             if (double.IsNaN(p) || double.IsInfinity(p) || p <= 0)
