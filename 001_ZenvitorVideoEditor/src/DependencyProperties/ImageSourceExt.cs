@@ -444,7 +444,7 @@ namespace Zenvitor.VideoEditor.DependencyProperties
                 var newRect = (cropToSource.IsEmpty
                     || cropToSource.Location == new Point() && cropToSource.Size == sourceSize
                         ? rectToSource
-                        : new Rect(rectToSource.Location - (Vector)cropToSource.Location, rectToSource.Size)).RotateFlipRect(cropToSource.Size, rotateFlip);
+                        : new Rect(rectToSource.Location - (Vector)cropToSource.Location, rectToSource.Size)).RotateFlipRect(newSize, rotateFlip);
                 // Rect.Scale multiplies the location as well as the size, so the rect is scaled
                 // about the origin before the centering offset is added.
                 newRect.Scale(scale, scale);
@@ -646,7 +646,7 @@ namespace Zenvitor.VideoEditor.DependencyProperties
                     if (image != null)
                     {
                         var source = image;
-                        if (rotateFlip.TryGetRotateFlipValue(out double scaleX, out double scaleY, out double angle))
+                        if (rotateFlip.TryGetRotateFlipValueFlipFirst(out double scaleX, out double scaleY, out double angle))
                         {
                             source = new TransformedBitmap(image, new TransformGroup()
                             {
