@@ -134,10 +134,17 @@ namespace Zenvitor.VideoEditor.DependencyProperties
                 {
                     // The ScrollViewer and panel are found by walking the visual tree, which is
                     // only built after Loaded.
-                    itemsControl.Loaded +=
-                        (sender, args) => InitSelectionBox(sender as DependencyObject, e.NewValue as ICommand);
+                    itemsControl.Loaded -= OnItemsControlLoaded;
+                    itemsControl.Loaded += OnItemsControlLoaded;
                 }
             }
+        }
+
+        private static void OnItemsControlLoaded(object sender, RoutedEventArgs e)
+        {
+            var itemsControl = sender as DependencyObject;
+            if (itemsControl == null) return;
+            InitSelectionBox(itemsControl, GetBoxSelectionCommand(itemsControl));
         }
 
         private static void InitSelectionBox(DependencyObject itemsControl, ICommand command)
@@ -246,10 +253,10 @@ namespace Zenvitor.VideoEditor.DependencyProperties
                 scrollViewerEvents.PreviewMouseMove.Select(args =>
                                 {
                                     // Scrolls when the pointer comes within 20 units of an edge.
-                                    // With VerticalOffset 100 and ActualHeight 300, Y 110 scrolls
+                                    // With VerticalOffset 100 and ViewportHeight 300, Y 110 scrolls
                                     // to 90 and Y 390 scrolls to 110.
                                     var threshold = 20.0;
-                                    var renderHeight = presenter.ActualHeight;
+                                    var renderHeight = scrollViewer.ViewportHeight;
                                     var showHeight = scrollViewer.VerticalOffset;
                                     var position = args.GetPosition(itemsPanel);
                                     if (position.Y < showHeight + threshold)
