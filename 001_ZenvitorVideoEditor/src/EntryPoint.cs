@@ -98,6 +98,15 @@ namespace Zenvitor.VideoEditor
                 catch (RemotingException)
                 {
                 }
+                catch (Exception ex)
+                {
+                    if (log.IsFatalEnabled)
+                    {
+                        log.Fatal(string.Format("Exception occurred in 'Void Main(String[])'.  args '{0}'", new object[] { args }), ex);
+                    }
+
+                    throw;
+                }
                 finally
                 {
                     // This runs whether or not this was the first instance. Logging is shut down
