@@ -1404,12 +1404,11 @@ namespace Zenvitor.VideoEditor.Helper
         {
             try
             {
-                // The epoch has unspecified kind, so ToLocalTime treats it as UTC and shifts it to
-                // local time. Subtracting it from local Now therefore gives seconds since the Unix
-                // epoch. With a +8h offset, dtStart is 08:00 on the epoch day, and 08:00:30 local
-                // on that day would give 30.
-                DateTime dtStart = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
-                TimeSpan toNow = DateTime.Now - dtStart;
+                // The epoch is taken as UTC and subtracted from the current UTC time, which gives
+                // seconds since the Unix epoch whatever the local offset or daylight saving time.
+                // 00:00:30 UTC on the epoch day would give 30.
+                DateTime dtStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                TimeSpan toNow = DateTime.UtcNow - dtStart;
                 // The cast truncates toward zero, so the fraction of the current second is
                 // dropped: 30.9 seconds becomes 30.
                 var timestamp = (long)toNow.TotalSeconds;
