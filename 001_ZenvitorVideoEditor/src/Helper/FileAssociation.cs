@@ -105,7 +105,7 @@ namespace Zenvitor.VideoEditor.Helper
 
             FormatsProject = ProjectFormatsArray.GroupEvery(2).SelectMany(strings => strings[1].Split(";,".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)).Select(s => s.ToLowerInvariant()).OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToArray();
             var projectFormatsGroup = ProjectFormatsArray.GroupEvery(2).Select(strings => $"{strings[0]}({strings[1]?.ToLowerInvariant()})|{strings[1]?.ToLowerInvariant()}").OrderBy(s => s, StringComparer.OrdinalIgnoreCase);
-            FilterProject = string.Join("|", projectFormatsGroup.StartWith(FilterMediaAll).Concat(new[] { FilterAny }));
+            FilterProject = string.Join("|", projectFormatsGroup.StartWith($"{"Supported Files"}({string.Join(";", FormatsProject)})|{string.Join(";", FormatsProject)}").Concat(new[] { FilterAny }));
         }
 
         public string FilterAny { get; }
