@@ -226,7 +226,7 @@ namespace Zenvitor.VideoEditor.Helper
 			// Uploads a multipart body; the reply is returned on 200 and null otherwise.
 			try
 			{
-				content.Headers.ContentType = new MediaTypeHeaderValue("multipart/form-data");
+				content.Headers.ContentType.MediaType = "multipart/form-data";
 				HttpResponseMessage httpResponseMessage = await HttpClient.PostAsync(url, content);
 				if (httpResponseMessage.StatusCode == System.Net.HttpStatusCode.OK)
 				{
@@ -256,7 +256,7 @@ namespace Zenvitor.VideoEditor.Helper
 		{
 			try
 			{
-				content.Headers.ContentType = new MediaTypeHeaderValue("multipart/form-data");
+				content.Headers.ContentType.MediaType = "multipart/form-data";
 
 				var httpResponseMessage = HttpClient.PostAsync(url, content);
 				if (httpResponseMessage.Result.StatusCode == System.Net.HttpStatusCode.OK)
@@ -396,17 +396,16 @@ namespace Zenvitor.VideoEditor.Helper
 				httpContent.Headers.ContentType =
 					new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
 
-				// An empty token leaves whatever Authorization header an earlier call set.
+				var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = httpContent };
+				// An empty token sends the request without an Authorization header.
 				if (!string.IsNullOrEmpty(token))
 				{
-					// Default headers stay on the shared client, so this token goes out with every
-					// later request from any helper here, until another non-empty token replaces
-					// it.
-					HttpClient.DefaultRequestHeaders.Authorization =
+					// The token is set on this request only.
+					request.Headers.Authorization =
 						new AuthenticationHeaderValue("Bearer", token);
 				}
 
-				var httpResponseMessage = await HttpClient.PostAsync(url, httpContent);
+				var httpResponseMessage = await HttpClient.SendAsync(request);
 				var statusCode = httpResponseMessage.StatusCode;
 				// The body is returned whatever the status code, so an error reply comes back to
 				// the caller as if it were a normal result.
@@ -433,15 +432,18 @@ namespace Zenvitor.VideoEditor.Helper
 		{
 			try
 			{
+				var request = new HttpRequestMessage(HttpMethod.Get, url);
 				if (!string.IsNullOrEmpty(token))
 				{
-					HttpClient.DefaultRequestHeaders.Authorization =
+					request.Headers.Authorization =
 						new AuthenticationHeaderValue("Bearer", token);
 				}
 
-				// GetStringAsync throws HttpRequestException on a non-success status, so an error
-				// reply raises an exception here instead of returning a body.
-				var result = await HttpClient.GetStringAsync(url);
+				// EnsureSuccessStatusCode throws HttpRequestException on a non-success status, so an
+				// error reply raises an exception here instead of returning a body.
+				var httpResponseMessage = await HttpClient.SendAsync(request);
+				httpResponseMessage.EnsureSuccessStatusCode();
+				var result = await httpResponseMessage.Content.ReadAsStringAsync();
 
 				return result;
 			}
