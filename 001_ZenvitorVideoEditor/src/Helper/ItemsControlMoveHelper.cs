@@ -635,6 +635,12 @@ namespace Zenvitor.VideoEditor.Helper
                     _previewAdorner.BeginAnimation(PreviewAdorner.TopProperty, doubleAnimation);
                 }
             }
+            else
+            {
+                SetIsDragging(element, false);
+                _element = null;
+                _startPosition = new Point(-1, -1);
+            }
 
             // Only the net change is reported. Dragging away and back to the start index raises
             // neither the command nor the event. The command runs before the routed event, which
