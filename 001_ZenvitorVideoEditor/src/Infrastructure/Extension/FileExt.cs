@@ -42,7 +42,7 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
                 {
                     using (var fs = file.OpenRead())
                     {
-                        return MD5.ComputeHash(fs);
+                        lock (MD5) { return MD5.ComputeHash(fs); }
                     }
                 }
             }
@@ -81,7 +81,7 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
                         {
                             byte[] data = new byte[10 * 1024];
                             fs.Read(data, 0, data.Length);
-                            return MD5.ComputeHash(data);
+                            lock (MD5) { return MD5.ComputeHash(data); }
                         }
                     }
                     else
@@ -90,7 +90,7 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
                         {
                             byte[] data = new byte[file.Length];
                             fs.Read(data, 0, data.Length);
-                            return MD5.ComputeHash(data);
+                            lock (MD5) { return MD5.ComputeHash(data); }
                         }
                     }
                 }
@@ -121,7 +121,7 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
             try
             {
                 // A null string throws here and yields an empty array.
-                return MD5.ComputeHash(Encoding.UTF8.GetBytes(@string));
+                lock (MD5) { return MD5.ComputeHash(Encoding.UTF8.GetBytes(@string)); }
             }
             catch { }
 
