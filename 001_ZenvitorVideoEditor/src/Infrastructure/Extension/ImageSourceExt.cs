@@ -396,9 +396,8 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
 
                 // The crop offset is removed before rotating, so the rectangle is measured from
                 // the crop's corner. The crop size is passed as the container. When the crop is
-                // empty, its size is empty too, and RotateFlipRect then returns the rectangle
-                // unchanged.
-                Rect rectToSource2 = (cropEmpty ? rectToSource : new Rect(rectToSource.Location - (Vector)cropToSource.Location, rectToSource.Size)).RotateFlipRect(cropToSource.Size, rotateFlip);
+                // empty, the source size is passed instead.
+                Rect rectToSource2 = (cropEmpty ? rectToSource : new Rect(rectToSource.Location - (Vector)cropToSource.Location, rectToSource.Size)).RotateFlipRect(cropEmpty ? sourceSize : cropToSource.Size, rotateFlip);
 
                 rectToSource2.Scale(ratio, ratio);
                 rectToSource2.Offset((targetSize.Width - adjTargetSize.Width)/ 2, (targetSize.Height - adjTargetSize.Height)/2);
@@ -747,11 +746,13 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
             if (image != null)
             {
                 var transforms = new List<Transform>();
+                bool quarterTurn = false;
 
                 try
                 {
                     if (image.TryGetExifRotateFlipValueFlipFirst(out double scaleX, out double scaleY, out double angle))
                     {
+                        quarterTurn = MathExt.ApproxEquals(angle, 90) || MathExt.ApproxEquals(angle, 270);
                         if (!MathExt.ApproxEquals(scaleX, 1) || !MathExt.ApproxEquals(scaleY, 1))
                         {
                             transforms.Add(new ScaleTransform(scaleX, scaleY));
@@ -785,7 +786,7 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
 
                     if (maxSizeValue.Width > 0 && maxSizeValue.Height > 0)
                     {
-                        double ratio = Math.Min(maxSizeValue.Width > 0 ? maxSizeValue.Width/image.PixelWidth : double.MaxValue, maxSizeValue.Height > 0 ? maxSizeValue.Height/image.PixelHeight : double.MaxValue);
+                        double ratio = Math.Min(maxSizeValue.Width > 0 ? maxSizeValue.Width/(quarterTurn ? image.PixelHeight : image.PixelWidth) : double.MaxValue, maxSizeValue.Height > 0 ? maxSizeValue.Height/(quarterTurn ? image.PixelWidth : image.PixelHeight) : double.MaxValue);
                         if (ratio < 1)
                         {
                             transforms.Add(new ScaleTransform(ratio, ratio));
@@ -834,7 +835,7 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
                         BitmapSource source = image;
                         // For RotateNoneFlipNone, this returns false and the image is used
                         // unchanged.
-                        if (rotateFlip.TryGetRotateFlipValue(out double scaleX, out double scaleY, out double angle))
+                        if (rotateFlip.TryGetRotateFlipValueFlipFirst(out double scaleX, out double scaleY, out double angle))
                         {
                             source = new TransformedBitmap(image, new TransformGroup
                             {
