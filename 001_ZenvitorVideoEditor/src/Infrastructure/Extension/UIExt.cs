@@ -239,10 +239,10 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
                 if (@object.CheckAccess()) await function();
                 else
                 {
-                    // Any exception, not only cancellation, is turned into a null result here. The
-                    // Task returned by function is not awaited, so completion only means function
-                    // has returned its Task on the UI thread.
-                    await @object.Dispatcher.InvokeAsync(function, priority, token).Task.ToObservable().Catch(Observable.Return((Task) null)).GetAwaiter();
+                    // Only cancellation is ignored here. The Task returned by function is awaited
+                    // as well, so completion means its work has finished.
+                    try { await @object.Dispatcher.InvokeAsync(function, priority, token).Task.Unwrap(); }
+                    catch (TaskCanceledException) { }
                 }
             }
         }
@@ -255,7 +255,8 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
                 if (@object.CheckAccess()) await safeFunction();
                 else
                 {
-                    await @object.Dispatcher.InvokeAsync(safeFunction, priority, token).Task.ToObservable().Catch(Observable.Return((Task) null)).GetAwaiter();
+                    try { await @object.Dispatcher.InvokeAsync(safeFunction, priority, token).Task.Unwrap(); }
+                    catch (TaskCanceledException) { }
                 }
             }
         }
@@ -268,7 +269,7 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
 
                 // The first await yields the Task that function returned on the UI thread. The
                 // next line waits for its result.
-                var task = await @object.Dispatcher.InvokeAsync(function, priority, token).Task.ToObservable();
+                var task = await @object.Dispatcher.InvokeAsync(function, priority, token).Task.ToObservable().Catch((TaskCanceledException ex) => Observable.Return(Task.FromResult(default(TResult))));
                 // A TaskCanceledException from the returned Task becomes default(TResult) instead
                 // of an exception.
                 return await task.ToObservable().Catch((TaskCanceledException ex) => Observable.Return(default(TResult)));
@@ -284,7 +285,7 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
 
                 if (@object.CheckAccess()) return await safeFunction();
 
-                var task = await @object.Dispatcher.InvokeAsync(safeFunction, priority, token).Task.ToObservable();
+                var task = await @object.Dispatcher.InvokeAsync(safeFunction, priority, token).Task.ToObservable().Catch((TaskCanceledException ex) => Observable.Return(Task.FromResult(default(TResult))));
                 return await task.ToObservable().Catch((TaskCanceledException ex) => Observable.Return(default(TResult)));
             }
             return default(TResult);
