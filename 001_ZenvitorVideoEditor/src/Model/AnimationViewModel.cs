@@ -311,7 +311,7 @@ namespace Zenvitor.VideoEditor.Model
 						break;
 					case MotionEffectType.RotateClock45:
 						XRotate.Children.Add(AngleAnimation);
-						AngleAnimation.To = Host.Angle.Value;
+						AngleAnimation.To = Host.Angle?.Value ?? Angle;
 						// Example: an Angle of 30 turns from -15 to 30, and the counter-clockwise
 						// case turns from 75 to 30.
 						AngleAnimation.From = AngleAnimation.To - 45;
@@ -319,7 +319,7 @@ namespace Zenvitor.VideoEditor.Model
 						break;
 					case MotionEffectType.RotateCounterClock45:
 						XRotate.Children.Add(AngleAnimation);
-						AngleAnimation.To = Host.Angle.Value;
+						AngleAnimation.To = Host.Angle?.Value ?? Angle;
 						AngleAnimation.From = AngleAnimation.To + 45;
 			
 						break;
