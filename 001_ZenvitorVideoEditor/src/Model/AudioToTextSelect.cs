@@ -219,7 +219,13 @@ namespace Zenvitor.VideoEditor.Model
             // This resets Voice through the subscription. The voice is then matched by its number
             // against this object's own list, not copied from the source. The source's Voice must
             // not be null.
-            SelecteLanguage = audioToTextSelect.SelecteLanguage;
+            foreach (var item in SupportLanguages)
+            {
+                if (item.LanguageName == audioToTextSelect.SelecteLanguage?.LanguageName)
+                {
+                    SelecteLanguage = item;
+                }
+            }
 
             foreach (var item in SupportVoices)
             {
