@@ -298,7 +298,7 @@ namespace Zenvitor.VideoEditor.Model
         {
             string baseUrl = "http://dev-api.example/app/reccloud/v2";
 
-            string url = string.Format("{0}/bee-cut/materials/:?page={1}&per_page={2}",baseUrl,page,perPage);
+            string url = string.Format("{0}/bee-cut/materials/{3}?page={1}&per_page={2}",baseUrl,page,perPage,typeId);
             string accessToken = "YOUR_API_TOKEN";
             accessToken = ViewModel.ViewModelLocator.Instance.Passport.ApiToken;
             return HttpClientGet(url,accessToken);
