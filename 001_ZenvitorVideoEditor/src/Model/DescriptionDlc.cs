@@ -538,6 +538,10 @@ namespace Zenvitor.VideoEditor.Model
                                                      "MASK")
                                              .FirstOrDefault() ?? "";
                 }
+                if (string.IsNullOrEmpty(OriginalPath))
+                {
+                    return;
+                }
                 FileInfo = new System.IO.FileInfo(OriginalPath);
                 Task = new ConvertTask(OriginalPath);
             }
