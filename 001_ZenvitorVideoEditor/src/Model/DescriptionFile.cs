@@ -783,10 +783,10 @@ namespace Zenvitor.VideoEditor.Model
                 DialogClosingEventHandler eventHandler = delegate (object sender, DialogClosingEventArgs args)
                 {
                     var str = Convert.ToString(args.Parameter);
-                    // Both Close and Cancel stop the upload and clear isSuccess. The method
-                    // therefore returns true only when the dialog closes through OpenLink,
-                    // CopyLink or another parameter.
-                    if (str == "Close" || str == "Cancel")
+                    // Cancel stops the upload and clears isSuccess. The method therefore returns
+                    // true when the dialog closes through Close, OpenLink, CopyLink or another
+                    // parameter.
+                    if (str == "Cancel")
                     {
                         uploadVm.StopCommand.Execute(null);
                         tokenSource.Cancel();
