@@ -257,7 +257,7 @@ namespace Zenvitor.VideoEditor.Model
             thumbnail = null;
             EntityThumbnail = "";
 
-            AnalyzeFile(FileInfo.FullName, md5Filename: OriginalPath);
+            AnalyzeFile(FileInfo.FullName, md5Filename: OriginalPath ?? "");
         }
 
         /// <summary>
