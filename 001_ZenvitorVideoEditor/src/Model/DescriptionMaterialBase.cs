@@ -393,6 +393,7 @@ namespace Zenvitor.VideoEditor.Model
                                         Zenvitor.CommUtilities.EasyHttp.CompletedDelegate completedDelegate = (object sender, Zenvitor.CommUtilities.EasyHttp.CompletedEventArgs args) =>
                                         {
                                             this.DlProgress = 100;
+                                            Refresh();
                                         };
                                         Zenvitor.CommUtilities.EasyHttp easyHttp = new Zenvitor.CommUtilities.EasyHttp();
                                         easyHttp.DownloadFileAsync(src, progressChangedDelegate, completedDelegate, true, dest, false/*允许断点续传*/);
@@ -536,7 +537,15 @@ namespace Zenvitor.VideoEditor.Model
                 // why an earlier copy of the unpacked folder is deleted first. The archive is
                 // unpacked into its own folder and must yield a folder named after itself, so
                 // "abc.zip" gives "abc".
-                ZipFile.ExtractToDirectory(filePath, filefolder);
+                try
+                {
+                    ZipFile.ExtractToDirectory(filePath, filefolder);
+                }
+                catch (Exception ex)
+                {
+                    AnotarLogger.Warn("" + "Unzip", ex);
+                    return;
+                }
                 SetFilePath(path1, true);
                 try
                 {
