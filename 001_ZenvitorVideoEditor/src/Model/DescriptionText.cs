@@ -295,7 +295,7 @@ namespace Zenvitor.VideoEditor.Model
                 return;
             });
 
-            Current.Zip(Current, (prev, curr) => new { prev, curr })
+            Current.Zip(Current.Skip(1), (prev, curr) => new { prev, curr })
                 .Subscribe(item =>
                 {
                     if (item.prev != null)
@@ -324,19 +324,19 @@ namespace Zenvitor.VideoEditor.Model
                     }
                     if (item.curr as SegmentText != null)
                     {
-                        (item.prev as SegmentText).FontFamily.PropertyChanged += this.FontFamily_PropertyChanged;
-                        (item.prev as SegmentText).Alignment.PropertyChanged += this.Alignment_PropertyChanged;
-                        (item.prev as SegmentText).FontSize.PropertyChanged += this.FontSize_PropertyChanged;
-                        (item.prev as SegmentText).TextOpacity.PropertyChanged += this.TextOpacity_PropertyChanged;
-                        (item.prev as SegmentText).IsBold.PropertyChanged += this.IsBold_PropertyChanged;
-                        (item.prev as SegmentText).IsItalic.PropertyChanged += this.IsItalic_PropertyChanged;
-                        (item.prev as SegmentText).IsUnderline.PropertyChanged += this.IsUnderline_PropertyChanged;
-                        (item.prev as SegmentText).SolidBrush.PropertyChanged += this.SolidBrush_PropertyChanged;
-                        (item.prev as SegmentText).ShowInvertedImage.PropertyChanged += this.ShowInvertedImage_PropertyChanged;
-                        (item.prev as SegmentText).Effect.PropertyChanged += this.Effect_PropertyChanged;
-                        (item.prev as SegmentText).FillType.PropertyChanged += this.FillType_PropertyChanged;
-                        (item.prev as SegmentText).GradientStartColor.PropertyChanged += this.GradientStartColor_PropertyChanged;
-                        (item.prev as SegmentText).GradientEndColor.PropertyChanged += this.GradientEndColor_PropertyChanged;
+                        (item.curr as SegmentText).FontFamily.PropertyChanged += this.FontFamily_PropertyChanged;
+                        (item.curr as SegmentText).Alignment.PropertyChanged += this.Alignment_PropertyChanged;
+                        (item.curr as SegmentText).FontSize.PropertyChanged += this.FontSize_PropertyChanged;
+                        (item.curr as SegmentText).TextOpacity.PropertyChanged += this.TextOpacity_PropertyChanged;
+                        (item.curr as SegmentText).IsBold.PropertyChanged += this.IsBold_PropertyChanged;
+                        (item.curr as SegmentText).IsItalic.PropertyChanged += this.IsItalic_PropertyChanged;
+                        (item.curr as SegmentText).IsUnderline.PropertyChanged += this.IsUnderline_PropertyChanged;
+                        (item.curr as SegmentText).SolidBrush.PropertyChanged += this.SolidBrush_PropertyChanged;
+                        (item.curr as SegmentText).ShowInvertedImage.PropertyChanged += this.ShowInvertedImage_PropertyChanged;
+                        (item.curr as SegmentText).Effect.PropertyChanged += this.Effect_PropertyChanged;
+                        (item.curr as SegmentText).FillType.PropertyChanged += this.FillType_PropertyChanged;
+                        (item.curr as SegmentText).GradientStartColor.PropertyChanged += this.GradientStartColor_PropertyChanged;
+                        (item.curr as SegmentText).GradientEndColor.PropertyChanged += this.GradientEndColor_PropertyChanged;
                     }
                 });
 
