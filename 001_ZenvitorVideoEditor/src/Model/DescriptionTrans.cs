@@ -226,6 +226,10 @@ namespace Zenvitor.VideoEditor.Model
             // For an unpacked archive, takes the first file with a mapped extension, in the order
             // Directory.GetFiles returns them.
             OriginalPath = Directory.GetFiles(fileFolderPath).Where(file =>fileTypes.Keys.Contains(file.Substring(file.LastIndexOf(".") + 1).ToUpper())).FirstOrDefault();
+            if (OriginalPath == null)
+            {
+                return;
+            }
             Data = fileTypes[OriginalPath.Substring(OriginalPath.LastIndexOf(".") + 1).ToUpper()] + "|" + OriginalPath;
         }
 
