@@ -460,8 +460,10 @@ namespace Zenvitor.VideoEditor.Model.Export
             {
                 // This keeps sizes whose width/height ratio is within 0.06 of the rendering size.
                 // For 1920x1080 (1.778), 1366x768 (1.779) and 852x480 (1.775) stay, while
-                // 2560x1080 (2.37) is dropped. It runs on every OutputMedia.Current emission and
+                // 2560x1080 (2.37) is dropped. It runs on every non-null OutputMedia.Current emission and
                 // overwrites VideoFrameSize.
+                if (p == null)
+                    return;
                 AllowedVideoFrameSizes = DefaultVideoResolution.Where(size => Math.Abs(size.Width / size.Height - p.RenderingSize.Width / p.RenderingSize.Height) < 0.06).ToArray();
                 // The first match in list order wins, so for a 16:9 project this is 1280x720.
                 VideoFrameSize = AllowedVideoFrameSizes.FirstOrDefault();
@@ -713,8 +715,8 @@ namespace Zenvitor.VideoEditor.Model.Export
             // The widest size is taken only among sizes under 2560×1440 pixels, so 2560x1440 and
             // 1440x2560 never count. For a 16:9 project the allowed list is 1280x720, 1920x1080,
             // 1366x768, 960x540, 852x480, 640x360 and 432x240. Quality 1 then gets 1920x1080 and
-            // every other quality gets 1366x768. Max throws if no allowed size is under that area.
-            var maxWidth = AllowedVideoFrameSizes.Where(o => o.Width *o.Height < 2560d * 1440d).Max(o => o.Width);
+            // every other quality gets 1366x768. If no allowed size is under that area, the size becomes 0x0.
+            var maxWidth = AllowedVideoFrameSizes.Where(o => o.Width *o.Height < 2560d * 1440d).Select(o => o.Width).DefaultIfEmpty().Max();
             switch (quality)
             {
                 case 1:
