@@ -1074,16 +1074,16 @@ namespace Zenvitor.VideoEditor.Model.Export
         }
 
         /// <summary>
-        /// Returns 1 only when x is a VideoItem and y is not. Every other pair returns 0.
+        /// Returns 1 when x is a VideoItem and y is not, -1 when y is a VideoItem and x is not, and 0 otherwise.
         /// </summary>
         private class VideoItemFirstCompare : IComparer<TrackItem>
         {
             public int Compare(TrackItem x, TrackItem y)
             {
-                if (!(x is VideoItem) || y is VideoItem) {
+                if ((x is VideoItem) == (y is VideoItem)) {
                     return 0;
                 }
-                return 1;
+                return x is VideoItem ? 1 : -1;
             }
         }
     }
