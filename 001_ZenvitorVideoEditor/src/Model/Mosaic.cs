@@ -246,8 +246,11 @@ namespace Zenvitor.VideoEditor.Model
             {
                 // Host size comes from the crop size. Notifications are attached again because
                 // deserialized regions have none.
-                item.HostHeight = Crop.Height.Value;
-                item.HostWidth = Crop.Width.Value;
+                if (Crop != null)
+                {
+                    item.HostHeight = Crop.Height.Value;
+                    item.HostWidth = Crop.Width.Value;
+                }
                 InitItemNotify(item);
             });
         }
