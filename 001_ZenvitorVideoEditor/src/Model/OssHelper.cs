@@ -49,7 +49,7 @@ namespace Zenvitor.VideoEditor.Model
 				#region  direct byte read best
 				using (Stream requestStream = result.Content)
 				{
-					using (FileStream fs = System.IO.File.Open(DirToDownload, FileMode.OpenOrCreate))
+					using (FileStream fs = System.IO.File.Open(DirToDownload, FileMode.Create))
 					{
 						int bufferSize = 4096;
 						byte[] buffer = new byte[bufferSize];
