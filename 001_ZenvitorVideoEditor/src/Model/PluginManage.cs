@@ -96,7 +96,7 @@ namespace Zenvitor.VideoEditor.Model
 
         private void UnBindPluginEvents()
         {
-            if (plugin != null)
+            if (plugin != null && plugin.InnerPlugin != null)
             {
                 plugin.InnerPlugin.OnRequesting -= plugin_onRequesting;
                 plugin.InnerPlugin.OnDownloadProgressChanged -= plugin_onDownloadProgressChanged;
