@@ -168,7 +168,7 @@ namespace Zenvitor.VideoEditor.Model.Record
 
         private static ITrack RecordingTrack
         {
-            get { return OutputMedia.Current.Value.Items.Where(track => track is RecordingTrack).ToList()?[0]; }
+            get { return OutputMedia.Current.Value.Items.Where(track => track is RecordingTrack).FirstOrDefault(); }
         }
 
         #region 录音信息
@@ -504,6 +504,9 @@ namespace Zenvitor.VideoEditor.Model.Record
 
         private static void OnRecording(string sessionID, long millisecond, long dataSize)
         {
+            if (curRecordItem == null)
+                return;
+
             //当前trackitem的宽度直接跟随录制时间的增加而变化
             Decimal fSec = (Decimal)millisecond / 1000;
             // Width follows elapsed time in frames, e.g. 2500 ms at 30 fps gives 75 frames.
@@ -527,11 +530,20 @@ namespace Zenvitor.VideoEditor.Model.Record
         {
             PostRec(new RecPostEventArgs(curRecord, true));
             curRecord = null;
+            curRecordItem = null;
             RecordingSecession = "";
 
             IsPaused = false;
             IsRecording = false;
             IsStopping = false;
+
+            ViewModelLocator.Instance.AreaSource.File.FileDubbing.Value = false;
+            Application.Current.SafeInvoke(() =>
+            {
+                RecordingTrack?.DragingTrackItems.Clear();
+            });
+
+            RecErrorMessageHander?.Invoke(identify, erroCode, message);
         }
 
         private static void OnRecStopping(string sessionID, enumRecStopType stopType, string outputFile, long millisecond)
@@ -617,7 +629,7 @@ namespace Zenvitor.VideoEditor.Model.Record
                 if (recordItem.Duration.Value <= 1) return;//录制时间小于1帧则不加入轨道
 
                 //如果文件的长度小于left和width的和说明用户选取的范围长度比较短
-                double nTmpNum = rightPosition - (recordItem.TrackLeft.Value + recordItem.TrackWidth.Value);
+                double nTmpNum = rightPosition - (leftPosition + recordItem.TrackWidth.Value);
                 // A negative nTmpNum means the clip overruns the bound. The width is cut by the
                 // overrun, then rounded up, e.g. left 100, width 205.4, bound 300 gives -5.4 and a
                 // width of 200.
