@@ -118,7 +118,8 @@ namespace Zenvitor.VideoEditor.Model
             InitWidth = Width.Value;
             InitHeight = Height.Value;
             // Builds the path with the same rule as the bitmap path above.
-            Source = string.IsNullOrWhiteSpace(ZipName) ? App.ResourceDir + Data.Replace("pack://siteoforigin:,,,", "").Replace("/", "\\") : Path.Combine(DescriptionText.Folder, ZipName, Data);
+            // A vector overlay's Data already holds the resolved path.
+            Source = Data.EndsWith(".xaml") ? Data : string.IsNullOrWhiteSpace(ZipName) ? App.ResourceDir + Data.Replace("pack://siteoforigin:,,,", "").Replace("/", "\\") : Path.Combine(DescriptionText.Folder, ZipName, Data);
 
             Data = null;
         }
