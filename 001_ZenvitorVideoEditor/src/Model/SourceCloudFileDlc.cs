@@ -122,6 +122,10 @@ namespace Zenvitor.VideoEditor.Model
                 {
                     LoadLukaMaterial(scheduler, false);
                 }
+                else
+                {
+                    canLoad = true;
+                }
 
                 return;
             }
