@@ -809,7 +809,7 @@ namespace Zenvitor.VideoEditor.Model
                             {
                                 try
                                 {
-                                    return Directory.EnumerateFiles(item, s, SearchOption.AllDirectories);
+                                    return Directory.EnumerateFiles(item, s, SearchOption.AllDirectories).ToArray();
                                 }
                                 catch
                                 {
