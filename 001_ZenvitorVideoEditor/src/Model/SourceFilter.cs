@@ -147,7 +147,8 @@ namespace Zenvitor.VideoEditor.Model
             if (types != null)
             {
                 IEnumerable<LabelType> type1 = CommonMaterial.GetLabelJson("cloud.effectType.filter2", "").FromJson<CloudLabelResponse>()?.Data.Select(type => new LabelType(type));
-                LabelItems.AddRangeOnScheduler(type1);
+                if (type1 != null)
+                    LabelItems.AddRangeOnScheduler(type1);
                 LabelItems.AddRangeOnScheduler(types);
                
             }
