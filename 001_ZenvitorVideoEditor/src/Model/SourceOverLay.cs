@@ -127,7 +127,7 @@ namespace Zenvitor.VideoEditor.Model
             }));
             // If the label JSON has no Data, only the two fixed tabs are shown.
             var labels = CommonMaterial.GetLabelJson("cloud.effectType.superposition", "").FromJson<CloudLabelResponse>()?.Data
-                .Select(type => new LabelType(type));
+                ?.Select(type => new LabelType(type));
             if (labels != null)
             {
                 this.LabelItems.AddRangeOnScheduler(labels);
