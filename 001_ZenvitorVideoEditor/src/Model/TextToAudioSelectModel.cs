@@ -215,7 +215,13 @@ namespace Zenvitor.VideoEditor.Model
         public void SelectVoice(TextToAudioSelectModel audioToTextSelect)
         {
             Speed = audioToTextSelect.Speed;
-            SelecteLanguage = audioToTextSelect.SelecteLanguage;
+            foreach (var lang in SupportLanguages)
+            {
+                if (lang.LanguageName == audioToTextSelect.SelecteLanguage?.LanguageName)
+                {
+                    SelecteLanguage = lang;
+                }
+            }
             foreach (var voice in SupportVoices)
             {
                 if (voice.VoiceIndex == audioToTextSelect.Voice.VoiceIndex)
