@@ -51,7 +51,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         {
             // Data mapping: an existing file path is kept as it is. Effect values of 100 or more
             // are kept as the effect. Lower values become Frei0r CustomData and leave Data null.
-            // Anything that cannot be converted also gives null.
+            // A path that no longer exists is kept as well; anything else that cannot be converted gives null.
             DescriptionBase
                     ?.Select(@base => @base?.Data)
                     .Select(data =>
@@ -75,6 +75,10 @@ namespace Zenvitor.VideoEditor.Model.Track
                         }
                         catch
                         {
+                            if (data is string)
+                            {
+                                return data;
+                            }
                         }
                         return null;
                     })
@@ -160,7 +164,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             string filterShaderFullPath = "";
             var filterType = (DescriptionBase.Value as DescriptionFilter).FilterType;
             {
-                string logMessage = $" Filter data path : " + Data.ToString();
+                string logMessage = $" Filter data path : " + Data?.ToString();
                 AnotarLogger.Debug($"" + logMessage);
             }
             if (Data is string str)
@@ -186,7 +190,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             {
                 // For a built-in effect the path holds the enum name, with None used for undefined
                 // values, and the type is 1.
-                filterShaderFullPath = ((Enum.IsDefined(typeof(FiltersEffect), Data) ? Data : FiltersEffect.None)).ToString();
+                filterShaderFullPath = ((Data != null && Enum.IsDefined(typeof(FiltersEffect), Data) ? Data : FiltersEffect.None)).ToString();
                 filterType = 1;
             }
 
