@@ -75,12 +75,12 @@ namespace Zenvitor.VideoEditor.Model.Track
                             var val = OutputMedia.DuplicateClips[item.FileName];
                             // Start and duration are divided by 1,000,000, so 2500000 becomes 2.5.
                             audioline =
-                            $"Audio_wx1({val.Item3}, {(double)item.OriginalDuration.Value}, {item.innerClipTime.Start_time / 1000000f}, {item.innerClipTime.Clip_duration / 1000000f}, {Convert.ToDouble(item.Speed.Value)}, 1, {item.AudioInfo.Volume.Value}, {item.AudioInfo.FadeIn.Value}, {item.AudioInfo.FadeOut.Value})";
+                            FormattableString.Invariant($"Audio_wx1({val.Item3}, {(double)item.OriginalDuration.Value}, {item.innerClipTime.Start_time / 1000000f}, {item.innerClipTime.Clip_duration / 1000000f}, {Convert.ToDouble(item.Speed.Value)}, 1, {item.AudioInfo.Volume.Value}, {item.AudioInfo.FadeIn.Value}, {item.AudioInfo.FadeOut.Value})");
 
                         }
                         else{
                         audioline =
-                            $"Audio_wx({"\"" + item.FileName.GetBase64PrefixString() + "\""}, {(double)item.OriginalDuration.Value}, {item.innerClipTime.Start_time / 1000000f}, {item.innerClipTime.Clip_duration / 1000000f}, {Convert.ToDouble(item.Speed.Value)}, 1, {item.AudioInfo.Volume.Value}, {item.AudioInfo.FadeIn.Value}, {item.AudioInfo.FadeOut.Value})";
+                            FormattableString.Invariant($"Audio_wx({"\"" + item.FileName.GetBase64PrefixString() + "\""}, {(double)item.OriginalDuration.Value}, {item.innerClipTime.Start_time / 1000000f}, {item.innerClipTime.Clip_duration / 1000000f}, {Convert.ToDouble(item.Speed.Value)}, 1, {item.AudioInfo.Volume.Value}, {item.AudioInfo.FadeIn.Value}, {item.AudioInfo.FadeOut.Value})");
                         }
                         list.Add(audioline);
                         return new {pos = item.TrackLeft.Value + item.TrackWidth.Value, result = list};
@@ -98,7 +98,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 // The mix weight depends on how many scripts came before. Index 0 gives 1 - 1/2 =
                 // 0.5, and index 1 gives about 0.667.
                 return
-                    $"{ClipName} = MixAudio(audioclip{Environment.NewLine}\\, {lines}{Environment.NewLine}\\, {1 - 1f / (checked(AudioTrack.ScriptAudioIndex + 2))})";
+                    FormattableString.Invariant($"{ClipName} = MixAudio(audioclip{Environment.NewLine}\\, {lines}{Environment.NewLine}\\, {1 - 1f / (checked(AudioTrack.ScriptAudioIndex + 2))})");
             }
             finally
             {
