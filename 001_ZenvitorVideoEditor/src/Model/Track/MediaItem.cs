@@ -175,9 +175,9 @@ namespace Zenvitor.VideoEditor.Model.Track
             else if ((double)Speed.Value > 2 && (double)Speed.Value <= 50)
             {
                 // Beyond 2x, each atempo instance is limited to a factor between 0.5 and 2.0, so
-                // several are chained. Example: speed 3 gives floor(3/2) = 1 copy of atempo=2.0,
+                // several are chained. Example: speed 3 gives floor(log2 3) = 1 copy of atempo=2.0,
                 // then half = 1.5, producing "atempo=2.0,atempo=1.5".
-                int doubleCount = (int)(Speed.Value / 2);
+                int doubleCount = (int)Math.Floor(Math.Log((double)Speed.Value, 2)) - (Speed.Value > 4 ? 1 : 0);
                 string tempo = "";
                 for (int i = 0; i < doubleCount; i++)
                 {
@@ -190,13 +190,13 @@ namespace Zenvitor.VideoEditor.Model.Track
 
                 if (Speed.Value > 2)
                 {
-                    var half = Speed.Value / 2 > 2 ? 2 : Speed.Value / 2;
+                    var half = Speed.Value > 4 ? 2 : Speed.Value / (decimal)Math.Pow(2, doubleCount);
                     tempo = tempo + ",atempo=" + half.ToString("0.0", CultureInfo.InvariantCulture);
                 }
 
                 if (Speed.Value > 4)
                 {
-                    var quarter = Speed.Value / 4 > 2 ? 2 : Speed.Value / 4;
+                    var quarter = Speed.Value / (decimal)Math.Pow(2, doubleCount + 1);
                     tempo = tempo + ",atempo=" + quarter.ToString("0.0", CultureInfo.InvariantCulture);
                 }
 
@@ -868,7 +868,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                                             // Cancelling the dialog cancels tokenSource, which
                                                             // makes Wait throw OperationCanceledException
                                                             // instead of returning.
-                                                            eventFinish.Wait(tokenSource.Token);
+                                                            await Task.Run(() => eventFinish.Wait(tokenSource.Token));
                                                             eventFinish.Dispose();
                                                             // Nulling the variable turns the completion
                                                             // callback's ?.Set() into a no-op if it fires after
@@ -1140,6 +1140,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                                                             (sentenfaceInfo.EndTime -
                                                                              sentenfaceInfo.BeginTime) / 1000;
                                                                         SegmentImage segmentImage = null;
+                                                                        int textIndex = 0;
                                                                         // The image segment is adjusted only against text
                                                                         // segments that come after it in Items.
                                                                         for (int i = 0; i < textItemType.Items.Count; i++)
@@ -1149,7 +1150,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                                                                 var pointPosition =
                                                                                     subtitleSource.Items
                                                                                                   .OfType<SegmentText>()
-                                                                                                  .ToList()[i]
+                                                                                                  .ToList()[textIndex++]
                                                                                                   .AlignmentPoint;
                                                                                 var segmentText =
                                                                                     (textItemType.Items[i] as SegmentText);
