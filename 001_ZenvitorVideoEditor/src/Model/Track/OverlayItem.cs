@@ -204,7 +204,8 @@ namespace Zenvitor.VideoEditor.Model.Track
                         }
                         else if (list.Contains(Data.ToString()))
                         {
-                            overlayEffect1 = (OverlayEffect1)Enum.ToObject(typeof(OverlayEffect1), Data);
+                            overlayEffect1 = Enum.GetValues(typeof(OverlayEffect1)).Cast<OverlayEffect1>()
+                                .First(e => e.ToString().Replace("Overlay", "").Trim() == Data.ToString());
                         }
                         else
                             overlayEffect = (OverlayEffect)Enum.ToObject(typeof(OverlayEffect), Data);
