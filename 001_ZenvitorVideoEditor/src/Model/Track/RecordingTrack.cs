@@ -32,7 +32,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         public double AdjustDragingRect(double leftPoint)
         {  
             return StaticTrackItems.OfType<RecordingItem>().OrderByDescending(p => p.TrackLeft.Value).
-                 FirstOrDefault(trackitem => (trackitem.TrackLeft.Value + trackitem.TrackWidth.Value) >= leftPoint).TrackLeft.Value;
+                 FirstOrDefault(trackitem => (trackitem.TrackLeft.Value + trackitem.TrackWidth.Value) >= leftPoint)?.TrackLeft.Value ?? leftPoint;
         }
     }
 }
