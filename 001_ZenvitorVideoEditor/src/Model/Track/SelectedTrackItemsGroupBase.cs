@@ -18,9 +18,9 @@ namespace Zenvitor.VideoEditor.Model.Track
         /// Span from the first item's left to the right end of the item that starts last. Example:
         /// items at 10 (width 5) and 20 (width 10) give 20.
         /// </summary>
-        public double TrackWidth => Items?.LastOrDefault().TrackLeft.Value + Items?.LastOrDefault().TrackWidth.Value - Items?.FirstOrDefault().TrackLeft.Value ?? 0;
+        public double TrackWidth => Items?.LastOrDefault()?.TrackLeft.Value + Items?.LastOrDefault()?.TrackWidth.Value - Items?.FirstOrDefault()?.TrackLeft.Value ?? 0;
 
-        public double TrackLeft => Items?.FirstOrDefault().TrackLeft.Value ?? 0;
+        public double TrackLeft => Items?.FirstOrDefault()?.TrackLeft.Value ?? 0;
         public List<TrackItem> Items
         {
             get
