@@ -352,7 +352,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                                         ViewModelLocator.Instance.AreaOperating.PointPosition).FirstOrDefault();
                     // If the designer already holds that subtitle, the designer's cache is
                     // rebuilt. Otherwise only that subtitle's cache is rebuilt.
-                    if (TrackItem.TrackDesignerSource.Value.SourceItems.Contains(subs2))
+                    if (TrackItem.TrackDesignerSource.Value?.SourceItems.Contains(subs2) == true)
                     {
                         AssCommon.SetCacheAss(TrackItem.TrackDesignerSource.Value, false);
                     }
@@ -459,7 +459,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                                     o.TrackLeft.Value <= ViewModelLocator.Instance.AreaOperating.PointPosition &&
                                                     o.TrackLeft.Value + o.TrackWidth.Value >
                                                     ViewModelLocator.Instance.AreaOperating.PointPosition).FirstOrDefault();
-                    if (TrackItem.TrackDesignerSource.Value.SourceItems.Contains(subs2))
+                    if (TrackItem.TrackDesignerSource.Value?.SourceItems.Contains(subs2) == true)
                     {
                         AssCommon.SetCacheAss(TrackItem.TrackDesignerSource.Value, false);
                     }
