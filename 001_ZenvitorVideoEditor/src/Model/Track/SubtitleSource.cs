@@ -449,13 +449,13 @@ namespace Zenvitor.VideoEditor.Model.Track
                             // The alignment point is read before the overrides below and passed to
                             // CopyMoving afterwards, so clearing motion and recentring keeps the
                             // position taken from the source style.
-                            Point _alignmentPoint = defDescStyle.Items.OfType<SegmentText>().ToList()[i].AlignmentPoint;
+                            Point _alignmentPoint = ((SegmentText)defDescStyle.Items[i]).AlignmentPoint;
                             var _segmentText = defDescStyle.Items[i] as SegmentText;
                             _segmentText.MotionProperty.Value = null;
                             _segmentText.TrackType = TrackType.Subtitle;
                             _segmentText.Alignment.Value = HorizontalAlignment.Center;
                             _segmentText.Text.Value = "";
-                            _segmentText.CopyStyle(defDescStyle.Items.OfType<SegmentText>().ToList()[i]);
+                            _segmentText.CopyStyle((SegmentText)defDescStyle.Items[i]);
                             _segmentText.CopyMoving(_alignmentPoint);
                         }
                     }
