@@ -304,7 +304,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                     if (des.RestoreTrackItem is MediaExtensionItem)
                                     {
                                         trackitem = TrackItem.CreateTrackItemDirect(Type, des);
-                                        ((MediaExtensionItem)trackitem).CopyFrom((MediaExtensionItem)des.RestoreTrackItem);
+                                        ((MediaExtensionItem)trackitem)?.CopyFrom((MediaExtensionItem)des.RestoreTrackItem);
                                     }
                                     else
                                     {
@@ -319,6 +319,11 @@ namespace Zenvitor.VideoEditor.Model.Track
                             else
                             {
                                 trackitem = TrackItem.CreateTrackItemDirect(Type, des);
+                            }
+
+                            if (trackitem == null)
+                            {
+                                return;
                             }
 
                             trackitem.TrackWidth.Value = Math.Truncate(trackitem.TrackWidth.Value);
