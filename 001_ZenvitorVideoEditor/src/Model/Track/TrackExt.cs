@@ -26,11 +26,11 @@ namespace Zenvitor.VideoEditor.Model.Track
                 .FirstOrDefault(item =>
                 {
                     Rect rect1 = new Rect(item.TrackLeft.Value, 0, item.TrackWidth.Value, 10);
-                    // WPF IntersectsWith counts shared edges as a hit. Shifting by 1 lets a clip
-                    // start exactly where another ends (item 100..150, trackleft 150 gives 151, no
-                    // hit). Both rects have height 10, so only the horizontal span decides.
-                    Rect rect2 = new Rect(trackleft + 1, 0, trackwidth, 10);
-                    return rect1.IntersectsWith(rect2);
+                    // WPF IntersectsWith counts shared edges as a hit, so the spans are compared
+                    // strictly: a clip may start exactly where another ends, or end exactly where
+                    // another starts. Both rects have height 10, so only the horizontal span decides.
+                    Rect rect2 = new Rect(trackleft, 0, trackwidth, 10);
+                    return rect1.Left < rect2.Right && rect2.Left < rect1.Right;
                 });
             if (cross != null)
             {
