@@ -183,6 +183,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             {
                 jumpAfterWork = jumpAfter;
                 var canDragPenetrate = true;
+                isInSameTrack = true;
                 MouseCurrentTrack = null;
 
                 // Descriptions go to tracks in Tracks order. Each description lands on the first
@@ -508,6 +509,8 @@ namespace Zenvitor.VideoEditor.Model.Track
 
             DragingTrackItems?.ForEach(item => item.DragIndex = 0);
             DragingTrackItems?.Clear();
+
+            ClearMover();
 
             Tracks.ForEach(track => track.Layout());
 
