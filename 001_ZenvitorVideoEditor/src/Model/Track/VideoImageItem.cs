@@ -271,7 +271,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             {
                 // Timeline-based previews ignore the extra angle.
                 context.header.externangle = 0;
-                VideoContext.rect = this.GetCommonRect(new System.Windows.Size(this.PixelSize.Width, this.PixelSize.Height));
+                context.rect = this.GetCommonRect(new System.Windows.Size(this.PixelSize.Width, this.PixelSize.Height));
             }
 
             //----------------------------
