@@ -537,7 +537,9 @@ namespace Zenvitor.VideoEditor.Model.Track
                     });
                 if (convertDragingVideoItem.Count > 0)
                 {
+                    var otherDragingItems = DragingTrackItems.Where(dragingItem => !(dragingItem is Model.Track.FrameImageItem || dragingItem is Model.Track.ImageItem)).ToList();
                     DragingTrackItems.Clear();
+                    DragingTrackItems.AddRange(otherDragingItems);
                     DragingTrackItems.AddRange(convertDragingVideoItem);
                 }
                 // Items that start inside the dropped span are pushed right by its width to make
