@@ -174,7 +174,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             // Any duration change invalidates the cached capture.
             this.captureImageSource = "";
             // A segment that would run past the host's end is rejected, and nothing changes.
-            if (trackwidth + trackleft > this.HostItem.TrackWidth.Value)
+            if (trackwidth + (trackleft != -1 ? trackleft : this.TrackLeft.Value) > this.HostItem.TrackWidth.Value)
             {
                 return;
             }
