@@ -85,17 +85,20 @@ namespace Zenvitor.VideoEditor.Services {
         }
 
         /// <summary>
-        /// Polls every 5 ms and calls SetPlaying(1, true) until GetPlaying(1) returns true. A null
-        /// result (no server or not initialized) keeps it polling.
+        /// Polls every 5 ms until server 1 is initialized, then calls SetPlaying(1, true) once if
+        /// GetPlaying(1) is false. A null result (no server or not initialized) keeps it polling.
         /// </summary>
         public static void TryContinuePlay() {
             var cts = new CancellationTokenSource();
             Observable.Interval(TimeSpan.FromMilliseconds(5)).Subscribe(l => {
-                if (GetPlaying(1) != true) {
-                    SetPlaying(1, true);
-                } else {
-                    cts.Cancel();
+                var playing = GetPlaying(1);
+                if (playing == null) {
+                    return;
                 }
+                if (playing != true) {
+                    SetPlaying(1, true);
+                }
+                cts.Cancel();
             }, cts.Token);
         }
 
@@ -472,9 +475,10 @@ namespace Zenvitor.VideoEditor.Services {
             /// thread.
             /// </summary>
             private void RenderTimer_Elapsed(object sender, ElapsedEventArgs e) {
-                if (_id != IntPtr.Zero) {
-                    MediaLib.Play(_id);
-                    UpdateMediaInfo(_id);
+                IntPtr id = _id;
+                if (id != IntPtr.Zero) {
+                    MediaLib.Play(id);
+                    UpdateMediaInfo(id);
                 }
             }
 
