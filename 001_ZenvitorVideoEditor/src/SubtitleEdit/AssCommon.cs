@@ -1474,8 +1474,8 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
                         // it.
                         double fontSize = segmentText.FontSize.Value;
                         double fontSize2 = (segmentText.Motion == TextWarterMarkMoTionType.ZoomIn) ? fontSize * 0.5 : fontSize * 1.5;
-                        var biaogaoFontSize1 = Math.Round((fontSize + 3 / TrackBasedObject.EditorPercent) * segmentText.AssPersent, 3);
-                        var biaogaoFontSize2 = Math.Round((fontSize2 + 3 / TrackBasedObject.EditorPercent) * segmentText.AssPersent, 3);
+                        var biaogaoFontSize1 = Math.Round((fontSize + 3) / TrackBasedObject.EditorPercent * segmentText.AssPersent, 3);
+                        var biaogaoFontSize2 = Math.Round((fontSize2 + 3) / TrackBasedObject.EditorPercent * segmentText.AssPersent, 3);
                         // FontSize is changed only to measure the starting size, then restored,
                         // and CanExcuteAss is false for exactly that span. CalculateSize catches
                         // its own exceptions, so the restore always runs.
