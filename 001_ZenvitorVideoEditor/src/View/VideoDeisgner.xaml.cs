@@ -464,6 +464,7 @@ namespace Zenvitor.VideoEditor.View
 			//将矩形区域裁出：
 			RenderTargetBitmap bmp = new RenderTargetBitmap((int)designer.DesiredSize.Width, (int)designer.DesiredSize.Height, 96, 96, PixelFormats.Default);
 			bmp.Render(designer as Visual);
+			rect.Intersect(new Rect(0, 0, bmp.PixelWidth, bmp.PixelHeight));
 			var cropBitmap = new CroppedBitmap(bmp, new Int32Rect((int)rect.X, (int)rect.Y, (int)rect.Width, (int)rect.Height));
 			if (path == null)
 			{
