@@ -182,6 +182,11 @@ namespace Zenvitor.VideoEditor.ViewModel
             }
 
             TrackItem trackItem = o as TrackItem ?? TrackItem.SelectedItems.FirstOrDefault();
+            if (null == trackItem)
+            {
+                return;
+            }
+
             await Application.Current.SafeInvokeAsync(async () =>
             {
                 TrackItem temp = null;
