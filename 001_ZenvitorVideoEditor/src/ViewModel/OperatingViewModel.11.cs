@@ -230,11 +230,12 @@ namespace Zenvitor.VideoEditor.ViewModel
                         spaths.ForEach(splitPath =>
                         {
                             TrackItem tempTrackItem = null;
+                            var clipType = type;
 
                             //跨轨道问题，如果是video或image轨道跨到Audio轨道，则按普通Audio轨道实例化
                             if ((type == "Video") && splitPath.MaterialTrackItem is AudioItem)
                             {
-                                type = "Audio";
+                                clipType = "Audio";
                                 tempTrackItem = TrackItem.CreateTrackItemDirect(TrackType.Audio, descriptionFile);
                             }
                             else
@@ -247,7 +248,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                             // kept at the smaller of old and new. Video and Audio also restart the
                             // inner clip at 0 and reset speed to 1, so a trim or speed made for
                             // the old file does not carry over.
-                            switch (type)
+                            switch (clipType)
                             {
                                 case "Video":
                                     if (tempTrackItem is VideoTrackBaseItem || tempTrackItem is DesignableMediaItem)
@@ -268,8 +269,8 @@ namespace Zenvitor.VideoEditor.ViewModel
                                         (splitPath.MaterialTrackItem as MediaExtensionItem).Top.Value = (tempTrackItem as MediaExtensionItem).Top.Value;
                                         (splitPath.MaterialTrackItem as MediaExtensionItem).Left.Value = (tempTrackItem as MediaExtensionItem).Left.Value;
 
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value = (tempTrackItem as MediaExtensionItem).TrackWidth.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value = ((tempTrackItem as MediaExtensionItem).TrackWidth.Value >= (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value) ? (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value : (tempTrackItem as MediaExtensionItem).TrackWidth.Value;
+                                        var newTrackWidth = (tempTrackItem as MediaExtensionItem).TrackWidth.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value = (newTrackWidth >= (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value) ? (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value : newTrackWidth;
 
                                         (splitPath.MaterialTrackItem as MediaExtensionItem).innerClipTime.Start_time = 0;
                                         (splitPath.MaterialTrackItem as MediaExtensionItem).innerClipTime.Clip_duration = (((splitPath.MaterialTrackItem as MediaExtensionItem).OriginalDescriptionFile as DescriptionFileBase).Task).duration;
