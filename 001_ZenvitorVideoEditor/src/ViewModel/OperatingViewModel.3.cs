@@ -790,7 +790,9 @@ namespace Zenvitor.VideoEditor.ViewModel
                             {
                                 Source = new ImageTransition
                                 {
-                                    Name = (string) storyboard.GetValue(FrameworkElement.NameProperty)
+                                    Name = storyboard.Dispatcher != null
+                                        ? (string) storyboard.Dispatcher.Invoke(() => storyboard.GetValue(FrameworkElement.NameProperty))
+                                        : (string) storyboard.GetValue(FrameworkElement.NameProperty)
                                 }
                             }, token);
                         break;
