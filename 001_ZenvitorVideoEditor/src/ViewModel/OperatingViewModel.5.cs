@@ -814,6 +814,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     ?? TrackItem.SelectedItems.FirstOrDefault();
                 // The clip is split at the playhead. A null result means no split happened, and
                 // the editor is not refreshed.
+                if (item is null) return;
                 var splitItem = item.Split(PointPosition);
                 if (splitItem != null)
                 {
