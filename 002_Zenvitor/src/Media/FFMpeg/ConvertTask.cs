@@ -240,7 +240,7 @@ namespace Zenvitor.Media.FFMpeg
                 // frame has at most 1280*720 pixels. Larger GIFs skip the palette filter.
                 if (out_vcname == "gif" && out_reso_w * out_reso_h <= 1280 * 720 && task.highquality)
                 {
-                    videoFilter.Add($@"fps={out_framerate}, scale = {out_reso_w}:-1 :flags=lanczos[x];[x]split[x1][x2]; [x1]palettegen[p];[x2][p]paletteuse");
+                    videoFilter.Add($@"fps={out_framerate.ToString(CultureInfo.InvariantCulture)}, scale = {out_reso_w}:-1 :flags=lanczos[x];[x]split[x1][x2]; [x1]palettegen[p];[x2][p]paletteuse");
                 }
 
                 if (videoFilter.Count > 0)
