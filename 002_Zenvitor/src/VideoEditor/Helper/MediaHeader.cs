@@ -92,7 +92,8 @@ namespace Zenvitor.VideoEditor.Helper
         /// </summary>
         public MediaHeader(bool ifNeedDefault)
         {
-            _path = System.Text.Encoding.UTF8.GetBytes("|000000");
+            _path = new byte[1040];
+            System.Text.Encoding.UTF8.GetBytes("|000000").CopyTo(_path, 0);
             type = WxMediaType.WX_Image;
             start = 0.0f;
             end = 2.0f;
