@@ -1476,8 +1476,8 @@ namespace Zenvitor.VideoEditor.Helper
             if (dictionary.Count == 0) return;
             try
             {
-                DateTime dtStart = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
-                TimeSpan toNow = DateTime.Now - dtStart;
+                DateTime dtStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                TimeSpan toNow = DateTime.UtcNow - dtStart;
                 var timestamp = (long)toNow.TotalSeconds;
                 dictionary.Add("setup_guid", App.SetupGuid);
                 dictionary.Add("version", App.Version.ToString());
@@ -1530,8 +1530,8 @@ namespace Zenvitor.VideoEditor.Helper
             if (dictionary.Count == 0) return;
             try
             {
-                DateTime dtStart = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
-                TimeSpan toNow = DateTime.Now - dtStart;
+                DateTime dtStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                TimeSpan toNow = DateTime.UtcNow - dtStart;
                 var timestamp = (long)toNow.TotalSeconds;
                 dictionary.Add("setup_guid", App.SetupGuid);
                 dictionary.Add("version", App.Version.ToString());
@@ -1570,8 +1570,8 @@ namespace Zenvitor.VideoEditor.Helper
         {
             try
             {
-                DateTime dtStart = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
-                TimeSpan toNow = DateTime.Now - dtStart;
+                DateTime dtStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                TimeSpan toNow = DateTime.UtcNow - dtStart;
                 var timestamp = (long)toNow.TotalSeconds;
                 // The same key collision rule as UpdateBehavior applies here, against the five
                 // context names added below.
