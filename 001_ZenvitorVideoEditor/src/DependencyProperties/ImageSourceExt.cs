@@ -575,21 +575,24 @@ namespace Zenvitor.VideoEditor.DependencyProperties
 
         /// <summary>
         /// Builds one TransformedBitmap from the EXIF flip, then the EXIF rotation, then a
-        /// downscale. The scale compares the limit with the pixel size before any rotation. With no
-        /// maxSize, the screen size is the limit; images are only ever reduced. Example: 4000x3000
-        /// with maxSize 240x240 gives scale min(0.06, 0.08) = 0.06, so 240x180.
+        /// downscale. The scale compares the limit with the pixel size after the rotation, so a 90
+        /// or 270 turn swaps width and height. With no maxSize, the screen size is the limit;
+        /// images are only ever reduced. Example: 4000x3000 with maxSize 240x240 gives scale
+        /// min(0.06, 0.08) = 0.06, so 240x180.
         /// </summary>
         public static BitmapSource LimitSizeImage(this BitmapSource image, Size? maxSize)
         {
             if (image != null)
             {
                 var transformList = new List<Transform>();
+                var quarterTurn = false;
                 // A failure here only drops the orientation transforms; the size limit is still
                 // applied.
                 try
                 {
                     if (image.TryGetExifRotateFlipValueFlipFirst(out var scaleX, out var scaleY, out var angle))
                     {
+                        quarterTurn = angle.ApproxEquals(90) || angle.ApproxEquals(270);
                         if (!scaleX.ApproxEquals(1) || !scaleY.ApproxEquals(1))
                             transformList.Add(new ScaleTransform(scaleX, scaleY));
                         if (!angle.ApproxEquals(0))
@@ -609,8 +612,8 @@ namespace Zenvitor.VideoEditor.DependencyProperties
                     }
                     if (size.Width > 0 && size.Height > 0)
                     {
-                        var scale = Math.Min(size.Width <= 0 ? double.MaxValue : size.Width / image.PixelWidth,
-                            size.Height <= 0 ? double.MaxValue : size.Height / image.PixelHeight);
+                        var scale = Math.Min(size.Width <= 0 ? double.MaxValue : size.Width / (quarterTurn ? image.PixelHeight : image.PixelWidth),
+                            size.Height <= 0 ? double.MaxValue : size.Height / (quarterTurn ? image.PixelWidth : image.PixelHeight));
                         if (scale < 1)
                             transformList.Add(new ScaleTransform(scale, scale));
                     }
