@@ -674,7 +674,15 @@ namespace Zenvitor.VideoEditor.Model
 
             if (!Directory.Exists(dirOfFolder))
             {
-                ZipFile.ExtractToDirectory(filePath, folder);
+                try
+                {
+                    ZipFile.ExtractToDirectory(filePath, folder);
+                }
+                catch (Exception ex)
+                {
+                    AnotarLogger.Warn("Unzip", ex);
+                    return;
+                }
                 SetFilePath(dirOfFolder, true);
                 try
                 {
