@@ -213,6 +213,10 @@ namespace Zenvitor.VideoEditor.Model
                 OriginalPath = fileFolderPath;
             }
             // FileInfo and Task are built from OriginalPath, so it must be set first.
+            if (string.IsNullOrEmpty(OriginalPath))
+            {
+                return;
+            }
             FileInfo = new FileInfo(OriginalPath);
             Task = new ConvertTask(OriginalPath);
         }
