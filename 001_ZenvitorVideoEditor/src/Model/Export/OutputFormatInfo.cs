@@ -278,13 +278,13 @@ namespace Zenvitor.VideoEditor.Model.Export
         /// <summary>
         /// The frame size changes only when the current one isn't allowed. Unlike
         /// SetVideoFrameSize, the maximum here includes 2K sizes, so a 16:9 project at quality 1
-        /// gets 2560x1440 when 2K is supported. Max throws on an empty allowed list.
+        /// gets 2560x1440 when 2K is supported. An empty allowed list gives 0x0.
         /// </summary>
         internal void AutoAdjust()
         {
             if (!AllowedVideoFrameSizes.Contains(VideoFrameSize))
             {
-                var maxWidth = AllowedVideoFrameSizes.Max(o => o.Width);
+                var maxWidth = AllowedVideoFrameSizes.Select(o => o.Width).DefaultIfEmpty().Max();
                 switch (Quality)
                 {
                     case 1:
