@@ -140,13 +140,13 @@ namespace Zenvitor.VideoEditor.Model
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem() { Id = -3, Title = LanguageManager.Instance["type_collection"] })/*1*/);
 
             var json1 = CommonMaterial.GetLabelJson("cloud.effectType.filter", "");
-            IEnumerable<LabelType> types = json1.FromJson<CloudLabelResponse>()?.Data.Select(type => new LabelType(type));
+            IEnumerable<LabelType> types = json1.FromJson<CloudLabelResponse>()?.Data?.Select(type => new LabelType(type));
 
             // The filter2 labels are added only when the filter labels parsed, and they come
             // before them.
             if (types != null)
             {
-                IEnumerable<LabelType> type1 = CommonMaterial.GetLabelJson("cloud.effectType.filter2", "").FromJson<CloudLabelResponse>()?.Data.Select(type => new LabelType(type));
+                IEnumerable<LabelType> type1 = CommonMaterial.GetLabelJson("cloud.effectType.filter2", "").FromJson<CloudLabelResponse>()?.Data?.Select(type => new LabelType(type));
                 if (type1 != null)
                     LabelItems.AddRangeOnScheduler(type1);
                 LabelItems.AddRangeOnScheduler(types);
