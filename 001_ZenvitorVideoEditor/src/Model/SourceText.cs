@@ -327,7 +327,7 @@ namespace Zenvitor.VideoEditor.Model
             // Label ids are -1 for all and -2 for custom, followed by the cloud categories.
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem { Id = -1, Title = LanguageManager.Instance["type_all"] }) {IsChecked = true });
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem { Id = -2, Title = LanguageManager.Instance["type_custom"] }));
-            var labelTypes = CommonMaterial.GetLabelJson("cloud.effectType.text").FromJson<CloudLabelResponse>()?.Data.Select(type => new LabelType(type));
+            var labelTypes = CommonMaterial.GetLabelJson("cloud.effectType.text").FromJson<CloudLabelResponse>()?.Data?.Select(type => new LabelType(type));
             if (labelTypes != null)
             {
                 LabelItems.AddRangeOnScheduler(labelTypes);
