@@ -84,7 +84,7 @@ namespace Zenvitor.VideoEditor.Model
             // pick all test for them. "All" starts checked.
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem() { Id = -1, Title = LanguageManager.Instance["type_all"] }, SetApplyTransitionsCanExcute) { IsChecked = true });
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem() { Id = -3, Title = LanguageManager.Instance["type_collection"] }, SetApplyTransitionsCanExcute));
-            var typesCloud = CommonMaterial.GetLabelJson("cloud.effectType.transition", "").FromJson<CloudLabelResponse>()?.Data.Select(type => new LabelType(type, SetApplyTransitionsCanExcute));
+            var typesCloud = CommonMaterial.GetLabelJson("cloud.effectType.transition", "").FromJson<CloudLabelResponse>()?.Data?.Select(type => new LabelType(type, SetApplyTransitionsCanExcute));
             if (typesCloud != null) { LabelItems.AddRangeOnScheduler(typesCloud); }
 
             var itemsFront = fileTran?.Items.ToArray() ?? new DescriptionTrans[] { };
