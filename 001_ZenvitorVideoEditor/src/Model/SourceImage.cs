@@ -54,7 +54,7 @@ namespace Zenvitor.VideoEditor.Model
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem() { Id = -1, Title = LanguageManager.Instance["type_all"] }) { IsChecked = true });
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem() { Id = -3, Title = LanguageManager.Instance["type_collection"] }));//添加收藏
 
-            var tags = CommonMaterial.GetLabelJson("cloud.effectType.image", "").FromJson<CloudLabelResponse>()?.Data.Select(type => new LabelType(type));
+            var tags = CommonMaterial.GetLabelJson("cloud.effectType.image", "").FromJson<CloudLabelResponse>()?.Data?.Select(type => new LabelType(type));
             if (tags != null)
                 LabelItems.AddRangeOnScheduler(tags);
 
