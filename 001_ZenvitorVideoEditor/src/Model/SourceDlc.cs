@@ -116,7 +116,7 @@ namespace Zenvitor.VideoEditor.Model
             // LabelItemsCountChange recognise them by these ids.
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem() { Id = -1, Title = LanguageManager.Instance["type_all"] }) { IsChecked = true });
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem() { Id = -3, Title = LanguageManager.Instance["type_collection"] }));
-            ClouldLabelTypes = CommonMaterial.GetLabelJson("cloud.effectType.animation").FromJson<CloudLabelResponse>()?.Data.Select(type => new LabelType(type));
+            ClouldLabelTypes = CommonMaterial.GetLabelJson("cloud.effectType.animation").FromJson<CloudLabelResponse>()?.Data?.Select(type => new LabelType(type));
             if (ClouldLabelTypes != null)
             {
                 LabelItems.AddRangeOnScheduler(ClouldLabelTypes.Where(o => LabelTypeIDs.Contains(o.BaseItem.Id) == false));
