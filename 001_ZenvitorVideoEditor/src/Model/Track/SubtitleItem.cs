@@ -571,16 +571,17 @@ namespace Zenvitor.VideoEditor.Model.Track
                                          SubtitleSource.Instance.GetCurrentDescriptionStyle()
                                              .JsonToString(true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All)
                                              .JsonFromString<DescriptionText>(null, DefaultValueHandling.Ignore);
+                           int textIndex = 0;
                            for (int i = 0; i < desc.Items.Count; i++)
                            {
                                if (desc.Items[i] is SegmentText)
                                {
                                    (desc.Items[i] as SegmentText).Text.Value = "subtitle";
                                    // This takes the horizontal centre from the default style's
-                                   // SegmentText list at the same index i. The default style must
-                                   // hold at least as many SegmentText items as this index
-                                   // reaches.
-                                   var horizonCenter =SubtitleSource.Instance.DefultDescriptionTextStyle.Items.OfType<SegmentText>().ToList()[i].HorizontalCenterPoint;
+                                   // SegmentText at the same place among the SegmentText items.
+                                   // The default style must hold at least as many SegmentText
+                                   // items as this one.
+                                   var horizonCenter =SubtitleSource.Instance.DefultDescriptionTextStyle.Items.OfType<SegmentText>().ToList()[textIndex++].HorizontalCenterPoint;
                                    (desc.Items[i] as SegmentText).AlignmentByHorizonCenter(horizonCenter);
                                    (desc.Items[i] as SegmentText).Motion = TextWarterMarkMoTionType.None;
                                    (desc.Items[i] as SegmentText).MotionDuration = 0;
