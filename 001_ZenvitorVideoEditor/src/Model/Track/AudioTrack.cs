@@ -70,10 +70,11 @@ namespace Zenvitor.VideoEditor.Model.Track
             var otherItem = Items.Where(item => item != trackItem).FirstOrDefault(item =>
             {
                 var rect1 = new Rect(item.TrackLeft.Value, 0, item.TrackWidth.Value, 10);
-                // WPF Rect.IntersectsWith counts touching edges as overlap. Shifting the candidate
-                // one unit right lets it start exactly where a preceding item ends.
-                var rect2 = new Rect(trackleft + 1, 0, trackwidth, 10);
-                return rect1.IntersectsWith(rect2);
+                // WPF Rect.IntersectsWith counts touching edges as overlap, so the spans are
+                // compared strictly: the candidate may start where a preceding item ends, or end
+                // where a following item starts.
+                var rect2 = new Rect(trackleft, 0, trackwidth, 10);
+                return rect1.Left < rect2.Right && rect2.Left < rect1.Right;
             });
             if (otherItem != null)
             {
