@@ -786,10 +786,11 @@ namespace Zenvitor.VideoEditor.Services {
             /// next two reads, and clearing AddMaterialTimes lets position updates resume.
             /// </summary>
             private void PrevCommandImpl() {
-                if (_id != IntPtr.Zero) {
+                IntPtr id = _id;
+                if (id != IntPtr.Zero) {
                     SeekFlag = 2;
-                    MediaLib.Pause(_id);
-                    MediaLib.PreFrame(_id);
+                    MediaLib.Pause(id);
+                    MediaLib.PreFrame(id);
                 }
                 GlobalVariable.Instance.AddMaterialTimes.Clear();
             }
