@@ -135,6 +135,7 @@ namespace Zenvitor.VideoEditor.Adorners
             }
             // Opened before any property is written, so every change made by this drag lands in
             // the same transaction.
+            temp?.Dispose();
             temp = Transaction.Create(App.ActionManager, false);
 
 
