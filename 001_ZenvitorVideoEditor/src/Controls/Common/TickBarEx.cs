@@ -221,10 +221,6 @@ namespace Zenvitor.VideoEditor.Controls.Common
 
             var snapsToDevicePixels = SnapsToDevicePixels;
 
-            // Rendering throws unless SnapsToDevicePixels is false.
-            if (snapsToDevicePixels)
-                throw new NotSupportedException("SnapsToDevicePixels must be false.");
-
             var xGuidelines = snapsToDevicePixels ? new DoubleCollection() : null;
             var yGuidelines = snapsToDevicePixels ? new DoubleCollection() : null;
 
