@@ -38,7 +38,7 @@ namespace Zenvitor.VideoEditor.Adorners
         /// One undo transaction per drag. It is opened in BeginResize and disposed when the drag
         /// ends, so every property change in between undoes as a single step.
         /// </summary>
-        private Transaction temp;
+        private Transaction undoTransaction;
 
         /// <summary>
         /// Filled in BeginResize only when the enclosing ListBox's DataContext is a Mosaic.
@@ -100,8 +100,8 @@ namespace Zenvitor.VideoEditor.Adorners
         /// </summary>
         void Resized()
         {
-            temp?.Dispose();
-            temp = null;
+            undoTransaction?.Dispose();
+            undoTransaction = null;
             if (adorner != null)
             {
                 AdornerLayer adornerLayer = AdornerLayer.GetAdornerLayer(_host);
@@ -135,8 +135,8 @@ namespace Zenvitor.VideoEditor.Adorners
             }
             // Opened before any property is written, so every change made by this drag lands in
             // the same transaction.
-            temp?.Dispose();
-            temp = Transaction.Create(App.ActionManager, false);
+            undoTransaction?.Dispose();
+            undoTransaction = Transaction.Create(App.ActionManager, false);
 
 
             designerItem = this.DataContext as FrameworkElement;
@@ -517,7 +517,7 @@ namespace Zenvitor.VideoEditor.Adorners
                 double deltaVertical = 0, deltaHorizontal = 0;
                 int HeightTHESHOLD = 20, WidthTHESHOLD = 20;
 
-                double height, width , left, top, VerticalChange, HorizontalChange, _horizontalChange, _verticalChange;
+                double height, width , left, top, VerticalChange, HorizontalChange, heightChange, widthChange;
                 height = BeginRect.Height;
                 width = BeginRect.Width;
                 left = BeginRect.Left ;
@@ -529,45 +529,45 @@ namespace Zenvitor.VideoEditor.Adorners
                 VerticalChange = point.Y - MdPoint.Y;
                 HorizontalChange = point.X - MdPoint.X;
 
-                // Projects the screen delta onto the item's axes. _horizontalChange feeds height
-                // and _verticalChange feeds width: at 0 degrees they equal dy and dx.
-                _horizontalChange = VerticalChange * cosAngle - HorizontalChange * sinAngle;
-                _verticalChange = HorizontalChange * cosAngle + VerticalChange * sinAngle;
+                // Projects the screen delta onto the item's axes. At 0 degrees heightChange and
+                // widthChange equal dy and dx.
+                heightChange = VerticalChange * cosAngle - HorizontalChange * sinAngle;
+                widthChange = HorizontalChange * cosAngle + VerticalChange * sinAngle;
 
                 // An edge handle follows one axis only. Top and left handles negate the change so
                 // that dragging outward grows the item.
                 if (VerticalAlignment == VerticalAlignment.Center || HorizontalAlignment == HorizontalAlignment.Center)
                 {
                     if (VerticalAlignment == VerticalAlignment.Top)
-                        _horizontalChange = -_horizontalChange;
+                        heightChange = -heightChange;
                     if (HorizontalAlignment == HorizontalAlignment.Left)
-                        _verticalChange = -_verticalChange;
+                        widthChange = -widthChange;
                 }
                 else
                 {
                     // Corner handles compare relative changes. Width 200 moved 40 gives 0.2, and
                     // height 100 moved 10 gives 0.1. The larger one wins and sets the other axis
                     // (height change 0.2 * 100 = 20), so corners keep the starting aspect ratio.
-                    var temp = _verticalChange / BeginRect.Width;
-                    var temp1 = _horizontalChange / BeginRect.Height;
+                    var widthRatio = widthChange / BeginRect.Width;
+                    var heightRatio = heightChange / BeginRect.Height;
                     if (VerticalAlignment == VerticalAlignment.Top)
                     {
-                        temp1 = -temp1;
-                        _horizontalChange = -_horizontalChange;
+                        heightRatio = -heightRatio;
+                        heightChange = -heightChange;
                     }
                     if (HorizontalAlignment == HorizontalAlignment.Left)
                     {
-                        temp = -temp;
-                        _verticalChange = -_verticalChange;
+                        widthRatio = -widthRatio;
+                        widthChange = -widthChange;
                     }
 
-                    if (temp > temp1)
+                    if (widthRatio > heightRatio)
                     {
-                        _horizontalChange = temp * BeginRect.Height;
+                        heightChange = widthRatio * BeginRect.Height;
                     }
                     else
                     {
-                        _verticalChange = temp1 * BeginRect.Width;
+                        widthChange = heightRatio * BeginRect.Width;
                     }
                 }
 
@@ -580,29 +580,29 @@ namespace Zenvitor.VideoEditor.Adorners
                         case System.Windows.VerticalAlignment.Top:
                         case System.Windows.VerticalAlignment.Bottom:
                             // The floor sets height to exactly 20.
-                            if ((height + _horizontalChange) < HeightTHESHOLD)
+                            if ((height + heightChange) < HeightTHESHOLD)
                                 deltaVertical = HeightTHESHOLD - height;
                             else
-                                deltaVertical = _horizontalChange;
+                                deltaVertical = heightChange;
                             height += deltaVertical;
 
                             break;
                         case System.Windows.VerticalAlignment.Center:
                             // A side handle applies half of the width change as the height change.
-                            _verticalChange = _verticalChange / 2;
-                            if ((height + _verticalChange) < HeightTHESHOLD)
+                            widthChange = widthChange / 2;
+                            if ((height + widthChange) < HeightTHESHOLD)
                                 deltaVertical = HeightTHESHOLD - height;
                             else
-                                deltaVertical = _verticalChange;
+                                deltaVertical = widthChange;
                             height += deltaVertical;
                             break;
                     }
 
                     // A start height of 50 grown to 75 gives s = 1.5, so a 24 pt font becomes 36.
-                    double a = height / BeginRect.Height;
+                    double heightScale = height / BeginRect.Height;
 
                     //翻转过头时缩放比例为NaN  
-                    double s = double.IsNaN(a) || double.IsInfinity(a) ? 1 : a;
+                    double s = double.IsNaN(heightScale) || double.IsInfinity(heightScale) ? 1 : heightScale;
 
 
                     // Strokes and shadow scale more gently than the font: s = 2 gives 1.4 and s =
@@ -652,10 +652,10 @@ namespace Zenvitor.VideoEditor.Adorners
                 {
                     case System.Windows.VerticalAlignment.Top:
                         // Shrinking is floored so the height ends at 20.
-                        if ((height + _horizontalChange) < HeightTHESHOLD)
+                        if ((height + heightChange) < HeightTHESHOLD)
                             deltaVertical = -(BeginRect.Height - HeightTHESHOLD);
                         else
-                            deltaVertical = _horizontalChange;
+                            deltaVertical = heightChange;
 
                         // A negative change is limited to w, the distance of the scaled top edge
                         // from the host's top, with the scale applied about the centre.
@@ -675,10 +675,10 @@ namespace Zenvitor.VideoEditor.Adorners
 
 
                     case System.Windows.VerticalAlignment.Bottom:
-                        if ((height + _horizontalChange) < HeightTHESHOLD)
+                        if ((height + heightChange) < HeightTHESHOLD)
                             deltaVertical = -(BeginRect.Height - HeightTHESHOLD);
                         else
-                            deltaVertical = _horizontalChange;
+                            deltaVertical = heightChange;
 
                         if ((Segment is IDesignerEx))
                         {
@@ -703,10 +703,10 @@ namespace Zenvitor.VideoEditor.Adorners
                 switch (this.HorizontalAlignment)
                 {
                     case System.Windows.HorizontalAlignment.Left:
-                        if ((width + _verticalChange) < WidthTHESHOLD)
+                        if ((width + widthChange) < WidthTHESHOLD)
                             deltaHorizontal = -(BeginRect.Width - WidthTHESHOLD);
                         else
-                            deltaHorizontal = _verticalChange;
+                            deltaHorizontal = widthChange;
                         if ((Segment is IDesignerEx))
                         {
                             if (deltaHorizontal < 0)
@@ -724,10 +724,10 @@ namespace Zenvitor.VideoEditor.Adorners
                         break;
 
                     case System.Windows.HorizontalAlignment.Right:
-                        if ((width + _verticalChange) < WidthTHESHOLD)
+                        if ((width + widthChange) < WidthTHESHOLD)
                             deltaHorizontal = -(BeginRect.Width - WidthTHESHOLD);
                         else
-                            deltaHorizontal = _verticalChange;
+                            deltaHorizontal = widthChange;
 
                         if (Segment is IDesignerEx)
                         {
@@ -750,10 +750,10 @@ namespace Zenvitor.VideoEditor.Adorners
                 Segment.Left.Value= left;
                 Segment.Top.Value= top;
 
-                double ay = Segment.Height.Value / Segment.InitHeight;
-                Segment.ScaleY.Value = double.IsNaN(ay)|| double.IsInfinity(ay) ? 1 : ay;
-                double b = Segment.Width.Value/ Segment.InitWidth;
-                Segment.ScaleX.Value = double.IsNaN(b) || double.IsInfinity(b)? 1 : b;
+                double scaleY = Segment.Height.Value / Segment.InitHeight;
+                Segment.ScaleY.Value = double.IsNaN(scaleY)|| double.IsInfinity(scaleY) ? 1 : scaleY;
+                double scaleX = Segment.Width.Value/ Segment.InitWidth;
+                Segment.ScaleX.Value = double.IsNaN(scaleX) || double.IsInfinity(scaleX)? 1 : scaleX;
 
             }
             e.Handled = true;
@@ -766,8 +766,8 @@ namespace Zenvitor.VideoEditor.Adorners
         void ResizingItemDragCompleted(object sender, DragCompletedEventArgs e)
         {
             //Record action END
-            temp.Dispose();
-            temp = null;
+            undoTransaction.Dispose();
+            undoTransaction = null;
 
             if (Segment is SegmentText)
             {
