@@ -97,28 +97,28 @@ namespace Zenvitor.VideoEditor.Adorners
 
                 double angle = Vector.AngleBetween(startVector, currentVector);
                 // Rounded to a whole degree and normalized into 0..360: -30 becomes 330.
-                double a = initialAngle + Math.Round(angle, 0);
-                a = (a % 360 + 360) % 360;
+                double newAngle = initialAngle + Math.Round(angle, 0);
+                newAngle = (newAngle % 360 + 360) % 360;
                 // Snaps to a right angle within 4 degrees either side: 88 becomes 90 and 357
                 // becomes 0. The bounds are strict, so exactly 86 or 4 is not snapped.
-                if (a < 4 || a > 356)
+                if (newAngle < 4 || newAngle > 356)
                 {
 
-                    a = 0;
+                    newAngle = 0;
                 }
-                else if (a > 86 && a < 94)
+                else if (newAngle > 86 && newAngle < 94)
                 {
-                    a = 90;
+                    newAngle = 90;
                 }
-                else if (a > 176 && a < 184)
+                else if (newAngle > 176 && newAngle < 184)
                 {
-                    a = 180;
+                    newAngle = 180;
                 }
-                else if (a > 266 && a < 274)
+                else if (newAngle > 266 && newAngle < 274)
                 {
-                    a = 270;
+                    newAngle = 270;
                 }
-                Segment.Angle.Value = a;
+                Segment.Angle.Value = newAngle;
 
                 // Force the visual to refresh itself.
                 if (Segment is SegmentText && (Segment as SegmentText).TrackType==TrackType.Subtitle && TrackItem.EditingItem.Value == null)
