@@ -39,7 +39,7 @@ namespace Zenvitor.VideoEditor.Adorners
 
         List<IDesigneable> Segments = new List<IDesigneable>();
         List<IDesigneable> AllSegments = new List<IDesigneable>();
-        Transaction temp;
+        Transaction undoTransaction;
 
         public MoveThumb()
         {
@@ -54,8 +54,8 @@ namespace Zenvitor.VideoEditor.Adorners
         {
             // Disposing the transaction closes the drag's single undo step. Clearing the field
             // keeps a later release from disposing it again.
-            temp?.Dispose();
-            temp = null;
+            undoTransaction?.Dispose();
+            undoTransaction = null;
             AssCommon.SetIDesigneablePreviewAss(Segments.FirstOrDefault(o => o.IsDesignSelected.Value));
             Segments.ForEach(o => o.operateState.Value = OperateState.None);
             Segments.Clear();
@@ -117,14 +117,14 @@ namespace Zenvitor.VideoEditor.Adorners
                         // delta becomes 20.
                         deltaVertical = point.Y - MdPoint.Y;
                         deltaHorizontal = point.X - MdPoint.X;
-                        var frameWidth = (segment as IDesignerEx).HostHeight;
-                        var frameHeight = (segment as IDesignerEx).HostWidth;
+                        var frameHeight = (segment as IDesignerEx).HostHeight;
+                        var frameWidth = (segment as IDesignerEx).HostWidth;
                         //上下挪动判断
                         if (deltaVertical > 0)
                         {
-                            if (deltaVertical + ExternWaterMarks[index].Bottom > frameWidth)
+                            if (deltaVertical + ExternWaterMarks[index].Bottom > frameHeight)
                             {
-                                deltaVertical = frameWidth - ExternWaterMarks[index].Bottom;
+                                deltaVertical = frameHeight - ExternWaterMarks[index].Bottom;
                             }
                         }
                         if (deltaVertical < 0)
@@ -137,9 +137,9 @@ namespace Zenvitor.VideoEditor.Adorners
                         //左右挪有判断
                         if (deltaHorizontal > 0)
                         {
-                            if (deltaHorizontal + ExternWaterMarks[index].Right > frameHeight)
+                            if (deltaHorizontal + ExternWaterMarks[index].Right > frameWidth)
                             {
-                                deltaHorizontal = frameHeight - ExternWaterMarks[index].Right;
+                                deltaHorizontal = frameWidth - ExternWaterMarks[index].Right;
                             }
                         }
                         if (deltaHorizontal < 0)
@@ -167,14 +167,14 @@ namespace Zenvitor.VideoEditor.Adorners
                         {
                             if (segment is SegmentText)
                             {
-                                var tex = segment as SegmentText;
+                                var textSegment = segment as SegmentText;
                                 // Text may leave the rendering frame by up to half its size on
                                 // each side, so its center never crosses the edge. Width 200 in a
                                 // 1920-wide frame keeps Left between -100 and 1820.
-                                var topRange = 0 - tex.Height.Value / 2;
-                                var leftRange = 0 - tex.Width.Value / 2;
-                                var bottomRange = OutputMedia.Current.Value.RenderingSize.Height - tex.Height.Value / 2;
-                                var rightRange = OutputMedia.Current.Value.RenderingSize.Width - tex.Width.Value / 2;
+                                var topRange = 0 - textSegment.Height.Value / 2;
+                                var leftRange = 0 - textSegment.Width.Value / 2;
+                                var bottomRange = OutputMedia.Current.Value.RenderingSize.Height - textSegment.Height.Value / 2;
+                                var rightRange = OutputMedia.Current.Value.RenderingSize.Width - textSegment.Width.Value / 2;
 
                                 var top = ExternLocations[index].Y + deltaVertical;
                                 var left = ExternLocations[index].X + deltaHorizontal;
@@ -253,8 +253,8 @@ namespace Zenvitor.VideoEditor.Adorners
             isGridLine = false;
             // Every value set until mouse up goes into this transaction, so the whole drag is one
             // undoable step. It must exist before the first position change.
-            temp?.Dispose();
-            temp = Transaction.Create(App.ActionManager, false);
+            undoTransaction?.Dispose();
+            undoTransaction = Transaction.Create(App.ActionManager, false);
             var parent = MahApps.Metro.Controls.TreeHelper.TryFindParent<Viewbox>(this);
             if (parent != null)
             {
@@ -314,8 +314,8 @@ namespace Zenvitor.VideoEditor.Adorners
                 Segments.Clear();
                 if (designerItem.DataContext is MediaExtensionItem)
                 {
-                    MediaExtensionItem itDise = designerItem.DataContext as MediaExtensionItem;
-                    Segments.Add(itDise.SelectedDesigneable);
+                    MediaExtensionItem mediaItem = designerItem.DataContext as MediaExtensionItem;
+                    Segments.Add(mediaItem.SelectedDesigneable);
                 }
                 else if (designerItem.DataContext != null && designerItem.DataContext is IDesigneable)
                 {
