@@ -39,9 +39,9 @@ namespace Zenvitor.VideoEditor.Adorners
         /// Opened in BeginDrag and disposed on mouse up, so the actions recorded during one drag
         /// form one undo step.
         /// </summary>
-        private Transaction temp;
+        private Transaction undoTransaction;
         /// <summary>
-        /// Static copy of the open transaction. It is cleared together with temp.
+        /// Static copy of the open transaction. It is cleared together with undoTransaction.
         /// </summary>
         public static Transaction temp2;
         /// <summary>
@@ -223,8 +223,8 @@ namespace Zenvitor.VideoEditor.Adorners
             {
                 if(Zenvitor.VideoEditor.Model.Track.TrackItem.EditingItem.Value == null)
                 {
-                    Zenvitor.VideoEditor.Model.Track.InitSourceParam temp = new Zenvitor.VideoEditor.Model.Track.InitSourceParam("SetZoomTrackItemPosition", ViewModelLocator.Instance.AreaOperating.PointPosition);
-                    ReactiveUI.MessageBus.Current.SendMessage<Zenvitor.VideoEditor.Model.Track.InitSourceParam>(temp, "InitSource2");
+                    Zenvitor.VideoEditor.Model.Track.InitSourceParam initSourceParam = new Zenvitor.VideoEditor.Model.Track.InitSourceParam("SetZoomTrackItemPosition", ViewModelLocator.Instance.AreaOperating.PointPosition);
+                    ReactiveUI.MessageBus.Current.SendMessage<Zenvitor.VideoEditor.Model.Track.InitSourceParam>(initSourceParam, "InitSource2");
                 }
                 else
                 {
@@ -237,8 +237,8 @@ namespace Zenvitor.VideoEditor.Adorners
 
             // Disposing closes the transaction that BeginDrag opened. Doing it after the moves
             // keeps them inside the same undo step.
-            temp?.Dispose();
-            temp = null;
+            undoTransaction?.Dispose();
+            undoTransaction = null;
             temp2 = null;
             this.ReleaseMouseCapture();
 
@@ -272,8 +272,8 @@ namespace Zenvitor.VideoEditor.Adorners
 
             // Opened before the BeginLayoutAction is recorded, so that action becomes part of the
             // same undo step.
-            temp = Transaction.Create(App.ActionManager);
-            temp2 = temp;
+            undoTransaction = Transaction.Create(App.ActionManager);
+            temp2 = undoTransaction;
 
             // Re-based to the point where the threshold was crossed, so the item does not jump by
             // the 15 units already travelled.
@@ -304,11 +304,11 @@ namespace Zenvitor.VideoEditor.Adorners
                     });
             }
 
-            var au = new BeginLayoutAction {
+            var beginLayoutAction = new BeginLayoutAction {
                 VideoTrack = Tracks.OfType<Zenvitor.VideoEditor.Model.Track.VideoTrack>().FirstOrDefault()
             };
 
-            App.ActionManager.RecordAction(au);
+            App.ActionManager.RecordAction(beginLayoutAction);
 
             // Playback is paused before any item position changes.
             Zenvitor.VideoEditor.Services.PlayerService.SetPlaying(1, false);
@@ -498,23 +498,23 @@ namespace Zenvitor.VideoEditor.Adorners
                         // Moving items sorted by current left are paired index by index with start
                         // rectangles sorted by left. This assumes their relative order has not
                         // changed.
-                        var sortedhausinrects1 = track.MovingTrackItems.Cast<Zenvitor.VideoEditor.Model.ITrackDesigneable>().OrderBy(p => p.TrackLeft.Value).ToList();
-                        if (sortedhausinrects1.OfType<Zenvitor.VideoEditor.Model.Track.SubtitleItem>().Count() > 0)
+                        var sortedMovingItems = track.MovingTrackItems.Cast<Zenvitor.VideoEditor.Model.ITrackDesigneable>().OrderBy(p => p.TrackLeft.Value).ToList();
+                        if (sortedMovingItems.OfType<Zenvitor.VideoEditor.Model.Track.SubtitleItem>().Count() > 0)
                         {
                             Zenvitor.VideoEditor.Model.Track.SubtitleSource.IsRefresh = true;
                         }
 
-                        List<Rect> temprect = ExternRectsDic[track].OrderBy(p => p.Left).ToList();
-                        List<Zenvitor.VideoEditor.Model.ITrackDesigneable> tempitems = track.StaticTrackItems.Cast<Zenvitor.VideoEditor.Model.ITrackDesigneable>().ToList();
+                        List<Rect> startRects = ExternRectsDic[track].OrderBy(p => p.Left).ToList();
+                        List<Zenvitor.VideoEditor.Model.ITrackDesigneable> allSegments = track.StaticTrackItems.Cast<Zenvitor.VideoEditor.Model.ITrackDesigneable>().ToList();
                         
                         List<Rect> movingrects = new List<Rect>();
-                        sortedhausinrects1.ForEach(segment =>
+                        sortedMovingItems.ForEach(segment =>
                         {
-                            if (temprect.Count > index)
+                            if (startRects.Count > index)
                             {
                                 Rect rect;
                                 
-                                rect = temprect[index++];
+                                rect = startRects[index++];
                                 // Each rectangle goes to its own start plus delta, but never left
                                 // of the previous item's current right edge. For example, if the
                                 // first item now ends at 140 and the second starts at 120 with
@@ -531,14 +531,14 @@ namespace Zenvitor.VideoEditor.Adorners
                                 Offset = segment.TrackLeft.Value + segment.TrackWidth.Value;
                                 // Moving items join the list of all segments. The gap search
                                 // excludes them again, so they do not block themselves.
-                                tempitems.Add(segment);
+                                allSegments.Add(segment);
                                 movingrects.Add(rect);
                             }
                             else
                             {
                                 // More moving items than stored rectangles: the extra item is
                                 // skipped, but the index still advances.
-                                var msg = string.Format("trackMover: temprect={0},index={1}", temprect.Count, index);
+                                var msg = string.Format("trackMover: temprect={0},index={1}", startRects.Count, index);
                                 if(AnotarLogger.IsWarnEnabled)
                                 {
                                     AnotarLogger.Warn(string.Format("" + msg));
@@ -547,11 +547,11 @@ namespace Zenvitor.VideoEditor.Adorners
                             }
                             
                         });
-                        if (sortedhausinrects1.Count > 0)
+                        if (sortedMovingItems.Count > 0)
                         {
                             // Snapping to adsorbentPoints only happens on this path. The
                             // child-item paths pass null and never snap.
-                            AdjustDragingRects(sortedhausinrects1, tempitems, movingrects, track, this.adsorbentPoints);
+                            AdjustDragingRects(sortedMovingItems, allSegments, movingrects, track, this.adsorbentPoints);
 
                         }
                         if (track is Zenvitor.VideoEditor.Model.Track.ImageTrack)
