@@ -366,12 +366,12 @@ namespace Zenvitor.VideoEditor.Adorners
                         });
                         // Rectangles are stored in MovingTrackItems order. MouseMove reads them
                         // back by position, so that order must not change during the drag.
-                        ExternRectsDic[videotrackItem] = videotrackItem.MovingTrackItems.Select((item1) => new Rect(new Point((double) item1.TrackLeft.Value, 0), new Size((double) item1.TrackWidth.Value, 10))).ToList();
+                        ExternRectsDic[videotrackItem] = videotrackItem.MovingTrackItems.Select((item1) => new Rect(new Point(item1.TrackLeft.Value, 0), new Size(item1.TrackWidth.Value, 10))).ToList();
                     }
                 }
                 else if (track is Zenvitor.VideoEditor.Model.Track.ImageTrack)
                 {
-                    ExternRectsDic[track] = track.MovingTrackItems.Select((trackitem) => new Rect(new Point((double)trackitem.TrackLeft.Value, 0), new Size((double)trackitem.TrackWidth.Value, 10))).ToList();
+                    ExternRectsDic[track] = track.MovingTrackItems.Select((trackitem) => new Rect(new Point(trackitem.TrackLeft.Value, 0), new Size(trackitem.TrackWidth.Value, 10))).ToList();
                     foreach (Zenvitor.VideoEditor.Model.Track.MediaExtensionItem mediaExtensionItem in track.Items)
                     {
                         mediaExtensionItem.Items.ForEach(trackitem =>
@@ -387,7 +387,7 @@ namespace Zenvitor.VideoEditor.Adorners
                 }
                 else
                 {
-                    ExternRectsDic[track] = track.MovingTrackItems.Select(trackitem => new Rect(new Point((double)trackitem.TrackLeft.Value, 0), new Size((double)trackitem.TrackWidth.Value, 10))).ToList();
+                    ExternRectsDic[track] = track.MovingTrackItems.Select(trackitem => new Rect(new Point(trackitem.TrackLeft.Value, 0), new Size(trackitem.TrackWidth.Value, 10))).ToList();
                 }
 
                 // Gaps are computed once for the whole moving group, with all moving items
