@@ -189,7 +189,7 @@ namespace Zenvitor.VideoEditor.Adorners
                     var msg = "Operating MoveThumb_MouseUp sendMessage play.";
                     if(AnotarLogger.IsDebugEnabled)
                     {
-                        AnotarLogger.Debug(string.Format("" + msg));
+                        AnotarLogger.Debug(string.Format(msg));
                     }
 
                     if(track.DragingTrackItems.Any(o => o is Zenvitor.VideoEditor.Model.Track.TextItem))
@@ -541,7 +541,7 @@ namespace Zenvitor.VideoEditor.Adorners
                                 var msg = string.Format("trackMover: temprect={0},index={1}", startRects.Count, index);
                                 if(AnotarLogger.IsWarnEnabled)
                                 {
-                                    AnotarLogger.Warn(string.Format("" + msg));
+                                    AnotarLogger.Warn(string.Format(msg));
                                 }
                                 index++;
                             }
@@ -804,7 +804,7 @@ namespace Zenvitor.VideoEditor.Adorners
                     var msg = "RefleshValidRects";
                     if (AnotarLogger.IsErrorEnabled)
                     {
-                        AnotarLogger.Error(string.Format("" + msg), e);
+                        AnotarLogger.Error(string.Format(msg), e);
                     }
                 }
             }
@@ -866,7 +866,7 @@ namespace Zenvitor.VideoEditor.Adorners
                     var msg = "RefleshValidRects";
                     if (AnotarLogger.IsErrorEnabled)
                     {
-                        AnotarLogger.Error(string.Format("" + msg), e);
+                        AnotarLogger.Error(string.Format(msg), e);
                     }                 
                 }
             }
