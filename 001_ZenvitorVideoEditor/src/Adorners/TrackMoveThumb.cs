@@ -311,7 +311,7 @@ namespace Zenvitor.VideoEditor.Adorners
             App.ActionManager.RecordAction(beginLayoutAction);
 
             // Playback is paused before any item position changes.
-            Zenvitor.VideoEditor.Services.PlayerService.SetPlaying(1, false);
+            Zenvitor.VideoEditor.Services.PlayerService.SetPlaying(Zenvitor.VideoEditor.Services.PlayerService.MainPlayer, false);
 
             Tracks.ForEach(track =>
             {

@@ -109,7 +109,7 @@ namespace Zenvitor.VideoEditor.Adorners
                     {
                         // Otherwise the player is only re-seeked: PointPosition divided by the
                         // frame rate, so 300 at 30 gives 10.
-                        PlayerService.SetProgress(1, Convert.ToDouble(Convert.ToDecimal(ViewModelLocator.Instance.AreaOperating.PointPosition) / TrackBasedObject.FrameRate.Value));
+                        PlayerService.SetProgress(PlayerService.MainPlayer, Convert.ToDouble(Convert.ToDecimal(ViewModelLocator.Instance.AreaOperating.PointPosition) / TrackBasedObject.FrameRate.Value));
                     }
                 }
                 else
@@ -211,7 +211,7 @@ namespace Zenvitor.VideoEditor.Adorners
                 {
                     return;
                 }
-                PlayerService.SetPlaying(1, false);
+                PlayerService.SetPlaying(PlayerService.MainPlayer, false);
                 if (this.Segment != null)
                 {
                     this.deltaHorizontal = e.GetPosition(List).X - MdPoint.X;
