@@ -29,7 +29,7 @@ namespace Zenvitor.VideoEditor.Adorners
     {
 
         private decimal frontDuration;
-        private Transaction temp;
+        private Transaction undoTransaction;
 
         public TrackResizeThumb()
         {
@@ -91,8 +91,8 @@ namespace Zenvitor.VideoEditor.Adorners
         {
             // Disposing the transaction opened in BeginResize closes it, so everything recorded
             // during the drag becomes one undo step.
-            temp?.Dispose();
-            temp = null;
+            undoTransaction?.Dispose();
+            undoTransaction = null;
             this.IsResizing = false;
             // A drag of one unit or less counts as a click and leaves the preview source alone.
             if (Math.Abs(this.deltaHorizontal) > 1)
@@ -164,7 +164,7 @@ namespace Zenvitor.VideoEditor.Adorners
             this.deltaHorizontal = 0;
             // The transaction must be open before BeginLayoutAction is recorded so that both land
             // in the same undo step.
-            temp = Transaction.Create(App.ActionManager, false);
+            undoTransaction = Transaction.Create(App.ActionManager, false);
             if (this.TrackVM is VideoTrack)
             {
                 var beginLayoutAction = new Undo.BeginLayoutAction
@@ -228,14 +228,14 @@ namespace Zenvitor.VideoEditor.Adorners
                             {
                                 deltaHorizontal = -oldwidth + 1;
                             }
-                            var bw = this.TryUpdateClipOffset(oldwidth + deltaHorizontal);
+                            var newWidth = this.TryUpdateClipOffset(oldwidth + deltaHorizontal);
                             if (this.Segment is TransitionItem)
                             {
-                                (this.Segment as TransitionItem).SetTranDurantion(bw);
+                                (this.Segment as TransitionItem).SetTranDurantion(newWidth);
                             }
                             else
                             {
-                                this.Segment.SetDuration(bw);
+                                this.Segment.SetDuration(newWidth);
                             }
                             (this.TrackVM as VideoTrack).Layout();
                             this.UpdatePointPosition(this.Segment.TrackLeft.Value + this.Segment.TrackWidth.Value - 1);
@@ -248,14 +248,14 @@ namespace Zenvitor.VideoEditor.Adorners
                             {
                                 deltaHorizontal = oldwidth - 1;
                             }
-                            var bw = this.TryUpdateClipOffset(oldwidth - deltaHorizontal);
+                            var newWidth = this.TryUpdateClipOffset(oldwidth - deltaHorizontal);
                             if (this.Segment is TransitionItem)
                             {
-                                (this.Segment as TransitionItem).SetTranDurantion(bw);
+                                (this.Segment as TransitionItem).SetTranDurantion(newWidth);
                             }
                             else
                             {
-                                this.Segment.SetDuration(bw, -1, true);
+                                this.Segment.SetDuration(newWidth, -1, true);
                             }
                             (this.TrackVM as VideoTrack).Layout();
                             this.UpdatePointPosition(this.Segment.TrackLeft.Value);
@@ -271,11 +271,11 @@ namespace Zenvitor.VideoEditor.Adorners
                         {
                             // The nearest clip starting earlier on this track. Its end is the
                             // lowest allowed start, or 0 if there is none.
-                            var track = this.TrackVM.StaticTrackItems
+                            var previousItem = this.TrackVM.StaticTrackItems
                                 .Where(p => p.TrackLeft.Value < this.Segment.TrackLeft.Value)
                                 .OrderByDescending(p => p.TrackLeft.Value)
                                 .FirstOrDefault();
-                            var minleft = track == null ? 0 : track.TrackLeft.Value + track.TrackWidth.Value;
+                            var minleft = previousItem == null ? 0 : previousItem.TrackLeft.Value + previousItem.TrackWidth.Value;
 
                             if (this.oldleft + deltaHorizontal < minleft)
                             {
@@ -314,14 +314,14 @@ namespace Zenvitor.VideoEditor.Adorners
 
                             // The next clip on this track caps the end. Without one, the host
                             // width does.
-                            var lastTrack = this.TrackVM.StaticTrackItems.Where(p => p.TrackLeft.Value > this.Segment.TrackLeft.Value).OrderBy(p => p.TrackLeft.Value).FirstOrDefault();
-                            var maxright = lastTrack == null ? hostWidth : lastTrack.TrackLeft.Value;
+                            var nextItem = this.TrackVM.StaticTrackItems.Where(p => p.TrackLeft.Value > this.Segment.TrackLeft.Value).OrderBy(p => p.TrackLeft.Value).FirstOrDefault();
+                            var maxright = nextItem == null ? hostWidth : nextItem.TrackLeft.Value;
 
                             if (deltaHorizontal > maxright - (oldleft + oldwidth))
                             {
                                 deltaHorizontal = maxright - (oldleft + oldwidth);
                             }
-                            var bw = this.TryUpdateClipOffset(oldwidth + deltaHorizontal);
+                            var newWidth = this.TryUpdateClipOffset(oldwidth + deltaHorizontal);
                             var segmentright = oldleft + oldwidth + deltaHorizontal;
 
                             // Candidates lie after the fixed start and up to the cap.
@@ -332,9 +332,9 @@ namespace Zenvitor.VideoEditor.Adorners
                                 segmentright = nearPoints.First();
                                 // Snapped width is end minus start: end 250 with oldleft 100 gives
                                 // 150.
-                                bw = segmentright - oldleft;
+                                newWidth = segmentright - oldleft;
                             }
-                            this.Segment.SetDuration(bw);
+                            this.Segment.SetDuration(newWidth);
 
                             // The -1 puts the pointer on the last unit inside the clip rather than
                             // just past it.
