@@ -32,7 +32,7 @@ namespace Zenvitor.VideoEditor.Adorners
         private FrameworkElement designerItem;
         private FrameworkElement _host;
 
-        private GuiLabs.Undo.Transaction temp;
+        private GuiLabs.Undo.Transaction undoTransaction;
         private System.Windows.Media.ScaleTransform scale;
         private Point point;
         List<Zenvitor.VideoEditor.Model.IDesigneable> AllSegments = new List<Zenvitor.VideoEditor.Model.IDesigneable>();
@@ -79,8 +79,8 @@ namespace Zenvitor.VideoEditor.Adorners
         private void Resized()
         {
             // Null-conditional because a mouse-up can reach this thumb without a matching press.
-            temp?.Dispose();
-            temp = null;
+            undoTransaction?.Dispose();
+            undoTransaction = null;
             if (Model.Track.TrackItem.EditingItem.Value is Model.Track.ZoomTrackItem)
             {
                 (Model.Track.TrackItem.EditingItem.Value as Model.Track.ZoomTrackItem).Preview(0, 0);
@@ -102,8 +102,8 @@ namespace Zenvitor.VideoEditor.Adorners
         private void BeginResize()
         {
             // Every property change until disposal joins this transaction.
-            temp?.Dispose();
-            temp = GuiLabs.Undo.Transaction.Create(App.ActionManager, false);
+            undoTransaction?.Dispose();
+            undoTransaction = GuiLabs.Undo.Transaction.Create(App.ActionManager, false);
             designerItem = this;
             var viewbox = designerItem.TryFindParent<Viewbox>();
             if (viewbox != null)
@@ -192,7 +192,7 @@ namespace Zenvitor.VideoEditor.Adorners
         {
             if (Mouse.LeftButton == MouseButtonState.Pressed)
             {
-                if (designerItem == null || temp == null)
+                if (designerItem == null || undoTransaction == null)
                 {
                     this.BeginResize();
                     return;
@@ -279,8 +279,8 @@ namespace Zenvitor.VideoEditor.Adorners
                             {
                                 // The height grows downward from a fixed top, so the space below
                                 // oldtop is converted into a width limit.
-                                var rest_width = HostHeight - oldtop;
-                                Segment.Width.Value = Math.Min(width, rest_width * ProjectWidth / ProjectHeight); //只限制width宽度，高度随目标比例增减
+                                var rest_height = HostHeight - oldtop;
+                                Segment.Width.Value = Math.Min(width, rest_height * ProjectWidth / ProjectHeight); //只限制width宽度，高度随目标比例增减
                                 Segment.Height.Value = Segment.Width.Value * ProjectHeight / ProjectWidth;
                             }
                             else
@@ -295,8 +295,8 @@ namespace Zenvitor.VideoEditor.Adorners
 
                             if (Flag)
                             {
-                                var rest_width = HostHeight - oldtop;
-                                Segment.Width.Value = Math.Min(width1, rest_width * ProjectWidth / ProjectHeight); //只限制width宽度，高度随目标比例增减
+                                var rest_height = HostHeight - oldtop;
+                                Segment.Width.Value = Math.Min(width1, rest_height * ProjectWidth / ProjectHeight); //只限制width宽度，高度随目标比例增减
                                 Segment.Height.Value = Segment.Width.Value * ProjectHeight / ProjectWidth;
                             }
                             else
@@ -387,8 +387,8 @@ namespace Zenvitor.VideoEditor.Adorners
         private void ResizeThumb_DragCompleted(object sender, DragCompletedEventArgs e)
         {
             // Ends the undo step opened when the drag started.
-            this.temp.Dispose();
-            this.temp = null;
+            this.undoTransaction.Dispose();
+            this.undoTransaction = null;
         }
         #region 设置缩放比例范围
 
