@@ -69,7 +69,7 @@ namespace Zenvitor.VideoEditor.View
 		public WindowMain()
 		{
 			string info = "TimeTest SecondPart Begin.";
-			WindowMain.AnotarLogger.Info(("" + info));
+			WindowMain.AnotarLogger.Info(info);
 			// Each timing segment measures from App.StartPartTime and then resets it, so the next
 			// segment starts here. For example, a start at 10:00:00.0 and now 10:00:02.5 records
 			// "2.5".
@@ -350,7 +350,7 @@ namespace Zenvitor.VideoEditor.View
 				BehaviorHelper.Time.SetData("SecondPartStart", ts.TotalSeconds.ToString());
 			}
 			string info = "TimeTest SecondPart.";
-			WindowMain.AnotarLogger.Info(("" + info));
+			WindowMain.AnotarLogger.Info(info);
 			// This is deferred to Loaded priority so it runs after the current layout pass. The
 			// remaining startup work then waits a further second.
 			base.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(delegate
@@ -459,7 +459,7 @@ namespace Zenvitor.VideoEditor.View
 				{
 					Application.Current.MainWindow.Activate();
 					string info = "Try Save...";
-					WindowMain.AnotarLogger.Info(("" + info));
+					WindowMain.AnotarLogger.Info(info);
 					string text = "";
 					try
 					{
@@ -468,7 +468,7 @@ namespace Zenvitor.VideoEditor.View
 					catch (Exception ex)
 					{
 						info = ex.ToString();
-						WindowMain.AnotarLogger.Error(("" + info));
+						WindowMain.AnotarLogger.Error(info);
 					}
 					// Any result other than "Cancel" exits. If TrySave throws, text stays empty,
 					// so the application still shuts down.
