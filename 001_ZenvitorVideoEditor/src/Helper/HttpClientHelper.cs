@@ -79,14 +79,14 @@ namespace Zenvitor.VideoEditor.Helper
 					// The error body is read so it can be logged alongside the status code.
 					string msg = "StatusCode: " + httpResponseMessage.StatusCode.ToString() +
 										 " ,Result :" + httpResponseMessage.Content.ReadAsStringAsync().Result;
-					AnotarLogger.Error("" + msg);
+					AnotarLogger.Error(msg);
 					return null;
 				}
 			}
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
@@ -110,14 +110,14 @@ namespace Zenvitor.VideoEditor.Helper
 				{
 					string msg = "StatusCode: " + httpResponseMessage.StatusCode.ToString() +
 										 " ,Result :" + httpResponseMessage.Content.ReadAsStringAsync().Result;
-					AnotarLogger.Error("" + msg);
+					AnotarLogger.Error(msg);
 					return null;
 				}
 			}
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
@@ -150,14 +150,14 @@ namespace Zenvitor.VideoEditor.Helper
 				{
 					string msg = "StatusCode: " + httpResponseMessage.StatusCode.ToString() +
 										 " ,Result :" + httpResponseMessage.Content.ReadAsStringAsync().Result;
-					AnotarLogger.Error("" + msg);
+					AnotarLogger.Error(msg);
 					return null;
 				}
 			}
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
@@ -175,14 +175,14 @@ namespace Zenvitor.VideoEditor.Helper
 				{
 					string msg = "StatusCode: " + httpResponseMessage.StatusCode.ToString() +
 										 " ,Result :" + httpResponseMessage.Content.ReadAsStringAsync().Result;
-					AnotarLogger.Error("" + msg);
+					AnotarLogger.Error(msg);
 					return null;
 				}
 			}
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
@@ -205,14 +205,14 @@ namespace Zenvitor.VideoEditor.Helper
 				{
 					string msg = "StatusCode: " + httpResponseMessage.Result.StatusCode.ToString() +
 										 " ,Result :" + httpResponseMessage.Result.Content.ReadAsStringAsync().Result;
-					AnotarLogger.Error("" + msg);
+					AnotarLogger.Error(msg);
 					return null;
 				}
 			}
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
@@ -236,14 +236,14 @@ namespace Zenvitor.VideoEditor.Helper
 				{
 					string msg = "StatusCode: " + httpResponseMessage.StatusCode.ToString() +
 										 " ,Result :" + httpResponseMessage.Content.ReadAsStringAsync().Result;
-					AnotarLogger.Error("" + msg);
+					AnotarLogger.Error(msg);
 					return null;
 				}
 			}
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
@@ -267,14 +267,14 @@ namespace Zenvitor.VideoEditor.Helper
 				{
 					string msg = "StatusCode: " + httpResponseMessage.Result.StatusCode.ToString() +
 										 " ,Result :" + httpResponseMessage.Result.Content.ReadAsStringAsync().Result;
-					AnotarLogger.Error("" + msg);
+					AnotarLogger.Error(msg);
 					return null;
 				}
 			}
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
@@ -318,14 +318,14 @@ namespace Zenvitor.VideoEditor.Helper
 				{
 					string msg = "StatusCode: " + httpResponseMessage.Result.StatusCode.ToString() +
 										 " ,Result :" + httpResponseMessage.Result.Content.ReadAsStringAsync().Result;
-					AnotarLogger.Error("" + msg);
+					AnotarLogger.Error(msg);
 					return null;
 				}
 			}
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
@@ -347,14 +347,14 @@ namespace Zenvitor.VideoEditor.Helper
 				{
 					string msg = "StatusCode: " + httpResponseMessage.StatusCode.ToString() +
 										 " ,Result :" + httpResponseMessage.Content.ReadAsStringAsync().Result;
-					AnotarLogger.Error("" + msg);
+					AnotarLogger.Error(msg);
 					return null;
 				}
 			}
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
@@ -375,14 +375,14 @@ namespace Zenvitor.VideoEditor.Helper
 				{
 					string msg = "StatusCode: " + httpResponseMessage.StatusCode.ToString() +
 										 " ,Result :" + httpResponseMessage.Content.ReadAsStringAsync().Result;
-					AnotarLogger.Error("" + msg);
+					AnotarLogger.Error(msg);
 					return null;
 				}
 			}
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
@@ -477,7 +477,7 @@ namespace Zenvitor.VideoEditor.Helper
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
@@ -503,7 +503,7 @@ namespace Zenvitor.VideoEditor.Helper
 			catch (Exception ex)
 			{
 				string msg = ex.ToString();
-				AnotarLogger.Error("" + msg);
+				AnotarLogger.Error(msg);
 				return null;
 			}
 		}
