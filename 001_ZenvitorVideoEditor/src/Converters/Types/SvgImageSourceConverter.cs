@@ -444,7 +444,7 @@ namespace Zenvitor.VideoEditor.Converters.Types
             }
             catch(Exception ex)
             {
-                AnotarLogger.Warn("" + nameof(GetSvgFromSvg), ex);
+                AnotarLogger.Warn(nameof(GetSvgFromSvg), ex);
             }
 
             if (pipe) stream?.Dispose();
@@ -519,7 +519,7 @@ namespace Zenvitor.VideoEditor.Converters.Types
                     }
                     catch(Exception ex)
                     {
-                        AnotarLogger.Warn("" + nameof(GetSvgFromXaml), ex);
+                        AnotarLogger.Warn(nameof(GetSvgFromXaml), ex);
                     }
 
                 }
