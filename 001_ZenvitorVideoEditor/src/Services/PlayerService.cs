@@ -731,10 +731,10 @@ namespace Zenvitor.VideoEditor.Services {
                 }
                 Size = new Size(mi.Width, mi.Height);
                 if (double.IsNaN(mi.Duration)) {
-                    AnotarLogger.Warn("" + "Duration IsNaN");
+                    AnotarLogger.Warn("Duration IsNaN");
                 }
                 if (double.IsNaN(mi.Position)) {
-                    AnotarLogger.Warn("" + "Position IsNaN");
+                    AnotarLogger.Warn("Position IsNaN");
                 }
                 FrameRate = !double.IsNaN(mi.FrameRate)
                                 ? mi.FrameRate
