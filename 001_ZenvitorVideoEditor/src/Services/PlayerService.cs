@@ -403,7 +403,7 @@ namespace Zenvitor.VideoEditor.Services {
             /// </summary>
             [MarshalAs(UnmanagedType.FunctionPtr)]
             private readonly RenderCallback _renderingCallback;
-            private volatile IntPtr _id;
+            private volatile IntPtr _mediaHandle;
             private volatile bool _isShowedMsgboxPlay;
             private double duration;
             /// <summary>
@@ -475,7 +475,7 @@ namespace Zenvitor.VideoEditor.Services {
             /// thread.
             /// </summary>
             private void RenderTimer_Elapsed(object sender, ElapsedEventArgs e) {
-                IntPtr id = _id;
+                IntPtr id = _mediaHandle;
                 if (id != IntPtr.Zero) {
                     MediaLib.Play(id);
                     UpdateMediaInfo(id);
@@ -612,7 +612,7 @@ namespace Zenvitor.VideoEditor.Services {
                 // dragging, so a drag is not overwritten.
                 this.WhenAnyValue(server => server.InnerProgress)
                     .Subscribe(value => {
-                        if (_id != IntPtr.Zero && !ChangingProgress) {
+                        if (_mediaHandle != IntPtr.Zero && !ChangingProgress) {
                             Progress = value;
                         }
                     }, Canceller.Token);
@@ -626,7 +626,7 @@ namespace Zenvitor.VideoEditor.Services {
                     .Where(value => ChangingProgress)
                     .Where(value => !double.IsNaN(value))
                     .Subscribe(value => {
-                        var id = _id;
+                        var id = _mediaHandle;
                         if (id != IntPtr.Zero) {
                             // Clamped to [0, Duration]: with Duration 10, a value of 12 seeks to
                             // 10. The ruler is the exception: past the end it seeks to the raw
@@ -634,7 +634,7 @@ namespace Zenvitor.VideoEditor.Services {
                             // instead of skipping.
                             double c = value.Clamp(0, Duration);
                             try {
-                                if (_id != IntPtr.Zero) {
+                                if (_mediaHandle != IntPtr.Zero) {
                                     if ((ChangingProgressOnRuler) &&
                                             value > Duration) {
                                         AdjustProcess = (float)value;
@@ -690,7 +690,7 @@ namespace Zenvitor.VideoEditor.Services {
                 this.WhenAnyValue(server => server.InnerVolume)
                     .Select(i => Convert.ToInt32(i / 1.28).Clamp(0, 100))
                     .Subscribe(value => {
-                        if (_id != IntPtr.Zero && !ChangingVolume) {
+                        if (_mediaHandle != IntPtr.Zero && !ChangingVolume) {
                             Volume = value;
                         }
                     }, Canceller.Token);
@@ -701,7 +701,7 @@ namespace Zenvitor.VideoEditor.Services {
                     .Where(value => value >= 0)
                     .Select(i => Convert.ToInt32(i * 1.28).Clamp(0, 128))
                     .Subscribe(value => {
-                        var id = _id;
+                        var id = _mediaHandle;
                         if (id != IntPtr.Zero && ChangingVolume) {
                             MediaLib.SetVolume(id, value);
                         }
@@ -709,8 +709,8 @@ namespace Zenvitor.VideoEditor.Services {
             }
 
             private void TimerOnTick(object o, EventArgs eventArgs) {
-                if (_id != IntPtr.Zero) {
-                    UpdateMediaInfo(_id);
+                if (_mediaHandle != IntPtr.Zero) {
+                    UpdateMediaInfo(_mediaHandle);
                 }
             }
             /// <summary>
@@ -786,7 +786,7 @@ namespace Zenvitor.VideoEditor.Services {
             /// next two reads, and clearing AddMaterialTimes lets position updates resume.
             /// </summary>
             private void PrevCommandImpl() {
-                IntPtr id = _id;
+                IntPtr id = _mediaHandle;
                 if (id != IntPtr.Zero) {
                     SeekFlag = 2;
                     MediaLib.Pause(id);
@@ -796,7 +796,7 @@ namespace Zenvitor.VideoEditor.Services {
             }
 
             private void NextCommandImpl() {
-                IntPtr id = _id;
+                IntPtr id = _mediaHandle;
                 if (id != IntPtr.Zero) {
                     MediaLib.Pause(id);
                     MediaLib.NextFrame(id);
@@ -808,7 +808,7 @@ namespace Zenvitor.VideoEditor.Services {
             /// </summary>
             private void StopCommandImpl() {
                 GlobalVariable.Instance.AddMaterialTimes.Clear();
-                IntPtr id = _id;
+                IntPtr id = _mediaHandle;
                 if (id != IntPtr.Zero) {
                     MediaLib.Pause(id);
                     try {
@@ -833,7 +833,7 @@ namespace Zenvitor.VideoEditor.Services {
             /// Null toggles. An explicit pause also clears the motion preview.
             /// </summary>
             public void PlayOrPauseCommandImpl(bool? play = null) {
-                IntPtr id = _id;
+                IntPtr id = _mediaHandle;
                 if (id != IntPtr.Zero) {
                     if (play != null) {
                         if (play.Value) {
@@ -882,7 +882,7 @@ namespace Zenvitor.VideoEditor.Services {
             private void NewPlayImpl(bool? audiodisable, object cover = null) {
                 string filename = ToPlayTask.filename;
                 _isShowedMsgboxPlay = false;
-                MediaLib.SetVolume(_id, Convert.ToInt32(Volume * 1.28).Clamp(0, 128));
+                MediaLib.SetVolume(_mediaHandle, Convert.ToInt32(Volume * 1.28).Clamp(0, 128));
                 // initPos is divided by 1,000,000 before use as the start position, e.g. 2,500,000
                 // → 2.5.
                 var pos = ToPlayTask.initPos / 1000000.0f;
@@ -893,20 +893,20 @@ namespace Zenvitor.VideoEditor.Services {
                 }
                 // An explicit audiodisable wins. Otherwise audio is disabled unless this server
                 // was created with needAudio, which only id 1 gets.
-                _id = MediaLib.OpenMedia(filename, audiodisable != null ? audiodisable.Value : !_needAudio, ToPlayTask.pause, pos);
-                if (_id != IntPtr.Zero) {
-                    MediaLib.SetRenderCallback(_id, _renderingCallback);
+                _mediaHandle = MediaLib.OpenMedia(filename, audiodisable != null ? audiodisable.Value : !_needAudio, ToPlayTask.pause, pos);
+                if (_mediaHandle != IntPtr.Zero) {
+                    MediaLib.SetRenderCallback(_mediaHandle, _renderingCallback);
                     PrevNextEnabled.OnNext(ToPlayTask.videocount > 0);
                     // FrontVolume is the volume saved by StopPlay. It is reapplied to the new
                     // handle on the 0..128 scale, e.g. 100 → 128.
-                    MediaLib.SetVolume(_id, Convert.ToInt32(FrontVolume * 1.28).Clamp(0, 128));
-                    UpdateMediaInfo(_id);
+                    MediaLib.SetVolume(_mediaHandle, Convert.ToInt32(FrontVolume * 1.28).Clamp(0, 128));
+                    UpdateMediaInfo(_mediaHandle);
                     OffsetBottomSlider = ToPlayTask.offsetBottomSlider;
                 } else {
                     OffsetBottomSlider = 0;
                 }
-                // Set whether or not OpenMedia returned a handle; each later call checks _id
-                // itself.
+                // Set whether or not OpenMedia returned a handle; each later call checks
+                // _mediaHandle itself.
                 IsInitialized = true;
                 RenderTimer.Enabled = true;
                 // Without a cover the rendered surface is shown and an empty size is reported.
@@ -923,9 +923,9 @@ namespace Zenvitor.VideoEditor.Services {
 
 
             /// <summary>
-            /// Order matters: IsInitialized and the render timer go off first, and _id is cleared
-            /// before CloseMedia, so timer and command callbacks see IntPtr.Zero instead of a
-            /// closing handle. SeekFlag = 5 makes the next five UpdateMediaInfo calls return early,
+            /// Order matters: IsInitialized and the render timer go off first, and _mediaHandle is
+            /// cleared before CloseMedia, so timer and command callbacks see IntPtr.Zero instead of
+            /// a closing handle. SeekFlag = 5 makes the next five UpdateMediaInfo calls return early,
             /// including the one NewPlayImpl makes right after reopening.
             /// </summary>
             public void StopPlay() {
@@ -933,8 +933,8 @@ namespace Zenvitor.VideoEditor.Services {
                 RenderTimer.Enabled = false;
                 InitPlay = null;
                 FrontVolume = Volume;
-                var id = _id;
-                _id = IntPtr.Zero;
+                var id = _mediaHandle;
+                _mediaHandle = IntPtr.Zero;
                 if (id != IntPtr.Zero) {
                     MediaLib.Pause(id);
                     try {
@@ -961,13 +961,13 @@ namespace Zenvitor.VideoEditor.Services {
                 StopPlay();
                 var changingProgressOnPlayer = ChangingProgressOnPlayer;
                 var changingProgressOnRuler = ChangingProgressOnRuler;
-                _id = MediaLib.OpenMedia("", true, true, 0);
-                if (_id != IntPtr.Zero) {
-                    MediaLib.SetRenderCallback(_id, _renderingCallback);
+                _mediaHandle = MediaLib.OpenMedia("", true, true, 0);
+                if (_mediaHandle != IntPtr.Zero) {
+                    MediaLib.SetRenderCallback(_mediaHandle, _renderingCallback);
                     ChangingProgressOnPlayer = false;
                     ChangingProgressOnRuler = false;
                     SeekFlag = 0;
-                    UpdateMediaInfo(_id);
+                    UpdateMediaInfo(_mediaHandle);
                     ChangingProgressOnPlayer = changingProgressOnPlayer;
                     ChangingProgressOnRuler = changingProgressOnRuler;
                     Volume = FrontVolume;
