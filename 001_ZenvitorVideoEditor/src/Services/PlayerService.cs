@@ -85,18 +85,19 @@ namespace Zenvitor.VideoEditor.Services {
         }
 
         /// <summary>
-        /// Polls every 5 ms until server 1 is initialized, then calls SetPlaying(1, true) once if
-        /// GetPlaying(1) is false. A null result (no server or not initialized) keeps it polling.
+        /// Polls every 5 ms until the main player is initialized, then calls
+        /// SetPlaying(MainPlayer, true) once if GetPlaying(MainPlayer) is false. A null result (no
+        /// server or not initialized) keeps it polling.
         /// </summary>
         public static void TryContinuePlay() {
             var cts = new CancellationTokenSource();
             Observable.Interval(TimeSpan.FromMilliseconds(5)).Subscribe(l => {
-                var playing = GetPlaying(1);
+                var playing = GetPlaying(MainPlayer);
                 if (playing == null) {
                     return;
                 }
                 if (playing != true) {
-                    SetPlaying(1, true);
+                    SetPlaying(MainPlayer, true);
                 }
                 cts.Cancel();
             }, cts.Token);
@@ -174,7 +175,7 @@ namespace Zenvitor.VideoEditor.Services {
                         try {
                             var source = trackItem?.ToSourcePreviewTask();
                             if (source != null) {
-                                SetTask(1, source, play, audioDisable, offsetBottomSlider: double.NaN,
+                                SetTask(MainPlayer, source, play, audioDisable, offsetBottomSlider: double.NaN,
                                     cover: ((trackItem as AudioItem)?.DescriptionBase?.Value as DescriptionFileBase)?.Cover);
                             }
 
@@ -203,7 +204,7 @@ namespace Zenvitor.VideoEditor.Services {
                     });
                 }, token);
             } else if (play) {
-                if (GetPlaying(1) != true) {
+                if (GetPlaying(MainPlayer) != true) {
                     TryContinuePlay();
                 }
             }
@@ -218,7 +219,7 @@ namespace Zenvitor.VideoEditor.Services {
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Initialize() {
-            GetInstance(1, true);
+            GetInstance(MainPlayer, true);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -375,12 +376,12 @@ namespace Zenvitor.VideoEditor.Services {
                                       : create
                                           ? Servers.GetOrAdd(id, i => {
                                               created = true;
-                                              return new PlayerServer(i == 1);
+                                              return new PlayerServer(i == MainPlayer);
                                           })
                                           : Servers.TryGetValue(id, out PlayerServer existingServer) ? existingServer : null;
             // Progress is bound to the track ruler only once, for a newly created server 1. NaN
             // becomes 0 because TimeSpan.FromSeconds throws on NaN.
-            if (created && server != null && id == 1) {
+            if (created && server != null && id == MainPlayer) {
                 TrackItem.BindProgress(
                     server.WhenAnyValue(playerServer => playerServer.Progress)
                         .Select(d => !double.IsNaN(d) ? d : 0d)
