@@ -96,16 +96,16 @@ namespace Zenvitor.VideoEditor.View
                 VM.CheckingAudioWaveData = true;
                 VM.RecAudioNoiseReduction = Setting.Instance.RecAudioNoiseReduction;
                 OnCheckingAudioWaveDataChanged();
-                PlayerService.SetPlaying(1, false);
+                PlayerService.SetPlaying(PlayerService.MainPlayer, false);
             }
             else
             {
-                PlayerService.SetVolume(1, VM.Volume);
+                PlayerService.SetVolume(PlayerService.MainPlayer, VM.Volume);
                 Setting.Instance.RecAudioNoiseReduction = VM.RecAudioNoiseReduction;
                 ConfigFiles.IsReacodingMute = VM.IsReacodingMute;
                 VM.CheckingAudioWaveData = false;
                 OnCheckingAudioWaveDataChanged();
-                PlayerService.SetPlaying(1, false);
+                PlayerService.SetPlaying(PlayerService.MainPlayer, false);
             }
         }
 
