@@ -2132,12 +2132,12 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
                         {
                             // Timeline text seeks to its start: 250 frames at 25 fps give 10 s. A
                             // VideoTextItem is not moved.
-                            PlayerService.SetProgress(1, Convert.ToDouble(Convert.ToDecimal(TrackItem.EditingItem.Value.GetTextItem().TrackLeft.Value) /TrackBasedObject.FrameRate.Value));
+                            PlayerService.SetProgress(PlayerService.MainPlayer, Convert.ToDouble(Convert.ToDecimal(TrackItem.EditingItem.Value.GetTextItem().TrackLeft.Value) /TrackBasedObject.FrameRate.Value));
                         }
                         // Playback starts 300 ms later on the UI dispatcher, after the seek.
                         Observable.Timer(TimeSpan.FromMilliseconds(300)).ObserveOnUIDispatcher().Subscribe(p=> 
                         {
-                            PlayerService.SetPlaying(1, true);
+                            PlayerService.SetPlaying(PlayerService.MainPlayer, true);
                         });
                     }
                 }
@@ -2152,7 +2152,7 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
                         if (TrackItem.EditingItem.Value is TextItem || TrackItem.EditingItem.Value is VideoTextItem)
                         {
                             var isVideoTextItem = (TrackItem.EditingItem.Value is VideoTextItem);
-                            PlayerService.SetPlaying(1, false);
+                            PlayerService.SetPlaying(PlayerService.MainPlayer, false);
                             // Invoke runs synchronously on the UI thread, so the static cache is
                             // back before the delayed seek.
                             System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -2166,7 +2166,7 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
                                 var startTime = isVideoTextItem ? 0 : TrackItem.EditingItem.Value.GetTextItem().TrackLeft.Value;
                                 Observable.Timer(TimeSpan.FromMilliseconds(300)).ObserveOnUIDispatcher().Subscribe(p =>
                                 {
-                                    PlayerService.SetProgress(1, Convert.ToDouble(Convert.ToDecimal(startTime) / TrackBasedObject.FrameRate.Value));
+                                    PlayerService.SetProgress(PlayerService.MainPlayer, Convert.ToDouble(Convert.ToDecimal(startTime) / TrackBasedObject.FrameRate.Value));
                                 });
                             }
                         }
