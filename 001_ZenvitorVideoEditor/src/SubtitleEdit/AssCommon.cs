@@ -82,23 +82,23 @@ namespace Zenvitor.VideoEditor.SubtitleEdit
                 var colorText = System.Drawing.ColorTranslator.ToHtml(System.Drawing.Color.FromArgb(tempBrush.Color.A, tempBrush.Color.R, tempBrush.Color.G, tempBrush.Color.B));
 
                 // 去掉Ass不能识别的Alpha通道
-                var colorText2 = "";
+                var rgbHex = "";
                 if (colorText.Length == 7)
                 {
-                    colorText2 = colorText.Substring(1, 6);
+                    rgbHex = colorText.Substring(1, 6);
                 }
                 if (colorText.Length == 9)
                 {
-                    colorText2 = colorText.Substring(3, 6);
+                    rgbHex = colorText.Substring(3, 6);
                 }
 
-                if (colorText2 != "")
+                if (rgbHex != "")
                 {
-                    return colorText2.Substring(4, 2) + colorText2.Substring(2, 2) + colorText2.Substring(0, 2);
+                    return rgbHex.Substring(4, 2) + rgbHex.Substring(2, 2) + rgbHex.Substring(0, 2);
                 }
 
                 // A length other than 7 or 9 gives "".
-                return colorText2;
+                return rgbHex;
             }
             catch(Exception ex)
             {
@@ -1304,32 +1304,32 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
                 segmentText.GetShad(ref xShad, ref yShad);
                 double moveXValue = 0;
                 double moveyValue = paddingy - yShad;
-                double moveXValue2 = 0;
-                double moveyValue2 = 0;
+                double orgOffsetX = 0;
+                double orgOffsetY = 0;
 
                 switch (segmentText.Alignment.Value)
                 {
                     case HorizontalAlignment.Left:
                         moveXValue = paddingx - xShad;
-                        moveXValue2 = moveXValue * -1;
-                        moveyValue2 = moveyValue * -1;
+                        orgOffsetX = moveXValue * -1;
+                        orgOffsetY = moveyValue * -1;
                         break;
                     case HorizontalAlignment.Center:
                         moveXValue = xShad;
-                        moveXValue2 = segmentText.Width.Value / 2 * -1 + moveXValue;
-                        moveyValue2 = moveyValue * -1;
+                        orgOffsetX = segmentText.Width.Value / 2 * -1 + moveXValue;
+                        orgOffsetY = moveyValue * -1;
                         break;
                     case HorizontalAlignment.Right:
                         moveXValue = paddingx + xShad;
-                        moveXValue2 = segmentText.Width.Value * -1 + moveXValue;
-                        moveyValue2 = moveyValue * -1;
+                        orgOffsetX = segmentText.Width.Value * -1 + moveXValue;
+                        orgOffsetY = moveyValue * -1;
                         break;
                 }
 
-                moveXValue2 -= (segmentText.ShadowDataStyle.ShowShadow.Value) ? 0 : 2.5;
-                moveyValue2 -= (segmentText.ShadowDataStyle.ShowShadow.Value) ? 0 : 2.5;
+                orgOffsetX -= (segmentText.ShadowDataStyle.ShowShadow.Value) ? 0 : 2.5;
+                orgOffsetY -= (segmentText.ShadowDataStyle.ShowShadow.Value) ? 0 : 2.5;
                 // x and y need -2.5 because it do not have shad the background space will less that the text
-                orgText += string.Format("\\org({0},{1})", x + (segmentText.Width.Value / 2) + moveXValue2, y + (segmentText.Height.Value / 2) + moveyValue2);
+                orgText += string.Format("\\org({0},{1})", x + (segmentText.Width.Value / 2) + orgOffsetX, y + (segmentText.Height.Value / 2) + orgOffsetY);
 
 
 
@@ -1340,11 +1340,11 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
             #region 动画属性
             string mouText = "";
             string posText = "";
-            string move1 = "";
-            string move2 = "";
-            string move3 = "";
-            double value1 = 0;
-            double value2 = 0;
+            string moveFrom = "";
+            string moveTo = "";
+            string moveTimes = "";
+            double startXOffset = 0;
+            double endXOffset = 0;
             double value3 = 0;
             System.Windows.Size tempSize = new Size();
 
@@ -1371,17 +1371,17 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
                 {
                     case TextWarterMarkMoTionType.MoveUp:
                         // Starts at the frame's bottom edge (play height) and rises to y.
-                        move1 = string.Format("{0},{1}", x, segmentText.AssSize.Height);
-                        move2 = string.Format("{0},{1}", x, y);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")";
+                        moveFrom = string.Format("{0},{1}", x, segmentText.AssSize.Height);
+                        moveTo = string.Format("{0},{1}", x, y);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")";
                         break;
                     case TextWarterMarkMoTionType.MoveDown:
                         // Starts one segment height above the top.
-                        move1 = string.Format("{0},{1}", x, -1 * segmentText.Height.Value);
-                        move2 = string.Format("{0},{1}", x, y);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")";
+                        moveFrom = string.Format("{0},{1}", x, -1 * segmentText.Height.Value);
+                        moveTo = string.Format("{0},{1}", x, y);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")";
                         break;
                     case TextWarterMarkMoTionType.MoveLeft:
                         switch (segmentText.Alignment.Value)
@@ -1389,98 +1389,98 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
                             case HorizontalAlignment.Center:
                                 // Starts just past the frame's right edge. The extra offset
                                 // matches the anchor moved by alignment.
-                                value1 = segmentText.Width.Value / 2 + paddingx;
+                                startXOffset = segmentText.Width.Value / 2 + paddingx;
                                 break;
                             case HorizontalAlignment.Right:
-                                value1 = segmentText.Width.Value + paddingx * 2;
+                                startXOffset = segmentText.Width.Value + paddingx * 2;
                                 break;
                         }
 
-                        move1 = string.Format("{0},{1}", segmentText.AssSize.Width + value1, y);
-                        move2 = string.Format("{0},{1}", x, y);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")";
+                        moveFrom = string.Format("{0},{1}", segmentText.AssSize.Width + startXOffset, y);
+                        moveTo = string.Format("{0},{1}", x, y);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")";
                         break;
                     case TextWarterMarkMoTionType.MoveRight:
                         switch (segmentText.Alignment.Value)
                         {
                             case HorizontalAlignment.Center:
-                                value1 = segmentText.Width.Value / 2 - paddingx;
+                                startXOffset = segmentText.Width.Value / 2 - paddingx;
                                 break;
                             case HorizontalAlignment.Right:
-                                value1 = segmentText.Width.Value - paddingx * 2;
+                                startXOffset = segmentText.Width.Value - paddingx * 2;
                                 break;
                         }
 
-                        move1 = string.Format("{0},{1}", -1 * segmentText.Width.Value + value1, y);
-                        move2 = string.Format("{0},{1}", x, y);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
+                        moveFrom = string.Format("{0},{1}", -1 * segmentText.Width.Value + startXOffset, y);
+                        moveTo = string.Format("{0},{1}", x, y);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
 
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")";
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")";
                         break;
                     case TextWarterMarkMoTionType.UpRoll:
                         // Crosses the whole frame, from below the bottom edge to above the top,
                         // padding included.
-                        move1 = string.Format("{0},{1}", x, segmentText.AssSize.Height + paddingy * 2);
-                        move2 = string.Format("{0},{1}", x, -1 * segmentText.Height.Value - paddingy * 2);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")";
+                        moveFrom = string.Format("{0},{1}", x, segmentText.AssSize.Height + paddingy * 2);
+                        moveTo = string.Format("{0},{1}", x, -1 * segmentText.Height.Value - paddingy * 2);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")";
                         break;
                     case TextWarterMarkMoTionType.DownRoll:
-                        move1 = string.Format("{0},{1}", x, -1 * segmentText.Height.Value);
-                        move2 = string.Format("{0},{1}", x, segmentText.AssSize.Height);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")";
+                        moveFrom = string.Format("{0},{1}", x, -1 * segmentText.Height.Value);
+                        moveTo = string.Format("{0},{1}", x, segmentText.AssSize.Height);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")";
                         break;
                     case TextWarterMarkMoTionType.LeftRoll:
 
                         switch (segmentText.Alignment.Value)
                         {
                             case HorizontalAlignment.Center:
-                                value1 = segmentText.Width.Value / 2 + paddingx;
-                                value2 = segmentText.Width.Value / 2 - paddingx;
+                                startXOffset = segmentText.Width.Value / 2 + paddingx;
+                                endXOffset = segmentText.Width.Value / 2 - paddingx;
                                 break;
                             case HorizontalAlignment.Right:
-                                value1 = segmentText.Width.Value - paddingx;
-                                value2 = segmentText.Width.Value + paddingx;
+                                startXOffset = segmentText.Width.Value - paddingx;
+                                endXOffset = segmentText.Width.Value + paddingx;
                                 break;
                         }
-                        move1 = string.Format("{0},{1}", segmentText.AssSize.Width + value1, y);
-                        move2 = string.Format("{0},{1}", -1 * segmentText.Width.Value + value2, y);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")";
+                        moveFrom = string.Format("{0},{1}", segmentText.AssSize.Width + startXOffset, y);
+                        moveTo = string.Format("{0},{1}", -1 * segmentText.Width.Value + endXOffset, y);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")";
                         break;
                     case TextWarterMarkMoTionType.RightRoll:
 
                         switch (segmentText.Alignment.Value)
                         {
                             case HorizontalAlignment.Center:
-                                value1 = segmentText.Width.Value / 2 - paddingx;
-                                value2 = segmentText.Width.Value / 2 + paddingx;
+                                startXOffset = segmentText.Width.Value / 2 - paddingx;
+                                endXOffset = segmentText.Width.Value / 2 + paddingx;
                                 break;
                             case HorizontalAlignment.Right:
-                                value1 = segmentText.Width.Value - paddingx * 2;
-                                value2 = segmentText.Width.Value + paddingx * 2;
+                                startXOffset = segmentText.Width.Value - paddingx * 2;
+                                endXOffset = segmentText.Width.Value + paddingx * 2;
                                 break;
                         }
-                        move1 = string.Format("{0},{1}", -1 * segmentText.Width.Value + value1, y);
-                        move2 = string.Format("{0},{1}", segmentText.AssSize.Width + value2, y);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")";
+                        moveFrom = string.Format("{0},{1}", -1 * segmentText.Width.Value + startXOffset, y);
+                        moveTo = string.Format("{0},{1}", segmentText.AssSize.Width + endXOffset, y);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")";
                         break;
                     case TextWarterMarkMoTionType.ZoomOut:
                     case TextWarterMarkMoTionType.ZoomIn:
                         // ZoomIn grows from half the font size, and ZoomOut shrinks from 1.5 times
                         // it.
                         double fontSize = segmentText.FontSize.Value;
-                        double fontSize2 = (segmentText.Motion == TextWarterMarkMoTionType.ZoomIn) ? fontSize * 0.5 : fontSize * 1.5;
-                        var biaogaoFontSize1 = Math.Round((fontSize + 3) / TrackBasedObject.EditorPercent * segmentText.AssPersent, 3);
-                        var biaogaoFontSize2 = Math.Round((fontSize2 + 3) / TrackBasedObject.EditorPercent * segmentText.AssPersent, 3);
+                        double startFontSize = (segmentText.Motion == TextWarterMarkMoTionType.ZoomIn) ? fontSize * 0.5 : fontSize * 1.5;
+                        var assEndFontSize = Math.Round((fontSize + 3) / TrackBasedObject.EditorPercent * segmentText.AssPersent, 3);
+                        var assStartFontSize = Math.Round((startFontSize + 3) / TrackBasedObject.EditorPercent * segmentText.AssPersent, 3);
                         // FontSize is changed only to measure the starting size, then restored,
                         // and CanExcuteAss is false for exactly that span. CalculateSize catches
                         // its own exceptions, so the restore always runs.
                         CanExcuteAss = false;
-                        segmentText.FontSize.Value = fontSize2;
+                        segmentText.FontSize.Value = startFontSize;
                         tempSize = segmentText.CalculateSize();
                         segmentText.FontSize.Value = fontSize;
                         CanExcuteAss = true;
@@ -1491,23 +1491,23 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
                                 // centre: Width 200 and measured 100 start 50 to the right. The
                                 // centre anchor needs no shift, and the right anchor shifts the
                                 // other way.
-                                value1 = (segmentText.Width.Value - tempSize.Width) / 2;
+                                startXOffset = (segmentText.Width.Value - tempSize.Width) / 2;
                                 break;
                             case HorizontalAlignment.Center:
-                                value1 = 0;
+                                startXOffset = 0;
                                 break;
                             case HorizontalAlignment.Right:
-                                value1 = -(segmentText.Width.Value - tempSize.Width) / 2;
+                                startXOffset = -(segmentText.Width.Value - tempSize.Width) / 2;
                                 break;
                         }
                         // The vertical start is centred the same way, by (Height − measured
                         // height) / 2.
-                        move1 = string.Format("{0},{1}", x + value1, y + (segmentText.Height.Value - tempSize.Height) / 2);
-                        move2 = string.Format("{0},{1}", x, y);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
+                        moveFrom = string.Format("{0},{1}", x + startXOffset, y + (segmentText.Height.Value - tempSize.Height) / 2);
+                        moveTo = string.Format("{0},{1}", x, y);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
                         // \fs starts at the zoomed size, and \t animates back to the normal size
                         // over the same window as \move.
-                        mouText = string.Format(@"\move({0},{1},{2})\fs{3}\t({4},\fs{5})", move1, move2, move3, biaogaoFontSize2, move3, biaogaoFontSize1);
+                        mouText = string.Format(@"\move({0},{1},{2})\fs{3}\t({4},\fs{5})", moveFrom, moveTo, moveTimes, assStartFontSize, moveTimes, assEndFontSize);
                         break;
                     case TextWarterMarkMoTionType.RotateClock360:
                     case TextWarterMarkMoTionType.RotateCounterClock360:
@@ -1534,46 +1534,46 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
                         switch (segmentText.Alignment.Value)
                         {
                             case HorizontalAlignment.Center:
-                                value1 = segmentText.Width.Value / 2 * -1;
+                                startXOffset = segmentText.Width.Value / 2 * -1;
                                 break;
                             case HorizontalAlignment.Right:
-                                value1 = -segmentText.Width.Value + paddingy * 5;
+                                startXOffset = -segmentText.Width.Value + paddingy * 5;
                                 break;
                         }
                         // Slides in from one segment width to the left, while \iclip hides the
                         // part still outside the box.
-                        move1 = string.Format("{0},{1}", x - segmentText.Width.Value, y);
-                        move2 = string.Format("{0},{1}", x, y);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")" + GetMotionIclip(segmentText);
+                        moveFrom = string.Format("{0},{1}", x - segmentText.Width.Value, y);
+                        moveTo = string.Format("{0},{1}", x, y);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")" + GetMotionIclip(segmentText);
                         break;
                     case TextWarterMarkMoTionType.RightPartToWhole:
                         switch (segmentText.Alignment.Value)
                         {
                             case HorizontalAlignment.Center:
-                                value1 = segmentText.Width.Value / 2 * -1;
+                                startXOffset = segmentText.Width.Value / 2 * -1;
                                 break;
                             case HorizontalAlignment.Right:
-                                value1 = -segmentText.Width.Value;
+                                startXOffset = -segmentText.Width.Value;
                                 break;
                         }
-                        move1 = string.Format("{0},{1}", x + segmentText.Width.Value, y);
-                        move2 = string.Format("{0},{1}", x, y);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")" + GetMotionIclip(segmentText);
+                        moveFrom = string.Format("{0},{1}", x + segmentText.Width.Value, y);
+                        moveTo = string.Format("{0},{1}", x, y);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")" + GetMotionIclip(segmentText);
                         break;
                     case TextWarterMarkMoTionType.UpPartToWhole:
-                        move1 = string.Format("{0},{1}", x, y - segmentText.Height.Value);
-                        move2 = string.Format("{0},{1}", x, y);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")" + GetMotionIclip(segmentText);
+                        moveFrom = string.Format("{0},{1}", x, y - segmentText.Height.Value);
+                        moveTo = string.Format("{0},{1}", x, y);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")" + GetMotionIclip(segmentText);
                         break;
                     case TextWarterMarkMoTionType.DownPartToWhole:
                         // Starts below by the height plus three times the vertical padding.
-                        move1 = string.Format("{0},{1}", x, y + segmentText.Height.Value + paddingy * 3);
-                        move2 = string.Format("{0},{1}", x, y);
-                        move3 = string.Format("{0},{1}", startTime, endTime);
-                        mouText = "\\move(" + move1 + "," + move2 + "," + move3 + ")" + GetMotionIclip(segmentText);
+                        moveFrom = string.Format("{0},{1}", x, y + segmentText.Height.Value + paddingy * 3);
+                        moveTo = string.Format("{0},{1}", x, y);
+                        moveTimes = string.Format("{0},{1}", startTime, endTime);
+                        mouText = "\\move(" + moveFrom + "," + moveTo + "," + moveTimes + ")" + GetMotionIclip(segmentText);
                         break;
                     default:
                         // Any other motion value is placed statically.
@@ -1613,36 +1613,36 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
             double angle = (360 - (segmentText.Angle.Value)) % 360;
             double newangle = 0;
             Point center = new Point(left + width / 2, top + height / 2);
-            Point point1 = new Point();
-            Point point2 = new Point();
+            Point edgeStart = new Point();
+            Point edgeEnd = new Point();
             switch (segmentText.Motion)
             {
                 case TextWarterMarkMoTionType.RightPartToWhole:
                     // adjustValue, 2 by default, pulls the clip edge into the box on the side the
                     // text enters from.
                     width = width - adjustValue;
-                    point1 = new Point(left + width, top);
-                    point2 = new Point(left + width, top + height);
+                    edgeStart = new Point(left + width, top);
+                    edgeEnd = new Point(left + width, top + height);
                     // newangle is the direction of the hidden side, counter-clockwise on screen: 0
                     // right, 90 up, 180 left, 270 down, plus the text rotation.
                     newangle = angle;
                     break;
                 case TextWarterMarkMoTionType.LeftPartToWhole:
                     left = left + adjustValue;
-                    point1 = new Point(left, top + height);
-                    point2 = new Point(left, top);
+                    edgeStart = new Point(left, top + height);
+                    edgeEnd = new Point(left, top);
                     newangle = angle + 180;
                     break;
                 case TextWarterMarkMoTionType.UpPartToWhole:
                     top = top + adjustValue;
-                    point1 = new Point(left, top);
-                    point2 = new Point(left + width, top);
+                    edgeStart = new Point(left, top);
+                    edgeEnd = new Point(left + width, top);
                     newangle = angle + 90;
                     break;
                 case TextWarterMarkMoTionType.DownPartToWhole:
                     height = height - adjustValue;
-                    point1 = new Point(left + width, top + height);
-                    point2 = new Point(left, top + height);
+                    edgeStart = new Point(left + width, top + height);
+                    edgeEnd = new Point(left, top + height);
                     newangle = angle + 270;
                     break;
             }
@@ -1651,8 +1651,8 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
             newangle = newangle > 360 ? newangle - 360 : newangle;
             // ToDrawingPoint truncates the rotated edge to whole numbers before it enters the
             // clip.
-            var point3 = GetRotatePoint(point1, center, angle).ToDrawingPoint();
-            var point4 = GetRotatePoint(point2, center, angle).ToDrawingPoint();
+            var rotatedEdgeStart = GetRotatePoint(edgeStart, center, angle).ToDrawingPoint();
+            var rotatedEdgeEnd = GetRotatePoint(edgeEnd, center, angle).ToDrawingPoint();
 
 
             // Each branch outlines the area from the rotated edge out to the frame border on the
@@ -1661,35 +1661,35 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
             // 0.
             if (newangle == 0 || newangle == 360)
             {
-                iclip = string.Format("m {0} 0 l {1} {2} l {3} {4} l {5} 0", point3.X, point3.X, assHeight, assWidth, assHeight, assWidth);
+                iclip = string.Format("m {0} 0 l {1} {2} l {3} {4} l {5} 0", rotatedEdgeStart.X, rotatedEdgeStart.X, assHeight, assWidth, assHeight, assWidth);
             }
             else if (0 < newangle && newangle < 90)
             {
-                iclip = string.Format("m {0} 0 l {1} {2} l {3} {4} l {5} {6} l {7} 0", point3.X, point3.X, point3.Y, point4.X, point4.Y, assWidth, point4.Y, assWidth);
+                iclip = string.Format("m {0} 0 l {1} {2} l {3} {4} l {5} {6} l {7} 0", rotatedEdgeStart.X, rotatedEdgeStart.X, rotatedEdgeStart.Y, rotatedEdgeEnd.X, rotatedEdgeEnd.Y, assWidth, rotatedEdgeEnd.Y, assWidth);
             }
             else if (newangle == 90)
             {
-                iclip = string.Format("m 0 0 l 0 {0} l {1} {2} l {3} 0", point3.Y, assWidth, point3.Y, assWidth);
+                iclip = string.Format("m 0 0 l 0 {0} l {1} {2} l {3} 0", rotatedEdgeStart.Y, assWidth, rotatedEdgeStart.Y, assWidth);
             }
             else if (90 < newangle && newangle < 180)
             {
-                iclip = string.Format("m 0 0 l 0 {0} l {1} {2} l {3} {4} l {5} 0", point3.Y, point3.X, point3.Y, point4.X, point4.Y, point4.X);
+                iclip = string.Format("m 0 0 l 0 {0} l {1} {2} l {3} {4} l {5} 0", rotatedEdgeStart.Y, rotatedEdgeStart.X, rotatedEdgeStart.Y, rotatedEdgeEnd.X, rotatedEdgeEnd.Y, rotatedEdgeEnd.X);
             }
             else if (newangle == 180)
             {
-                iclip = string.Format("m 0 0 l {0} 0 l {1} {2} l 0 {3}", point3.X, point3.X, assHeight, assHeight);
+                iclip = string.Format("m 0 0 l {0} 0 l {1} {2} l 0 {3}", rotatedEdgeStart.X, rotatedEdgeStart.X, assHeight, assHeight);
             }
             else if (180 < newangle && newangle < 270)
             {
-                iclip = string.Format("m 0 {0} l {1} {2} l {3} {4} l {5} {6} l 0 {7}", point4.Y, point4.X, point4.Y, point3.X, point3.Y, point3.X, assHeight, assHeight);
+                iclip = string.Format("m 0 {0} l {1} {2} l {3} {4} l {5} {6} l 0 {7}", rotatedEdgeEnd.Y, rotatedEdgeEnd.X, rotatedEdgeEnd.Y, rotatedEdgeStart.X, rotatedEdgeStart.Y, rotatedEdgeStart.X, assHeight, assHeight);
             }
             else if (newangle == 270)
             {
-                iclip = string.Format("m 0 {0} l {1} {2} l {3} {4} l 0 {5}", point4.Y, assWidth, point4.Y, assWidth, assHeight, assHeight);
+                iclip = string.Format("m 0 {0} l {1} {2} l {3} {4} l 0 {5}", rotatedEdgeEnd.Y, assWidth, rotatedEdgeEnd.Y, assWidth, assHeight, assHeight);
             }
             else if (270 < newangle && newangle < 360)
             {
-                iclip = string.Format("m {0} {1} l {2} {3} l {4} {5} l {6} {7} l {8} {9}", point4.X, assHeight, point4.X, point4.Y, point3.X, point3.Y, assWidth, point3.Y, assWidth, assHeight);
+                iclip = string.Format("m {0} {1} l {2} {3} l {4} {5} l {6} {7} l {8} {9}", rotatedEdgeEnd.X, assHeight, rotatedEdgeEnd.X, rotatedEdgeEnd.Y, rotatedEdgeStart.X, rotatedEdgeStart.Y, assWidth, rotatedEdgeStart.Y, assWidth, assHeight);
             }
 
             // \iclip hides what lies inside the shape, so the text shows only where it has moved
