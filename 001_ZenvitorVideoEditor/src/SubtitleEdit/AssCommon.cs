@@ -384,9 +384,7 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
 
             // Sorted by end frame (TrackLeft + TrackWidth), not by start. OrderBy is stable, so
             // equal ends keep track order.
-            var useText = allTextItems.OrderBy(o => o.TrackLeft.Value + o.TrackWidth.Value).ToList();
-
-            return useText;
+            return allTextItems.OrderBy(o => o.TrackLeft.Value + o.TrackWidth.Value).ToList();
         }
 
         /// <summary>
