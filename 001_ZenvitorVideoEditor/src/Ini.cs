@@ -64,8 +64,7 @@ namespace Zenvitor.VideoEditor
             {
                 // The value is the signed int from ToArgb. For example, opaque red 0xFFFF0000 is
                 // stored as -65536.
-                Color c = Color.FromArgb(colorInt);
-                return c;
+                return Color.FromArgb(colorInt);
             }
             else
             {
