@@ -91,8 +91,7 @@ namespace Zenvitor.VideoEditor.Helper
                     // Before the rectangle has a size, both corner properties return the origin.
                     if (!_rectangle.RenderSize.IsEmpty)
                     {
-                        var ltPoint = _rectangle.TranslatePoint(new Point(), this);
-                        return ltPoint;
+                        return _rectangle.TranslatePoint(new Point(), this);
                     }
                     return new Point();
                 }
@@ -104,9 +103,8 @@ namespace Zenvitor.VideoEditor.Helper
                 {
                     if (!_rectangle.RenderSize.IsEmpty)
                     {
-                        var rbPoint = _rectangle.TranslatePoint(new Point(_rectangle.RenderSize.Width,
+                        return _rectangle.TranslatePoint(new Point(_rectangle.RenderSize.Width,
                             _rectangle.RenderSize.Height), this);
-                        return rbPoint;
                     }
                     return new Point();
                 }
