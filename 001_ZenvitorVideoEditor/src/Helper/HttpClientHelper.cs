@@ -409,9 +409,7 @@ namespace Zenvitor.VideoEditor.Helper
 				var statusCode = httpResponseMessage.StatusCode;
 				// The body is returned whatever the status code, so an error reply comes back to
 				// the caller as if it were a normal result.
-				var response = httpResponseMessage.Content.ReadAsStringAsync().Result;
-
-				return response;
+				return httpResponseMessage.Content.ReadAsStringAsync().Result;
 			}
 			catch (HttpRequestException exception)
 			{
@@ -443,9 +441,7 @@ namespace Zenvitor.VideoEditor.Helper
 				// error reply raises an exception here instead of returning a body.
 				var httpResponseMessage = await HttpClient.SendAsync(request);
 				httpResponseMessage.EnsureSuccessStatusCode();
-				var result = await httpResponseMessage.Content.ReadAsStringAsync();
-
-				return result;
+				return await httpResponseMessage.Content.ReadAsStringAsync();
 			}
 			catch (HttpRequestException exception)
 			{
