@@ -90,22 +90,22 @@ namespace Zenvitor.VideoEditor.Controls
                 {
                     for (int i = 0; i < this.dataValues.Length; i++)
                     {
-                        // num is measured from the top on a 0 to 100 scale. The coefficients 0.764
-                        // and 1.236 sum to 2, so num 100 puts the top exactly at the bottom. In a
-                        // 30-pixel-high grid, a value of 50 gives a top of 11.46 and a bar 18.54
+                        // headroom is measured from the top on a 0 to 100 scale. The coefficients
+                        // 0.764 and 1.236 sum to 2, so headroom 100 puts the top exactly at the bottom.
+                        // In a 30-pixel-high grid, a value of 50 gives a top of 11.46 and a bar 18.54
                         // tall. A value of 0 gives no visible bar, and values of 100 or more skip
                         // the bar entirely.
-                        double num = 100 - this.dataValues[i];
-                        if (num > 0)
+                        double headroom = 100 - this.dataValues[i];
+                        if (headroom > 0)
                         {
-                            double height2 = (num > 50) ? height / 2 * 0.764 : height / 2 * (num / 50) * 0.764;
-                            double num2 = (num > 50) ? (height / 2 * ((num - 50) / 50.0) * 1.236) : 0;
-                            double num3 = height2 + num2;
-                            num3 = ((num3 > height) ? height : num3);
-                            num3 = ((num3 < 0) ? 0 : num3);
+                            double upperPart = (headroom > 50) ? height / 2 * 0.764 : height / 2 * (headroom / 50) * 0.764;
+                            double lowerPart = (headroom > 50) ? (height / 2 * ((headroom - 50) / 50.0) * 1.236) : 0;
+                            double barTop = upperPart + lowerPart;
+                            barTop = ((barTop > height) ? height : barTop);
+                            barTop = ((barTop < 0) ? 0 : barTop);
                             // Bar i starts at x = 3*i and is 2 wide, leaving one pixel for the
                             // grid line. Values beyond columnCount draw outside the grid.
-                            dc.DrawRectangle(this.foreBrush, null, new Rect(3 * i, num3, 2, height - num3));
+                            dc.DrawRectangle(this.foreBrush, null, new Rect(3 * i, barTop, 2, height - barTop));
                         }
                     }
                 }
@@ -113,13 +113,13 @@ namespace Zenvitor.VideoEditor.Controls
                 // edges.
                 for (int j = 0; j < this.rowCount + 1; j++)
                 {
-                    double num4 = 3 * j;
-                    dc.DrawLine(this.gridPen, new Point(0.0, num4), new Point(width, num4));
+                    double rowY = 3 * j;
+                    dc.DrawLine(this.gridPen, new Point(0.0, rowY), new Point(width, rowY));
                 }
                 for (int k = 0; k < this.columnCount + 1; k++)
                 {
-                    double num5 = 3 * k;
-                    dc.DrawLine(this.gridPen, new Point(num5, 0.0), new Point(num5, height));
+                    double columnX = 3 * k;
+                    dc.DrawLine(this.gridPen, new Point(columnX, 0.0), new Point(columnX, height));
                 }
             }
             else
@@ -137,29 +137,29 @@ namespace Zenvitor.VideoEditor.Controls
                 {
                     for (int i = 0; i < this.dataValues.Length; i++)
                     {
-                        // In a 30-pixel-high grid, a value of 25 gives num 25, a top of 11.46 and
-                        // a bar 18.54 tall.
-                        double num = 50 - this.dataValues[i];
-                        if (num > 0)
+                        // In a 30-pixel-high grid, a value of 25 gives headroom 25, a top of 11.46
+                        // and a bar 18.54 tall.
+                        double headroom = 50 - this.dataValues[i];
+                        if (headroom > 0)
                         {
-                            double height2 = (num > 25) ? height / 2 * 0.764 : height / 2 * (num / 25) * 0.764;
-                            double num2 = (num > 25) ? (height / 2 * ((num - 25) / 25) * 1.236) : 0;
-                            double num3 = height2 + num2;
-                            num3 = ((num3 > height) ? height : num3);
-                            num3 = ((num3 < 0) ? 0 : num3);
-                            dc.DrawRectangle(foreBrush, null, new Rect(3 * i, num3, 2, height - num3));
+                            double upperPart = (headroom > 25) ? height / 2 * 0.764 : height / 2 * (headroom / 25) * 0.764;
+                            double lowerPart = (headroom > 25) ? (height / 2 * ((headroom - 25) / 25) * 1.236) : 0;
+                            double barTop = upperPart + lowerPart;
+                            barTop = ((barTop > height) ? height : barTop);
+                            barTop = ((barTop < 0) ? 0 : barTop);
+                            dc.DrawRectangle(foreBrush, null, new Rect(3 * i, barTop, 2, height - barTop));
                         }
                     }
                 }
                 for (int j = 0; j < this.rowCount; j++)
                 {
-                    double num4 = 3 * j;
-                    dc.DrawLine(this.gridPen, new Point(0.0, num4), new Point(width, num4));
+                    double rowY = 3 * j;
+                    dc.DrawLine(this.gridPen, new Point(0.0, rowY), new Point(width, rowY));
                 }
                 for (int k = 0; k < this.columnCount; k++)
                 {
-                    double num5 = 3 * k;
-                    dc.DrawLine(this.gridPen, new Point(num5, 0.0), new Point(num5, height));
+                    double columnX = 3 * k;
+                    dc.DrawLine(this.gridPen, new Point(columnX, 0.0), new Point(columnX, height));
                 }
             }
         }
