@@ -479,15 +479,15 @@ namespace Zenvitor.VideoEditor.Controls.Common
                                 // rounds, so fractional rates can give rounded frame numbers.
                                 // Hours come from TotalHours, so they do not wrap at 24.
                                 int frm = Convert.ToInt32(tick_frm%frameRate);
-                                TimeSpan tsp = TimeSpan.FromSeconds(tick_frm/frameRate);
-                                string strl =
+                                TimeSpan time = TimeSpan.FromSeconds(tick_frm/frameRate);
+                                string label =
                                     string.Format(
                                         "{0:D2}:{1:D2}:{2:D2}.{3:D2}",
-                                        (int) tsp.TotalHours,
-                                        tsp.Minutes,
-                                        tsp.Seconds, frm);
+                                        (int) time.TotalHours,
+                                        time.Minutes,
+                                        time.Seconds, frm);
 
-                                var text = new FormattedText(strl, CultureInfo.CurrentCulture,
+                                var text = new FormattedText(label, CultureInfo.CurrentCulture,
                                     FlowDirection.LeftToRight, TickLabelTypeface, 11, TickBrush);
                                 // The label's left edge sits on the tick, 4 px from the top.
                                 dc.DrawText(text, new System.Windows.Point(x, 4));
