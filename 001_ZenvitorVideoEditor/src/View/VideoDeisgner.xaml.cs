@@ -153,12 +153,12 @@ namespace Zenvitor.VideoEditor.View
 			{
 				return;
 			}
-			var vissual = VisualTreeHelper.GetChild(viewBox, 0) as ContainerVisual;
-			Transform VisualTransform = vissual.Transform;
-			var ind = ViewModelLocator.Instance.WindowMain.DesignerSource.Value;
-			if (ind is DescriptionText)
+			var rootVisual = VisualTreeHelper.GetChild(viewBox, 0) as ContainerVisual;
+			Transform VisualTransform = rootVisual.Transform;
+			var designerSource = ViewModelLocator.Instance.WindowMain.DesignerSource.Value;
+			if (designerSource is DescriptionText)
 			{
-					(ind as DescriptionText).Items
+					(designerSource as DescriptionText).Items
 						.Where(segment => rect.IntersectsWith(segment.WaterMark.Rect))
 						.ForEach(segment => { segment.IsSelected.Value = true; });
 
@@ -180,10 +180,10 @@ namespace Zenvitor.VideoEditor.View
 			{
 				return;
 			}
-			var vissual = VisualTreeHelper.GetChild(viewBox, 0) as ContainerVisual;
-			Transform VisualTransform = vissual.Transform;
-			var ind = ViewModelLocator.Instance.WindowMain.DesignerSource.Value;
-			if (ind is TrackDesign)
+			var rootVisual = VisualTreeHelper.GetChild(viewBox, 0) as ContainerVisual;
+			Transform VisualTransform = rootVisual.Transform;
+			var designerSource = ViewModelLocator.Instance.WindowMain.DesignerSource.Value;
+			if (designerSource is TrackDesign)
 			{
 				Size renderSize = new Size(this.ActualWidth, this.ActualHeight);
 				Size targetSize = OutputMedia.Current.Value.RenderingSize;
@@ -220,7 +220,7 @@ namespace Zenvitor.VideoEditor.View
 
 
 
-				var trackDesign = ind as TrackDesign;
+				var trackDesign = designerSource as TrackDesign;
 				// The order of these loops sets priority: text segments, then other segments, then
 				// designable media, then video items. The first hit selects one item and returns,
 				// so a drag never selects more than one.
@@ -228,11 +228,11 @@ namespace Zenvitor.VideoEditor.View
 				{
 					if (item != null && offsetRect.IntersectsWith(item.WaterMark.Rect))
 					{
-						var vmt = trackDesign.RelationItems[item];
-						var baseitem = AssCommon.GetTextItem(vmt);
+						var trackItem = trackDesign.RelationItems[item];
+						var baseitem = AssCommon.GetTextItem(trackItem);
 						if (baseitem != null)
 						{
-							TrackItem.SelectThisCommand.Execute(vmt).Subscribe();
+							TrackItem.SelectThisCommand.Execute(trackItem).Subscribe();
 							(baseitem.DescriptionBase.Value as DescriptionText).Current.Value = item;
 							item.IsSelected.Value = true;
 							item.IsDesignSelected.Value = true;
@@ -250,11 +250,11 @@ namespace Zenvitor.VideoEditor.View
 					}
 					if (item != null && itemoffsetRect.IntersectsWith(item.WaterMark.Rect))
 					{
-						var vmt = trackDesign.RelationItems[item];
-						var baseitem = AssCommon.GetTextItem(vmt);
+						var trackItem = trackDesign.RelationItems[item];
+						var baseitem = AssCommon.GetTextItem(trackItem);
 						if (baseitem != null)
 						{
-							TrackItem.SelectThisCommand.Execute(vmt).Subscribe();
+							TrackItem.SelectThisCommand.Execute(trackItem).Subscribe();
 							(baseitem.DescriptionBase.Value as DescriptionText).Current.Value = item;
 							item.IsSelected.Value = true;
 							item.IsDesignSelected.Value = true;
@@ -307,13 +307,13 @@ namespace Zenvitor.VideoEditor.View
 					if (item is TextItem || item is VideoTextItem)
 					{
 						var baseitem = item as TrackItem;
-						var ka = AssCommon.GetTextItem(baseitem);
-						var dd = ka.DescriptionBase.Value as DescriptionText;
-						dd.Items.ForEach(segment =>
+						var textItem = AssCommon.GetTextItem(baseitem);
+						var descriptionText = textItem.DescriptionBase.Value as DescriptionText;
+						descriptionText.Items.ForEach(segment =>
 						{
-							SegmentMeasure(this, dd.Items, segment);
+							SegmentMeasure(this, descriptionText.Items, segment);
 						});
-						dd.ClearSelection();
+						descriptionText.ClearSelection();
 						baseitem.IsSelected.Value = false;
 					}
 					else if (item is VideoTextItem)
@@ -382,7 +382,7 @@ namespace Zenvitor.VideoEditor.View
 			}
 			if (!CacheSize.ContainsKey(cachename))
 			{
-				var fitem = ((item as TrackItem)?.DescriptionBase?.Value as DescriptionText);
+				var descriptionText = ((item as TrackItem)?.DescriptionBase?.Value as DescriptionText);
 
 				Application.Current.SafeInvoke(() =>
 				{
