@@ -247,10 +247,10 @@ namespace Zenvitor.VideoEditor.Localization.Helper
                 }
 
             }
-            catch (Exception e3)
+            catch (Exception e)
             {
-                string logMessage7 = "Exception occurred in 'Void UpdateInfos()'. ";
-                if (AnotarLogger.IsFatalEnabled) AnotarLogger.Fatal(logMessage7, e3);
+                string logMessage = "Exception occurred in 'Void UpdateInfos()'. ";
+                if (AnotarLogger.IsFatalEnabled) AnotarLogger.Fatal(logMessage, e);
                 throw;
             }
         }
@@ -409,10 +409,10 @@ namespace Zenvitor.VideoEditor.Localization.Helper
                                             {
                                                 return CreateLanguageInfo(data);
                                             }
-                                            catch (Exception e1)
+                                            catch (Exception e)
                                             {
-                                                string logMessage13 = $"Get Resource LanguageInfos: {entry.Key}";
-                                                if (AnotarLogger.IsErrorEnabled) AnotarLogger.Error(logMessage13, e1);
+                                                string logMessage = $"Get Resource LanguageInfos: {entry.Key}";
+                                                if (AnotarLogger.IsErrorEnabled) AnotarLogger.Error(logMessage, e);
                                             }
                                         }
                                         return new LanguageInfo[0];
@@ -425,10 +425,10 @@ namespace Zenvitor.VideoEditor.Localization.Helper
                 return new List<LanguageInfo>().AsReadOnly();
 
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                string logMessage12 = "Exception occurred in 'IReadOnlyList<LanguageInfo> GetInfosFromResource()'. ";
-                if (AnotarLogger.IsFatalEnabled) AnotarLogger.Fatal(logMessage12, e2);
+                string logMessage = "Exception occurred in 'IReadOnlyList<LanguageInfo> GetInfosFromResource()'. ";
+                if (AnotarLogger.IsFatalEnabled) AnotarLogger.Fatal(logMessage, e);
                 throw;
             }
         }
@@ -448,10 +448,10 @@ namespace Zenvitor.VideoEditor.Localization.Helper
                                 {
                                     return CreateLanguageInfo(data);
                                 }
-                                catch (Exception e1)
+                                catch (Exception e)
                                 {
-                                    string logMessage13 = $"Get Resource LanguageInfos: {entry}";
-                                    if (AnotarLogger.IsErrorEnabled) AnotarLogger.Error(logMessage13, e1);
+                                    string logMessage = $"Get Resource LanguageInfos: {entry}";
+                                    if (AnotarLogger.IsErrorEnabled) AnotarLogger.Error(logMessage, e);
                                 }
                             }
                             return new LanguageInfo[0];
@@ -459,10 +459,10 @@ namespace Zenvitor.VideoEditor.Localization.Helper
                         .Where(info => info != null)
                         .Aggregate(new List<LanguageInfo>(), MergeInfos).AsReadOnly();
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                string logMessage12 = "Exception occurred in 'IReadOnlyList<LanguageInfo> GetInfosFromResourceNew()'. ";
-                if (AnotarLogger.IsFatalEnabled) AnotarLogger.Fatal(logMessage12, e2);
+                string logMessage = "Exception occurred in 'IReadOnlyList<LanguageInfo> GetInfosFromResourceNew()'. ";
+                if (AnotarLogger.IsFatalEnabled) AnotarLogger.Fatal(logMessage, e);
                 throw;
             }
         }
@@ -496,10 +496,10 @@ namespace Zenvitor.VideoEditor.Localization.Helper
                 // A missing or unreadable directory leaves only the built-in tables.
                 return files.IsNullOrEmpty() ? innerInfos.ToList() : files?.Aggregate(innerInfos.ToList(), PatchInfosFromFile);
             }
-            catch (Exception e4)
+            catch (Exception e)
             {
-                string logMessage8 = $"Exception occurred in 'IList<LanguageInfo> PatchInfosFromFiles(IEnumerable<LanguageInfo>)'.  innerInfos '{innerInfos}'";
-                if (AnotarLogger.IsFatalEnabled) AnotarLogger.Fatal(logMessage8, e4);
+                string logMessage = $"Exception occurred in 'IList<LanguageInfo> PatchInfosFromFiles(IEnumerable<LanguageInfo>)'.  innerInfos '{innerInfos}'";
+                if (AnotarLogger.IsFatalEnabled) AnotarLogger.Fatal(logMessage, e);
                 throw;
             }
         }
@@ -527,10 +527,10 @@ namespace Zenvitor.VideoEditor.Localization.Helper
                 }
                 return infos;
             }
-            catch (Exception e6)
+            catch (Exception e)
             {
-                string logMessage10 = $"Exception occurred in 'List<LanguageInfo> PatchInfosFromFile(List<LanguageInfo>, FileInfo)'.  infos '{infos}' file '{file}'";
-                if (AnotarLogger.IsFatalEnabled) AnotarLogger.Fatal(logMessage10, e6);
+                string logMessage = $"Exception occurred in 'List<LanguageInfo> PatchInfosFromFile(List<LanguageInfo>, FileInfo)'.  infos '{infos}' file '{file}'";
+                if (AnotarLogger.IsFatalEnabled) AnotarLogger.Fatal(logMessage, e);
                 throw;
             }
         }
