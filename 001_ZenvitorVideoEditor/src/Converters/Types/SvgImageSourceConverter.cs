@@ -152,8 +152,8 @@ namespace Zenvitor.VideoEditor.Converters.Types
 
                     // The lookup key is the png path with the pack application prefix removed and
                     // lowercased.
-                    string str1 = png.Replace("pack://application:,,,/", "").ToLower();
-                    if(!string.IsNullOrWhiteSpace(png) && EntryPoint.PngSourcePaths.Contains(str1))
+                    string pngKey = png.Replace("pack://application:,,,/", "").ToLower();
+                    if(!string.IsNullOrWhiteSpace(png) && EntryPoint.PngSourcePaths.Contains(pngKey))
                     {
                         try
                         {
@@ -428,14 +428,14 @@ namespace Zenvitor.VideoEditor.Converters.Types
                             context.DrawRectangle(System.Windows.Media.Brushes.Transparent, null, docSize);
                             context.DrawRectangle(new DrawingBrush(drawings), null, svgdocSize);
                         }
-                        var drawings1 = visual.Drawing;
-                        if (drawings1 != null)
+                        var visualDrawing = visual.Drawing;
+                        if (visualDrawing != null)
                         {
                             // Frozen so the image can sit in the static cache and be used from any
                             // thread.
-                            if (drawings1.CanFreeze) drawings1.Freeze();
+                            if (visualDrawing.CanFreeze) visualDrawing.Freeze();
 
-                            var drawingImage = new DrawingImage(drawings1);
+                            var drawingImage = new DrawingImage(visualDrawing);
                             if (drawingImage.CanFreeze) drawingImage.Freeze();
                             return drawingImage;
                         }
