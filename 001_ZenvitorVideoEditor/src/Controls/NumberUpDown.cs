@@ -255,20 +255,20 @@ namespace Zenvitor.VideoEditor.Controls
 
                     // Only text made entirely of digits counts, so "1.5", "-3" and "12a" are all
                     // rejected here.
-                    var v = (string.IsNullOrWhiteSpace(e.NewValue.ToString())) || (e.NewValue.ToString().Any(o => !char.IsDigit(o))) ? "" : e.NewValue.ToString();
-                    var o1 = (string.IsNullOrWhiteSpace(e.OldValue.ToString())) || (e.OldValue.ToString().Any(o => !char.IsDigit(o))) ? "" : e.OldValue.ToString();
+                    var newDigits = (string.IsNullOrWhiteSpace(e.NewValue.ToString())) || (e.NewValue.ToString().Any(o => !char.IsDigit(o))) ? "" : e.NewValue.ToString();
+                    var oldDigits = (string.IsNullOrWhiteSpace(e.OldValue.ToString())) || (e.OldValue.ToString().Any(o => !char.IsDigit(o))) ? "" : e.OldValue.ToString();
                     // When both the old and the new text are invalid, the text falls back to
                     // Minimum.
-                    if (v == "" && o1 == "")
+                    if (newDigits == "" && oldDigits == "")
                     {
                         this.Text = this.Minimum.ToString();
                         return;
                     }
                     // When the new text is invalid but the old text was digits, the old text is
                     // restored, so typing "a" after "12" leaves "12".
-                    if (v == "")
+                    if (newDigits == "")
                     {
-                        this.Text = o1;
+                        this.Text = oldDigits;
                         return;
                     }
                     // Clamps to the range. Both defaults are 0, so with checking on, any positive
