@@ -26,11 +26,11 @@ namespace Zenvitor.VideoEditor.Helper
                 var actualWidth = System.Convert.ToDouble(values.ElementAtOrDefault(1));
                 var goalHeight = System.Convert.ToDouble(values.ElementAtOrDefault(2));
                 var actualHeight = System.Convert.ToDouble(values.ElementAtOrDefault(3));
-                var arg1 = goalWidth / actualWidth;
-                var arg2 = goalHeight / actualHeight;
-                if (double.IsNaN(arg1) || double.IsInfinity(arg1)) arg1 = 1;
-                if (double.IsNaN(arg2) || double.IsInfinity(arg2)) arg2 = 1;
-                return new Vector(arg1, arg2);
+                var scaleX = goalWidth / actualWidth;
+                var scaleY = goalHeight / actualHeight;
+                if (double.IsNaN(scaleX) || double.IsInfinity(scaleX)) scaleX = 1;
+                if (double.IsNaN(scaleY) || double.IsInfinity(scaleY)) scaleY = 1;
+                return new Vector(scaleX, scaleY);
             }
         }
 
