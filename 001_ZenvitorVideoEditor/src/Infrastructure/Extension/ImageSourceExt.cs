@@ -855,9 +855,9 @@ namespace Zenvitor.VideoEditor.Infrastructure.Extension
             // becomes 100.
             int width = Convert.ToInt32(pixelSize.Width);
             int height = Convert.ToInt32(pixelSize.Height);
-            var image2 = BitmapFactory.New(width, height);
-            image2.FillRectangle(0, 0, width, height, Colors.Black);
-            return image2.LimitSizeImage(maxSize);
+            var blackImage = BitmapFactory.New(width, height);
+            blackImage.FillRectangle(0, 0, width, height, Colors.Black);
+            return blackImage.LimitSizeImage(maxSize);
         }
     }
 }
