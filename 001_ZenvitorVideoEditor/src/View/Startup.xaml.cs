@@ -94,10 +94,10 @@ namespace Zenvitor.VideoEditor.View
             var projects = Environment.GetCommandLineArgs().Skip(1).Where(File.Exists).ToArray();
             // The recovery prompt is awaited before command-line files are considered, so an
             // accepted recovery wins over a file passed in.
-            var info1 = await HandleCrashedCacheProject();
-            if (info1 != null)
+            var recoveredProject = await HandleCrashedCacheProject();
+            if (recoveredProject != null)
             {
-                _MainViewModel.OpenCacheProject(info1.Item1, info1.Item2);
+                _MainViewModel.OpenCacheProject(recoveredProject.Item1, recoveredProject.Item2);
                 // Switches to the main editor window. This sets no aspect ratio.
                 this.Radio4_3OnClick(null, null);
             }
