@@ -93,9 +93,9 @@ namespace Zenvitor.VideoEditor.View
 			{
 				//获取拖出点到容器左上角坐标，即相对于容器左上角的坐标偏移，此偏移会用来设置矩形位置生成矩形。
 
-				Point offset2 = Mouse.GetPosition(this);//获取数据项容器面板上相对于容器左上角的坐标位置
+				Point dragPoint = Mouse.GetPosition(this);//获取数据项容器面板上相对于容器左上角的坐标位置
 														//根据原点选择的不同矩形有4种可能性
-				Rect rect = new Rect(new Point(Math.Min(MdPoint.X, offset2.X), Math.Min(MdPoint.Y, offset2.Y)), new Point(Math.Max(MdPoint.X, offset2.X), Math.Max(MdPoint.Y, offset2.Y)));
+				Rect rect = new Rect(new Point(Math.Min(MdPoint.X, dragPoint.X), Math.Min(MdPoint.Y, dragPoint.Y)), new Point(Math.Max(MdPoint.X, dragPoint.X), Math.Max(MdPoint.Y, dragPoint.Y)));
 
 				// Min and Max on the two corners keep Width and Height non-negative whichever way
 				// the user drags, so a drag up and left from (200,150) to (120,90) gives the
