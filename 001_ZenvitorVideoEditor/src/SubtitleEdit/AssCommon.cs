@@ -1064,7 +1064,7 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
             else if (segmentText.StrokeDataStyle.ShowStroke.Value || segmentText.ShadowDataStyle.ShowShadow.Value)
             {
                 // 3为原始边距
-                var temp = 3.0;
+                var padding = 3.0;
                 if (segmentText.StrokeDataStyle.ShowStroke.Value)
                 {
                     //导出背景色的解决方式：
@@ -1075,20 +1075,20 @@ Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text"
                     //这样既可以隐藏文字的颜色，也可以展示出背景色padding。
                     //温馨提示，原字体颜色列表是:758994
 
-                    temp += segmentText.StrokeDataStyle.StrokeThickness.Value;
+                    padding += segmentText.StrokeDataStyle.StrokeThickness.Value;
                     if (segmentText.SecondStrokeDataStyle.ShowStroke.Value)
                     {
                         // The second stroke adds padding only when the first stroke is shown.
-                        temp += segmentText.SecondStrokeDataStyle.StrokeThickness.Value;
+                        padding += segmentText.SecondStrokeDataStyle.StrokeThickness.Value;
                     }
                 }
                 if (segmentText.ShadowDataStyle.ShowShadow.Value)
                 {
-                    temp += segmentText.ShadowDataStyle.ShadowDistance.Value;
+                    padding += segmentText.ShadowDataStyle.ShadowDistance.Value;
                 }
                 // Example: stroke 2, second stroke 1, shadow distance 4 give ybord 3 + 2 + 1 + 4 =
                 // 10 and xbord 10 + 7 = 17. The x padding always stays 7 above the y padding.
-                ybord = temp;
+                ybord = padding;
                 xbord = 10 + (ybord - 3);
 
             }
