@@ -137,8 +137,7 @@ namespace Zenvitor.VideoEditor.Controls.Common
             {
                 // On empty text the selection start goes to 0 and an error is logged.
                 SelectionStart = 0;
-                var temp = "SelectionStart will be set a unsafe value.";
-                AnotarLogger.Error(temp);
+                AnotarLogger.Error("SelectionStart will be set a unsafe value.");
             }
         }
     }
