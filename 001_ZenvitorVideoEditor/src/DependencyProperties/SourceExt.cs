@@ -1378,15 +1378,15 @@ namespace Zenvitor.VideoEditor.DependencyProperties
 		/// </summary>
 		static void OnImageStretchInternalPropertyChanged(DependencyObject element, DependencyPropertyChangedEventArgs args)
 		{
-			var ele = element is Image ? Image.StretchProperty : element is Viewbox ? Viewbox.StretchProperty : null;
-			if (ele != null)
+			var targetProperty = element is Image ? Image.StretchProperty : element is Viewbox ? Viewbox.StretchProperty : null;
+			if (targetProperty != null)
 			{
-				BindingOperations.ClearBinding(element, ele);
+				BindingOperations.ClearBinding(element, targetProperty);
 				// Stretch is a value type, so the new value is always a Stretch here, and the
 				// binding is always re-attached after clearing.
 				if (args.NewValue is Stretch)
 				{
-					BindingOperations.SetBinding(element, ele, new Binding
+					BindingOperations.SetBinding(element, targetProperty, new Binding
 					{
 						Source = element,
 						Path = new PropertyPath(ImageStretchInternalProperty)
@@ -1418,15 +1418,15 @@ namespace Zenvitor.VideoEditor.DependencyProperties
 		/// </summary>
 		static void OnBackgroundInternalPropertyChanged(DependencyObject element, DependencyPropertyChangedEventArgs args)
 		{
-			var ele = element is Panel ? Panel.BackgroundProperty : element is Control ? Control.BackgroundProperty : null;
-			if (ele != null)
+			var targetProperty = element is Panel ? Panel.BackgroundProperty : element is Control ? Control.BackgroundProperty : null;
+			if (targetProperty != null)
 			{
-				BindingOperations.ClearBinding(element, ele);
+				BindingOperations.ClearBinding(element, targetProperty);
 				// A null brush leaves the target unbound, so the element falls back to its own or
 				// styled Background instead of being set to null.
 				if (args.NewValue is Brush)
 				{
-					BindingOperations.SetBinding(element, ele, new Binding
+					BindingOperations.SetBinding(element, targetProperty, new Binding
 					{
 						Source = element,
 						Path = new PropertyPath(BackgroundInternalProperty)
@@ -1458,15 +1458,15 @@ namespace Zenvitor.VideoEditor.DependencyProperties
 		/// </summary>
 		static void OnForegroundInternalPropertyChanged(DependencyObject element, DependencyPropertyChangedEventArgs args)
 		{
-			var ele = TextElement.ForegroundProperty;
-			if (ele != null)
+			var targetProperty = TextElement.ForegroundProperty;
+			if (targetProperty != null)
 			{
-				BindingOperations.ClearBinding(element, ele);
+				BindingOperations.ClearBinding(element, targetProperty);
 				// As with the background, a null brush only removes the binding, and the inherited
 				// or styled foreground applies again.
 				if (args.NewValue is Brush)
 				{
-					BindingOperations.SetBinding(element, ele, new Binding
+					BindingOperations.SetBinding(element, targetProperty, new Binding
 					{
 						Source = element,
 						Path = new PropertyPath(ForegroundInternalProperty)
