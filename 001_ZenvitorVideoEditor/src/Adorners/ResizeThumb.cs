@@ -657,12 +657,12 @@ namespace Zenvitor.VideoEditor.Adorners
                         else
                             deltaVertical = heightChange;
 
-                        // A negative change is limited to w, the distance of the scaled top edge
-                        // from the host's top, with the scale applied about the centre.
+                        // A negative change is limited to roomAbove, the distance of the scaled top
+                        // edge from the host's top, with the scale applied about the centre.
                         if ((Segment is IDesignerEx) &&  deltaVertical<0)
                         {
-                            var w = Segment.Top.Value - designerItem.ActualHeight * (Segment.ScaleY.Value - 1) / 2;
-                            deltaVertical = deltaVertical >-w ? deltaVertical: (-w);
+                            var roomAbove = Segment.Top.Value - designerItem.ActualHeight * (Segment.ScaleY.Value - 1) / 2;
+                            deltaVertical = deltaVertical >-roomAbove ? deltaVertical: (-roomAbove);
                         }
 
                         height += deltaVertical;
@@ -683,9 +683,10 @@ namespace Zenvitor.VideoEditor.Adorners
                         if ((Segment is IDesignerEx))
                         {
 
-                            // h is the space between the scaled bottom edge and the host's height.
-                            var h = (Segment as IDesignerEx).HostHeight- (designerItem.ActualHeight * (Segment.ScaleY.Value + 1) / 2 + Segment.Top.Value);
-                            deltaVertical = deltaVertical <-h ? -h : deltaVertical;
+                            // roomBelow is the space between the scaled bottom edge and the host's
+                            // height.
+                            var roomBelow = (Segment as IDesignerEx).HostHeight- (designerItem.ActualHeight * (Segment.ScaleY.Value + 1) / 2 + Segment.Top.Value);
+                            deltaVertical = deltaVertical <-roomBelow ? -roomBelow : deltaVertical;
                         }
 
                         height += deltaVertical;
@@ -711,9 +712,10 @@ namespace Zenvitor.VideoEditor.Adorners
                         {
                             if (deltaHorizontal < 0)
                             {
-                                // h is the scaled left edge's distance from the host's left side.
-                                var h = Segment.Left.Value - designerItem.ActualWidth * (Segment.ScaleX.Value - 1) / 2;
-                                deltaHorizontal = deltaHorizontal > -h ? deltaHorizontal : (-h);
+                                // roomLeft is the scaled left edge's distance from the host's left
+                                // side.
+                                var roomLeft = Segment.Left.Value - designerItem.ActualWidth * (Segment.ScaleX.Value - 1) / 2;
+                                deltaHorizontal = deltaHorizontal > -roomLeft ? deltaHorizontal : (-roomLeft);
                             }
                         }
 
@@ -731,9 +733,10 @@ namespace Zenvitor.VideoEditor.Adorners
 
                         if (Segment is IDesignerEx)
                         {
-                             // w is the space between the scaled right edge and the host's width.
-                             var w = (Segment as IDesignerEx).HostWidth - (designerItem.ActualWidth * (Segment.ScaleX.Value + 1) / 2 + Segment.Left.Value);
-                            deltaHorizontal = deltaHorizontal < -w ? -w : deltaHorizontal;
+                             // roomRight is the space between the scaled right edge and the host's
+                             // width.
+                             var roomRight = (Segment as IDesignerEx).HostWidth - (designerItem.ActualWidth * (Segment.ScaleX.Value + 1) / 2 + Segment.Left.Value);
+                            deltaHorizontal = deltaHorizontal < -roomRight ? -roomRight : deltaHorizontal;
                         }
 
                         width += deltaHorizontal;
