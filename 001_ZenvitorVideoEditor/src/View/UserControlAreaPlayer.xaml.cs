@@ -88,11 +88,11 @@ namespace Zenvitor.VideoEditor.View
             {
                 if (value)
                 {
-                    var isport = WindowFullscreenPlayer.InstanceAvailable;
+                    var hadInstance = WindowFullscreenPlayer.InstanceAvailable;
                     var window = WindowFullscreenPlayer.Instance;
                     // Content is moved and Closed is hooked only when a new window is created; an
                     // existing instance already holds the player and is just shown again.
-                    if (!isport)
+                    if (!hadInstance)
                     {
                         // This token belongs to this window alone, so the Closed handler runs once
                         // and detaches, and closing the window by hand still restores the embedded
