@@ -165,7 +165,7 @@ namespace Zenvitor.VideoEditor.View
             }
 
             var s = "TimeTest FirstPart.";
-            AnotarLogger.Info(string.Format("{0}{1}", "", s));
+            AnotarLogger.Info(s);
         }
 
         /// <summary>
