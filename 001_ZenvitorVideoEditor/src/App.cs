@@ -787,21 +787,21 @@ namespace Zenvitor.VideoEditor
 
 			try
 			{
-				var get = new NativeMethods.PerformanceInformation();
-				NativeMethods.GetPerformanceInfo(out get, Marshal.SizeOf(get));
-				MemoryAvailable = Math.Round((get.PhysicalAvailable.ToInt64() * get.PageSize.ToInt64()) * 1.0 / 1024 / 1024 / 1024, 4);
+				var performanceInfo = new NativeMethods.PerformanceInformation();
+				NativeMethods.GetPerformanceInfo(out performanceInfo, Marshal.SizeOf(performanceInfo));
+				MemoryAvailable = Math.Round((performanceInfo.PhysicalAvailable.ToInt64() * performanceInfo.PageSize.ToInt64()) * 1.0 / 1024 / 1024 / 1024, 4);
 				list.Add(
 					new
 					{
 						MemoryStatus = new
 						{
 							Physical_Available =
-								$"{(get.PhysicalAvailable.ToInt64() * get.PageSize.ToInt64()).ToFileSizeFormat()}",
-							Physical_Total = $"{(get.PhysicalTotal.ToInt64() * get.PageSize.ToInt64()).ToFileSizeFormat()}",
-							Page_Size = $"{get.PageSize.ToInt64().ToFileSizeFormat()}",
-							Paging_File_Commit_Limit = $"{(get.CommitTotal.ToInt64() * get.PageSize.ToInt64()).ToFileSizeFormat()}",
-							Paging_File_Kernel_Limit = $"{(get.KernelTotal.ToInt64() * get.PageSize.ToInt64()).ToFileSizeFormat()}",
-							File_Cache = $"{(get.SystemCache.ToInt64() * get.PageSize.ToInt64()).ToFileSizeFormat()}"
+								$"{(performanceInfo.PhysicalAvailable.ToInt64() * performanceInfo.PageSize.ToInt64()).ToFileSizeFormat()}",
+							Physical_Total = $"{(performanceInfo.PhysicalTotal.ToInt64() * performanceInfo.PageSize.ToInt64()).ToFileSizeFormat()}",
+							Page_Size = $"{performanceInfo.PageSize.ToInt64().ToFileSizeFormat()}",
+							Paging_File_Commit_Limit = $"{(performanceInfo.CommitTotal.ToInt64() * performanceInfo.PageSize.ToInt64()).ToFileSizeFormat()}",
+							Paging_File_Kernel_Limit = $"{(performanceInfo.KernelTotal.ToInt64() * performanceInfo.PageSize.ToInt64()).ToFileSizeFormat()}",
+							File_Cache = $"{(performanceInfo.SystemCache.ToInt64() * performanceInfo.PageSize.ToInt64()).ToFileSizeFormat()}"
 						}
 					});
 			}
@@ -1137,9 +1137,9 @@ namespace Zenvitor.VideoEditor
 
 			if (SupportGL)
 			{
-				NativeMethods.PerformanceInformation get = new NativeMethods.PerformanceInformation();
-				NativeMethods.GetPerformanceInfo(out get, Marshal.SizeOf(get));
-				TotalMemory = (get.PhysicalTotal.ToInt64() * get.PageSize.ToInt64() * 1.0) / (1024 * 1024 * 1024);
+				NativeMethods.PerformanceInformation performanceInfo = new NativeMethods.PerformanceInformation();
+				NativeMethods.GetPerformanceInfo(out performanceInfo, Marshal.SizeOf(performanceInfo));
+				TotalMemory = (performanceInfo.PhysicalTotal.ToInt64() * performanceInfo.PageSize.ToInt64() * 1.0) / (1024 * 1024 * 1024);
 				if (TotalMemory < 3)
 				{
 					SupportGL = false;
