@@ -256,24 +256,24 @@ namespace Zenvitor.VideoEditor.Model.Track
             MediaLib.TimelineSet(frameRate, (int)Model.Export.OutputMedia.Current.Value.RenderingSize.Width, (int)Model.Export.OutputMedia.Current.Value.RenderingSize.Height, 0, 0, 0, false, "");
             var renderingSize = TrackItem.ItemRenderingSize.Value;
             // 3:2==1.5  4:3==1.3333 / 16:9==1.7 
-            int i = 169;
+            int sampleFolder = 169;
             if (renderingSize.Width > 0 && renderingSize.Height > 0)
             {
                 double ratio = renderingSize.Width / renderingSize.Height;
                 if (Math.Abs(ratio - 1.77778) > Math.Abs(ratio - 1.33333))
                 {
-                    i = 43;
+                    sampleFolder = 43;
                 }
             }
-            string mediaPath = Path.GetFullPath(App.ResourceDir + string.Format("\\Data\\Sample\\{0}\\1.jpeg", i));
-            string mediaPath1 = Path.GetFullPath(App.ResourceDir + string.Format("\\Data\\Sample\\{0}\\2.jpeg", i));
-            string mediaPath2 = "";
+            string firstSamplePath = Path.GetFullPath(App.ResourceDir + string.Format("\\Data\\Sample\\{0}\\1.jpeg", sampleFolder));
+            string secondSamplePath = Path.GetFullPath(App.ResourceDir + string.Format("\\Data\\Sample\\{0}\\2.jpeg", sampleFolder));
+            string transitionMethod = "";
             string path = "None";
             // DataParams holds "method|path". Without a '|', method stays empty and the effect
             // name is "None".
             if (DataParams != null && DataParams.Split('|').Length > 1)
             {
-                mediaPath2 = DataParams.Split('|')[0];
+                transitionMethod = DataParams.Split('|')[0];
                 path = DataParams.Split('|')[1];
             }
 
@@ -281,25 +281,25 @@ namespace Zenvitor.VideoEditor.Model.Track
             var transition_ctx = new TransitionContext
             {
             name = TimelineBuilder.UTF8ByteValue(path),
-            method =mediaPath2,
+            method =transitionMethod,
             duration = (float)Setting.Instance.TransitionTime.TotalSeconds / 1f,
             factor = 0.5f  //设置左右平均分布
 
             };
             VideoContext videoContext_0 = new VideoContext(true)
             {
-                header = new MediaHeader(true) { path = mediaPath, start = 0f, end = (float)Setting.Instance.TransitionTime.TotalSeconds / 2 },
+                header = new MediaHeader(true) { path = firstSamplePath, start = 0f, end = (float)Setting.Instance.TransitionTime.TotalSeconds / 2 },
                 zooms = new ZoomContext[16],
                 mosaic = new RECTF[16],
                 transition = transition_ctx,
-                rect = GetRect(mediaPath)
+                rect = GetRect(firstSamplePath)
             };
             VideoContext videoContext_1 = new VideoContext(true)
             {
-                header = new MediaHeader(true) { path = mediaPath1, start = 0f, end = (float)Setting.Instance.TransitionTime.TotalSeconds / 2 },
+                header = new MediaHeader(true) { path = secondSamplePath, start = 0f, end = (float)Setting.Instance.TransitionTime.TotalSeconds / 2 },
                 zooms = new  ZoomContext[16],
                 mosaic = new RECTF[16],
-                rect = GetRect(mediaPath1)
+                rect = GetRect(secondSamplePath)
             };
 
             timeLine.VideoTrack = new VideoContext[2] { videoContext_0, videoContext_1 };
@@ -308,11 +308,11 @@ namespace Zenvitor.VideoEditor.Model.Track
 
         public TransitionContext GetTransition()
         {
-            string mediaPath = "";
+            string transitionMethod = "";
             string path = "None";
             if (DataParams != null && DataParams.Split('|').Length > 1)
             {
-                mediaPath = DataParams.Split('|')[0];
+                transitionMethod = DataParams.Split('|')[0];
                 path = DataParams.Split('|')[1];
             }
 
@@ -328,7 +328,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             var transition_ctx = new TransitionContext
             {
                 name = TimelineBuilder.UTF8ByteValue(path),
-                method = mediaPath,
+                method = transitionMethod,
                 duration =(float) TimeOfDuration.TotalSeconds,
             };
             return transition_ctx;
