@@ -156,7 +156,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 };
 
                 var logmsg = $"AssContext FileName:{FileName},start:{assContext.start},end:{assContext.end}";
-                AnotarLogger.Info( ""+logmsg);
+                AnotarLogger.Info( logmsg);
                 AssContext = assContext;
 
                 // Picks the sample folder whose aspect ratio, 16:9 or 4:3, is nearer to
@@ -201,7 +201,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 // The error is only logged. AssContext keeps its previous value, which AssTrack
                 // still collects.
                 var logmsg = $" Ass dGenerateTimeLine: {ex.ToString()}";
-                AnotarLogger.Warn("" + logmsg);
+                AnotarLogger.Warn(logmsg);
             }
 
             return timeLine;

@@ -165,7 +165,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             var filterType = (DescriptionBase.Value as DescriptionFilter).FilterType;
             {
                 string logMessage = $" Filter data path : " + Data?.ToString();
-                AnotarLogger.Debug($"" + logMessage);
+                AnotarLogger.Debug(logMessage);
             }
             if (Data is string str)
             {
@@ -180,7 +180,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     filterShaderFullPath = Path.Combine(filterShaderPath, Path.GetFileName(str));
                     {
                         string logMessage = $" Filter data path change to: " + filterShaderFullPath;
-                        AnotarLogger.Info($"" + logMessage);
+                        AnotarLogger.Info(logMessage);
                     }
                 }
                 // A shader file with type -1 is treated as type 0.
@@ -196,7 +196,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
             {
                 string logMessage = $" Filter data path is : " + filterShaderFullPath;
-                AnotarLogger.Info($"" + logMessage);
+                AnotarLogger.Info(logMessage);
             }
 
             var fc = new FilterContext

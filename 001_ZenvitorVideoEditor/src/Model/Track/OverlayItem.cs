@@ -135,7 +135,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 };
                 var localOverlayContext = local_OverlayContext;
                 var logstring=" Overlay data path : " + Data?.ToString();
-                AnotarLogger.Debug(""+ logstring);
+                AnotarLogger.Debug(logstring);
                 var pathstring = "";
                 // A string Data containing a backslash is read as a file path. If that path is
                 // missing, the same file name is looked for under the resource Data\Overlay
@@ -150,7 +150,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     {
                         pathstring = System.IO.Path.Combine(currentDic, System.IO.Path.GetFileName(Data as string));
                         logstring = " Overlay data path change to: " + pathstring;
-                        AnotarLogger.Info("" + logstring);
+                        AnotarLogger.Info(logstring);
                     }
                 }
 
@@ -309,7 +309,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 // Any failure is logged as a warning, and the timeline is returned as built so
                 // far.
                 var logstring = " Overlay dGenerateTimeLine: " + ex.ToString();
-                AnotarLogger.Warn("" + logstring);
+                AnotarLogger.Warn(logstring);
             }
             return timeLine;
         }

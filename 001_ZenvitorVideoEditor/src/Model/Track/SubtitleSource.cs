@@ -472,7 +472,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     OperatingViewModel.IsLoadTimeline = false;
                     textTrack.AddItemToTrack(textItem, ViewModelLocator.Instance.AreaOperating.PointPosition);
                     var _logStr = $"InsertSubtitleCommandImpl  {OutputMedia.Current.Value.Duration.Value} , {frontDuration}";
-                    AnotarLogger.Info("" + _logStr);
+                    AnotarLogger.Info(_logStr);
                     OperatingViewModel.IsLoadTimeline = true;
                     SourceRefresh();
                     MediaLib.SetCacheAss("");
@@ -481,7 +481,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     {
                         AssCommon.SubtitleState = SubtitleEdit.SubtitleState.AddSubtitle;
                         _logStr = $"InsertSubtitleCommandImpl  SubtitleState.AddSubtitle";
-                        AnotarLogger.Info("" + _logStr);
+                        AnotarLogger.Info(_logStr);
                     }
                     // When the editor is opened, locating the track waits 170 ms. Otherwise it
                     // happens at once.

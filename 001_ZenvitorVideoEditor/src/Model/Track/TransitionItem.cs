@@ -317,7 +317,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             }
 
             string logInfo = " Transition data path : " + DataParams;
-            AnotarLogger.Debug("" + logInfo);
+            AnotarLogger.Debug(logInfo);
             // Also taken when DataParams was not split, since the path is then "None". The result
             // carries only a 260-byte name buffer, with no method or duration.
             if (!File.Exists(path))

@@ -400,7 +400,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     }
                     catch(Exception ex)
                     {
-                        AnotarLogger.Error(""+"Delect error :",ex);
+                        AnotarLogger.Error("Delect error :",ex);
                     }
         }
         private static log4net.ILog AnotarLogger = log4net.LogManager.GetLogger("Zenvitor.VideoEditor.Model.Track.VideoTrack");
