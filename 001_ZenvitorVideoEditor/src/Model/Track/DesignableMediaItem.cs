@@ -72,7 +72,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             if (State.Value == EditState.Mosaic || State.Value == EditState.Crop || State.Value == EditState.GreenCurtain)
             {
                 //这两个源的分辨率还是很特殊，大小不一样，有些AdjustRect用的是render的大小，但是render的大小是基于源大小的，和预览纹理不一致
-                var player = Services.PlayerService.GetInstance(1, false);
+                var player = Services.PlayerService.GetInstance(Services.PlayerService.MainPlayer, false);
                 Crop.ImageSource.Value = player?.Source;
                 Mosaic.ImageSource.Value = player?.Source;
             }

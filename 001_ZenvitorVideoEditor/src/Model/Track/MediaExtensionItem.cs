@@ -346,7 +346,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                       {
                                           // Playback is stopped before the native conversion reads
                                           // the source file.
-                                          PlayerService.GetInstance(1).StopPlay();
+                                          PlayerService.GetInstance(PlayerService.MainPlayer).StopPlay();
 
                                           // The progress callback is registered before each
                                           // conversion so that the shared fileUpsideDown converter

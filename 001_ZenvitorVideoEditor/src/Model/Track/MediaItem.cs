@@ -800,7 +800,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                         async (sender, args) =>
                                         {
                                             soundToTextConvert.Progress = 0;
-                                            PlayerService.SetPlaying(1);
+                                            PlayerService.SetPlaying(PlayerService.MainPlayer);
                                             var extractAudioPath =
                                                 await Task.Factory.StartNew(() => OutputAudio(allowedSeconds));
                                             // 0.1 marks the local export as done. Service progress
@@ -1067,7 +1067,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                                 // earlier run.
                                                 soundToTextConvert.ConvertFailed = false;
                                                 soundToTextConvert.Progress = 0;
-                                                PlayerService.SetPlaying(1);
+                                                PlayerService.SetPlaying(PlayerService.MainPlayer);
                                                 var extractAudioPath =
                                                     await Task.Factory.StartNew(() => OutputAudio(allowedSeconds));
                                                 soundToTextConvert.Progress = 0.1;

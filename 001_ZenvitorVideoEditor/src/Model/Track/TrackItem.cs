@@ -1313,7 +1313,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             // The offset into the clip is passed as FrameToSecond times 1,000,000, so 1.2 s
             // becomes 1,200,000. Zoom clips always pass a fixed value instead.
             SetTask(
-                1,
+                MainPlayer,
                 ToSourcePreviewTask(),
                 false, null,
                 this is ZoomTrackItem ? 2000000 : Convert.ToInt64(CommonExtension.FrameToSecond(this, passCount - clipLeft) * 1000000),

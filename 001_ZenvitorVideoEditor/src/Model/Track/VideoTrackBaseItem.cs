@@ -218,7 +218,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         internal override void Preview(double left = 0, double width = 0)
         {
             base.Preview(left, width);
-            var player = Services.PlayerService.GetInstance(1);
+            var player = Services.PlayerService.GetInstance(MainPlayer);
             Crop.ImageSource.Value = player?.Source;
             Mosaic.ImageSource.Value = player?.Source;
         }

@@ -128,7 +128,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 // is the middle of the loaded timeline.
                 if (!File.Exists(imageDestpath))
                 {
-                    Services.PlayerService.GetInstance(1).StopPlay();
+                    Services.PlayerService.GetInstance(MainPlayer).StopPlay();
 
                     if (HostItem.FileName.ToLower().Contains(".flv"))
                     {
@@ -154,7 +154,7 @@ namespace Zenvitor.VideoEditor.Model.Track
             else
             {
                 // Reuses the cached image; playback is still stopped as on the capture path.
-                Services.PlayerService.GetInstance(1).StopPlay();
+                Services.PlayerService.GetInstance(MainPlayer).StopPlay();
                 var bitmapSource = new SvgImageSourceConverter(false, false).ConvertFrom(this.captureImageSource) as System.Windows.Media.ImageSource;
 
                 this.ZoomItem.ImageSource.Value = bitmapSource;
