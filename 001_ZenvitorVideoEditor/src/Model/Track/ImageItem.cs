@@ -217,8 +217,8 @@ namespace Zenvitor.VideoEditor.Model.Track
         if (previewType == PreviewType.Crop && this.State.Value == EditState.Normal || this.State.Value == EditState.AdjustColor)
         {
           Rectangle rect = this.BuildCropStruct(pixelSize);
-          int width1 = checked (720 * rect.Width) / rect.Height;
-          Zenvitor.VideoEditor.Helper.MediaLib.TimelineSet((int) TrackBasedObject.FrameRate.Value, width1, 720, 0, 0, 0, false, "");
+          int cropPreviewWidth = checked (720 * rect.Width) / rect.Height;
+          Zenvitor.VideoEditor.Helper.MediaLib.TimelineSet((int) TrackBasedObject.FrameRate.Value, cropPreviewWidth, 720, 0, 0, 0, false, "");
         }
         else if (previewType == PreviewType.Crop || this.State.Value == EditState.Mosaic || this.State.Value == EditState.GreenCurtain)
         {
@@ -235,12 +235,12 @@ namespace Zenvitor.VideoEditor.Model.Track
           checked
           {
             int frameRate = (int) TrackBasedObject.FrameRate.Value;
-            int width1 = (int) size.Width;
-            int height1 = (int) size.Height;
+            int width = (int) size.Width;
+            int height = (int) size.Height;
             int backgroundColorLast = GlobalVariable.Instance.BackgroundColorLast;
             string backgroundPicturePathLast = GlobalVariable.Instance.BackgroundPicturePathLast;
             // Only this branch fills the background with the last chosen colour and picture.
-            Zenvitor.VideoEditor.Helper.MediaLib.TimelineSet(frameRate, width1, height1, 0, 0, backgroundColorLast, false, backgroundPicturePathLast);
+            Zenvitor.VideoEditor.Helper.MediaLib.TimelineSet(frameRate, width, height, 0, 0, backgroundColorLast, false, backgroundPicturePathLast);
           }
         }
         VideoContext videoContext = new VideoContext(true);
@@ -312,21 +312,21 @@ namespace Zenvitor.VideoEditor.Model.Track
           timeOfStartFrame = TrackItem.ToEditItem.Value.TimeOfDuration;
           videoContext.header.end = start + (float) timeOfStartFrame.TotalSeconds;
           ZoomTrackItem toEditItem = TrackItem.ToEditItem.Value as ZoomTrackItem;
-          Rectangle rectangle1 = toEditItem.ZoomItem.AbsoluteWaterMark.Rect.Scale(this.PixelSize, pixelSize).ToRectangle();
-          checked { rectangle1.Offset(0 - rectangle.Left, 0 - rectangle.Top); }
+          Rectangle zoomRect = toEditItem.ZoomItem.AbsoluteWaterMark.Rect.Scale(this.PixelSize, pixelSize).ToRectangle();
+          checked { zoomRect.Offset(0 - rectangle.Left, 0 - rectangle.Top); }
           ZoomContext zoomContext = new ZoomContext();
           RECTF rectf = new RECTF();
           checked
           {
-            rectf.left = (float) rectangle1.Left / (float) rectangle.Width;
-            rectf.right = (float) (rectangle1.Left + rectangle1.Width) / (float) rectangle.Width;
-            rectf.top = (float) rectangle1.Top / (float) rectangle.Height;
-            rectf.bottom = (float) (rectangle1.Top + rectangle1.Height) / (float) rectangle.Height;
+            rectf.left = (float) zoomRect.Left / (float) rectangle.Width;
+            rectf.right = (float) (zoomRect.Left + zoomRect.Width) / (float) rectangle.Width;
+            rectf.top = (float) zoomRect.Top / (float) rectangle.Height;
+            rectf.bottom = (float) (zoomRect.Top + zoomRect.Height) / (float) rectangle.Height;
             zoomContext.rect = rectf;
             zoomContext.start = 0.0f;
             timeOfStartFrame = toEditItem.TimeOfDuration;
-            double totalSeconds3 = timeOfStartFrame.TotalSeconds;
-            zoomContext.end = (float) totalSeconds3;
+            double zoomDurationSeconds = timeOfStartFrame.TotalSeconds;
+            zoomContext.end = (float) zoomDurationSeconds;
             ZoomContext zoom = zoomContext;
             // Only slot 0 of the 16 zoom slots is filled. The mosaic array is replaced with
             // default rectangles, which drops the mosaic built above.
@@ -356,8 +356,8 @@ namespace Zenvitor.VideoEditor.Model.Track
       // Clears filter parameters that preview states push globally (chroma, colour adjust) before
       // the per-item context is built.
       Zenvitor.VideoEditor.Helper.MediaLib.ResetFilterParamenter();
-      SubVideoContext subVideoContext1 = new SubVideoContext();
-      subVideoContext1.header = new MediaHeader()
+      SubVideoContext subVideoContext = new SubVideoContext();
+      subVideoContext.header = new MediaHeader()
       {
         path = fullPath,
         start = 0.0f,
@@ -366,8 +366,8 @@ namespace Zenvitor.VideoEditor.Model.Track
         speed = 1f
       };
       TimeSpan timeSpan = this.TimeOfStartFrame.Value;
-      subVideoContext1.offset = (float) timeSpan.TotalSeconds;
-      subVideoContext1.coloradjust = new ColorAdjustContext()
+      subVideoContext.offset = (float) timeSpan.TotalSeconds;
+      subVideoContext.coloradjust = new ColorAdjustContext()
       {
         hue = this.ConvertHue,
         sat = this.ConvertSat,
@@ -376,13 +376,13 @@ namespace Zenvitor.VideoEditor.Model.Track
         highlights = this.ConvertHighlights,
         shadows = this.ConvertShadows
       };
-      subVideoContext1.rotateFlip = this.RotateFlip.Value;
+      subVideoContext.rotateFlip = this.RotateFlip.Value;
       // A horizontal flip mirrors the rotation direction, so 90 becomes 270. An angle of 0 becomes
       // 360, not 0.
       if (this.RotateFlip.Value == RotateFlipType.Rotate180FlipX || this.RotateFlip.Value == RotateFlipType.RotateNoneFlipX)
       {
-        double num1 = 360.0 - this.Angle.Value;
-        subVideoContext1.header.externangle = Convert.ToInt32(num1);
+        double mirroredAngle = 360.0 - this.Angle.Value;
+        subVideoContext.header.externangle = Convert.ToInt32(mirroredAngle);
       }
       if (previewType == PreviewType.Full)
       {
@@ -393,63 +393,63 @@ namespace Zenvitor.VideoEditor.Model.Track
         rectf.top = (float) (this.WaterMark.Rect.Top / renderingSize.Height);
         rectf.right = (float) ((this.WaterMark.Rect.Left + this.WaterMark.Rect.Width) / renderingSize.Width);
         rectf.bottom = (float) ((this.WaterMark.Rect.Height + this.WaterMark.Rect.Top) / renderingSize.Height);
-        subVideoContext1.rect = rectf;
+        subVideoContext.rect = rectf;
       }
-      subVideoContext1.mosaic = this.BuildMosaicStruct(new Size((double) rectangle.Width, (double) rectangle.Height), new Size(), false);
-      subVideoContext1.mosaicCtx = this.BuildMosaicContextStruct();
+      subVideoContext.mosaic = this.BuildMosaicStruct(new Size((double) rectangle.Width, (double) rectangle.Height), new Size(), false);
+      subVideoContext.mosaicCtx = this.BuildMosaicContextStruct();
       if (this.GreenCurtainItem.IsSelectGreenCurtain)
-        subVideoContext1.chromekey = this.GreenCurtainItem.GetChromeKeyContext();
+        subVideoContext.chromekey = this.GreenCurtainItem.GetChromeKeyContext();
       else
-        subVideoContext1.chromekey = this.GreenCurtainItem.GetDefultChromeKeyContext();
+        subVideoContext.chromekey = this.GreenCurtainItem.GetDefultChromeKeyContext();
       Mask maskSetting = this.MaskSetting;
       // Mask bounds are normalised by the host size. A zero host size yields infinity or NaN
       // rather than an exception.
-      double num4 = (double) maskSetting.Left.Value / maskSetting.HostWidth;
-      double num5 = (double) maskSetting.Top.Value / maskSetting.HostHeight;
-      double num6 = ((double) maskSetting.Width.Value + (double) maskSetting.Left.Value) / maskSetting.HostWidth;
-      double num7 = ((double) maskSetting.Height.Value + (double) maskSetting.Top.Value) / maskSetting.HostHeight;
+      double maskLeft = (double) maskSetting.Left.Value / maskSetting.HostWidth;
+      double maskTop = (double) maskSetting.Top.Value / maskSetting.HostHeight;
+      double maskRight = ((double) maskSetting.Width.Value + (double) maskSetting.Left.Value) / maskSetting.HostWidth;
+      double maskBottom = ((double) maskSetting.Height.Value + (double) maskSetting.Top.Value) / maskSetting.HostHeight;
       // With no mask, an empty path is sent.
       string maskValue = this.Mask?.Value?.Value ?? string.Empty;
-      subVideoContext1.maskpath = TimelineBuilder.UTF8ByteValue(maskValue);
-      RECTF rectf1 = new RECTF();
-      rectf1.left = (float) num4;
-      rectf1.top = (float) num5;
-      rectf1.right = (float) num6;
-      rectf1.bottom = (float) num7;
-      subVideoContext1.maskrect = rectf1;
-      RECTF rectf2 = new RECTF();
-      rectf2.left = (float) (rectangle.Left / pixelSize.Width);
-      rectf2.right = (float) (checked (rectangle.Left + rectangle.Width) / pixelSize.Width);
-      rectf2.top = (float) (rectangle.Top / pixelSize.Height);
-      rectf2.bottom = (float) (checked (rectangle.Top + rectangle.Height) / pixelSize.Height);
-      subVideoContext1.crop = rectf2;
+      subVideoContext.maskpath = TimelineBuilder.UTF8ByteValue(maskValue);
+      RECTF maskRect = new RECTF();
+      maskRect.left = (float) maskLeft;
+      maskRect.top = (float) maskTop;
+      maskRect.right = (float) maskRight;
+      maskRect.bottom = (float) maskBottom;
+      subVideoContext.maskrect = maskRect;
+      RECTF cropRect = new RECTF();
+      cropRect.left = (float) (rectangle.Left / pixelSize.Width);
+      cropRect.right = (float) (checked (rectangle.Left + rectangle.Width) / pixelSize.Width);
+      cropRect.top = (float) (rectangle.Top / pixelSize.Height);
+      cropRect.bottom = (float) (checked (rectangle.Top + rectangle.Height) / pixelSize.Height);
+      subVideoContext.crop = cropRect;
       if (previewType == PreviewType.Crop && TrackItem.ToEditItem.Value is ZoomTrackItem)
       {
         TimeSpan timeOfStartFrame = TrackItem.ToEditItem.Value.TimeOfStartFrame.Value;
-        subVideoContext1.header.start = (float) timeOfStartFrame.TotalSeconds;
-        float start = subVideoContext1.header.start;
+        subVideoContext.header.start = (float) timeOfStartFrame.TotalSeconds;
+        float start = subVideoContext.header.start;
         timeOfStartFrame = TrackItem.ToEditItem.Value.TimeOfDuration;
-        subVideoContext1.header.end = start + (float) timeOfStartFrame.TotalSeconds;
+        subVideoContext.header.end = start + (float) timeOfStartFrame.TotalSeconds;
         ZoomTrackItem toEditItem = TrackItem.ToEditItem.Value as ZoomTrackItem;
-        Rectangle rectangle1 = toEditItem.ZoomItem.AbsoluteWaterMark.Rect.Scale(this.PixelSize, pixelSize).ToRectangle();
-        checked { rectangle1.Offset(0 - rectangle.Left, 0 - rectangle.Top); }
+        Rectangle zoomRect = toEditItem.ZoomItem.AbsoluteWaterMark.Rect.Scale(this.PixelSize, pixelSize).ToRectangle();
+        checked { zoomRect.Offset(0 - rectangle.Left, 0 - rectangle.Top); }
         ZoomContext zoomContext = new ZoomContext();
         RECTF rectf = new RECTF();
         checked
         {
-          rectf.left = (float) rectangle1.Left / (float) rectangle.Width;
-          rectf.right = (float) (rectangle1.Left + rectangle1.Width) / (float) rectangle.Width;
-          rectf.top = (float) rectangle1.Top / (float) rectangle.Height;
-          rectf.bottom = (float) (rectangle1.Top + rectangle1.Height) / (float) rectangle.Height;
+          rectf.left = (float) zoomRect.Left / (float) rectangle.Width;
+          rectf.right = (float) (zoomRect.Left + zoomRect.Width) / (float) rectangle.Width;
+          rectf.top = (float) zoomRect.Top / (float) rectangle.Height;
+          rectf.bottom = (float) (zoomRect.Top + zoomRect.Height) / (float) rectangle.Height;
           zoomContext.rect = rectf;
           zoomContext.start = 0.0f;
           timeOfStartFrame = toEditItem.TimeOfDuration;
-          double totalSeconds3 = timeOfStartFrame.TotalSeconds;
-          zoomContext.end = (float) totalSeconds3;
+          double zoomDurationSeconds = timeOfStartFrame.TotalSeconds;
+          zoomContext.end = (float) zoomDurationSeconds;
           ZoomContext zoom = zoomContext;
-          subVideoContext1.zooms = new ZoomContext[16];
-          subVideoContext1.zooms[0] = zoom;
-          subVideoContext1.mosaic = new RECTF[16];
+          subVideoContext.zooms = new ZoomContext[16];
+          subVideoContext.zooms[0] = zoom;
+          subVideoContext.mosaic = new RECTF[16];
         }
       }
       else
@@ -457,9 +457,9 @@ namespace Zenvitor.VideoEditor.Model.Track
         // This reads as (Crop preview in Crop state) or Mosaic in any preview, and either case
         // gets empty zoom slots.
         if (previewType == PreviewType.Crop && this.State.Value == EditState.Crop || this.State.Value == EditState.Mosaic)
-          subVideoContext1.zooms = new ZoomContext[16];
+          subVideoContext.zooms = new ZoomContext[16];
         else
-          subVideoContext1.zooms = this.BuildZoomStruct(pixelSize, rectangle);
+          subVideoContext.zooms = this.BuildZoomStruct(pixelSize, rectangle);
       }
       if (this.EntityMotion != MotionEffectType.None)
       {
@@ -474,11 +474,11 @@ namespace Zenvitor.VideoEditor.Model.Track
         // The motion effect covers at most the first 2 seconds: a 5 s clip gives 0..2, a 1.5 s
         // clip gives 0..1.5.
         motionContext.end = duration > 2f ? 2f : duration;
-        subVideoContext1.motion = motionContext;
+        subVideoContext.motion = motionContext;
       }
       // The full path hands its result back through SubVideoContext, not through the returned
       // timeline.
-      this.SubVideoContext = subVideoContext1;
+      this.SubVideoContext = subVideoContext;
       return timeLine;
     }
 
