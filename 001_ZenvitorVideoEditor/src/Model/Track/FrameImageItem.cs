@@ -284,7 +284,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                         {
                             path = rf,
                             start = 0,
-                            end = (float) duration
+                            end = duration
                         }
                     };
 

@@ -404,10 +404,10 @@ namespace Zenvitor.VideoEditor.Model.Track
       Mask maskSetting = this.MaskSetting;
       // Mask bounds are normalised by the host size. A zero host size yields infinity or NaN
       // rather than an exception.
-      double maskLeft = (double) maskSetting.Left.Value / maskSetting.HostWidth;
-      double maskTop = (double) maskSetting.Top.Value / maskSetting.HostHeight;
-      double maskRight = ((double) maskSetting.Width.Value + (double) maskSetting.Left.Value) / maskSetting.HostWidth;
-      double maskBottom = ((double) maskSetting.Height.Value + (double) maskSetting.Top.Value) / maskSetting.HostHeight;
+      double maskLeft = maskSetting.Left.Value / maskSetting.HostWidth;
+      double maskTop = maskSetting.Top.Value / maskSetting.HostHeight;
+      double maskRight = (maskSetting.Width.Value + maskSetting.Left.Value) / maskSetting.HostWidth;
+      double maskBottom = (maskSetting.Height.Value + maskSetting.Top.Value) / maskSetting.HostHeight;
       // With no mask, an empty path is sent.
       string maskValue = this.Mask?.Value?.Value ?? string.Empty;
       subVideoContext.maskpath = TimelineBuilder.UTF8ByteValue(maskValue);
