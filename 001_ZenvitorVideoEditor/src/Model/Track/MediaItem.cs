@@ -319,8 +319,8 @@ namespace Zenvitor.VideoEditor.Model.Track
                     if (Speed.Value >= speedParts[i])
                     {
                         var total = speedParts[i + 1] - speedParts[i];
-                        var computer = (Speed.Value - speedParts[i]) / total;
-                        return Math.Truncate(((decimal)i + computer) * 10) / 10;
+                        var fraction = (Speed.Value - speedParts[i]) / total;
+                        return Math.Truncate(((decimal)i + fraction) * 10) / 10;
                     }
                 }
                 return 0;
@@ -1115,7 +1115,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                                                     // The last 0.2 of progress is split across the
                                                                     // sentences, and each step is capped at 0.99 until
                                                                     // the end sets Total.
-                                                                    var counevert = 0.2 / sentenfceInfos.Count;
+                                                                    var progressStep = 0.2 / sentenfceInfos.Count;
                                                                     foreach (var sentenfaceInfo in sentenfceInfos)
                                                                     {
                                                                         if (soundToTextConvert.IsCancel)
@@ -1229,7 +1229,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                                                         {
                                                                             Thread.Sleep(100);
                                                                         });
-                                                                        soundToTextConvert.Progress = soundToTextConvert.Progress < 0.99 ? (soundToTextConvert.Progress + counevert) : 0.99;
+                                                                        soundToTextConvert.Progress = soundToTextConvert.Progress < 0.99 ? (soundToTextConvert.Progress + progressStep) : 0.99;
                                                                     }
                                                                     AnotarLogger.Info($"{LogDataCommon}End DescriptionText Convert");
                                                                     // Set after the loop, even when cancel broke out of
@@ -1379,7 +1379,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
                 var convertStatue = 1;
                 extractAudioTaskInfo = new ExtractAudioTaskInfo();
-                var ran = new Random();
+                var random = new Random();
                 // Polls once a second while the status is 1. A null poll result counts as still
                 // running, so the loop ends only on another status, an empty task id or cancel. An
                 // empty task id from the start skips the loop and lands in the failure branch.
@@ -1391,8 +1391,8 @@ namespace Zenvitor.VideoEditor.Model.Track
                     {
                         // Random.Next(1, 3) returns 1 or 2, so progress creeps by 0.01 or 0.02 per
                         // poll until it reaches 0.95.
-                        var a = ran.Next(1, 3);
-                        soundToTextConvert.Progress = soundToTextConvert.Progress + a / 100d;
+                        var percentStep = random.Next(1, 3);
+                        soundToTextConvert.Progress = soundToTextConvert.Progress + percentStep / 100d;
                     }
 
                     await Task.Factory.StartNew(() => { Thread.Sleep(1000); });
@@ -1434,7 +1434,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 var convertStatue = 1;
                 TextToAudioTaskInfo textToAudioTaskInfo = new TextToAudioTaskInfo();
 
-                var ran = new Random();
+                var random = new Random();
                 while (convertStatue == 1 && !String.IsNullOrEmpty(audioTask.task_id) && !soundToTextConvert.IsCancel)
                 {
                     textToAudioTaskInfo = await WebServer.AudioToTextGetTaskResultServer(audioTask.task_id, befree);
@@ -1443,8 +1443,8 @@ namespace Zenvitor.VideoEditor.Model.Track
                     convertStatue = textToAudioTaskInfo == null ? -1 : textToAudioTaskInfo.status;
                     if (soundToTextConvert.Progress < 0.8)
                     {
-                        var a = ran.Next(1, 3);
-                        soundToTextConvert.Progress = soundToTextConvert.Progress + a / 100d;
+                        var percentStep = random.Next(1, 3);
+                        soundToTextConvert.Progress = soundToTextConvert.Progress + percentStep / 100d;
                     }
 
                     await Task.Factory.StartNew(() => { Thread.Sleep(1000); });
@@ -1657,23 +1657,23 @@ namespace Zenvitor.VideoEditor.Model.Track
             }
 
             var sentenceList = new List<SentenfceInfo>();
-            // In this overload, endTime holds the sentence's length in milliseconds, not an
-            // absolute end.
+            // In this overload, sentenceDuration holds the sentence's length in milliseconds,
+            // not an absolute end.
             long beginTime = sentenfceInfo.BeginTime;
-            long endTime = sentenfceInfo.EndTime - beginTime;
-            var c = sentenfceInfo.Text.Length;
+            long sentenceDuration = sentenfceInfo.EndTime - beginTime;
+            var charCount = sentenfceInfo.Text.Length;
             // The sentence length is spread evenly over its characters, and each piece gets
             // (length + 1) characters' worth, with no cap at the sentence end. Example: 20
             // characters over 4000 ms is 200 ms per character, so a 9-character piece lasts 2000
             // ms.
-            var calculation = endTime * 1.0 / c;
+            var msPerChar = sentenceDuration * 1.0 / charCount;
             SentenfceInfo info = null;
             foreach (var str in strings)
             {
                 info = new SentenfceInfo();
                 info.Text = str.Trim();
                 info.BeginTime = beginTime;
-                beginTime = beginTime + (long)((str.Length + 1) * calculation);
+                beginTime = beginTime + (long)((str.Length + 1) * msPerChar);
                 info.EndTime = beginTime;
                 sentenceList.Add(info);
             }
@@ -1749,17 +1749,17 @@ namespace Zenvitor.VideoEditor.Model.Track
             long beginTime = detiel.start;
             long endTime = detiel.end;
             long originalDuration = endTime - beginTime;
-            var c = detiel.text.Length;
+            var charCount = detiel.text.Length;
             // Example: start 1000, end 5000 and 40 characters give 100 ms per character. Pieces of
             // 30 and 10 characters span 1000–4000 and 4000–5000.
-            var calculation = originalDuration * 1.0 / c;
+            var msPerChar = originalDuration * 1.0 / charCount;
             SentenfceInfo info = null;
             foreach (var str in strings)
             {
                 info = new SentenfceInfo();
                 info.Text = str.Trim();
                 info.BeginTime = beginTime;
-                beginTime = beginTime + (long)((str.Length) * calculation);
+                beginTime = beginTime + (long)((str.Length) * msPerChar);
                 // The end is clamped to the detail's own end, so pieces never run past it.
                 info.EndTime = beginTime > endTime ? endTime : beginTime;
                 sentenceList.Add(info);
