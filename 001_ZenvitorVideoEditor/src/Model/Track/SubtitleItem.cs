@@ -344,7 +344,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     }
                     // This picks the subtitle under the playhead, with its start inclusive and end
                     // exclusive. It is null when none covers the playhead.
-                    var subs2 =
+                    var subtitleAtPlayhead =
                          SubtitleSource.Instance.Items.Where(
                                                     o =>
                                                         o.TrackLeft.Value <= ViewModelLocator.Instance.AreaOperating.PointPosition &&
@@ -352,13 +352,13 @@ namespace Zenvitor.VideoEditor.Model.Track
                                                         ViewModelLocator.Instance.AreaOperating.PointPosition).FirstOrDefault();
                     // If the designer already holds that subtitle, the designer's cache is
                     // rebuilt. Otherwise only that subtitle's cache is rebuilt.
-                    if (TrackItem.TrackDesignerSource.Value?.SourceItems.Contains(subs2) == true)
+                    if (TrackItem.TrackDesignerSource.Value?.SourceItems.Contains(subtitleAtPlayhead) == true)
                     {
                         AssCommon.SetCacheAss(TrackItem.TrackDesignerSource.Value, false);
                     }
                     else
                     {
-                        AssCommon.SetCacheAss2(subs2, false, false);
+                        AssCommon.SetCacheAss2(subtitleAtPlayhead, false, false);
                     }
                 }
             }
@@ -453,19 +453,19 @@ namespace Zenvitor.VideoEditor.Model.Track
                         });
                     });
 
-                    var subs2 =
+                    var subtitleAtPlayhead =
                      SubtitleSource.Instance.Items.Where(
                                                 o =>
                                                     o.TrackLeft.Value <= ViewModelLocator.Instance.AreaOperating.PointPosition &&
                                                     o.TrackLeft.Value + o.TrackWidth.Value >
                                                     ViewModelLocator.Instance.AreaOperating.PointPosition).FirstOrDefault();
-                    if (TrackItem.TrackDesignerSource.Value?.SourceItems.Contains(subs2) == true)
+                    if (TrackItem.TrackDesignerSource.Value?.SourceItems.Contains(subtitleAtPlayhead) == true)
                     {
                         AssCommon.SetCacheAss(TrackItem.TrackDesignerSource.Value, false);
                     }
                     else
                     {
-                        AssCommon.SetCacheAss2(subs2, false, false);
+                        AssCommon.SetCacheAss2(subtitleAtPlayhead, false, false);
                     }
 
                     // The whole subtitle preview is marked for refresh, not just the cache under
@@ -513,12 +513,12 @@ namespace Zenvitor.VideoEditor.Model.Track
                    if (this.CurrentSegment.Value == null) return;
                    // New subtitles go on the first SubtitleTrack of the current output, at the
                    // playhead position.
-                   var sitems = Model.Export.OutputMedia.Current.Value?.Items.OfType<SubtitleTrack>().FirstOrDefault();
+                   var subtitleTrack = Model.Export.OutputMedia.Current.Value?.Items.OfType<SubtitleTrack>().FirstOrDefault();
                    var position = ViewModelLocator.Instance.AreaOperating.PointPosition;
                    // This keeps items that cover the playhead (end inclusive) or start after it,
                    // sorted by start, so neighbours in the list are neighbours on the track.
-                   var titems =
-                               sitems.Items.Where(
+                   var itemsFromPlayhead =
+                               subtitleTrack.Items.Where(
                                    o =>
                                        o.TrackLeft.Value <= position &&
                                        o.TrackLeft.Value + o.TrackWidth.Value >= position || o.TrackLeft.Value >= position)
@@ -529,13 +529,13 @@ namespace Zenvitor.VideoEditor.Model.Track
                        // stays 0. The next step gives 150 − 120 = 30 and stops. If the first item
                        // starts after the position, the gap is measured from the playhead instead.
                        // With no items the gap stays 0.
-                       for (int i = 0; i < titems.Count; i++)
+                       for (int i = 0; i < itemsFromPlayhead.Count; i++)
                        {
                            if (i == 0)
                            {
-                               if (titems[0].TrackLeft.Value > position)
+                               if (itemsFromPlayhead[0].TrackLeft.Value > position)
                                {
-                                   trackWidth = titems[0].TrackLeft.Value - position;
+                                   trackWidth = itemsFromPlayhead[0].TrackLeft.Value - position;
                                }
                            }
                            else
@@ -545,7 +545,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                    // A gap is only measured while trackWidth is still 0. A
                                    // negative result from overlapping items is kept, and the clamp
                                    // below then replaces it with the default length.
-                                   trackWidth = titems[i].TrackLeft.Value - (titems[i - 1].TrackLeft.Value + titems[i - 1].TrackWidth.Value);
+                                   trackWidth = itemsFromPlayhead[i].TrackLeft.Value - (itemsFromPlayhead[i - 1].TrackLeft.Value + itemsFromPlayhead[i - 1].TrackWidth.Value);
                                }
                                if (trackWidth > 0)
                                {
@@ -601,7 +601,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                                : trackWidth;
                        });
 
-                       sitems.AddItemToTrack(textItem,ViewModelLocator.Instance.AreaOperating.PointPosition);
+                       subtitleTrack.AddItemToTrack(textItem,ViewModelLocator.Instance.AreaOperating.PointPosition);
                        SubtitleSource.Instance.SourceRefresh();
                }, token, DispatcherPriority.Normal);
         }
