@@ -100,23 +100,23 @@ namespace Zenvitor.VideoEditor.Model.Track
                     {
                         if (track.Items.Any(item => item.IsSelected.Value))
                         {
-                            var fitem = track.Items.OrderBy(o => o.TrackLeft.Value).FirstOrDefault(o => o.TrackLeft.Value > TrackLeft.Value);
-                            if (fitem != null)
+                            var nextItem = track.Items.OrderBy(o => o.TrackLeft.Value).FirstOrDefault(o => o.TrackLeft.Value > TrackLeft.Value);
+                            if (nextItem != null)
                             {
-                                double t = fitem.TrackLeft.Value - TrackLeft.Value;
-                                time = t < time ? t : time;
+                                double distanceToNext = nextItem.TrackLeft.Value - TrackLeft.Value;
+                                time = distanceToNext < time ? distanceToNext : time;
                             }
                         }
                     });
-                    var bTime = new TimeSpan(Convert.ToInt64(Convert.ToDecimal(time) / TrackBasedObject.FrameRate.Value * 10000000));
+                    var clampedDuration = new TimeSpan(Convert.ToInt64(Convert.ToDecimal(time) / TrackBasedObject.FrameRate.Value * 10000000));
                     // Writing the clamped value calls this handler again, and that call commits
                     // it. Returning here keeps the unclamped value from being committed.
-                    if (value != bTime)
+                    if (value != clampedDuration)
                     {
-                        TimeSetDuration.Value = bTime;
+                        TimeSetDuration.Value = clampedDuration;
                         return;
                     }
-                    TimeOfDuration = bTime;
+                    TimeOfDuration = clampedDuration;
                     return;
                 }
                 TimeOfDuration = value;
@@ -234,10 +234,10 @@ namespace Zenvitor.VideoEditor.Model.Track
 
                 // A frame of the current material is preferred; the sample image is only used when
                 // none is available.
-                var str3 = GetCurrentMaterial(duration);
-                if (str3 != null && str3.VideoTrack.Length != 0)
+                var materialTimeLine = GetCurrentMaterial(duration);
+                if (materialTimeLine != null && materialTimeLine.VideoTrack.Length != 0)
                 {
-                    video = str3.VideoTrack[0];
+                    video = materialTimeLine.VideoTrack[0];
                 }
                 else
                 {
