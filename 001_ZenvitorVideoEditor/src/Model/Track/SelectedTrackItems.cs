@@ -115,7 +115,6 @@ namespace Zenvitor.VideoEditor.Model.Track
         {
             // Whole-unit offset, matching the Math.Ceiling of left positions used elsewhere.
             xOffset = Math.Ceiling(xOffset);
-            var thiz = this;
             var trackSegments = dragItemTrack.DragingTrackItems.OrderBy(item => item.TrackLeft.Value).ToList();
             // Gaps are computed only when this track is not cached yet, and are then reused on
             // later moves.
@@ -307,7 +306,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 }
             }
 
-            thiz.Move(segmentX);//x偏移量
+            this.Move(segmentX);//x偏移量
         }
         /// <summary>
         /// On drop, moves the dragged items on each non-video track into free gaps and ceilings
