@@ -169,7 +169,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                         // For each guide point near the shifted start, the start moves onto it.
                         // For one near the shifted end, the start moves so that the end lands on
                         // it. Item1 is the new start and Item2 is the guide.
-                        var objectsForVertical1 = pointPositions.Select(pointPosition =>
+                        var snapCandidates = pointPositions.Select(pointPosition =>
                         {
                             if (Math.Abs(pointPosition - (alignmentElement.X + segmentoffset)) < trackScale)
                             {
@@ -185,11 +185,11 @@ namespace Zenvitor.VideoEditor.Model.Track
                         // Item2 - Item1 is 0 for start snaps and the group width for end snaps, so
                         // a start snap always wins. Among equal keys, the order of pointPositions
                         // is kept.
-                        if (objectsForVertical1 != null && objectsForVertical1.Any())
+                        if (snapCandidates != null && snapCandidates.Any())
                         {
                             isshowVerticalLine = true;
-                            reserveOffset = objectsForVertical1.First().Item1 - alignmentElement.X;
-                            magneticprevent = objectsForVertical1.First().Item2;
+                            reserveOffset = snapCandidates.First().Item1 - alignmentElement.X;
+                            magneticprevent = snapCandidates.First().Item2;
                         }
                     }
                 }
@@ -266,26 +266,26 @@ namespace Zenvitor.VideoEditor.Model.Track
                 foreach (var dis in distances)
                 {
                     bool success = true;
-                    double ss = 0;
+                    double candidateOffset = 0;
                     if (dis.Item3)
                     {
                         // Same target as Item2, but measured from the segment's TrackLeft rather
                         // than from the dragged rect, matching the offset passed to Move.
-                        ss = (dis.Item4.Right - trackSegments[dis.Item1].TrackLeft.Value - trackSegments[dis.Item1].TrackWidth.Value);
+                        candidateOffset = (dis.Item4.Right - trackSegments[dis.Item1].TrackLeft.Value - trackSegments[dis.Item1].TrackWidth.Value);
                     }
                     else
                     {
-                        ss = (dis.Item4.Left - trackSegments[dis.Item1].TrackLeft.Value);
+                        candidateOffset = (dis.Item4.Left - trackSegments[dis.Item1].TrackLeft.Value);
                     }
-                    foreach (Rect temprect in movingrects)
+                    foreach (Rect draggedRect in movingrects)
                     {
                         var allgood = false;
                         foreach (var rect in rects[dragItemTrack])
                         {
                             // Cheap pre-check before the full containment test.
-                            if (rect.Left <= (temprect.X + dis.Item2) && rect.Width >= temprect.Width)
+                            if (rect.Left <= (draggedRect.X + dis.Item2) && rect.Width >= draggedRect.Width)
                             {
-                                if (rect.Contains(new Rect(temprect.X + dis.Item2, temprect.Y, temprect.Width, temprect.Height)))
+                                if (rect.Contains(new Rect(draggedRect.X + dis.Item2, draggedRect.Y, draggedRect.Width, draggedRect.Height)))
                                 {
                                     allgood = true;
                                     break;
@@ -300,7 +300,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     }
                     if (success)
                     {
-                        segmentX = ss;
+                        segmentX = candidateOffset;
                         break;
                     }
                 }
