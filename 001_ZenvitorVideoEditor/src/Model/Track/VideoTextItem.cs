@@ -128,10 +128,10 @@ namespace Zenvitor.VideoEditor.Model.Track
             Size textSize = size ?? OutputMedia.Current.Value.RenderingSize;
             Size notTextsize = size ?? ItemRenderingSize.Value;
 
-            var tlientextDescriptionFile = TextDescriptionFile as DescriptionText;
-            if (tlientextDescriptionFile != null)
+            var descriptionText = TextDescriptionFile as DescriptionText;
+            if (descriptionText != null)
             {
-                tlientextDescriptionFile.Items.ForEach(item =>
+                descriptionText.Items.ForEach(item =>
                 {
                     if (item is SegmentText)
                     {
