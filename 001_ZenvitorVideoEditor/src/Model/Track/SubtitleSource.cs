@@ -78,17 +78,17 @@ namespace Zenvitor.VideoEditor.Model.Track
                 {
                     App.ActionManager.RunWithOutUndo(() => 
                     {
-                        var app = obj as TextBox;
-                        var subtitleItem = app.DataContext as SubtitleItem;
-                        int caretIndex = app.CaretIndex;
+                        var textBox = obj as TextBox;
+                        var subtitleItem = textBox.DataContext as SubtitleItem;
+                        int caretIndex = textBox.CaretIndex;
                         double _realityDuration = (double)(subtitleItem.Duration.Value);
                         // The text is split only when the caret is strictly inside it. At either
                         // end, the caret is just put back.
-                        if (app.CaretIndex > 0 && app.CaretIndex < app.Text.Length)
+                        if (textBox.CaretIndex > 0 && textBox.CaretIndex < textBox.Text.Length)
                         {
                             BehaviorHelper.FunctionUsing.SetData("text_quick_operate", "Shit_Enter");
-                            string _left = app.Text.Substring(0, app.CaretIndex);
-                            string _right = app.Text.Substring(app.CaretIndex, app.Text.Length - app.CaretIndex);
+                            string _left = textBox.Text.Substring(0, textBox.CaretIndex);
+                            string _right = textBox.Text.Substring(textBox.CaretIndex, textBox.Text.Length - textBox.CaretIndex);
 
                             // Time is split by character share and rounded to milliseconds.
                             // Example: 3 s, "Hello world", caret 5 gives left 3 × 5/11 = 1.364 s.
@@ -140,7 +140,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                         }
                         else
                         {
-                            app.CaretIndex = caretIndex;
+                            textBox.CaretIndex = caretIndex;
                         }
                        
                     
@@ -152,13 +152,13 @@ namespace Zenvitor.VideoEditor.Model.Track
             SubtitleDeleteCommand.Subscribe((obj) => {
                 App.ActionManager.RunWithOutUndo(() => 
                 {
-                    var app = obj as TextBox;
-                    var subtitleItem = app.DataContext as SubtitleItem;
-                    int caretIndex = app.CaretIndex;
+                    var textBox = obj as TextBox;
+                    var subtitleItem = textBox.DataContext as SubtitleItem;
+                    int caretIndex = textBox.CaretIndex;
 
                     // Delete at the end with no selection merges in the next item on the timeline,
                     // meaning the nearest one with a greater TrackLeft.
-                    if (app.CaretIndex >= app.Text.Length && app.SelectedText.Length==0)
+                    if (textBox.CaretIndex >= textBox.Text.Length && textBox.SelectedText.Length==0)
                     {
                         BehaviorHelper.FunctionUsing.SetData("text_quick_operate", "Shit_Delete");
                         SubtitleTrack _subtitleTrack = OutputMedia.Current.Value?.Items.OfType<SubtitleTrack>().FirstOrDefault();
@@ -183,28 +183,28 @@ namespace Zenvitor.VideoEditor.Model.Track
                             return;
                         }
                     }
-                    else if (app.SelectedText.Length>0)
+                    else if (textBox.SelectedText.Length>0)
                     {
-                        caretIndex = app.SelectionStart;
-                        app.Text = app.Text.Remove(app.SelectionStart, app.SelectionLength);
+                        caretIndex = textBox.SelectionStart;
+                        textBox.Text = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength);
                     }
                     else
                     {
-                        app.Text = app.Text.Remove(app.CaretIndex, 1);
+                        textBox.Text = textBox.Text.Remove(textBox.CaretIndex, 1);
                     }
-                    app.CaretIndex = caretIndex; 
+                    textBox.CaretIndex = caretIndex; 
                     
                 });
             });
             SubtitleBackspaceCommand.Subscribe((obj) => {
                 App.ActionManager.RunWithOutUndo(() => 
                 {
-                    var app = obj as TextBox;
-                    var subtitleItem = app.DataContext as SubtitleItem;
-                    int caretIndex = app.CaretIndex;
+                    var textBox = obj as TextBox;
+                    var subtitleItem = textBox.DataContext as SubtitleItem;
+                    int caretIndex = textBox.CaretIndex;
                     // Backspace at the start with no selection merges in the previous item. Its
                     // text is prepended and the merged item takes its start.
-                    if (app.CaretIndex == 0 && app.SelectedText.Length == 0)
+                    if (textBox.CaretIndex == 0 && textBox.SelectedText.Length == 0)
                     {
                         BehaviorHelper.FunctionUsing.SetData("text_quick_operate", "Backspace");
                         SubtitleTrack _subtitleTrack = OutputMedia.Current.Value?.Items.OfType<SubtitleTrack>().FirstOrDefault();
@@ -230,20 +230,20 @@ namespace Zenvitor.VideoEditor.Model.Track
                             return;
                         }
                     }
-                    else if (app.SelectedText.Length > 0)
+                    else if (textBox.SelectedText.Length > 0)
                     {
-                        caretIndex = app.SelectionStart;
-                        app.Text = app.Text.Remove(app.SelectionStart, app.SelectionLength);
+                        caretIndex = textBox.SelectionStart;
+                        textBox.Text = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength);
                     }
                     else
                     {
                         // Without a selection, the character before the caret is removed and the
                         // caret moves back one.
-                        caretIndex = app.CaretIndex - 1;
-                        app.Text = app.Text.Remove(app.CaretIndex - 1, 1);
+                        caretIndex = textBox.CaretIndex - 1;
+                        textBox.Text = textBox.Text.Remove(textBox.CaretIndex - 1, 1);
                         
                     }
-                    app.CaretIndex = caretIndex;
+                    textBox.CaretIndex = caretIndex;
 
                 });
             });
@@ -251,13 +251,13 @@ namespace Zenvitor.VideoEditor.Model.Track
             // The default view over Items is kept sorted ascending by TrackLeftOrder, so the list
             // follows timeline order.
             View = CollectionViewSource.GetDefaultView(Items);
-            SortDescription Descripter1 = new SortDescription
+            SortDescription sortByTrackLeftOrder = new SortDescription
             {
                 PropertyName = "TrackLeftOrder",
                 Direction = ListSortDirection.Ascending
             };
 
-            View.SortDescriptions.Add(Descripter1);
+            View.SortDescriptions.Add(sortByTrackLeftOrder);
         }
         public ReactiveCollection<TrackItem> Items { get; set; } = new ReactiveCollection<TrackItem>();
         [Reactive,JsonIgnore]
@@ -408,20 +408,20 @@ namespace Zenvitor.VideoEditor.Model.Track
                 double pointPosition = ViewModelLocator.Instance.AreaOperating.PointPosition;
                 // Candidates are items that span the playhead or start at or after it, in timeline
                 // order. Items that end before the playhead are ignored.
-                var tralcItems = textTrack.Items.Where(o => (o.TrackLeft.Value <= pointPosition && (o.TrackLeft.Value + o.TrackWidth.Value) >= pointPosition) || (o.TrackLeft.Value >= pointPosition)).OrderBy(o => o.TrackLeft.Value).ToList();
+                var itemsFromPlayhead = textTrack.Items.Where(o => (o.TrackLeft.Value <= pointPosition && (o.TrackLeft.Value + o.TrackWidth.Value) >= pointPosition) || (o.TrackLeft.Value >= pointPosition)).OrderBy(o => o.TrackLeft.Value).ToList();
                 double trackWidth = 0d;
                 // If the first candidate starts after the playhead, the gap is the distance to it.
                 // Otherwise the first positive gap between consecutive candidates is used.
                 // Example: playhead 100, items 80–130 and 150–200 give a gap of 150 − 130 = 20.
                 // That gap is measured from the end of the item under the playhead, not from the
                 // playhead.
-                for (int i = 0; i < tralcItems.Count; i++)
+                for (int i = 0; i < itemsFromPlayhead.Count; i++)
                 {
                     if (i == 0)
                     {
-                        if (tralcItems[0].TrackLeft.Value > pointPosition)
+                        if (itemsFromPlayhead[0].TrackLeft.Value > pointPosition)
                         {
-                            trackWidth = tralcItems[0].TrackLeft.Value - pointPosition;
+                            trackWidth = itemsFromPlayhead[0].TrackLeft.Value - pointPosition;
                         }
                     }
                     else
@@ -430,7 +430,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                         // kept, and it later selects the default length.
                         if (trackWidth == 0)
                         {
-                            trackWidth = tralcItems[i].TrackLeft.Value - (tralcItems[i - 1].TrackLeft.Value + tralcItems[i - 1].TrackWidth.Value);
+                            trackWidth = itemsFromPlayhead[i].TrackLeft.Value - (itemsFromPlayhead[i - 1].TrackLeft.Value + itemsFromPlayhead[i - 1].TrackWidth.Value);
                         }
                         if (trackWidth > 0)
                         { break; }
@@ -463,10 +463,10 @@ namespace Zenvitor.VideoEditor.Model.Track
                     var textItem = (SubtitleItem)TrackItem.CreateTrackItem(TrackType.Subtitle, defDescStyle);
                     // The default length is in frames: TitleTime seconds × frame rate. For
                     // example, 3 s × 25 fps = 75.
-                    double myTime = Setting.Instance.TitleTime.TotalSeconds * System.Convert.ToDouble(Model.Track.TrackBasedObject.FrameRate.Value);
+                    double defaultTrackWidth = Setting.Instance.TitleTime.TotalSeconds * System.Convert.ToDouble(Model.Track.TrackBasedObject.FrameRate.Value);
                     // The width is the free gap, capped at the default length. With no gap (0 or
                     // negative), the default length is used.
-                    textItem.TrackWidth.Value = ((trackWidth <= 0 || (trackWidth > myTime)) ? myTime : trackWidth);
+                    textItem.TrackWidth.Value = ((trackWidth <= 0 || (trackWidth > defaultTrackWidth)) ? defaultTrackWidth : trackWidth);
                     // The timeline load flag is off only around adding the item, and it is
                     // restored immediately after.
                     OperatingViewModel.IsLoadTimeline = false;
