@@ -161,7 +161,7 @@ namespace Zenvitor.VideoEditor.Model.Track
         void Copy();
         void Paste();
         void ClearCopy();
-        bool AdjustTrackItem(TrackItem trackItem, double value1, double value2);
+        bool AdjustTrackItem(TrackItem trackItem, double trackleft, double trackwidth);
         bool HasChild(TrackItem item);
         /// <summary>
         /// Selecting has a setter, so replacing it detaches anyone subscribed to the earlier
