@@ -731,8 +731,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
             // The item type comes from the description's own TrackType, not from this track, and
             // start is not used.
-            var item = TrackItem.CreateTrackItemDirect(description.TrackType, description);
-            return item;
+            return TrackItem.CreateTrackItemDirect(description.TrackType, description);
         }
         public void InsertItemToTrack(TrackItem trackItem, TrackItem oldItem)
         {

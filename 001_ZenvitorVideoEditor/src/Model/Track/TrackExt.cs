@@ -46,14 +46,12 @@ namespace Zenvitor.VideoEditor.Model.Track
         {
             // Only items strictly to the right count, so one at the same TrackLeft is skipped.
             // Returns null when there is none.
-            var item = track.Items.Where(item1 => item1.TrackLeft.Value > trackitem.TrackLeft.Value).OrderBy(item1 => item1.TrackLeft.Value).FirstOrDefault();
-            return item;
+            return track.Items.Where(item1 => item1.TrackLeft.Value > trackitem.TrackLeft.Value).OrderBy(item1 => item1.TrackLeft.Value).FirstOrDefault();
         }
         public static TrackItem PreItem(this ITrack track, TrackItem trackitem)
         { 
             // Mirror of NextItem: the closest item strictly to the left, or null.
-            var item = track.Items.Where(item1 => item1.TrackLeft.Value < trackitem.TrackLeft.Value).OrderByDescending(item1 => item1.TrackLeft.Value).FirstOrDefault();
-            return item;
+            return track.Items.Where(item1 => item1.TrackLeft.Value < trackitem.TrackLeft.Value).OrderByDescending(item1 => item1.TrackLeft.Value).FirstOrDefault();
         }
         public static void RemoveRangeImpl(this ITrack track, List<TrackItem> items)
         {

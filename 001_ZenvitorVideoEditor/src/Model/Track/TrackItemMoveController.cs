@@ -426,8 +426,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     matchItems.AddRange(DragingTrackItems);
                     if (withoutMatch)
                     {
-                        List<TrackItem> temp = matchItems;
-                        currentTrack.AddDescriptionToDragingTrack(temp, position);
+                        currentTrack.AddDescriptionToDragingTrack(matchItems, position);
                     }
                     else
                     {
