@@ -69,12 +69,12 @@ namespace Zenvitor.VideoEditor.Model.Track
 
             var otherItem = Items.Where(item => item != trackItem).FirstOrDefault(item =>
             {
-                var rect1 = new Rect(item.TrackLeft.Value, 0, item.TrackWidth.Value, 10);
+                var itemRect = new Rect(item.TrackLeft.Value, 0, item.TrackWidth.Value, 10);
                 // WPF Rect.IntersectsWith counts touching edges as overlap, so the spans are
                 // compared strictly: the candidate may start where a preceding item ends, or end
                 // where a following item starts.
-                var rect2 = new Rect(trackleft, 0, trackwidth, 10);
-                return rect1.Left < rect2.Right && rect2.Left < rect1.Right;
+                var requestedRect = new Rect(trackleft, 0, trackwidth, 10);
+                return itemRect.Left < requestedRect.Right && requestedRect.Left < itemRect.Right;
             });
             if (otherItem != null)
             {

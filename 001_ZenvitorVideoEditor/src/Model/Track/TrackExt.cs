@@ -25,12 +25,12 @@ namespace Zenvitor.VideoEditor.Model.Track
             var cross = Items.Where(item => item != trackItem)
                 .FirstOrDefault(item =>
                 {
-                    Rect rect1 = new Rect(item.TrackLeft.Value, 0, item.TrackWidth.Value, 10);
+                    Rect itemRect = new Rect(item.TrackLeft.Value, 0, item.TrackWidth.Value, 10);
                     // WPF IntersectsWith counts shared edges as a hit, so the spans are compared
                     // strictly: a clip may start exactly where another ends, or end exactly where
                     // another starts. Both rects have height 10, so only the horizontal span decides.
-                    Rect rect2 = new Rect(trackleft, 0, trackwidth, 10);
-                    return rect1.Left < rect2.Right && rect2.Left < rect1.Right;
+                    Rect requestedRect = new Rect(trackleft, 0, trackwidth, 10);
+                    return itemRect.Left < requestedRect.Right && requestedRect.Left < itemRect.Right;
                 });
             if (cross != null)
             {
