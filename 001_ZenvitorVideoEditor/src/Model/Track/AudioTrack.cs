@@ -143,11 +143,11 @@ namespace Zenvitor.VideoEditor.Model.Track
                     item.ToTimeLine(size, timeLine, isTrackMuted, false);
                     if (item.HasFile)
                     {
-                        var tem = new AudioContext();
-                        tem = item.AudioContext;
+                        var audioContext = new AudioContext();
+                        audioContext = item.AudioContext;
                         // Every context from this track gets the same split index.
-                        tem.splitindex = viceAudioTrackIndex;
-                        AudioContexts.Add(tem);
+                        audioContext.splitindex = viceAudioTrackIndex;
+                        AudioContexts.Add(audioContext);
                     }
                 });
                 //将剩余时间轴的数据添加上
