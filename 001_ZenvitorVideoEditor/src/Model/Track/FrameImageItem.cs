@@ -240,10 +240,10 @@ namespace Zenvitor.VideoEditor.Model.Track
                     ratioOutput = RATIO_43;
             }
 
-            var rf = System.IO.Path.GetFullPath($"{App.ResourceDir}\\Data\\Sample\\{ratioOutput}\\3.jpeg");
+            var samplePicturePath = System.IO.Path.GetFullPath($"{App.ResourceDir}\\Data\\Sample\\{ratioOutput}\\3.jpeg");
             var frameLayerInfo = DescriptionBase?.Value;
             var path = System.IO.Path.GetFullPath(FileName);
-            var ct = innerClipTime;
+            var clipTime = innerClipTime;
             var maskSetting = MaskSetting;
             // The mask box is turned into fractions of the host. For example, Left 100 and Width
             // 200 on HostWidth 800 give left 0.125 and right 0.375.
@@ -277,29 +277,29 @@ namespace Zenvitor.VideoEditor.Model.Track
 
                     // Times are held in millionths of a second; dividing by 1e6 gives seconds,
                     // which are added to TotalSeconds further down.
-                    var duration = innerClipTime.Clip_duration / 1e6f - ct.Start_time / 1e6f;
+                    var duration = innerClipTime.Clip_duration / 1e6f - clipTime.Start_time / 1e6f;
                     v = new VideoContext(true)
                     {
                         header = new MediaHeader(true)
                         {
-                            path = rf,
+                            path = samplePicturePath,
                             start = 0,
                             end = duration
                         }
                     };
 
-                    var ctmaterial = GetCurrentMaterial(duration);
+                    var materialTimeLine = GetCurrentMaterial(duration);
 
-                    if (ctmaterial != null && ctmaterial.VideoTrack.Length > 0)
-                        v = ctmaterial.VideoTrack[0];
+                    if (materialTimeLine != null && materialTimeLine.VideoTrack.Length > 0)
+                        v = materialTimeLine.VideoTrack[0];
                     else
-                        v.rect = GetRect(rf);
+                        v.rect = GetRect(samplePicturePath);
 
                     sc = default(SubVideoContext);
                     sc.header = new MediaHeader()
                     {
                         path = path,
-                        start = ct.Start_time / 1e6f,
+                        start = clipTime.Start_time / 1e6f,
                         end = innerClipTime.Clip_duration / 1e6f,
                         externangle = State.Value != EditState.Mosaic && State.Value != EditState.GreenCurtain
                             ? Convert.ToInt32(Angle.Value)
@@ -384,7 +384,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     {
                         path = path,
                         speed = Convert.ToSingle(Speed.Value),
-                        start = ct.Start_time / 1e6f,
+                        start = clipTime.Start_time / 1e6f,
                         end = (innerClipTime.Clip_duration + innerClipTime.Start_time) / 1e6f,
                         audioenhance = IsVoiceHeighten
                     };
@@ -499,7 +499,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 sc.header = new MediaHeader()
                 {
                     path = path,
-                    start = ct.Start_time / 1e6f,
+                    start = clipTime.Start_time / 1e6f,
                     end = (innerClipTime.Clip_duration+innerClipTime.Start_time)/1e6f,
                     externangle = Convert.ToInt32(Angle.Value),
                     volume = isMute  ? 0 : AudioInfo.Volume.Value,
@@ -643,7 +643,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     {
                         header = new MediaHeader(true)
                         {
-                            path = rf,
+                            path = samplePicturePath,
                             start = 0,
                             end = innerClipTime.Clip_duration / 1e6f,
                         }
