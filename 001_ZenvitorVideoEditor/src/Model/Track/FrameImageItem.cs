@@ -23,7 +23,6 @@ using Zenvitor.VideoEditor.Infrastructure.Extension;
 using Zenvitor.VideoEditor.ViewModel;
 using Zenvitor.Media.Common;
 
-using ModelLocator = Zenvitor.VideoEditor.ViewModel.ViewModelLocator;
 using Size = System.Windows.Size;
 
 namespace Zenvitor.VideoEditor.Model.Track
@@ -78,7 +77,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 ToTextMenuItem,
                 GreenCurtainMenuItem
             });
-            if (!ModelLocator.Instance.AreaOperating.IsShowAudioTextConvert)
+            if (!ViewModelLocator.Instance.AreaOperating.IsShowAudioTextConvert)
                 menu.Remove(ToTextMenuItem);
             menu.InsertRange(menu.IndexOf(TrackItem.EditMenuItem), new[] { FadeInoutMenuItem });
             return menu;
