@@ -129,16 +129,16 @@ namespace Zenvitor.VideoEditor.Model.Track
                 // Items with a negative left position are left out. Distinct drops repeated
                 // references.
                 var list = Items.OfType<DesignableMediaItem>().Where(item => item.TrackLeft.Value >= 0D).OrderBy(item => item.TrackLeft.Value).Distinct().ToList();
-                int num = 0;
+                int splitIndex = 0;
 
                 if (timeLine.SubVideoTrack != null)
                     foreach (var subVideoContext in timeLine.SubVideoTrack)
-                    if (subVideoContext.splitindex >= num) 
-                        checked { num = subVideoContext.splitindex + 1; }
+                    if (subVideoContext.splitindex >= splitIndex) 
+                        checked { splitIndex = subVideoContext.splitindex + 1; }
                 // The new layers take the split index one past the highest already on the
                 // timeline. Past 7 it wraps to 0: a highest of 3 gives 4, and a highest of 7 gives
                 // 0.
-                num = num > 7 ? 0 : num;
+                splitIndex = splitIndex > 7 ? 0 : splitIndex;
                 list.ForEach(item => {
                     // This must run first, so that SubVideoContext reflects the current build
                     // before it is collected.
@@ -147,7 +147,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     {
                         var itemSubVideo = new SubVideoContext();
                         itemSubVideo = item.SubVideoContext;
-                        itemSubVideo.splitindex = num;
+                        itemSubVideo.splitindex = splitIndex;
                         SubVideoContexts.Add(itemSubVideo);
 
                     }

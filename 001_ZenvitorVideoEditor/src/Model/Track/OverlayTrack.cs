@@ -40,14 +40,14 @@ namespace Zenvitor.VideoEditor.Model.Track
                 var list = Items.OfType<OverlayItem>().Where(item => item.TrackLeft.Value >= 0D)
                     .OrderBy(item => item.TrackLeft.Value).Distinct().ToList();
 
-                var num = 0;
+                var splitIndex = 0;
                 if (timeLine.SubVideoTrack != null)
                     foreach (var subVideoContext in timeLine.SubVideoTrack)
-                        if (subVideoContext.splitindex >= num)
-                            checked { num = subVideoContext.splitindex + 1; }
+                        if (subVideoContext.splitindex >= splitIndex)
+                            checked { splitIndex = subVideoContext.splitindex + 1; }
                 // All overlays on this track share one split index, one past the highest already
                 // present. Past 7 it wraps to 0.
-                num = num > 7 ? 0 : num;
+                splitIndex = splitIndex > 7 ? 0 : splitIndex;
 
                 list.ForEach(item =>
                 {
@@ -55,7 +55,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     item.ToTimeLine(size, timeLine, isTrackMuted);
                     SubVideoContext itemSubVideo = new SubVideoContext();
                     itemSubVideo = item.OverlayContext;
-                    itemSubVideo.splitindex = num;
+                    itemSubVideo.splitindex = splitIndex;
                     OverlayContexts.Add(itemSubVideo);
                 });
 
