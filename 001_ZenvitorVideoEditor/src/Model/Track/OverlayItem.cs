@@ -159,8 +159,8 @@ namespace Zenvitor.VideoEditor.Model.Track
                 var ratio = 169;
                 if (size.Width > 0 && size.Height > 0)
                 {
-                    var ratio2 = size.Width / size.Height;
-                    if (Math.Abs(ratio2 - 16.0 / 9.0) > Math.Abs(ratio2 - 4.0 / 3.0))
+                    var aspectRatio = size.Width / size.Height;
+                    if (Math.Abs(aspectRatio - 16.0 / 9.0) > Math.Abs(aspectRatio - 4.0 / 3.0))
                         ratio = 43;
                 }
                 // This is the sample background that is shown behind the overlay in a single
