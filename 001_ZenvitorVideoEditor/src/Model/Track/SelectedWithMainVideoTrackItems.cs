@@ -284,7 +284,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                 var rects = new List<Rect>();
                 var movingrects = new List<Rect>();
                 var width = Double.MaxValue;
-                var offload = 0.0;
+                var gapStart = 0.0;
                 for(var j = 0; j < segments.Count; j++)
                 {
                     try
@@ -295,7 +295,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                         {
                             continue;
                         }
-                        var space = segments[j].TrackLeft.Value - offload;
+                        var space = segments[j].TrackLeft.Value - gapStart;
                         if (space > 0)
                         {
                             // Gaps narrower than the narrowest dragged item are dropped because
@@ -303,10 +303,10 @@ namespace Zenvitor.VideoEditor.Model.Track
                             // wide, with a narrowest item of 15: the gap from 10 to 30 is kept.
                             if (space >= trackSegments.Min(segment => segment.TrackWidth.Value))
                             {
-                                rects.Add(new Rect(new Point(offload, 0), new Size(segments[j].TrackLeft.Value - offload, 20)));
+                                rects.Add(new Rect(new Point(gapStart, 0), new Size(segments[j].TrackLeft.Value - gapStart, 20)));
                             }
                         }
-                        offload = segments[j].TrackLeft.Value + segments[j].TrackWidth.Value;
+                        gapStart = segments[j].TrackLeft.Value + segments[j].TrackWidth.Value;
                     }
                     catch (Exception exception)
                     {
@@ -316,7 +316,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
                 }
                 // The gap after the last static item is open-ended.
-                rects.Add(new Rect(new Point(offload, 0), new Size(width - offload, 20)));
+                rects.Add(new Rect(new Point(gapStart, 0), new Size(width - gapStart, 20)));
                 var area = ViewModelLocator.Instance.AreaOperating.SacleRevertX;
                 var isInBlank = true;
                 trackSegments.ForEach(segment =>
