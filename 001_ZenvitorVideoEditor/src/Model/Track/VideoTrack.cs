@@ -344,17 +344,17 @@ namespace Zenvitor.VideoEditor.Model.Track
 
             // The item before the cut is taken before base.Split changes the item list.
             VideoTrackBaseItem preitem = PreItem(progress);
-            var rStack = base.Split(progress);
-            if (preitem != null&&rStack!=null&&preitem.TransitionItem!=null)
+            var rightItem = base.Split(progress);
+            if (preitem != null&&rightItem!=null&&preitem.TransitionItem!=null)
             {
                 preitem.TransitionItem.SetTranDurantion(preitem.TransitionItem.TrackWidth.Value);
             }
-            if (rStack is VideoItem)
-                SplitMark = new SplitMark() { LeftTrackItem = preitem, RightTrackItem = rStack, PointPosition = progress };
+            if (rightItem is VideoItem)
+                SplitMark = new SplitMark() { LeftTrackItem = preitem, RightTrackItem = rightItem, PointPosition = progress };
 
             var layoutend = new EndLayoutAction() { VideoTrack = this };
             App.ActionManager.RecordAction(layoutend);
-            return rStack;
+            return rightItem;
         }
 
         public override void InitObservers()
