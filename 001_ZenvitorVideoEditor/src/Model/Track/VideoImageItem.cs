@@ -422,8 +422,8 @@ namespace Zenvitor.VideoEditor.Model.Track
             {
                 context.header.start = (float)TrackItem.ToEditItem.Value.TimeOfStartFrame.Value.TotalSeconds;
                 context.header.end = context.header.start + (float)TrackItem.ToEditItem.Value.TimeOfDuration.TotalSeconds;
-                var ZoomTrackItem = TrackItem.ToEditItem.Value as ZoomTrackItem;
-                var bitmapRect = ZoomTrackItem.ZoomItem.AbsoluteWaterMark.Rect.Scale(this.PixelSize, imgSize).ToRectangle();
+                var zoomTrackItem = TrackItem.ToEditItem.Value as ZoomTrackItem;
+                var bitmapRect = zoomTrackItem.ZoomItem.AbsoluteWaterMark.Rect.Scale(this.PixelSize, imgSize).ToRectangle();
                 // The subtraction is checked, so it throws OverflowException instead of wrapping.
                 checked
                 {
@@ -439,7 +439,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                         bottom = (bitmapRect.Top + bitmapRect.Height) / (float)cropRect.Height
                     },
                     start = 0,
-                    end = (float)ZoomTrackItem.TimeOfDuration.TotalSeconds,
+                    end = (float)zoomTrackItem.TimeOfDuration.TotalSeconds,
                 };
                 // Sixteen slots with only the first set. The mosaic slots are replaced by empty
                 // ones.
