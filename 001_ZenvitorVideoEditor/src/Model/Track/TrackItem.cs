@@ -1468,8 +1468,8 @@ namespace Zenvitor.VideoEditor.Model.Track
                         // playhead 3 s in, totalSeconds 2 gives start 13 s and end 15 s.
                         var startPosition = (Convert.ToDecimal(ViewModelLocator.Instance.AreaOperating.PointPosition - trackitem.TrackLeft.Value) / TrackBasedObject.FrameRate.Value);
                         startBlankTime = trackitem.innerClipTime.Start_time / 1000000f + (float)startPosition;
-                        var ttime = trackitem.innerClipTime.Clip_duration / 1000000f - (float)startPosition;
-                        endBlankTime = (ttime < (float)totalSeconds ? ttime : (float)totalSeconds) + startBlankTime;
+                        var remainingSeconds = trackitem.innerClipTime.Clip_duration / 1000000f - (float)startPosition;
+                        endBlankTime = (remainingSeconds < (float)totalSeconds ? remainingSeconds : (float)totalSeconds) + startBlankTime;
                     }
 
                     timeline.VideoTrack[0].header.start = startBlankTime;
