@@ -143,10 +143,10 @@ namespace Zenvitor.VideoEditor.Model
         {
             base.InitSegmentData(segmentColorVideoData);
             // Throws InvalidCastException if the model is not a SegmentColorVideoModel.
-            var scvMod = (SegmentColorVideoModel)segmentColorVideoData;
-            BorderHeavy = scvMod.BorderHeavy;
-            HasBorder = scvMod.HasBorder;
-            BorderThickness = scvMod.BorderThickness;
+            var model = (SegmentColorVideoModel)segmentColorVideoData;
+            BorderHeavy = model.BorderHeavy;
+            HasBorder = model.HasBorder;
+            BorderThickness = model.BorderThickness;
         }
 
 

@@ -58,10 +58,10 @@ namespace Zenvitor.VideoEditor.Model
         {
             base.InitSegmentData(segmentBaseData);
             // Throws InvalidCastException if the model is not a SegmentVideoModel.
-            var imode = (SegmentVideoModel)segmentBaseData;
-            Source = imode.Source;
-            Video = imode.Video;
-            FillColor = imode.FillColor;
+            var model = (SegmentVideoModel)segmentBaseData;
+            Source = model.Source;
+            Video = model.Video;
+            FillColor = model.FillColor;
             // Cleared so that the parameterless InitSegmentData does not re-resolve or re-centre a
             // segment loaded from a model.
             Data = null;
