@@ -57,20 +57,20 @@ namespace Zenvitor.VideoEditor.Model
 
         public override void LoadMaterial(IScheduler scheduler)
         {
-            SourceFilter tempfilter = null;
-            List<DescriptionFilter> temp = new List<DescriptionFilter>();
+            SourceFilter savedFilter = null;
+            List<DescriptionFilter> localItems = new List<DescriptionFilter>();
             
             if (File.Exists(SourceCategoryViewModel.PathFilter))
             {
                 var json = File.ReadAllText(SourceCategoryViewModel.PathFilter);
-                tempfilter = JsonExtension.JsonFromString<SourceFilter>(json,null, Newtonsoft.Json.DefaultValueHandling.Ignore);
-                if (tempfilter != null)
+                savedFilter = JsonExtension.JsonFromString<SourceFilter>(json,null, Newtonsoft.Json.DefaultValueHandling.Ignore);
+                if (savedFilter != null)
                 {
 
                     DefaultItems1.ForEach(o =>{
                         // Saved Data comes back from JSON as a number, not the enum, so both sides
                         // are compared as the integer's text.
-                        var element = tempfilter.Items.Where(p => p.Data.ToString() == ((int)o.Data).ToString()).ToList();
+                        var element = savedFilter.Items.Where(p => p.Data.ToString() == ((int)o.Data).ToString()).ToList();
                         if (element != null)
                         {
                             element.ForEach(m =>
@@ -84,14 +84,14 @@ namespace Zenvitor.VideoEditor.Model
                                 // twice. Favourite state is carried over only from saved copies
                                 // marked as default material. Removal is safe here because element
                                 // is a separate list.
-                                tempfilter.Items.Remove(m);
+                                savedFilter.Items.Remove(m);
                             });
                         }
                     });
 
                     //去除 有内置的新鲜项
                     DefaultItems.ForEach(o => {
-                        var element = tempfilter.Items.Where(p => p.Data.ToString() == ((int)o.Data).ToString()).ToList();
+                        var element = savedFilter.Items.Where(p => p.Data.ToString() == ((int)o.Data).ToString()).ToList();
                         
                         if (element != null)
                         {
@@ -102,35 +102,35 @@ namespace Zenvitor.VideoEditor.Model
                                     o.IsCollected = m.IsCollected;
                                     o.CollectedDateTime = m.CollectedDateTime;
                                 }
-                                tempfilter.Items.Remove(m);
+                                savedFilter.Items.Remove(m);
                             });
                         }
                     });
 
                     //自己定义的素材
-                    temp.AddRange(DefaultItems1);
+                    localItems.AddRange(DefaultItems1);
                     //删除 默认素材
-                    var removeCount = tempfilter.Items.Count(o => o.IsDefaultMaterial || o.State != DlcState.Valid);
+                    var removeCount = savedFilter.Items.Count(o => o.IsDefaultMaterial || o.State != DlcState.Valid);
                     for (int i = 0; i < removeCount; i++)
-                        tempfilter.Items.Remove(tempfilter.Items.FirstOrDefault(o =>  o.IsDefaultMaterial ||  o.State!= DlcState.Valid));
+                        savedFilter.Items.Remove(savedFilter.Items.FirstOrDefault(o =>  o.IsDefaultMaterial ||  o.State!= DlcState.Valid));
                     //远程下载的素材
-                    temp.AddRange(tempfilter.Items);
+                    localItems.AddRange(savedFilter.Items);
                     //默认素材           
-                    temp.AddRange(DefaultItems);
+                    localItems.AddRange(DefaultItems);
                 }
             }
 
             // With no saved file, or a file that fails to parse, only the built-ins are listed:
             // DefaultItems1 first, DefaultItems last.
-            if (tempfilter == null)
+            if (savedFilter == null)
             {
-                temp.AddRange(DefaultItems1);
-                temp.AddRange(DefaultItems);
+                localItems.AddRange(DefaultItems1);
+                localItems.AddRange(DefaultItems);
             }
 
-            if (temp.Count > 0)
+            if (localItems.Count > 0)
             {
-                Items.AddRangeOnScheduler(SetOrderIndex(temp));
+                Items.AddRangeOnScheduler(SetOrderIndex(localItems));
             }
 
             LabelItems.ClearOnScheduler();
@@ -139,25 +139,25 @@ namespace Zenvitor.VideoEditor.Model
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem(){Id=-1,Title= LanguageManager.Instance["type_all"] }) { IsChecked = true }/*0*/);
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem() { Id = -3, Title = LanguageManager.Instance["type_collection"] })/*1*/);
 
-            var json1 = CommonMaterial.GetLabelJson("cloud.effectType.filter", "");
-            IEnumerable<LabelType> types = json1.FromJson<CloudLabelResponse>()?.Data?.Select(type => new LabelType(type));
+            var labelJson = CommonMaterial.GetLabelJson("cloud.effectType.filter", "");
+            IEnumerable<LabelType> types = labelJson.FromJson<CloudLabelResponse>()?.Data?.Select(type => new LabelType(type));
 
             // The filter2 labels are added only when the filter labels parsed, and they come
             // before them.
             if (types != null)
             {
-                IEnumerable<LabelType> type1 = CommonMaterial.GetLabelJson("cloud.effectType.filter2", "").FromJson<CloudLabelResponse>()?.Data?.Select(type => new LabelType(type));
-                if (type1 != null)
-                    LabelItems.AddRangeOnScheduler(type1);
+                IEnumerable<LabelType> filter2Types = CommonMaterial.GetLabelJson("cloud.effectType.filter2", "").FromJson<CloudLabelResponse>()?.Data?.Select(type => new LabelType(type));
+                if (filter2Types != null)
+                    LabelItems.AddRangeOnScheduler(filter2Types);
                 LabelItems.AddRangeOnScheduler(types);
                
             }
 
             // Snapshot of the saved entries, so cloud materials can reuse an existing object and
             // keep its state.
-            var itemsFront = tempfilter?.Items.ToArray() ?? new DescriptionFilter[0];
-            List<DescriptionFilter> itemst = null;
-            IEnumerable<DescriptionFilter> items1 = null;
+            var itemsFront = savedFilter?.Items.ToArray() ?? new DescriptionFilter[0];
+            List<DescriptionFilter> cloudItems = null;
+            IEnumerable<DescriptionFilter> filterItems = null;
             if (App.SupportGL)
             {
                 string cloudjson = App.FilterClouldJson ?? "";
@@ -165,11 +165,11 @@ namespace Zenvitor.VideoEditor.Model
                     cloudjson = CommonMaterial.GetMaterialJasonByType1("cloud.effectType.filter", "");
 
 
-                string cloudjson1 = CommonMaterial.GetMaterialJasonByType1("cloud.effectType.filter2", "");
+                string filter2Json = CommonMaterial.GetMaterialJasonByType1("cloud.effectType.filter2", "");
 
                 // Deferred query. Its projection runs only when AddRange enumerates it, so nothing
                 // from this list is kept unless the filter2 list also parsed.
-                items1 = cloudjson.FromJson<CloudServerMaterialData>()?.List
+                filterItems = cloudjson.FromJson<CloudServerMaterialData>()?.List
                        .Where(material => material.Type == "document").Select(material =>
                        {
                            var oldItem = itemsFront.FirstOrDefault(item => item?.BaseItem == material);
@@ -186,7 +186,7 @@ namespace Zenvitor.VideoEditor.Model
                            }
                            return new DescriptionFilter(material, scheduler);
                        });
-                itemst = cloudjson1.FromJson<CloudServerMaterialData>()?.List
+                cloudItems = filter2Json.FromJson<CloudServerMaterialData>()?.List
                         .Where(material => material.Type == "document").Select(material =>
                         {
                             var oldItem = itemsFront.FirstOrDefault(item => item?.BaseItem == material);
@@ -203,19 +203,19 @@ namespace Zenvitor.VideoEditor.Model
                         }).ToList();
 
                 // Combined order: filter2 materials first, then filter materials.
-                if (itemst != null && items1 != null)
+                if (cloudItems != null && filterItems != null)
                 {
-                    itemst.AddRange(items1);
+                    cloudItems.AddRange(filterItems);
                 }
 
             }
-            if (itemst != null)
+            if (cloudItems != null)
             {
                 // Once the cloud lists load, Items is rebuilt from them. A saved entry survives
                 // only if its BaseItem matches a listed material. Built-ins are placed before and
                 // after, as in the saved order.
                 Items.ClearOnScheduler();
-                Items.AddRangeOnDispatcher(SetOrderIndex(itemst.ToList(),DefaultItems1.ToList(), DefaultItems.ToList()), default, null, DispatcherPriority.Normal);
+                Items.AddRangeOnDispatcher(SetOrderIndex(cloudItems.ToList(),DefaultItems1.ToList(), DefaultItems.ToList()), default, null, DispatcherPriority.Normal);
             }
             else
            {
@@ -403,22 +403,22 @@ namespace Zenvitor.VideoEditor.Model
         }
 
         /// <summary>
-        /// Numbers all items in one continuous sequence: list 1, then Valid items of the main list,
-        /// then its other items, then list 2. The returned order keeps each list's own order.
+        /// Numbers all items in one continuous sequence: firstItems, then Valid items of the main list,
+        /// then its other items, then lastItems. The returned order keeps each list's own order.
         /// Example: 4, then 2 Valid plus 1 other, then 10 give 0–3, 4–5, 6 and 7–16.
         /// </summary>
-        public List<DescriptionFilter> SetOrderIndex( List<DescriptionFilter> descriptionBases, List<DescriptionFilter> descriptionBases1 = null, List<DescriptionFilter> descriptionBases2 = null)
+        public List<DescriptionFilter> SetOrderIndex( List<DescriptionFilter> descriptionBases, List<DescriptionFilter> firstItems = null, List<DescriptionFilter> lastItems = null)
         {
             List<DescriptionFilter> items = new List<DescriptionFilter>();
             var index = 0;
-            if (descriptionBases1!=null)
+            if (firstItems!=null)
             {
-                descriptionBases1.ForEach(o =>
+                firstItems.ForEach(o =>
                 {
                     o.OrderIndex = index; ;
                     index++;
                 });
-                items.AddRange(descriptionBases1);
+                items.AddRange(firstItems);
             }
 
             // Valid items are numbered before the rest, so downloaded filters sort ahead of ones
@@ -434,14 +434,14 @@ namespace Zenvitor.VideoEditor.Model
                 index++;
             });
             items.AddRange(descriptionBases);
-            if (descriptionBases2 != null)
+            if (lastItems != null)
             {
-                descriptionBases2.ForEach(o =>
+                lastItems.ForEach(o =>
                 {
                     o.OrderIndex = index; ;
                     index++;
                 });
-                items.AddRange(descriptionBases2);
+                items.AddRange(lastItems);
             }
             return items;
         }
