@@ -36,8 +36,8 @@ namespace Zenvitor.VideoEditor.Model
         {
             SourceMusic localSourceMusic = null;
 
-            IEnumerable<LabelType> ialTypes;
-            IEnumerable<DescriptionMusic> dmusics;
+            IEnumerable<LabelType> labelTypes;
+            IEnumerable<DescriptionMusic> musics;
          
             if (File.Exists(SourceCategoryViewModel.PathMusic))
             {
@@ -61,14 +61,14 @@ namespace Zenvitor.VideoEditor.Model
             // every tab.
             LabelItems.AddOnScheduler(new LabelType(new CloudLabelItem { Id = -1, Title = LanguageManager.Instance["type_all"] }) { IsChecked = true, ParentLabel = new List<int>() { 17, 73, -3 } });
             CloudLabelResponse labelTypeResponse = CommonMaterial.GetLabelJson("cloud.effectType.audio").FromJson<CloudLabelResponse>();
-           ialTypes = labelTypeResponse?.Data.Select((type => new LabelType(type)));
-            if (ialTypes != null)
+           labelTypes = labelTypeResponse?.Data.Select((type => new LabelType(type)));
+            if (labelTypes != null)
             {
-                var checkDefault = ialTypes.Where(o => o.BaseItem.Id == 73).FirstOrDefault();
+                var checkDefault = labelTypes.Where(o => o.BaseItem.Id == 73).FirstOrDefault();
                 checkDefault.IsChecked = true;
                 MusicLabelCurrent2.Value = checkDefault;
                 LabelItems2.AddOnScheduler(checkDefault);
-                LabelItems2.AddRangeOnScheduler(ialTypes.Where((o => o.BaseItem.Id == 17)));
+                LabelItems2.AddRangeOnScheduler(labelTypes.Where((o => o.BaseItem.Id == 17)));
                 LabelItems2.AddOnScheduler(new LabelType(new CloudLabelItem { Id = -3, Title = LanguageManager.Instance["type_collection"] }));
             }
 
@@ -107,17 +107,17 @@ namespace Zenvitor.VideoEditor.Model
                 return new DescriptionMusic(music, scheduler);
             });
 
-            dmusics = descriptionMusics;
+            musics = descriptionMusics;
 
             // If the cloud list is missing, the cached items stay and only the counts refresh.
-            if (dmusics != null)
+            if (musics != null)
             {
-                if (ialTypes != null)
+                if (labelTypes != null)
                 {
-                    LabelItems.AddRangeOnScheduler(DoWithLabel(ialTypes, dmusics));
+                    LabelItems.AddRangeOnScheduler(DoWithLabel(labelTypes, musics));
                 }
                 Items.ClearOnScheduler();
-                Items.AddRangeOnScheduler(SetOrderIndex(dmusics.ToList()));
+                Items.AddRangeOnScheduler(SetOrderIndex(musics.ToList()));
             }
             else
             {
