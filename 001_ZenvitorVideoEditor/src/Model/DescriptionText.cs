@@ -46,7 +46,7 @@ namespace Zenvitor.VideoEditor.Model
         private string displayName;
         public static string Folder { get; set; } = ViewModel.SourceCategoryViewModel.TextCoverFolder;
         public static string CustomFolder => App.ResourceDir + @"\Text-User";
-        private DescriptionText tempDescription;
+        private DescriptionText styleSnapshot;
         public static DescriptionText DefultDiscriptionText { get; set; }
         private static readonly ILog AnotarLogger = LogManager.GetLogger("Zenvitor.VideoEditor.Model.DescriptionText");
 
@@ -369,8 +369,8 @@ namespace Zenvitor.VideoEditor.Model
             {
                 // The list is materialized first so the action holds a fixed set of segments, even
                 // as Items changes.
-                var b = Items.Where(p => p.IsSelected.Value).ToList();
-                RemoveItemAction<List<SegmentBase>> action = new RemoveItemAction<List<SegmentBase>>(AddRange, s=> RemoveRange(s), b);
+                var selectedSegments = Items.Where(p => p.IsSelected.Value).ToList();
+                RemoveItemAction<List<SegmentBase>> action = new RemoveItemAction<List<SegmentBase>>(AddRange, s=> RemoveRange(s), selectedSegments);
                 App.ActionManager.RecordAction(action);
             });
 
@@ -381,13 +381,13 @@ namespace Zenvitor.VideoEditor.Model
                     // Copies are made by a JSON round trip with TypeNameHandling.All, which keeps
                     // each concrete segment subtype. The result is a separate object, not a shared
                     // reference.
-                    var g = JsonExtension.JsonFromString<SegmentBase>(JsonExtension.JsonToString(p, true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All), null, DefaultValueHandling.Ignore);
+                    var copy = JsonExtension.JsonFromString<SegmentBase>(JsonExtension.JsonToString(p, true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All), null, DefaultValueHandling.Ignore);
                     // The copy is offset by 20 in each direction so it does not sit exactly on the
                     // original. For example, Left 100 and Top 50 become 120 and 70.
-                    g.Left.Value += 20;
-                    g.Top.Value += 20;
-                    g.IsSelected.Value = true;
-                    return g;
+                    copy.Left.Value += 20;
+                    copy.Top.Value += 20;
+                    copy.IsSelected.Value = true;
+                    return copy;
                 }).ToList();
                 // The originals are deselected after the copies are built and before they are
                 // added, so only the new copies end up selected.
@@ -411,11 +411,11 @@ namespace Zenvitor.VideoEditor.Model
             {
                 var copyItem = this.CopiedSegments.Select(p =>
                 {
-                    var g = JsonExtension.JsonFromString<SegmentBase>(JsonExtension.JsonToString(p, true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All), null, DefaultValueHandling.Ignore);
-                    g.Left.Value += 20;
-                    g.Top.Value += 20;
-                    g.IsSelected.Value = true;
-                    return g;
+                    var copy = JsonExtension.JsonFromString<SegmentBase>(JsonExtension.JsonToString(p, true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All), null, DefaultValueHandling.Ignore);
+                    copy.Left.Value += 20;
+                    copy.Top.Value += 20;
+                    copy.IsSelected.Value = true;
+                    return copy;
                 }).ToList();
                 // The fresh copies replace the clipboard, so repeated pastes step outward. For
                 // example, Left 100 is pasted at 120, then 140, then 160.
@@ -430,21 +430,21 @@ namespace Zenvitor.VideoEditor.Model
 
             this.SaveCommand.Where(p1 => Setting.Instance.SuperMode).Subscribe(p =>
             {
-                var saveFileDialog1 = new Microsoft.Win32.SaveFileDialog();
-                saveFileDialog1.Title = LanguageManager.Instance["save_text"];
-                saveFileDialog1.Filter = $"text file (*.json)|*.json";
+                var saveFileDialog = new Microsoft.Win32.SaveFileDialog();
+                saveFileDialog.Title = LanguageManager.Instance["save_text"];
+                saveFileDialog.Filter = $"text file (*.json)|*.json";
                 // Selection is cleared before the dialog opens, even when the dialog is then
                 // cancelled.
                 this.Items.ForEach(item => item.IsSelected.Value = false);
-                if (saveFileDialog1.ShowDialog() == true)
+                if (saveFileDialog.ShowDialog() == true)
                 {
                     // The name is the chosen file name with every ".json" removed, so "Intro.json"
                     // becomes "Intro".
-                    this.Name = new FileInfo(saveFileDialog1.FileName).Name.Replace(".json", "");
+                    this.Name = new FileInfo(saveFileDialog.FileName).Name.Replace(".json", "");
                     string thumbtName = this.Name + ".jpg";
                     this.Thumbnail = Path.Combine(App.ResourceDir, @"Data\Text\thumb\") + thumbtName;
                     string localThumbName = App.ResourceDir + @"\Data\Text\thumb\" + thumbtName;
-                    File.WriteAllText(saveFileDialog1.FileName, this.JsonToString(true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All));
+                    File.WriteAllText(saveFileDialog.FileName, this.JsonToString(true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All));
                 }
             });
 
@@ -688,7 +688,7 @@ namespace Zenvitor.VideoEditor.Model
                 // This JSON round trip takes a snapshot of this template before any style is
                 // overwritten. UseOneToAllCancel restores from it. TypeNameHandling.All keeps the
                 // concrete segment types.
-                tempDescription = JsonExtension.JsonFromString<DescriptionText>(JsonExtension.JsonToString(this, true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All), null, DefaultValueHandling.Ignore);
+                styleSnapshot = JsonExtension.JsonFromString<DescriptionText>(JsonExtension.JsonToString(this, true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All), null, DefaultValueHandling.Ignore);
                 // Segments are matched by index. Both templates must hold the same segment type at
                 // each position, or the cast to SegmentText or SegmentColorVideo below returns
                 // null.
@@ -700,7 +700,7 @@ namespace Zenvitor.VideoEditor.Model
                         // The snapshot count equals this template's count, so source segments
                         // beyond this template's length are ignored. For example, a 3-segment
                         // source applied to 2 segments copies only indexes 0 and 1.
-                        if (tempDescription.Items.Count > i)
+                        if (styleSnapshot.Items.Count > i)
                         {
                             (Items[i] as SegmentText).FontFamily.Value = segmentText.FontFamily.Value;
                             (Items[i] as SegmentText).FontSize.Value = segmentText.FontSize.Value;
@@ -729,7 +729,7 @@ namespace Zenvitor.VideoEditor.Model
                     else if (descriptionText.Items[i] is SegmentColorVideo)
                     {
                         var segmentVideo = descriptionText.Items[i] as SegmentColorVideo;
-                        if (tempDescription.Items.Count > i)
+                        if (styleSnapshot.Items.Count > i)
                         {
                             (Items[i] as SegmentColorVideo).FillBrush.Value = segmentVideo.FillBrush.Value;
                             (Items[i] as SegmentColorVideo).FillColor = segmentVideo.FillColor;
@@ -745,16 +745,16 @@ namespace Zenvitor.VideoEditor.Model
 
         public void UseOneToAllCancel(DescriptionText descriptionText)
         {
-            // Cancel does nothing unless UseOneToAll has stored a snapshot in tempDescription.
-            if (descriptionText != this && descriptionText.Name == this.Name && tempDescription != null)
+            // Cancel does nothing unless UseOneToAll has stored a snapshot in styleSnapshot.
+            if (descriptionText != this && descriptionText.Name == this.Name && styleSnapshot != null)
             {
                 // The snapshot is walked by index, and the type is tested on descriptionText. The
                 // positions must line up as in UseOneToAll.
-                for (var i = 0; i < tempDescription.Items.Count; ++i)
+                for (var i = 0; i < styleSnapshot.Items.Count; ++i)
                 {
                     if (descriptionText.Items[i] is SegmentText)
                     {
-                        var segmentText = tempDescription.Items[i] as SegmentText;
+                        var segmentText = styleSnapshot.Items[i] as SegmentText;
                         if (this.Items.Count > i)
                         {
                             (Items[i] as SegmentText).FontFamily.Value = segmentText.FontFamily.Value;
@@ -775,8 +775,8 @@ namespace Zenvitor.VideoEditor.Model
                     }
                     else if (descriptionText.Items[i] is SegmentColorVideo)
                     {
-                        var segmentVideo = tempDescription.Items[i] as SegmentColorVideo;
-                        if (tempDescription.Items.Count > i)
+                        var segmentVideo = styleSnapshot.Items[i] as SegmentColorVideo;
+                        if (styleSnapshot.Items.Count > i)
                         {
                             (Items[i] as SegmentColorVideo).FillBrush.Value = segmentVideo.FillBrush.Value;
                             (Items[i] as SegmentColorVideo).FillColor = segmentVideo.FillColor;
