@@ -1150,7 +1150,7 @@ namespace Zenvitor.VideoEditor.Model
                     catch (Exception ex)
                     {
                         var messageText = "Load defult text json file filed!" + ex.ToString();
-                        AnotarLogger.Error(string.Concat("", messageText));
+                        AnotarLogger.Error(messageText);
                     }
                 }
                 // The bundled style file is the fallback when the subtitle path is missing or did
@@ -1174,13 +1174,13 @@ namespace Zenvitor.VideoEditor.Model
                             catch (Exception ex)
                             {
                                 var messageText = "Load defult text json file filed!" + ex.ToString();
-                                AnotarLogger.Error(string.Concat("", messageText));
+                                AnotarLogger.Error(messageText);
                             }
                         }
                         else
                         {
                             var messageText = "Defult text json file not find!";
-                            AnotarLogger.Error(string.Concat("", messageText));
+                            AnotarLogger.Error(messageText);
                         }
                     });
                 }
