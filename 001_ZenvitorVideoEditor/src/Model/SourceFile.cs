@@ -335,7 +335,7 @@ namespace Zenvitor.VideoEditor.Model
         {
             var time1 = DateTime.Now;
             string log = $"TimeSet loadSourceFile Begin";
-            AnotarLogger.Info($"" + log);
+            AnotarLogger.Info(log);
             Items.ClearOnScheduler();
             LabelItems.ClearOnScheduler();
             LabelItems.AddRangeOnScheduler(new LabelType[]
@@ -400,7 +400,7 @@ namespace Zenvitor.VideoEditor.Model
                             {
                                 addDescriptionFiles.Add(o);
                                 string errorLog = "LoadMaterial:" + ex.ToString();
-                                AnotarLogger.Info($"" + errorLog);
+                                AnotarLogger.Info(errorLog);
                             }
                         });
                         AddRange(addDescriptionFiles);
@@ -450,7 +450,7 @@ namespace Zenvitor.VideoEditor.Model
             };
             BehaviorHelper.Time.SetData("FileLoad", ServiceStack.StringExtensions.ToJson(times));
             log = $"TimeSet loadSourceFile End , {span.TotalSeconds}";
-            AnotarLogger.Info($"" + log);
+            AnotarLogger.Info(log);
         }
         /// <summary>
         /// 加载教程视频
@@ -654,7 +654,7 @@ namespace Zenvitor.VideoEditor.Model
                 catch (Exception ex)
                 {
                     string log = "sourcefile delete convert file:" + ex.ToString();
-                    AnotarLogger.Error($"" + log);
+                    AnotarLogger.Error(log);
                 }
             });
         }
@@ -902,7 +902,7 @@ namespace Zenvitor.VideoEditor.Model
                                 catch(Exception ex)
                                 {
                                     string log = "LoadFile:" + ex.ToString();
-                                    AnotarLogger.Error($"" + log);
+                                    AnotarLogger.Error(log);
                                 }
 
                                 // 选中首个添加的媒体库文件
@@ -1267,14 +1267,14 @@ namespace Zenvitor.VideoEditor.Model
                 ImportConvertProcess2.Close();
                 ImportConvertProcess2.Dispose();
                 string logc = "PipeManage.CreateSeverPipe()4";
-                AnotarLogger.Info($"" + logc);
+                AnotarLogger.Info(logc);
                 PipeManage.ClosePipe();
             }
             catch (Exception ex)
             {
                 PipeManage.ClosePipe();
                 string log = "ExecuteExe"+ ex.ToString();
-                AnotarLogger.Info($"" + log);
+                AnotarLogger.Info(log);
             }
 
         }
@@ -1394,7 +1394,7 @@ namespace Zenvitor.VideoEditor.Model
                         catch (Exception ex)
                         {
                             string log = "SetVideoConvertProcess " + ex.ToString();
-                            AnotarLogger.Info($"" + log);
+                            AnotarLogger.Info(log);
                         }
                     };
                 }
@@ -1484,7 +1484,7 @@ namespace Zenvitor.VideoEditor.Model
                 catch (Exception ex)
                 {
                     string log = destFile + " get duration error; \n " + ex.ToString();
-                    AnotarLogger.Error($"" + log);
+                    AnotarLogger.Error(log);
                 }
                 
                 // The first conversion counts only if the .ass file exists and its duration could
@@ -1630,7 +1630,7 @@ namespace Zenvitor.VideoEditor.Model
                     catch(Exception ex)
                     {
                         string log = "RecordCommandImpl " + ex.ToString();
-                        AnotarLogger.Info($"" + log);
+                        AnotarLogger.Info(log);
                     }
 
                 }
