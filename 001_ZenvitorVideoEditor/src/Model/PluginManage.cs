@@ -115,7 +115,7 @@ namespace Zenvitor.VideoEditor.Model
                 // download completion.
                 startTime = DateTime.Now;
                 string log = "Plugin requesting: " + plugin.PluginName;
-                AnotarLogger.Info($"" + log);
+                AnotarLogger.Info(log);
             }
             FileName = LanguageManager.Instance["Requesting"];
         }
@@ -131,7 +131,7 @@ namespace Zenvitor.VideoEditor.Model
             if (plugin != null)
             {
                 string log = "Downloading completed: " + plugin.PluginName;
-                AnotarLogger.Info($"" + log);
+                AnotarLogger.Info(log);
                 try
                 {
                     var cost = DateTime.Now - this.startTime;
@@ -158,7 +158,7 @@ namespace Zenvitor.VideoEditor.Model
             if (plugin != null)
             {
                 string log = "Installing completed: " + plugin.PluginName;
-                AnotarLogger.Info($"" + log);
+                AnotarLogger.Info(log);
             }
 
             FileName = LanguageManager.Instance["Installed"];
@@ -174,7 +174,7 @@ namespace Zenvitor.VideoEditor.Model
             if (plugin != null)
             {
                 string log = $"Plugin error, {plugin.PluginName}, {e.ToString()}.";
-                AnotarLogger.Error($"" + log);
+                AnotarLogger.Error(log);
 
             }
             FileName = LanguageManager.Instance["CommError"];
