@@ -135,10 +135,10 @@ namespace Zenvitor.VideoEditor.Model
                 try
                 {
                     var cost = DateTime.Now - this.startTime;
-                    double s1 = cost.TotalSeconds;
+                    double downloadSeconds = cost.TotalSeconds;
                     // Seconds rounded to four places, e.g. 12.345678 becomes "12.3457". Failures
                     // here are ignored so they cannot stop the download flow.
-                    BehaviorHelper.FunctionUsing.SetData("plugin_download_time", Math.Round(s1, 4).ToString());
+                    BehaviorHelper.FunctionUsing.SetData("plugin_download_time", Math.Round(downloadSeconds, 4).ToString());
                 }
                 catch { }
             }
