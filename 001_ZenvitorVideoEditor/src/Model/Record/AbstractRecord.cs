@@ -123,7 +123,7 @@ namespace Zenvitor.VideoEditor.Model.Record
         {
             // Only logs the current values; RecOptions is not changed here.
             string info = "Priority: {0}, AudioQuality: {1}.";
-            AnotarLogger.InfoFormat("" + info, RecOptions.Priority.ToString(), RecOptions.AudioQuality.ToString());
+            AnotarLogger.InfoFormat(info, RecOptions.Priority.ToString(), RecOptions.AudioQuality.ToString());
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace Zenvitor.VideoEditor.Model.Record
                 // Zero counts as success. Any other error code is logged and reported as false.
                 if (ret != 0)
                 {
-                    AnotarLogger.ErrorFormat("" + "Error in starting recording, error {0}.", ret.ToString());
+                    AnotarLogger.ErrorFormat("Error in starting recording, error {0}.", ret.ToString());
                     return false;
                 }
                 else
@@ -158,7 +158,7 @@ namespace Zenvitor.VideoEditor.Model.Record
             }
             catch (Exception ex)
             {
-                AnotarLogger.ErrorFormat("" + "Failed to start recording, error: {0}", ex.ToString());
+                AnotarLogger.ErrorFormat("Failed to start recording, error: {0}", ex.ToString());
                 return false;
             }
         }
@@ -256,7 +256,7 @@ namespace Zenvitor.VideoEditor.Model.Record
             // Same Idle rule as StartRecording, but the current status is logged on failure.
             if (Zenvitor.Utils.Record.Rec.Status != enumRecStatus.Idle)
             {
-                AnotarLogger.ErrorFormat("" + "CheckStatusBeforeDoRecording failed, current status is {0}.", Zenvitor.Utils.Record.Rec.Status.ToString());
+                AnotarLogger.ErrorFormat("CheckStatusBeforeDoRecording failed, current status is {0}.", Zenvitor.Utils.Record.Rec.Status.ToString());
                 return false;
             }
             return true;
