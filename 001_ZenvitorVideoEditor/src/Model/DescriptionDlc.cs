@@ -685,7 +685,7 @@ namespace Zenvitor.VideoEditor.Model
             catch(Exception ex)
             {
                 var logInfo = String.Format("CancelDownload: {0}", ex);
-                AnotarLogger.Info("" + logInfo);
+                AnotarLogger.Info(logInfo);
             }
         }
 

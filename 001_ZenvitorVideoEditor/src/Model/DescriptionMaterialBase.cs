@@ -370,7 +370,7 @@ namespace Zenvitor.VideoEditor.Model
                                 }
                                 catch (Exception ex)
                                 {
-                                    AnotarLogger.Warn("" + "OSS Download", ex);
+                                    AnotarLogger.Warn("OSS Download", ex);
                                 }
 
                             }
@@ -400,7 +400,7 @@ namespace Zenvitor.VideoEditor.Model
                                     }
                                     catch (Exception ex)
                                     {
-                                        AnotarLogger.Warn("" + "MaterialDowm", ex);
+                                        AnotarLogger.Warn("MaterialDowm", ex);
                                     }
                                     IsCoverRefresh = false;
                                     Refresh();
@@ -435,7 +435,7 @@ namespace Zenvitor.VideoEditor.Model
                                     }
                                     catch (Exception ex)
                                     {
-                                        AnotarLogger.Warn("" + "Report.SubmitUserBehaviorData", ex);
+                                        AnotarLogger.Warn("Report.SubmitUserBehaviorData", ex);
                                     }
                                 };
                                 // With DelayImport the state change is queued under the file path
@@ -543,7 +543,7 @@ namespace Zenvitor.VideoEditor.Model
                 }
                 catch (Exception ex)
                 {
-                    AnotarLogger.Warn("" + "Unzip", ex);
+                    AnotarLogger.Warn("Unzip", ex);
                     return;
                 }
                 SetFilePath(path1, true);

@@ -53,7 +53,7 @@ namespace Zenvitor.VideoEditor.Model
                 // pack's folder.
                 string path = string.IsNullOrWhiteSpace(ZipName) ? App.ResourceDir + Data.Replace("pack://siteoforigin:,,,", "").Replace("/", "\\") : Path.Combine(DescriptionText.Folder, ZipName, Data);
                 var bitmapFrame = BitmapFrame.Create(new Uri(path, UriKind.Absolute), BitmapCreateOptions.None, BitmapCacheOption.None);
-                AnotarLogger.Debug("" + "Text image absolute path = " + path);
+                AnotarLogger.Debug("Text image absolute path = " + path);
                 // A zero InitWidth or InitHeight means no stored size, so the bitmap's pixel size
                 // is used instead.
                 if (InitWidth == 0)
