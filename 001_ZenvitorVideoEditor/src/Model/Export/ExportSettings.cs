@@ -101,7 +101,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                 // path check then refuses it until the user picks a folder.
                 Directory = "";               
                 string error = "Create MyDocuments error! " +  e.Message;
-                AnotarLogger.Error("" + error);
+                AnotarLogger.Error(error);
             }
             ChooseOutputDirCommand = ReactiveCommand.CreateFromObservable((string title) => CommonObservable.Instance.CommandSelectFolder.Execute (title)).DisposeWith (Disposer);
             // Blank selections are ignored, and the chosen folder is stored as a full path.
@@ -628,7 +628,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                     //Preview timeline
                     {
                         string s = "Preview TimeLine :\n" + outputTimeLine.JsonToString(true,true,Newtonsoft.Json.Formatting.None, Newtonsoft.Json.DefaultValueHandling.Ignore, Newtonsoft.Json.TypeNameHandling.All);
-                        AnotarLogger.Debug("" + s);
+                        AnotarLogger.Debug(s);
                     }
 
                 }, async (sender, args) =>
@@ -801,7 +801,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                 // empty string, and the player is asked to reload its source.
                 updateInitSourceCRC?.Invoke(string.Empty);
                 string message = "Operating ExcuteExport sendMessage play.";
-                AnotarLogger.Debug("" + message);
+                AnotarLogger.Debug(message);
                 MessageBus.Current.SendMessage<InitSourceParam>(null, "InitSource");
             }
         }
@@ -910,14 +910,14 @@ namespace Zenvitor.VideoEditor.Model.Export
                     int result = -1;
                     {
                         string s = "Export LoadTimeLine";
-                        AnotarLogger.Info("" + s);
+                        AnotarLogger.Info(s);
                         outputTimeLine = outputMedia.ToExportTimeLine();
                         TimelineBuilder.LoadTimeLine(outputTimeLine);
                         s = "Export LoadTimeLine End.";
-                        AnotarLogger.Info("" + s);
+                        AnotarLogger.Info(s);
                         //export timeline
                         s = "Export TimeLine :\n"+outputTimeLine.JsonToString(true,true,Newtonsoft.Json.Formatting.None, Newtonsoft.Json.DefaultValueHandling.Ignore, Newtonsoft.Json.TypeNameHandling.All);
-                        AnotarLogger.Debug("" + s);
+                        AnotarLogger.Debug(s);
 
                         int textcount = 0;
                         outputMedia.Items.OfType<TextTrack>().ForEach(track => textcount += track.Items.Count());
@@ -940,12 +940,12 @@ namespace Zenvitor.VideoEditor.Model.Export
                             outputInfo.out_file = tempOutFile;
 
                             s = "Do FFMpegCommand begin...";
-                            AnotarLogger.Info("" + s);
+                            AnotarLogger.Info(s);
                             // The arguments are joined with '|' and passed as UTF-8 bytes. An
                             // argument containing '|' would be split apart on the native side.
                             result = MediaLib.FFMpegCommand(Encoding.UTF8.GetBytes(string.Join("|", paramList)));
                             s = "Do FFMpegCommand end...";
-                            AnotarLogger.Info("" + s);
+                            AnotarLogger.Info(s);
                             if (!needPublish) //保存到本地视频文件夹中的导出文件
                             {
                                 if (result == 0)
@@ -983,7 +983,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                     {
                         Exception exception = task.Exception;                        
                         string errMsg = string.Format("Export|{0}|", exception?.GetBaseException().Message);
-                        string temA = "" + errMsg;
+                        string temA = errMsg;
                         AnotarLogger.Fatal(temA, exception);
                         return "Failed";
                     }
@@ -1017,7 +1017,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                     {
                         Exception exception = task.Exception;
                         string errMsg = string.Format("Export|{0}|", exception?.GetBaseException().Message);
-                        string temA = "" + errMsg;
+                        string temA = errMsg;
                         AnotarLogger.Fatal(temA, exception);
                         return "Failed";
                     }
@@ -1350,7 +1350,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                             KuaiShouUploadeService.UploadError result = await KuaiShouUploadeService.Instance.BeginUpload(model, tokenSource);
 
                             string s = "Publish result : " +result.ToString();
-                            AnotarLogger.Info("" + s);
+                            AnotarLogger.Info(s);
 
                             string publishResult = (result == KuaiShouUploadeService.UploadError.Successful) ? "PublishSuccessful" : "PublishFailed";
 
@@ -1512,7 +1512,7 @@ namespace Zenvitor.VideoEditor.Model.Export
             {
                    //error information
                     string errMsg = "Export path error."+ Path.GetDirectoryName(outFile);
-                string temA = "" + errMsg;
+                string temA = errMsg;
                 AnotarLogger.Error(temA);
                 bCanWrite = false;
             }
