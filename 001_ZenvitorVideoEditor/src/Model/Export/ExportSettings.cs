@@ -983,8 +983,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                     {
                         Exception exception = task.Exception;                        
                         string errMsg = string.Format("Export|{0}|", exception?.GetBaseException().Message);
-                        string temA = errMsg;
-                        AnotarLogger.Fatal(temA, exception);
+                        AnotarLogger.Fatal(errMsg, exception);
                         return "Failed";
                     }
                     // When publishing, this step hands the dialog on to the upload step, and the
@@ -1017,8 +1016,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                     {
                         Exception exception = task.Exception;
                         string errMsg = string.Format("Export|{0}|", exception?.GetBaseException().Message);
-                        string temA = errMsg;
-                        AnotarLogger.Fatal(temA, exception);
+                        AnotarLogger.Fatal(errMsg, exception);
                         return "Failed";
                     }
                     return task.Result;
@@ -1512,8 +1510,7 @@ namespace Zenvitor.VideoEditor.Model.Export
             {
                    //error information
                     string errMsg = "Export path error."+ Path.GetDirectoryName(outFile);
-                string temA = errMsg;
-                AnotarLogger.Error(temA);
+                AnotarLogger.Error(errMsg);
                 bCanWrite = false;
             }
 
