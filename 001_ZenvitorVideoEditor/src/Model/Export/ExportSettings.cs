@@ -398,12 +398,12 @@ namespace Zenvitor.VideoEditor.Model.Export
                 }
                 catch{}
                 Formats.Clear();
-                var weee = from o in FormatsAll
+                var profiles = from o in FormatsAll
                            group o by o.Profile into s
                            select s.Key;
                 // Formats holds one entry per profile. The priority is the entry marked selected,
                 // then quality 0, then the first one.
-                foreach (var Item in weee)
+                foreach (var Item in profiles)
                 { 
                     if(FormatsAll.Where(o => o.Profile.Name == Item.Name).Any(o => o.IsSelect))
                     {
