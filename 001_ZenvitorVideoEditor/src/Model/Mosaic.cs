@@ -132,7 +132,7 @@ namespace Zenvitor.VideoEditor.Model
         /// </summary>
         private void Items_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            PlayerService.SetPlaying(1, false);
+            PlayerService.SetPlaying(PlayerService.MainPlayer, false);
             RaisePropertyChanged("WaterMarks");
         }
 

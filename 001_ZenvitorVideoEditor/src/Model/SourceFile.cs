@@ -249,7 +249,7 @@ namespace Zenvitor.VideoEditor.Model
 
         public override void AddSelectedItemsToTrack(DescriptionBase selectedItem = null, bool isRightClickOnDlc = false)
         {
-            PlayerService.SetPlaying(1, false);
+            PlayerService.SetPlaying(PlayerService.MainPlayer, false);
             ITrack targetTrack = null;
             // This mark stays in AddMaterialTimes for one second and is then removed on the UI
             // thread.

@@ -573,7 +573,7 @@ namespace Zenvitor.VideoEditor.Model.Export
         public async Task ExcuteExport(object formatType, Action<string> updateInitSourceCRC = null, FormatType formatTypeSelect = FormatType.None)
         {
             {
-                PlayerService.SetPlaying(1);
+                PlayerService.SetPlaying(PlayerService.MainPlayer);
 
                 // The delegate is kept in a static field so the garbage collector cannot reclaim
                 // it while the native library still holds the function pointer. A delegate held

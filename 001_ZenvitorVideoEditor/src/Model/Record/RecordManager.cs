@@ -645,7 +645,7 @@ namespace Zenvitor.VideoEditor.Model.Record
                {
                    // After 50 ms, the playhead moves half a frame past the clip end, given in
                    // seconds, e.g. end 300 at 30 fps gives 300.5 / 30 ≈ 10.017 s.
-                   PlayerService.SetProgress(1, Convert.ToDouble(Convert.ToDecimal(recordItem.TrackLeft.Value + recordItem.TrackWidth.Value + 0.5) / TrackBasedObject.FrameRate.Value));
+                   PlayerService.SetProgress(PlayerService.MainPlayer, Convert.ToDouble(Convert.ToDecimal(recordItem.TrackLeft.Value + recordItem.TrackWidth.Value + 0.5) / TrackBasedObject.FrameRate.Value));
                });
 
                 //通知订阅者  LocateTrack
