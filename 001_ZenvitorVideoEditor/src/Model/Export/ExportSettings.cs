@@ -902,10 +902,9 @@ namespace Zenvitor.VideoEditor.Model.Export
                     BehaviorHelper.FunctionUsing.SetData("text_track_count",
      outputMedia.Items.OfType<TextTrack>().Where(o => o.Items.Count > 0).Count().ToString());
                     BehaviorHelper.OutputSetting.SetData("OutputQuality", outputFormat.Quality);
-                    Action<string> tempInitSourceCRC = updateInitSourceCRC;
                     // The callback receives a CRC of the serialized track items, taken just before
                     // rendering.
-                    tempInitSourceCRC?.Invoke(outputMedia.Items.JsonToString(true, true, Newtonsoft.Json.Formatting.None, Newtonsoft.Json.DefaultValueHandling.Ignore, Newtonsoft.Json.TypeNameHandling.All).GetCRC());
+                    updateInitSourceCRC?.Invoke(outputMedia.Items.JsonToString(true, true, Newtonsoft.Json.Formatting.None, Newtonsoft.Json.DefaultValueHandling.Ignore, Newtonsoft.Json.TypeNameHandling.All).GetCRC());
 
                     int result = -1;
                     {
@@ -1478,9 +1477,8 @@ namespace Zenvitor.VideoEditor.Model.Export
             });
         }
 
-        private static bool FilePathCheck(string filePath)
+        private static bool FilePathCheck(string outFile)
         {
-            string outFile = filePath;
             // An empty path, or one whose folder does not exist, is refused with a message before
             // any write test.
             if (string.IsNullOrEmpty(outFile) || !System.IO.Directory.Exists(Path.GetDirectoryName(outFile)))
