@@ -647,15 +647,15 @@ namespace Zenvitor.VideoEditor.Model.Export
 
                              BehaviorHelper.FunctionUsing.SetData("kwai_publish_click", "kwai_publish_before_output_click");
 
-                             string task = outputMedia.MediaEditor.Out_Convert_task.out_file;
+                             string publishFile = outputMedia.MediaEditor.Out_Convert_task.out_file;
                          
                              await SaveUserProfile(outputMedia);
                          
                              try
                              {
-                                 task = FileNameCheck(task);
-                                 outputMedia.MediaEditor.Out_Convert_task.out_file = task;
-                                 new FileInfo(task).Directory?.Create();
+                                 publishFile = FileNameCheck(publishFile);
+                                 outputMedia.MediaEditor.Out_Convert_task.out_file = publishFile;
+                                 new FileInfo(publishFile).Directory?.Create();
                              }
                              catch { }
                             
@@ -666,12 +666,12 @@ namespace Zenvitor.VideoEditor.Model.Export
                              if (isPublish && FormatType == FormatType.Video)
                              {
                                  var name = Path.GetFileName(outputMedia.MediaEditor.Out_Convert_task.out_file);
-                                 var file = Path.Combine(App.AppdataDir, "Upload");
-                                 if (!System.IO.Directory.Exists(file))
+                                 var uploadFolder = Path.Combine(App.AppdataDir, "Upload");
+                                 if (!System.IO.Directory.Exists(uploadFolder))
                                  {
-                                     System.IO.Directory.CreateDirectory(file);
+                                     System.IO.Directory.CreateDirectory(uploadFolder);
                                  }
-                                 task = Path.Combine(file, name);
+                                 publishFile = Path.Combine(uploadFolder, name);
                              }
 
                          
@@ -688,7 +688,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                                  {
                                      outputMedia.Report();
                                      CanPunlish = false;
-                                     var retExportPub = await ExportCore(outputMedia, task, true, updateInitSourceCRC);
+                                     var retExportPub = await ExportCore(outputMedia, publishFile, true, updateInitSourceCRC);
                                      CanPunlish = true;
                                      (sender as DispatcherObject).SafeInvoke(
                                          () =>
