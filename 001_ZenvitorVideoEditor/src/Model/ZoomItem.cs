@@ -220,11 +220,11 @@ namespace Zenvitor.VideoEditor.Model
         /// </summary>
         private void Crop_CropSubmitted(object sender, EventArgs e)
         {
-            var rv = new Rect(Crop.WaterMark.Size);
-            var rw = WaterMark.Rect;
-            rw.Offset((Vector)crop.Offset);
+            var cropBounds = new Rect(Crop.WaterMark.Size);
+            var absoluteRect = WaterMark.Rect;
+            absoluteRect.Offset((Vector)crop.Offset);
 
-            var inter = Rect.Intersect(WaterMark.Rect, rv);
+            var inter = Rect.Intersect(WaterMark.Rect, cropBounds);
             // Rect.Intersect gives Rect.Empty, whose position is infinite. A zero rect keeps the
             // values finite.
             if (inter.IsEmpty) inter = new Rect();
