@@ -183,10 +183,10 @@ namespace Zenvitor.VideoEditor.Model
             return SourceCategoryViewModel.OverlayCoverFolder;
         }
 
-        public void CompareInitialValue(CloudItem musicItem)
+        public void CompareInitialValue(CloudItem cloudItem)
         {
             // BaseItem must be set before this is called.
-            IsCoverRefresh = BaseItem.Cover_url != musicItem.Cover_url;
+            IsCoverRefresh = BaseItem.Cover_url != cloudItem.Cover_url;
         }
 
         public void GetCoverPicture(string filename = "")

@@ -734,11 +734,11 @@ namespace Zenvitor.VideoEditor.Model
             return MaterialType.None;
         }
         //赋值时判断封面是否有变化
-        public void CompareInitialValue(CloudItem musicItem)
+        public void CompareInitialValue(CloudItem cloudItem)
         {
             // Call this before assigning the new item. A changed cover URL sets IsCoverRefresh,
             // and GetNewData then fetches the cover again even when the local file is valid.
-            if (this.BaseItem.Cover_url != musicItem.Cover_url)
+            if (this.BaseItem.Cover_url != cloudItem.Cover_url)
                 this.IsCoverRefresh = true;
             else
                 this.IsCoverRefresh = false;

@@ -23,9 +23,9 @@ namespace Zenvitor.VideoEditor.Model
         public LabelType()
         {
         }
-        public LabelType(CloudLabelItem musicItem)
+        public LabelType(CloudLabelItem labelItem)
         {
-            BaseItem = musicItem;
+            BaseItem = labelItem;
             SetTitleName();
 
             // Rebuilds LableTitle whenever the count or the title changes, e.g. "Music ( 12 )". It
@@ -48,7 +48,7 @@ namespace Zenvitor.VideoEditor.Model
         /// <summary>
         /// Assigning the event here replaces any handlers subscribed earlier.
         /// </summary>
-        public LabelType(CloudLabelItem musicItem, Action action) : this(musicItem)
+        public LabelType(CloudLabelItem labelItem, Action action) : this(labelItem)
         {
             LabelCheckChangedEvent = action;
         }

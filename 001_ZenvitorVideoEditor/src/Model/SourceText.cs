@@ -436,10 +436,10 @@ namespace Zenvitor.VideoEditor.Model
             return text;
         }
 
-        public void CompareInitialValue(CloudItem musicItem)
+        public void CompareInitialValue(CloudItem cloudItem)
         {
             // A changed cover URL sets IsCoverRefresh to true; an unchanged one sets it to false.
-            IsCoverRefresh = BaseItem.Cover_url != musicItem.Cover_url;
+            IsCoverRefresh = BaseItem.Cover_url != cloudItem.Cover_url;
         }
     }
 
