@@ -661,10 +661,9 @@ namespace Zenvitor.VideoEditor.Model
 
         private async void AddCommandImpl(string[] files)
         {
-            var a = files;
             {
 
-                await Task.Run(() => { LoadFile(a); });
+                await Task.Run(() => { LoadFile(files); });
             }
 
 
