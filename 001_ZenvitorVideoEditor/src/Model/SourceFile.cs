@@ -333,7 +333,7 @@ namespace Zenvitor.VideoEditor.Model
         /// </summary>
         public override void LoadMaterial(IScheduler scheduler)
         {
-            var time1 = DateTime.Now;
+            var loadStart = DateTime.Now;
             string log = $"TimeSet loadSourceFile Begin";
             AnotarLogger.Info(log);
             Items.ClearOnScheduler();
@@ -351,14 +351,14 @@ namespace Zenvitor.VideoEditor.Model
                 // Deserializing runs FilterInvalid, so entries whose Path no longer exists are
                 // already gone. The file is read on the calling thread, while the entries are
                 // built on the dispatcher.
-                SourceFile tempfile = File.ReadAllText(SourceCategoryViewModel.PathSource).JsonFromString<SourceFile>();
+                SourceFile savedSourceFile = File.ReadAllText(SourceCategoryViewModel.PathSource).JsonFromString<SourceFile>();
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    if (tempfile != null)
+                    if (savedSourceFile != null)
                     {
                         var addDescriptionFiles = new List<DescriptionFile>();
                         var tokenSource = new CancellationTokenSource();
-                        tempfile.Items.ForEach(o =>
+                        savedSourceFile.Items.ForEach(o =>
                         {
                             try
                             {
@@ -441,8 +441,8 @@ namespace Zenvitor.VideoEditor.Model
             {
                 LabelItems.ForEach(item => item.SetTitleName());
             });
-            var time2 = DateTime.Now;
-            var span = new TimeSpan(time2.Ticks).Subtract(new TimeSpan(time1.Ticks));
+            var loadEnd = DateTime.Now;
+            var span = new TimeSpan(loadEnd.Ticks).Subtract(new TimeSpan(loadStart.Ticks));
             var times = new
             {
                 ImportTime = span.TotalSeconds,
@@ -1043,10 +1043,10 @@ namespace Zenvitor.VideoEditor.Model
         {
             // This returns null when cancelled before starting or when the file cannot be
             // imported.
-            DescriptionFile pair = null;
+            DescriptionFile descriptionFile = null;
             if (!token.IsCancellationRequested)
             {
-                var date1 = DateTime.Now;
+                var importStart = DateTime.Now;
                 fileImport.FileName = info.Name;
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
@@ -1055,26 +1055,26 @@ namespace Zenvitor.VideoEditor.Model
                 // Snapshot taken after the first 15 units, so the step above can measure what
                 // conversion added.
                 var frontProgress = fileImport.Progress;
-                bool fileType = CheckSourceCanImport(info, out ConvertTask convertTask, token, fileImport);
+                bool canImport = CheckSourceCanImport(info, out ConvertTask convertTask, token, fileImport);
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     //展示进度条
                     fileImport.Progress += convertTime - (fileImport.Progress - frontProgress);
                 }));
-                if (fileType && !token.IsCancellationRequested)
+                if (canImport && !token.IsCancellationRequested)
                 {
                     // Subtitle extensions produce DescriptionAss, and everything else produces
                     // DescriptionFile.
-                    pair = FileAssociation.SubtitleFiles.Contains(Path.GetExtension(info.FullName), StringComparison.OrdinalIgnoreCase) ? (convertTask != null ? new DescriptionAss(convertTask) : new DescriptionAss(info.FullName)) : (convertTask != null ? new DescriptionFile(convertTask) : new DescriptionFile(info.FullName));
-                    pair.OriginalPath = info.FullName;//path做下替换，重新做了基数导致路径改变
-                    pair.DisplayName = info.Name;
+                    descriptionFile = FileAssociation.SubtitleFiles.Contains(Path.GetExtension(info.FullName), StringComparison.OrdinalIgnoreCase) ? (convertTask != null ? new DescriptionAss(convertTask) : new DescriptionAss(info.FullName)) : (convertTask != null ? new DescriptionFile(convertTask) : new DescriptionFile(info.FullName));
+                    descriptionFile.OriginalPath = info.FullName;//path做下替换，重新做了基数导致路径改变
+                    descriptionFile.DisplayName = info.Name;
                     Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
                         //展示进度条
                         fileImport.Progress += 15;
                     }));
                 }
-                if (pair == null)
+                if (descriptionFile == null)
                 {
                     Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
@@ -1082,7 +1082,7 @@ namespace Zenvitor.VideoEditor.Model
                         fileImport.Progress += 30;
                     }));
                 }
-                if (!fileType || (pair != null && pair.MediaType == MediaType.Unknown))
+                if (!canImport || (descriptionFile != null && descriptionFile.MediaType == MediaType.Unknown))
                 {
                     if (!isImportCancel)
                     {
@@ -1090,11 +1090,11 @@ namespace Zenvitor.VideoEditor.Model
                         isImportTip = true;
                     }
                 }
-                var date2 = DateTime.Now;
-                var time = (date2 - date1).TotalMilliseconds;
+                var importEnd = DateTime.Now;
+                var time = (importEnd - importStart).TotalMilliseconds;
                 BehaviorHelper.FunctionUsing.SetData("import_duration", time.ToString());
             }
-            return pair;
+            return descriptionFile;
         }
         public static void ImportTip()
         {
@@ -1285,20 +1285,20 @@ namespace Zenvitor.VideoEditor.Model
             // int.MaxValue.
             if (convertTask.in_fname.ToUpper() == "HEVC" || checked(convertTask.in_reso_w * convertTask.in_reso_h) >= 8294400)//4k转1080p
             {
-                int _w = convertTask.in_reso_w;
-                int _h = convertTask.in_reso_h;
+                int targetWidth = convertTask.in_reso_w;
+                int targetHeight = convertTask.in_reso_h;
                 if (checked(convertTask.in_reso_w * convertTask.in_reso_h) >= 8294400)
                 {
-                    var vhigh_w = App.IsSupport2K ? 1440 : 1080;
-                    // The long side is scaled so the short side becomes vhigh_w and the aspect
+                    var shortSide = App.IsSupport2K ? 1440 : 1080;
+                    // The long side is scaled so the short side becomes shortSide and the aspect
                     // ratio is kept. For example, 3840 × 2160 without 2K support gives round(3840
                     // / 2160 × 1080) = 1920. Landscape therefore becomes 1920 × 1080 and portrait
                     // 2160 × 3840 becomes 1080 × 1920.
-                    var result = Convert.ToInt32(Math.Max(convertTask.in_reso_w, convertTask.in_reso_h) * 1.0 / Math.Min(convertTask.in_reso_w, convertTask.in_reso_h) * vhigh_w);
-                    // A square input is neither wider nor taller, so both sides take result. For
+                    var longSide = Convert.ToInt32(Math.Max(convertTask.in_reso_w, convertTask.in_reso_h) * 1.0 / Math.Min(convertTask.in_reso_w, convertTask.in_reso_h) * shortSide);
+                    // A square input is neither wider nor taller, so both sides take longSide. For
                     // example, 2880 × 2880 becomes 1080 × 1080.
-                    _w = convertTask.in_reso_w < convertTask.in_reso_h ? vhigh_w : result;
-                    _h = convertTask.in_reso_w > convertTask.in_reso_h ? vhigh_w : result;
+                    targetWidth = convertTask.in_reso_w < convertTask.in_reso_h ? shortSide : longSide;
+                    targetHeight = convertTask.in_reso_w > convertTask.in_reso_h ? shortSide : longSide;
                 }
 
                 string sourceExe = AppDomain.CurrentDomain.BaseDirectory + "Transcode.exe";
@@ -1308,7 +1308,7 @@ namespace Zenvitor.VideoEditor.Model
                 string fileInput = "\"" + info.FullName + "\"";
                 string fileOut = "\"" + destFile + "\"";
                 // Argument order: quoted input, quoted output, target width, target height.
-                var arg = string.Format("{0} {1} {2} {3}", fileInput, fileOut, _w, _h);
+                var arg = string.Format("{0} {1} {2} {3}", fileInput, fileOut, targetWidth, targetHeight);
                 ExecuteExe(sourceExe, arg, convertTask, fileImport);
                 // The task now points at the converted file and is probed again, so its size and
                 // codec describe what is imported.
