@@ -1196,8 +1196,7 @@ namespace Zenvitor.VideoEditor.Model
 
         private static DescriptionFile CreateDubbingFile(string filePath)
         {
-            DescriptionFile pair = new DescriptionFile(filePath);
-            return pair;
+            return new DescriptionFile(filePath);
         }
 
         /// <summary>
