@@ -321,9 +321,7 @@ namespace Zenvitor.VideoEditor.Model
         /// </summary>
         public override SegmentBase CreateSegment()
         {
-            var segmentText = new SegmentText(this);
-
-            return segmentText;
+            return new SegmentText(this);
         }
 
         public SegmentTextModel()
@@ -376,8 +374,7 @@ namespace Zenvitor.VideoEditor.Model
 
         public override SegmentBase CreateSegment()
         {
-            var segmentImage = new SegmentImage(this);
-            return segmentImage;
+            return new SegmentImage(this);
         }
 
         public SegmentImageModel()
@@ -459,8 +456,7 @@ namespace Zenvitor.VideoEditor.Model
         }
         public override SegmentBase CreateSegment()
         {
-            var segmentColorVideo = new SegmentColorVideo(this);
-            return segmentColorVideo;
+            return new SegmentColorVideo(this);
         }
 
         /// <summary>
