@@ -35,7 +35,7 @@ namespace Zenvitor.VideoEditor.Model
             {
                 return new BitmapImage();
             }
-            BitmapImage bit3 = new BitmapImage();
+            BitmapImage bitmap = new BitmapImage();
 
             string file = imagePath;
             if (File.Exists(file))
@@ -45,13 +45,13 @@ namespace Zenvitor.VideoEditor.Model
                 using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read))
                 {
                     MemoryStream ms = new MemoryStream(new BinaryReader(fs).ReadBytes((int)fs.Length));
-                    bit3.BeginInit();
-                    bit3.StreamSource = ms;
-                    bit3.EndInit();
+                    bitmap.BeginInit();
+                    bitmap.StreamSource = ms;
+                    bitmap.EndInit();
                 }
             }
 
-            return bit3;
+            return bitmap;
         }
     }
 }
