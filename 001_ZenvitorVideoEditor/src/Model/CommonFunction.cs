@@ -37,12 +37,11 @@ namespace Zenvitor.VideoEditor.Model
             }
             BitmapImage bitmap = new BitmapImage();
 
-            string file = imagePath;
-            if (File.Exists(file))
+            if (File.Exists(imagePath))
             {
                 // The bytes are copied into memory so the file closes when the using block ends. A
                 // missing file gives an empty BitmapImage.
-                using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read))
+                using (FileStream fs = new FileStream(imagePath, FileMode.Open, FileAccess.Read))
                 {
                     MemoryStream ms = new MemoryStream(new BinaryReader(fs).ReadBytes((int)fs.Length));
                     bitmap.BeginInit();
