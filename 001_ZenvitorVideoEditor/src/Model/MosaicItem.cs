@@ -26,9 +26,9 @@ namespace Zenvitor.VideoEditor.Model
                 hostWidth = value;
                 // The scale is measured against a 400x300 reference. A host of 800x450 gives
                 // max(2, 1.5) = 2. A non-finite result falls back to 1.
-                var s = Math.Max(hostWidth / 400, hostHeight / 300);
+                var scale = Math.Max(hostWidth / 400, hostHeight / 300);
 
-                MagicScaleX.Value = MagicScaleY.Value = double.IsNaN(s) || double.IsInfinity(s) ? 1 : s;
+                MagicScaleX.Value = MagicScaleY.Value = double.IsNaN(scale) || double.IsInfinity(scale) ? 1 : scale;
             }
             get
             {
@@ -41,9 +41,9 @@ namespace Zenvitor.VideoEditor.Model
             set
             {
                 hostHeight = value;
-                var s = Math.Max(hostWidth / 400, hostHeight / 300);
+                var scale = Math.Max(hostWidth / 400, hostHeight / 300);
 
-                MagicScaleX.Value = MagicScaleY.Value = double.IsNaN(s) || double.IsInfinity(s) ? 1 : s;
+                MagicScaleX.Value = MagicScaleY.Value = double.IsNaN(scale) || double.IsInfinity(scale) ? 1 : scale;
             }
             get
             {
