@@ -65,12 +65,11 @@ namespace Zenvitor.VideoEditor.Model
             {
                 // Convert.ToInt64 rounds to the nearest even integer, so 2.5 becomes 2. The setter
                 // ignores assignments.
-                var rs = new WaterMark
+                return new WaterMark
                 {
                     Offset = new System.Windows.Point(Convert.ToInt64(Left.Value), Convert.ToInt64(Top.Value)),
                     Size = new System.Windows.Size(Convert.ToInt64(Width.Value), Convert.ToInt64(Height.Value))
                 };
-                return rs;
             }
             set
             {
@@ -82,12 +81,11 @@ namespace Zenvitor.VideoEditor.Model
             get
             {
                 // Same rectangle in source pixels. Mosaic builds its render lists from this one.
-                var rs = new WaterMark
+                return new WaterMark
                 {
                     Offset = new System.Windows.Point(Convert.ToInt64(ActualLeft.Value), Convert.ToInt64(ActualTop.Value)),
                     Size = new System.Windows.Size(Convert.ToInt64(ActualWidth.Value), Convert.ToInt64(ActualHeight.Value))
                 };
-                return rs;
             }
             set
             {
