@@ -211,21 +211,21 @@ namespace Zenvitor.VideoEditor.Model
                 item.Left.Value = item.ActualLeft.Value * ScaleX.Value;
                 item.Top.Value = item.ActualTop.Value * ScaleY.Value;
             });
-            var croprect = new System.Windows.Rect(Crop.WaterMark.Size);
+            var cropBounds = new System.Windows.Rect(Crop.WaterMark.Size);
            
             Items.ForEach(item =>
             {
-                var r = item.ActualWaterMark.Rect;
-                r.Offset((Vector)Crop.Offset);
-                var cr = System.Windows.Rect.Intersect(item.ActualWaterMark.Rect, croprect);
+                var absoluteRect = item.ActualWaterMark.Rect;
+                absoluteRect.Offset((Vector)Crop.Offset);
+                var clipped = System.Windows.Rect.Intersect(item.ActualWaterMark.Rect, cropBounds);
                 // Rect.Empty has infinite coordinates, so it is swapped for a zero-size rectangle
                 // before scaling.
-                if (cr.IsEmpty)
-                    cr = new System.Windows.Rect();
-                item.Left.Value = cr.Left * item.ScaleX.Value;
-                item.Top.Value = cr.Top * item.ScaleY.Value;
-                item.Width.Value = cr.Width * item.ScaleX.Value;
-                item.Height.Value = cr.Height * item.ScaleY.Value;
+                if (clipped.IsEmpty)
+                    clipped = new System.Windows.Rect();
+                item.Left.Value = clipped.Left * item.ScaleX.Value;
+                item.Top.Value = clipped.Top * item.ScaleY.Value;
+                item.Width.Value = clipped.Width * item.ScaleX.Value;
+                item.Height.Value = clipped.Height * item.ScaleY.Value;
             });
             // Regions that lie wholly outside the crop are left with zero size and are removed
             // here. This removal does not go through the ActionManager.
