@@ -332,17 +332,16 @@ namespace Zenvitor.VideoEditor.Model
         public void SetEdtingProperty(System.Windows.Size fileSize)
         {
             var renderingsize = OutputMedia.Current.Value.RenderingSize;
-            var viewsize = fileSize;
             double w, h;
-            if (viewsize.Width / viewsize.Height > renderingsize.Width / renderingsize.Height)
+            if (fileSize.Width / fileSize.Height > renderingsize.Width / renderingsize.Height)
             {
                 w = renderingsize.Width;
-                h = w * viewsize.Height / viewsize.Width;
+                h = w * fileSize.Height / fileSize.Width;
             }
             else
             {
                 h = renderingsize.Height;
-                w = h * viewsize.Width / viewsize.Height;
+                w = h * fileSize.Width / fileSize.Height;
             }
             EditingWidth.Value = w;
             EditingHeight.Value = h;
