@@ -43,8 +43,8 @@ namespace Zenvitor.VideoEditor.Model
                     }
                     // Average of width/400 and height/300: 1920×1080 gives (4.8 + 3.6) / 2 = 4.2.
                     // NaN or infinity falls back to 1.
-                    var imagenums = (descriptionFile.Width / 400 + descriptionFile.Height / 300) / 2;
-                    MagicScaleX.Value = MagicScaleY.Value = double.IsNaN(imagenums) || double.IsInfinity(imagenums) ? 1 : imagenums;
+                    var scale = (descriptionFile.Width / 400 + descriptionFile.Height / 300) / 2;
+                    MagicScaleX.Value = MagicScaleY.Value = double.IsNaN(scale) || double.IsInfinity(scale) ? 1 : scale;
                 }
             }
         }
@@ -123,13 +123,13 @@ namespace Zenvitor.VideoEditor.Model
 
             this.IsRatio.Subscribe((value) => {
                 if (OutputMedia.Current.Value != null) {
-                    var ratio = OutputMedia.Current.Value.RenderingSize;
+                    var renderingSize = OutputMedia.Current.Value.RenderingSize;
                     if (value)
                     {
                         // Width is clamped first and Height then uses the new width, so 1000×1000
                         // at 16:9 becomes 1000×562.5. This runs only when the ratio is turned on.
-                        this.Width.Value = Math.Min(this.Width.Value, this.Height.Value * ratio.Width / ratio.Height);
-                        this.Height.Value = Math.Min(this.Height.Value, this.Width.Value * ratio.Height / ratio.Width);
+                        this.Width.Value = Math.Min(this.Width.Value, this.Height.Value * renderingSize.Width / renderingSize.Height);
+                        this.Height.Value = Math.Min(this.Height.Value, this.Width.Value * renderingSize.Height / renderingSize.Width);
                     }
                 }
             });
