@@ -47,9 +47,7 @@ namespace Zenvitor.VideoEditor.Model
             }
             else
             {
-                string path = "";
-                path = Path.Combine(DescriptionText.Folder, ZipName, Data);
-                temp = path;
+                temp = Path.Combine(DescriptionText.Folder, ZipName, Data);
             }
             // Only the pixel size is taken from this frame.
             var bf = BitmapFrame.Create(new Uri(temp, UriKind.Absolute), BitmapCreateOptions.None, BitmapCacheOption.None);

@@ -235,25 +235,24 @@ namespace Zenvitor.VideoEditor.Model
         /// </summary>
         public void AdjustLocation(System.Windows.Size textSize)
         {
-            var size = textSize;
-            if (size.Width <= 0)
+            if (textSize.Width <= 0)
             {
                 return;
             }
 
             var originWidth = Width.Value;
-            Width.Value = size.Width;
+            Width.Value = textSize.Width;
 
             switch (ControlHorizontalAlignment)
             {
                 case "Right":
                     {
-                        Left.Value -= size.Width - originWidth;
+                        Left.Value -= textSize.Width - originWidth;
                         break;
                     }
                 case "Center":
                     {
-                        Left.Value -= (size.Width - originWidth) / 2;
+                        Left.Value -= (textSize.Width - originWidth) / 2;
                         break;
                     }
                 case "Left":
@@ -262,7 +261,7 @@ namespace Zenvitor.VideoEditor.Model
                     }
                 default:
                     {
-                        Left.Value -= (size.Width - originWidth) / 2;
+                        Left.Value -= (textSize.Width - originWidth) / 2;
                         break;
                     }
             }

@@ -30,9 +30,7 @@ namespace Zenvitor.VideoEditor.Model
             }
             else
             {
-                string path = "";
-                path = Path.Combine(DescriptionText.Folder, ZipName, Data);
-                temp = path;
+                temp = Path.Combine(DescriptionText.Folder, ZipName, Data);
             }
             var bf = BitmapFrame.Create(new Uri(temp, UriKind.Absolute), BitmapCreateOptions.None, BitmapCacheOption.None);
             string s = "Text video absolute path = " + temp;
