@@ -40,32 +40,32 @@ namespace Zenvitor.VideoEditor.Model
                 return;
             }
 
-            string temp;
+            string path;
             if (string.IsNullOrWhiteSpace(ZipName))
             {
-                temp = App.ResourceDir + Data.Replace("pack://siteoforigin:,,,", "").Replace("/", "\\");
+                path = App.ResourceDir + Data.Replace("pack://siteoforigin:,,,", "").Replace("/", "\\");
             }
             else
             {
-                temp = Path.Combine(DescriptionText.Folder, ZipName, Data);
+                path = Path.Combine(DescriptionText.Folder, ZipName, Data);
             }
             // Only the pixel size is taken from this frame.
-            var bf = BitmapFrame.Create(new Uri(temp, UriKind.Absolute), BitmapCreateOptions.None, BitmapCacheOption.None);
-            string s = "Text color video absolute path = " + temp;
+            var bitmapFrame = BitmapFrame.Create(new Uri(path, UriKind.Absolute), BitmapCreateOptions.None, BitmapCacheOption.None);
+            string s = "Text color video absolute path = " + path;
             AnotarLogger.Debug(s);
             // Left/Top held the centre point. Subtracting half the size centres the image there,
             // e.g. Left 500 and width 200 give 400. Odd sizes round down (201 / 2 = 100).
-            Left.Value = Left.Value - (bf.PixelWidth / 2);
-            Top.Value = Top.Value - bf.PixelHeight / 2;
+            Left.Value = Left.Value - (bitmapFrame.PixelWidth / 2);
+            Top.Value = Top.Value - bitmapFrame.PixelHeight / 2;
 
-            Width.Value = bf.PixelWidth;
-            Height.Value = bf.PixelHeight;
+            Width.Value = bitmapFrame.PixelWidth;
+            Height.Value = bitmapFrame.PixelHeight;
 
             // Keeps the original pixel size after Width/Height change.
-            InitWidth = bf.PixelWidth;
-            InitHeight = bf.PixelHeight;
+            InitWidth = bitmapFrame.PixelWidth;
+            InitHeight = bitmapFrame.PixelHeight;
 
-            Source = temp;
+            Source = path;
             Angle = null;
             // Cleared last, so a repeated call returns early and does not shift the segment again.
             Data = null;

@@ -38,9 +38,9 @@ namespace Zenvitor.VideoEditor.Model
             if (Data.EndsWith(".xaml"))
             {
                 Data = App.ResourceDir + new Uri(Data, UriKind.Absolute).LocalPath.Replace("/", "\\");
-                var ele = (FrameworkElement)XamlReader.Parse(File.ReadAllText(Data));
-                Width.Value = ele.Width;
-                Height.Value = ele.Height;
+                var element = (FrameworkElement)XamlReader.Parse(File.ReadAllText(Data));
+                Width.Value = element.Width;
+                Height.Value = element.Height;
                 // For example, Left 300 and Width 100 give Left 250.
                 Left.Value = Left.Value - Width.Value / 2;
                 Top.Value = Top.Value - Height.Value / 2;

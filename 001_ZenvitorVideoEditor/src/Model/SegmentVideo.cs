@@ -23,30 +23,30 @@ namespace Zenvitor.VideoEditor.Model
                 return;
             }
 
-            string temp;
+            string path;
             if (string.IsNullOrWhiteSpace(ZipName))
             {
-                temp = App.ResourceDir + Data.Replace("pack://siteoforigin:,,,", "").Replace("/", "\\");
+                path = App.ResourceDir + Data.Replace("pack://siteoforigin:,,,", "").Replace("/", "\\");
             }
             else
             {
-                temp = Path.Combine(DescriptionText.Folder, ZipName, Data);
+                path = Path.Combine(DescriptionText.Folder, ZipName, Data);
             }
-            var bf = BitmapFrame.Create(new Uri(temp, UriKind.Absolute), BitmapCreateOptions.None, BitmapCacheOption.None);
-            string s = "Text video absolute path = " + temp;
+            var bitmapFrame = BitmapFrame.Create(new Uri(path, UriKind.Absolute), BitmapCreateOptions.None, BitmapCacheOption.None);
+            string s = "Text video absolute path = " + path;
             AnotarLogger.Debug(s);
             // Left/Top held the centre point. Subtracting half the pixel size centres the image,
             // e.g. Left 500 and width 200 give 400.
-            Left.Value = Left.Value - (bf.PixelWidth / 2);
-            Top.Value = Top.Value - bf.PixelHeight / 2;
+            Left.Value = Left.Value - (bitmapFrame.PixelWidth / 2);
+            Top.Value = Top.Value - bitmapFrame.PixelHeight / 2;
 
-            Width.Value = bf.PixelWidth;
-            Height.Value = bf.PixelHeight;
+            Width.Value = bitmapFrame.PixelWidth;
+            Height.Value = bitmapFrame.PixelHeight;
 
-            InitWidth = bf.PixelWidth;
-            InitHeight = bf.PixelHeight;
+            InitWidth = bitmapFrame.PixelWidth;
+            InitHeight = bitmapFrame.PixelHeight;
 
-            Source = temp;
+            Source = path;
             Angle = null;
             // Cleared last, so a second call cannot shift the segment again.
             Data = null;
