@@ -957,7 +957,6 @@ namespace Zenvitor.VideoEditor.Model
                 if (Model.Track.TrackItem.TrackDesignerSource.Value != null && Model.Track.TrackItem.TrackDesignerSource.Value.IsOperatingText && Model.Track.TrackItem.TrackDesignerSource.Value.IsIncludeSegment(this))
                 {
                     this.IsAdjustVerticalPosition = true;
-                    var CurrentSegment = this;
                     // When a subtitle is being edited, every other text segment in all subtitle
                     // items is moved to share this segment's horizontal centre and top.
                     if (Model.Track.TrackItem.EditingItem.Value is SubtitleItem)
@@ -965,10 +964,10 @@ namespace Zenvitor.VideoEditor.Model
                         SubtitleSource.Instance.Items.ForEach(m =>
                            (m.DescriptionBase.Value as DescriptionText).Items.OfType<SegmentText>().ForEach(p =>
                            {
-                               if (p != CurrentSegment)
+                               if (p != this)
                                {
-                                   p.AlignmentByHorizonCenter(CurrentSegment.HorizontalCenterPoint);
-                                   p.AlignmentByVerticalTop(CurrentSegment.Top.Value);
+                                   p.AlignmentByHorizonCenter(this.HorizontalCenterPoint);
+                                   p.AlignmentByVerticalTop(this.Top.Value);
                                }
                            }));
                     }
