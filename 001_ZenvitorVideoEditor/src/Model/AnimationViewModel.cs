@@ -82,10 +82,10 @@ namespace Zenvitor.VideoEditor.Model
 							// coerced to 1, so the scale always stays finite.
 							try
 							{
-								var tValue = Convert.ToDouble(value);
-								if (!double.IsNaN(tValue) && !double.IsInfinity(tValue))
+								var scale = Convert.ToDouble(value);
+								if (!double.IsNaN(scale) && !double.IsInfinity(scale))
 								{
-									return tValue;
+									return scale;
 								}
 							}catch{}
 							return 1d;
@@ -101,10 +101,10 @@ namespace Zenvitor.VideoEditor.Model
 						{
 							try
 							{
-								var tValue = Convert.ToDouble(value);
-								if (!double.IsNaN(tValue) && !double.IsInfinity(tValue))
+								var scale = Convert.ToDouble(value);
+								if (!double.IsNaN(scale) && !double.IsInfinity(scale))
 								{
-									return tValue;
+									return scale;
 								}
 							}
 							catch { }
@@ -201,14 +201,14 @@ namespace Zenvitor.VideoEditor.Model
             XRotate.Children.Clear();
 			// Holds the output rendering size. Its Width and Height are the off-frame start or end
 			// points for moves and rolls.
-			var width = OutputMedia.Current.Value.RenderingSize;
+			var renderingSize = OutputMedia.Current.Value.RenderingSize;
 			Size size;
 			// Text segments report their measured render size, and other hosts use their stored
 			// Width and Height.
 			if (Host is SegmentText)
 			{
-				var rsize = (Host as SegmentText).RenderSize();
-				size = new Size(rsize.Width,rsize.Height);
+				var renderSize = (Host as SegmentText).RenderSize();
+				size = new Size(renderSize.Width,renderSize.Height);
 			}
 			else
 			{
@@ -217,7 +217,7 @@ namespace Zenvitor.VideoEditor.Model
 			// This local flag is distinct from the IsAnimating property. Only the text ZoomOut
 			// case sets it, and that makes UpdateSelection call Host.AnimationRestore after the
 			// wait.
-			var IsAnimating = false;
+			var needReset = false;
 			// Picture motions are MotionEffectType. Any other Data is cast to
 			// TextWarterMarkMoTionType, so a value of neither type throws InvalidCastException.
 			if (motion.Data is MotionEffectType)
@@ -228,7 +228,7 @@ namespace Zenvitor.VideoEditor.Model
 					case MotionEffectType.MoveUp:
 						// Starts at the output height, just below the frame, and slides up to Top.
 						// Example: a 1080 high output with Top 200 animates from 1080 to 200.
-						TopAnimation.From = width.Height;
+						TopAnimation.From = renderingSize.Height;
 						TopAnimation.To = Host.Top.Value;
 						XRotate.Children.Add(TopAnimation);
 			
@@ -242,7 +242,7 @@ namespace Zenvitor.VideoEditor.Model
 			
 						break;
 					case MotionEffectType.MoveLeft:
-						LeftAnimation.From = width.Width;
+						LeftAnimation.From = renderingSize.Width;
 						LeftAnimation.To = host.Left.Value;
 						XRotate.Children.Add(LeftAnimation);
 			
@@ -254,7 +254,7 @@ namespace Zenvitor.VideoEditor.Model
 			
 						break;
 					case MotionEffectType.MoveLeftDown:
-						LeftAnimation.From = width.Width;
+						LeftAnimation.From = renderingSize.Width;
 						LeftAnimation.To = host.Left.Value;
 						XRotate.Children.Add(LeftAnimation);
 						TopAnimation.From = -size.Height;
@@ -263,10 +263,10 @@ namespace Zenvitor.VideoEditor.Model
 			
 						break;
 					case MotionEffectType.MoveLeftUp:
-						TopAnimation.From = width.Height;
+						TopAnimation.From = renderingSize.Height;
 						TopAnimation.To = Host.Top.Value;
 						XRotate.Children.Add(TopAnimation);
-						LeftAnimation.From = width.Width;
+						LeftAnimation.From = renderingSize.Width;
 						LeftAnimation.To = host.Left.Value;
 						XRotate.Children.Add(LeftAnimation);
 			
@@ -284,7 +284,7 @@ namespace Zenvitor.VideoEditor.Model
 						LeftAnimation.From = -size.Width;
 						LeftAnimation.To = host.Left.Value;
 						XRotate.Children.Add(LeftAnimation);
-						TopAnimation.From = width.Height;
+						TopAnimation.From = renderingSize.Height;
 						TopAnimation.To = Host.Top.Value;
 						XRotate.Children.Add(TopAnimation);
 			
@@ -330,7 +330,7 @@ namespace Zenvitor.VideoEditor.Model
 				switch ((TextWarterMarkMoTionType)motion.Data)
 				{
 					case TextWarterMarkMoTionType.MoveUp:
-						TopAnimation.From = width.Height;
+						TopAnimation.From = renderingSize.Height;
 						TopAnimation.To = Host.Top.Value;
 						XRotate.Children.Add(TopAnimation);
 
@@ -341,7 +341,7 @@ namespace Zenvitor.VideoEditor.Model
 						XRotate.Children.Add(TopAnimation);
 						break;
 					case TextWarterMarkMoTionType.MoveLeft:
-						LeftAnimation.From = width.Width;
+						LeftAnimation.From = renderingSize.Width;
 						LeftAnimation.To = host.Left.Value;
 						XRotate.Children.Add(LeftAnimation);
 
@@ -353,7 +353,7 @@ namespace Zenvitor.VideoEditor.Model
 
 						break;
 					case TextWarterMarkMoTionType.UpRoll:
-						TopAnimation.From = width.Height;
+						TopAnimation.From = renderingSize.Height;
 						// This roll runs from below the frame to three overlay heights above it,
 						// not back to Top, and Restore writes the captured Top and Left back
 						// afterwards. Example: a 1080 high output and a 50 high overlay go from
@@ -365,20 +365,20 @@ namespace Zenvitor.VideoEditor.Model
 						break;
 					case TextWarterMarkMoTionType.DownRoll:
 						TopAnimation.From = -size.Height * 2;
-						TopAnimation.To = width.Height + size.Height;
+						TopAnimation.To = renderingSize.Height + size.Height;
 						LeftAnimation.FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop;
 						XRotate.Children.Add(TopAnimation);
 						Restore();
 						break;
 					case TextWarterMarkMoTionType.LeftRoll:
-						LeftAnimation.From = width.Width;
+						LeftAnimation.From = renderingSize.Width;
 						LeftAnimation.To = -size.Width * 2;
 						XRotate.Children.Add(LeftAnimation);
 						Restore();
 						break;
 					case TextWarterMarkMoTionType.RightRoll:
 						LeftAnimation.From = -size.Width;
-						LeftAnimation.To = width.Width;
+						LeftAnimation.To = renderingSize.Width;
 						XRotate.Children.Add(LeftAnimation);
 						Restore();
 						break;
@@ -400,7 +400,7 @@ namespace Zenvitor.VideoEditor.Model
 						ScaleXAnimation.From = ScaleXAnimation.To * 2;
 						ScaleYAnimation.From = ScaleYAnimation.To * 2;
 						Host.AnimationBegin();
-						IsAnimating = true;
+						needReset = true;
 						break;
 					case TextWarterMarkMoTionType.RotateClock360:
 						XRotate.Children.Add(AngleAnimation);
@@ -443,7 +443,7 @@ namespace Zenvitor.VideoEditor.Model
 
 				}
 			}
-            UpdateSelection(IsAnimating);
+            UpdateSelection(needReset);
             XRotate.Begin();
 		}
 
@@ -481,15 +481,15 @@ namespace Zenvitor.VideoEditor.Model
 	    /// </summary>
 	    private void Restore()
 	    {
-			var temptop = this.Top;
-			var templeft = this.Left;
+			var savedTop = this.Top;
+			var savedLeft = this.Left;
 	        Task.Run(() =>
 	        {
 	            Thread.Sleep(2000);
 	            this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() =>
 	            {
-	                this.Top = temptop;
-	                this.Left = templeft;
+	                this.Top = savedTop;
+	                this.Left = savedLeft;
 	            }));
 	        });
 	    }
