@@ -324,8 +324,8 @@ namespace Zenvitor.VideoEditor.Model
                                     // list, and only the first entry is used. Any failure here,
                                     // including an empty list, is logged below, and the file check
                                     // that follows then leaves State at None.
-                                    var res = CommonMaterial.GetOssData(BaseItem.Resource_id);
-                                    var itemsData = res.FromJson<OssList>();
+                                    var ossJson = CommonMaterial.GetOssData(BaseItem.Resource_id);
+                                    var itemsData = ossJson.FromJson<OssList>();
                                     var itemData = itemsData?.List.FirstOrDefault()?.Resource;
                                     src = itemData.Url ?? "";
                                     ManualResetEventSlim eventFinish = new ManualResetEventSlim();
@@ -512,26 +512,26 @@ namespace Zenvitor.VideoEditor.Model
                 SetFilePath(filePath, false);
                 return;
             };
-            string path1 = Path.Combine(filefolder, Path.GetFileNameWithoutExtension(filePath));
-            if (Directory.Exists(path1))
+            string unpackedFolder = Path.Combine(filefolder, Path.GetFileNameWithoutExtension(filePath));
+            if (Directory.Exists(unpackedFolder))
             {
                 // Text materials that already have an OriginalPath on disk keep their unpacked
                 // folder instead of being unpacked again.
                 if (GetMaterialType() == MaterialType.Text && System.IO.File.Exists(OriginalPath))
                 {
-                    SetFilePath(path1, true);
+                    SetFilePath(unpackedFolder, true);
                     return;
                 }
                 try
                 {
-                    Directory.Delete(path1, recursive: true);
+                    Directory.Delete(unpackedFolder, recursive: true);
                 }
                 catch (Exception)
                 { }
             }
             // If the delete above failed, the folder still exists and the old contents are used as
             // they are.
-            if (!Directory.Exists(path1))
+            if (!Directory.Exists(unpackedFolder))
             {
                 // ExtractToDirectory throws if any file it would write already exists, which is
                 // why an earlier copy of the unpacked folder is deleted first. The archive is
@@ -546,7 +546,7 @@ namespace Zenvitor.VideoEditor.Model
                     AnotarLogger.Warn("Unzip", ex);
                     return;
                 }
-                SetFilePath(path1, true);
+                SetFilePath(unpackedFolder, true);
                 try
                 {
                     if (File.Exists(filePath))
@@ -558,7 +558,7 @@ namespace Zenvitor.VideoEditor.Model
             }
             else
             {
-                SetFilePath(path1, true);
+                SetFilePath(unpackedFolder, true);
             }
         }
 
