@@ -156,8 +156,7 @@ namespace Zenvitor.VideoEditor.Model
             //下载封面先
             if (State != DlcState.Valid || !File.Exists(OriginalPath))
             {
-                string config = this.MaterialFileName;
-                this.GetCoverPicture(config);
+                this.GetCoverPicture(this.MaterialFileName);
                 if (State == DlcState.Downloading)
                 {
                     this.DownloadCommand.Execute(null).CatchIgnore().Subscribe();
@@ -296,7 +295,7 @@ namespace Zenvitor.VideoEditor.Model
             // token.
             using (await (isDlMainFile ? DownloadFileLock : DownloadThumbnailsLock).LockAsync(token))
             {
-                var result = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
                     if (!string.IsNullOrWhiteSpace(src))
                     {
@@ -464,7 +463,6 @@ namespace Zenvitor.VideoEditor.Model
                     }
                     return Unit.Default;
                 }, token);
-                return result;
             }
         }
 
