@@ -570,7 +570,7 @@ namespace Zenvitor.VideoEditor.Model
                              // None so the item can be downloaded again.
                              if (File.Exists(this.OriginalPath) && ConvertTask.CheckInputMedia(this.Task) != -1)
                              {
-                                 Action a = () =>
+                                 Action action = () =>
                                  {
                                      // The file is analysed before State becomes Valid, so
                                      // anything watching State sees the analysed file.
@@ -592,11 +592,11 @@ namespace Zenvitor.VideoEditor.Model
                                  // run later. Until then State stays Downloading.
                                  if (App.DelayImport)
                                  {
-                                     App.ImportActions.Add(Tuple.Create(dest, a));
+                                     App.ImportActions.Add(Tuple.Create(dest, action));
                                  }
                                  else
                                  {
-                                     a();
+                                     action();
                                  }
                              }
                              else
