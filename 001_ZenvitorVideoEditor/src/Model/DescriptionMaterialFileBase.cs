@@ -341,8 +341,7 @@ namespace Zenvitor.VideoEditor.Model
                 // 状态非有效或本地文件无效，异步下载封面
                 if ((State != DlcState.Valid || !File.Exists(OriginalPath)))
                 {
-                    string desireFileMainName = this.MaterialFileName;
-                    this.GetCoverPicture(desireFileMainName);
+                    this.GetCoverPicture(this.MaterialFileName);
                     // An item that was still downloading resumes. Any other state that is not
                     // valid becomes None.
                     if (State == DlcState.Downloading)
