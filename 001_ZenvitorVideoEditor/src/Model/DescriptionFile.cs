@@ -463,9 +463,9 @@ namespace Zenvitor.VideoEditor.Model
                     {
                         // With more than one enabled and selected item, fromItem is null and all
                         // selected items are added. Otherwise only this entry is added.
-                        var itemCount = selectedSource.Items?.Where(item => item?.IsEnabled == true && item?.IsSelected?.Value == true)?.ToList()?.Count() > 1;
+                        var isMultipleSelected = selectedSource.Items?.Where(item => item?.IsEnabled == true && item?.IsSelected?.Value == true)?.ToList()?.Count() > 1;
 
-                        var fromItem = itemCount ? null : this;
+                        var fromItem = isMultipleSelected ? null : this;
                         // When the first video track holds exactly one item, auto-fitting is
                         // switched on before the items are added.
                         if (OutputMedia.Current.Value.Items.OfType<VideoTrack>().FirstOrDefault().Items.Count() == 1)
@@ -761,7 +761,7 @@ namespace Zenvitor.VideoEditor.Model
                 var tokenSource = new CancellationTokenSource();
                 var uploadVm = new VideoUploadViewModel(path, "0", "0");
 
-                var dialogContainer2 = new DialogContainer(uploadVm, uploadVm.FileName, "Pop/pop-outport", "")
+                var uploadDialog = new DialogContainer(uploadVm, uploadVm.FileName, "Pop/pop-outport", "")
                 {
                     DialogButton = DialogButton.Cancel,
                     Height = 270
@@ -770,7 +770,7 @@ namespace Zenvitor.VideoEditor.Model
                 // to Close, and on failure it stays Cancel.
                 Action completedHandle = delegate
                 {
-                    Application.Current.Dispatcher.Invoke(() => dialogContainer2.DialogButton = uploadVm.IsSuccess ? DialogButton.Close : DialogButton.Cancel);
+                    Application.Current.Dispatcher.Invoke(() => uploadDialog.DialogButton = uploadVm.IsSuccess ? DialogButton.Close : DialogButton.Cancel);
                     VideoUrl = uploadVm.VideoUrl;
                 };
                 // The upload starts only after the dialog has opened. The completion handler is
@@ -805,7 +805,7 @@ namespace Zenvitor.VideoEditor.Model
                         tokenSource.Cancel();
                     }
                 };
-                await DialogHostHelper.Show(dialogContainer2, dialogOpenedEventHandler, eventHandler);
+                await DialogHostHelper.Show(uploadDialog, dialogOpenedEventHandler, eventHandler);
                 return isSuccess;
             }
 
