@@ -497,7 +497,7 @@ namespace Zenvitor.VideoEditor.Model
 
         public override IEnumerable<MenuItemModel> CreateContextMenu()
         {
-            var menu = new[]
+            return new[]
             { 
                 new MenuItemModel(false)
                 {
@@ -562,8 +562,6 @@ namespace Zenvitor.VideoEditor.Model
                     CommandParameter = this
                 }
             };
-
-            return menu;
         }
         #endregion
 
