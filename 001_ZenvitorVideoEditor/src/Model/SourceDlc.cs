@@ -138,35 +138,35 @@ namespace Zenvitor.VideoEditor.Model
             SourceCategoryViewModel.Instance.File.DlcFile.LoadMaterial(scheduler);
 
             // Keeps only "video" or "document" items that carry none of the first-level label ids.
-            var descriptions = CloudItems?.Where(music => {
-                var temp = true;
+            var descriptions = CloudItems?.Where(cloudItem => {
+                var hasNoFirstLabel = true;
                 
                 foreach (var item in FirstLabelIDs)
                 {
-                    if (music.Tags.Contains(item))
+                    if (cloudItem.Tags.Contains(item))
                     {
-                        temp = false;
+                        hasNoFirstLabel = false;
                         break;
                     }
                 }
 
-                return temp && (music.Type == "video" || music.Type == "document");
-            }).Select(music =>
+                return hasNoFirstLabel && (cloudItem.Type == "video" || cloudItem.Type == "document");
+            }).Select(cloudItem =>
             {
-                var item = itemsFront.FirstOrDefault(temp => temp?.BaseItem == music);
+                var item = itemsFront.FirstOrDefault(cached => cached?.BaseItem == cloudItem);
 
                 if (item != null)
                 {
-                    item.CompareInitialValue(music);
+                    item.CompareInitialValue(cloudItem);
                     // Cleared first so the reassignment counts as a change even when the new item
                     // compares equal to the old one.
                     item.BaseItem = null;
-                    item.BaseItem = music;
+                    item.BaseItem = cloudItem;
                     item.SetPropertyChanged(scheduler);
                     return item;
                 }
 
-                return new DescriptionDlc(music, scheduler);
+                return new DescriptionDlc(cloudItem, scheduler);
             });
 
             // The query is null only when CloudItems is null. In that case the cached list stays,
@@ -280,15 +280,15 @@ namespace Zenvitor.VideoEditor.Model
             {
                 CancellationToken token = new CancellationToken();
 
-                Dictionary<string, string> temp = new Dictionary<string, string>();
-                temp.Add("dlc-normal", "https://cdn.media-assets.example/products/video-editor/dlc-normal.svg");
-                temp.Add("dlc-hover", "https://cdn.media-assets.example/products/video-editor/dlc-hover.svg");
-                temp.Add("dlc-down", "https://cdn.media-assets.example/products/video-editor/dlc-down.svg");
+                Dictionary<string, string> iconUrls = new Dictionary<string, string>();
+                iconUrls.Add("dlc-normal", "https://cdn.media-assets.example/products/video-editor/dlc-normal.svg");
+                iconUrls.Add("dlc-hover", "https://cdn.media-assets.example/products/video-editor/dlc-hover.svg");
+                iconUrls.Add("dlc-down", "https://cdn.media-assets.example/products/video-editor/dlc-down.svg");
 
                 var srcImagePath = "";
                 var destImagePath = "";
                 
-                temp.ForEach(o => {
+                iconUrls.ForEach(o => {
                     srcImagePath = o.Value;
                     destImagePath = imageDest + $"\\{o.Key}.svg";
 
