@@ -110,9 +110,9 @@ namespace Zenvitor.VideoEditor.Model
             // With none: page 1, then page 2.
             int page = (int)Math.Ceiling(cuccessCount * 1.0 / pageSize) + (isFirst ? 1 : 2);
 
-            var jobj = await CommonMaterial.GetCloudMaterialJasonByType(pageSize, page);
+            var cloudData = await CommonMaterial.GetCloudMaterialJasonByType(pageSize, page);
 
-            CloudItems = jobj.CloudItems;
+            CloudItems = cloudData.CloudItems;
 
             // A null page is retried once with the following page. The retry passes isFirst =
             // false, so it never recurses again.
@@ -132,9 +132,9 @@ namespace Zenvitor.VideoEditor.Model
 
             // && binds tighter than ||. The "all" label takes the server total when the total is
             // positive on a page above zero, or whenever page is zero.
-            if (jobj.TotalCount > 0 && page > 0 || page == 0)
+            if (cloudData.TotalCount > 0 && page > 0 || page == 0)
             {
-                LabelItems.FirstOrDefault(o => o.BaseItem.Id == -1).MaterialCount = jobj.TotalCount;
+                LabelItems.FirstOrDefault(o => o.BaseItem.Id == -1).MaterialCount = cloudData.TotalCount;
             }
 
             var newItems = CloudItems?.Where(cloud =>
@@ -395,11 +395,11 @@ namespace Zenvitor.VideoEditor.Model
                 var dataPath = App.AppdataDir + "\\SourceCloudFlieDlc_" + App.RegionName + frontId + ".json";
                 ViewModelLocator.Instance.AreaSource.SaveReccloudMaterialList(dataPath);
 
-                var userTag = LabelItems.FirstOrDefault(o => o.BaseItem.Id == -1);
-                if (userTag != null)
+                var allLabel = LabelItems.FirstOrDefault(o => o.BaseItem.Id == -1);
+                if (allLabel != null)
                 {
                     // The "all" label shows zero until the next load fills in the total.
-                    userTag.LableTitle = string.Format("{0} ( {1} )", userTag.TitleName, 0);
+                    allLabel.LableTitle = string.Format("{0} ( {1} )", allLabel.TitleName, 0);
                 }
 
                 // Downloads are cancelled before the items they belong to are dropped.
