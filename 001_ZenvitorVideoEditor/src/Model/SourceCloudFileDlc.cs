@@ -469,9 +469,8 @@ namespace Zenvitor.VideoEditor.Model
 
         private static readonly ILog AnotarLogger = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
-        public void ChangeCoverFolder(string dir)
+        public void ChangeCoverFolder(string coverFolder)
         {
-            string coverFolder = dir;
             if (!Directory.Exists(coverFolder))
             {
                 Directory.CreateDirectory(coverFolder);
