@@ -68,32 +68,32 @@ namespace Zenvitor.VideoEditor.Model
 
             // Keeps cloud items tagged with at least one first-level label and typed video or
             // document.
-            var dataList = SourceDlc.CloudItems?.Where(music => {
-                bool rs = false;
+            var dataList = SourceDlc.CloudItems?.Where(cloudItem => {
+                bool hasFirstLabel = false;
                 foreach (var lable in SourceDlc.FirstLabelIDs)
                 {
-                    if (music.Tags.Contains(lable))
+                    if (cloudItem.Tags.Contains(lable))
                     {
-                        rs = true;
+                        hasFirstLabel = true;
                         break;
                     }
                 }
-                return rs && (music.Type == "video"||music.Type=="document");
-            })?.Select(music => {
+                return hasFirstLabel && (cloudItem.Type == "video"||cloudItem.Type=="document");
+            })?.Select(cloudItem => {
                 //如果当前的列表里存在，由当前的更新
-                DescriptionDlc found = itemsFront.FirstOrDefault((item => item?.BaseItem == music));
+                DescriptionDlc found = itemsFront.FirstOrDefault((item => item?.BaseItem == cloudItem));
                 // Reusing the entry keeps its local state; BaseItem is cleared first so the
                 // assignment is never a same-value set.
                 if (found != null)
                 {
-                    found.CompareInitialValue(music);
+                    found.CompareInitialValue(cloudItem);
                     found.BaseItem = null;
-                    found.BaseItem = music;
+                    found.BaseItem = cloudItem;
                     found.IsFileDlc = true;
                     return found;
                 }
                 else
-                    return new DescriptionDlc(music,scheduler) { IsFileDlc=true };
+                    return new DescriptionDlc(cloudItem,scheduler) { IsFileDlc=true };
             });
             
             
