@@ -61,21 +61,21 @@ namespace Zenvitor.VideoEditor.Model
 
         public override void LoadMaterial(System.Reactive.Concurrency.IScheduler scheduler)
         {
-            var fileTran = System.IO.File.Exists(ViewModel.SourceCategoryViewModel.PathTrans)
+            var savedTrans = System.IO.File.Exists(ViewModel.SourceCategoryViewModel.PathTrans)
                 ? System.IO.File.ReadAllText(ViewModel.SourceCategoryViewModel.PathTrans)
                     .JsonFromString<SourceTrans>(types: null, defaultValueHandling: DefaultValueHandling.Ignore)
                 : null;
-            if (fileTran != null)
+            if (savedTrans != null)
             {
                 // Counts first, then removes one at a time, so the list is never changed while it
                 // is being enumerated. Default entries and entries that are not Valid are dropped
                 // from the cache. Defaults come back from DefaultItems at the end.
-                var DeleteData = fileTran.Items.Where(o => o.IsDefaultMaterial || o.State != DlcState.Valid)?.Count() ?? 0;
-                for (int i = 0; i < DeleteData; i++)
+                var removeCount = savedTrans.Items.Where(o => o.IsDefaultMaterial || o.State != DlcState.Valid)?.Count() ?? 0;
+                for (int i = 0; i < removeCount; i++)
                 {
-                    fileTran.Items.Remove(fileTran.Items.FirstOrDefault(o => o.IsDefaultMaterial || o.State != DlcState.Valid));
+                    savedTrans.Items.Remove(savedTrans.Items.FirstOrDefault(o => o.IsDefaultMaterial || o.State != DlcState.Valid));
                 }
-                Items.AddRangeOnScheduler(SetOrderIndex(fileTran.Items.ToList()));
+                Items.AddRangeOnScheduler(SetOrderIndex(savedTrans.Items.ToList()));
             }
 
 
@@ -87,7 +87,7 @@ namespace Zenvitor.VideoEditor.Model
             var typesCloud = CommonMaterial.GetLabelJson("cloud.effectType.transition", "").FromJson<CloudLabelResponse>()?.Data?.Select(type => new LabelType(type, SetApplyTransitionsCanExcute));
             if (typesCloud != null) { LabelItems.AddRangeOnScheduler(typesCloud); }
 
-            var itemsFront = fileTran?.Items.ToArray() ?? new DescriptionTrans[] { };
+            var itemsFront = savedTrans?.Items.ToArray() ?? new DescriptionTrans[] { };
 
             var jsonCloud = App.TransClouldJson ?? "";
             if (jsonCloud == "")
@@ -105,7 +105,7 @@ namespace Zenvitor.VideoEditor.Model
                 {
                     // A cached entry that matches the cloud material is reused, so its local state
                     // carries over.
-                    var item = itemsFront.FirstOrDefault(item1 => item1?.BaseItem == material);
+                    var item = itemsFront.FirstOrDefault(cached => cached?.BaseItem == material);
                     if (item != null)
                     {
                         // 反序歌词时，这个原有的Item当中的Id还是-1，如果不给予赋值的话，那么，当下载该文件后，对应的TrackItem对象的XML文件会找不到对应的 TransitionLibrary Item
