@@ -48,13 +48,13 @@ namespace Zenvitor.VideoEditor.Model
         {
             string logText = "load overlay begin!";
             AnotarLogger.Info( $"{logText}");
-            SourceOverLay tempoverlay = null;
+            SourceOverLay savedOverlay = null;
             var materialInfoList = new List<DescriptionOverlay>();
             if (File.Exists(SourceCategoryViewModel.PathOverlay))
             {
-                string textoverlay = File.ReadAllText(SourceCategoryViewModel.PathOverlay);
-                tempoverlay = textoverlay.JsonFromString<SourceOverLay>();
-                if (tempoverlay != null)
+                string savedJson = File.ReadAllText(SourceCategoryViewModel.PathOverlay);
+                savedOverlay = savedJson.JsonFromString<SourceOverLay>();
+                if (savedOverlay != null)
                 {
                     // Copies saved favourite state onto built-ins. A saved entry matches when its
                     // Data text equals the enum's integer value, e.g. "12" for a member with value
@@ -62,7 +62,7 @@ namespace Zenvitor.VideoEditor.Model
                     // entries flagged as default give up their favourite fields.
                     this.DefaultItems1.ForEach(o =>
                     {
-                        var currDefauls = tempoverlay.Items.Where(p => p.Data.ToString() == ((int)o.Data).ToString()).ToList();
+                        var currDefauls = savedOverlay.Items.Where(p => p.Data.ToString() == ((int)o.Data).ToString()).ToList();
                         currDefauls?.ForEach(m =>
                         {
                             if (m.IsDefaultMaterial)
@@ -70,12 +70,12 @@ namespace Zenvitor.VideoEditor.Model
                                 o.IsCollected = m.IsCollected;
                                 o.CollectedDateTime = m.CollectedDateTime;
                             }
-                            tempoverlay.Items.Remove(m);
+                            savedOverlay.Items.Remove(m);
                         });
                     });
                     this.DefaultItems.ForEach(o =>
                     {
-                        var currDefauls = tempoverlay.Items.Where(p => p.Data.ToString() == ((int)o.Data).ToString()).ToList();
+                        var currDefauls = savedOverlay.Items.Where(p => p.Data.ToString() == ((int)o.Data).ToString()).ToList();
                         currDefauls?.ForEach(m =>
                         {
                             if (m.IsDefaultMaterial)
@@ -83,24 +83,24 @@ namespace Zenvitor.VideoEditor.Model
                                 o.IsCollected = m.IsCollected;
                                 o.CollectedDateTime = m.CollectedDateTime;
                             }
-                            tempoverlay.Items.Remove(m);
+                            savedOverlay.Items.Remove(m);
                         });
                     });
                     materialInfoList.AddRange(DefaultItems1);
                     // The count is taken first, then matches are removed one per pass, because
                     // removing inside the Where enumeration would break it. Each pass finds a
                     // match, since the count equals the matches left.
-                    var defaultCount = tempoverlay.Items.Where(o => o.IsDefaultMaterial || o.State != DlcState.Valid).Count();
+                    var defaultCount = savedOverlay.Items.Where(o => o.IsDefaultMaterial || o.State != DlcState.Valid).Count();
                     for (int i = 0; i < defaultCount; i++)
                     {
-                        tempoverlay.Items.Remove(tempoverlay.Items.FirstOrDefault(o => o.IsDefaultMaterial || o.State != DlcState.Valid));
+                        savedOverlay.Items.Remove(savedOverlay.Items.FirstOrDefault(o => o.IsDefaultMaterial || o.State != DlcState.Valid));
                     }
-                    materialInfoList.AddRange(tempoverlay.Items);
+                    materialInfoList.AddRange(savedOverlay.Items);
                     materialInfoList.AddRange(DefaultItems);
                 }
             }
             // No saved file, or it did not parse: built-ins only.
-            if (tempoverlay == null)
+            if (savedOverlay == null)
             {
                 materialInfoList.AddRange(DefaultItems1);
                 materialInfoList.AddRange(DefaultItems);
@@ -133,7 +133,7 @@ namespace Zenvitor.VideoEditor.Model
                 this.LabelItems.AddRangeOnScheduler(labels);
             }
 
-            var itemsFront = tempoverlay?.Items.ToArray() ?? new DescriptionOverlay[0];
+            var itemsFront = savedOverlay?.Items.ToArray() ?? new DescriptionOverlay[0];
             string allJson = App.OverLayClouldJson ?? "";
             if (allJson == "")
             {
