@@ -47,7 +47,7 @@ namespace Zenvitor.VideoEditor.Model
         public override void LoadMaterial(IScheduler scheduler)
         {
             string logText = "load overlay begin!";
-            AnotarLogger.Info( $"{logText}");
+            AnotarLogger.Info(logText);
             SourceOverLay savedOverlay = null;
             var materialInfoList = new List<DescriptionOverlay>();
             if (File.Exists(SourceCategoryViewModel.PathOverlay))
@@ -180,7 +180,7 @@ namespace Zenvitor.VideoEditor.Model
             }
             ViewModelLocator.Instance.AreaSource.ObserveSaveMaterial(this.ToString());
             logText = "load overlay end!";
-            AnotarLogger.Info( $"{logText}");
+            AnotarLogger.Info(logText);
         }
 
         /// <summary>
