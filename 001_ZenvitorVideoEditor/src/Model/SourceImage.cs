@@ -42,7 +42,7 @@ namespace Zenvitor.VideoEditor.Model
                     // Counts the non-valid saved items first, then removes the first remaining
                     // match once per count, so only Valid items stay.
                     var removeCount = sourceImages.Items.Where(o => o.State != DlcState.Valid).Count();
-                    for (int a = 0; a < removeCount; a++)
+                    for (int i = 0; i < removeCount; i++)
                         sourceImages.Items.Remove(sourceImages.Items.Where(o => o.State != DlcState.Valid).FirstOrDefault());
                     Items.AddRangeOnScheduler(SetOrderIndex(sourceImages.Items.ToList()));
                 }
@@ -69,9 +69,9 @@ namespace Zenvitor.VideoEditor.Model
             }
             
             var list = jsonStr.FromJson<CloudServerMaterialData>()?.List.Where(material => material.Type == "image").ToList();
-            var defaultMaterials = list?.Select(material =>
+            var cloudMaterials = list?.Select(material =>
             {
-                var item = itemsFront.FirstOrDefault(item1 => item1?.BaseItem == material);
+                var item = itemsFront.FirstOrDefault(cached => cached?.BaseItem == material);
                 if (item != null)
                 {
                     item.CompareInitialValue(material);
@@ -86,10 +86,10 @@ namespace Zenvitor.VideoEditor.Model
             });
             // With a cloud list, Items is rebuilt from that list alone, so saved items absent from
             // it are dropped. Without one, the saved items stay and only the counts are refreshed.
-            if (defaultMaterials != null)
+            if (cloudMaterials != null)
             {
                 Items.ClearOnScheduler();
-                Items.AddRangeOnScheduler(SetOrderIndex(defaultMaterials.ToList()));
+                Items.AddRangeOnScheduler(SetOrderIndex(cloudMaterials.ToList()));
             }
             else
                 LabelItemsCountChange();
