@@ -214,7 +214,7 @@ namespace Zenvitor.VideoEditor.Model
              });
 
             // -1 shows everything and -3 shows collected items. Any other value filters by tag id.
-            this.View.Filter = o => musicLabelType == -1 || (o as DescriptionDlc).BaseItem.Tags.Contains(musicLabelType) ||(musicLabelType == -3 && (o as DescriptionDlc).IsCollected);
+            this.View.Filter = o => checkedLabelId == -1 || (o as DescriptionDlc).BaseItem.Tags.Contains(checkedLabelId) ||(checkedLabelId == -3 && (o as DescriptionDlc).IsCollected);
 
             LanguageManager.Instance.CurrentLanguageChanged.Subscribe(lang =>
             {

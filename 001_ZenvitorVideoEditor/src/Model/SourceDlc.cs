@@ -209,7 +209,7 @@ namespace Zenvitor.VideoEditor.Model
             // packs whose tags contain the selected label id.
             this.View.Filter = o =>
             {
-                return musicLabelType == -1 || (o as DescriptionDlc).BaseItem.Tags.Contains(musicLabelType) || musicLabelType == -3 && (o as DescriptionDlc).IsCollected;
+                return checkedLabelId == -1 || (o as DescriptionDlc).BaseItem.Tags.Contains(checkedLabelId) || checkedLabelId == -3 && (o as DescriptionDlc).IsCollected;
             };
 
             LanguageManager.Instance.CurrentLanguageChanged.Subscribe(lang =>

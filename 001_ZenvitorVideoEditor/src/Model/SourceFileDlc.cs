@@ -137,9 +137,9 @@ namespace Zenvitor.VideoEditor.Model
             });
             
             // No current top label shows nothing, and top label -3 shows favourites. Otherwise an
-            // item needs the top label's tag plus, by musicLabelType, nothing more (-1), being a
+            // item needs the top label's tag plus, by checkedLabelId, nothing more (-1), being a
             // favourite (-3), or that tag too.
-            View.Filter = o => MusicLabelCurrent2.Value != null ? (MusicLabelCurrent2.Value.BaseItem.Id != -3 ? (musicLabelType != -1 ? (musicLabelType != -3 ? (o as DescriptionDlc).BaseItem.Tags.Contains(musicLabelType) && (o as DescriptionDlc).BaseItem.Tags.Contains(MusicLabelCurrent2.Value.BaseItem.Id) : (o as DescriptionDlc).IsCollected && (o as DescriptionDlc).BaseItem.Tags.Contains(MusicLabelCurrent2.Value.BaseItem.Id))
+            View.Filter = o => MusicLabelCurrent2.Value != null ? (MusicLabelCurrent2.Value.BaseItem.Id != -3 ? (checkedLabelId != -1 ? (checkedLabelId != -3 ? (o as DescriptionDlc).BaseItem.Tags.Contains(checkedLabelId) && (o as DescriptionDlc).BaseItem.Tags.Contains(MusicLabelCurrent2.Value.BaseItem.Id) : (o as DescriptionDlc).IsCollected && (o as DescriptionDlc).BaseItem.Tags.Contains(MusicLabelCurrent2.Value.BaseItem.Id))
                                 : (o as DescriptionDlc).BaseItem.Tags.Contains(MusicLabelCurrent2.Value.BaseItem.Id))
                                 : (o as DescriptionDlc).IsCollected)
                             : false;

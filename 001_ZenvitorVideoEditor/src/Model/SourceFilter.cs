@@ -345,7 +345,7 @@ namespace Zenvitor.VideoEditor.Model
 
                 // -1 shows everything, -3 shows favourites, and any other id shows items whose
                 // tags contain it.
-                View.Filter = o => musicLabelType == -1 || (o as DescriptionFilter).BaseItem.Tags.Contains(musicLabelType) || (musicLabelType == -3 && (o as DescriptionFilter).IsCollected);
+                View.Filter = o => checkedLabelId == -1 || (o as DescriptionFilter).BaseItem.Tags.Contains(checkedLabelId) || (checkedLabelId == -3 && (o as DescriptionFilter).IsCollected);
 
 
                 // Tab titles are re-localized when the language changes.

@@ -117,7 +117,7 @@ namespace Zenvitor.VideoEditor.Model
 
             View.Filter = o =>
             {
-                return musicLabelType == -1 || (o as DescriptionImage)?.BaseItem.Tags.Contains(musicLabelType) ==true || (musicLabelType == -3 && (o as DescriptionImage)?.IsCollected == true);
+                return checkedLabelId == -1 || (o as DescriptionImage)?.BaseItem.Tags.Contains(checkedLabelId) ==true || (checkedLabelId == -3 && (o as DescriptionImage)?.IsCollected == true);
             };
 
             //注册语言改变的订阅

@@ -147,7 +147,7 @@ namespace Zenvitor.VideoEditor.Model
             // Most recently collected items come first, then the cloud order.
             View.SortDescriptions.AddRange(new SortDescription() { PropertyName = "CollectedDateTime", Direction = ListSortDirection.Descending }, new SortDescription() { PropertyName = "OrderIndex", Direction = ListSortDirection.Ascending });
             // The collection tab (-3) shows collected items, and with no tab only items tagged 17
-            // show. When musicLabelType is -1 only the tab tag counts; otherwise an item needs
+            // show. When checkedLabelId is -1 only the tab tag counts; otherwise an item needs
             // both the sub-label tag and the tab tag.
             View.Filter = (o) =>
             {
@@ -162,11 +162,11 @@ namespace Zenvitor.VideoEditor.Model
                 {
                     return (o as DescriptionMusic).BaseItem.Tags.Contains(17);
                 }
-                if (musicLabelType == -1)
+                if (checkedLabelId == -1)
                 {
                     return (o as DescriptionMusic).BaseItem.Tags.Contains(MusicLabelCurrent2.Value.BaseItem.Id);
                 }
-                return (o as DescriptionMusic).BaseItem.Tags.Contains(musicLabelType)
+                return (o as DescriptionMusic).BaseItem.Tags.Contains(checkedLabelId)
                     && (o as DescriptionMusic).BaseItem.Tags.Contains(MusicLabelCurrent2.Value.BaseItem.Id);
             };
             LabelView.Filter = (o) =>

@@ -273,7 +273,7 @@ namespace Zenvitor.VideoEditor.Model
             // -1 shows everything, -3 shows only collected items, and any other value keeps items
             // whose tags contain it.
             View.Filter = o =>
-            musicLabelType == -1 || (o as DescriptionOverlay).BaseItem.Tags.Contains(musicLabelType) || (musicLabelType == -3 && (o as DescriptionOverlay).IsCollected);
+            checkedLabelId == -1 || (o as DescriptionOverlay).BaseItem.Tags.Contains(checkedLabelId) || (checkedLabelId == -3 && (o as DescriptionOverlay).IsCollected);
             LanguageManager.Instance.CurrentLanguageChanged.Subscribe(lang =>
             {
                 LabelItems.ForEach(item =>

@@ -173,7 +173,7 @@ namespace Zenvitor.VideoEditor.Model
             View = CollectionViewSource.GetDefaultView(Items);
             // A value of -1 shows everything and -3 shows favourites. Any other value keeps items
             // whose BaseItem.Tags contain it, so every item needs a non-null BaseItem with Tags.
-            View.Filter = o => musicLabelType == -1 || (o as DescriptionText).BaseItem.Tags.Contains(musicLabelType) || (musicLabelType == -3 && (o as DescriptionText).IsCollected);
+            View.Filter = o => checkedLabelId == -1 || (o as DescriptionText).BaseItem.Tags.Contains(checkedLabelId) || (checkedLabelId == -3 && (o as DescriptionText).IsCollected);
             LanguageManager.Instance.CurrentLanguageChanged
                 .Subscribe(lang =>
                 {

@@ -352,7 +352,7 @@ namespace Zenvitor.VideoEditor.Model
             // items come before the others.
             View.SortDescriptions.AddRange(new System.ComponentModel.SortDescription[] { new System.ComponentModel.SortDescription() { PropertyName = "CollectedDateTime", Direction = System.ComponentModel.ListSortDirection.Descending }, new System.ComponentModel.SortDescription() { PropertyName = "OrderIndex", Direction = System.ComponentModel.ListSortDirection.Ascending } });
 
-            View.Filter = o => musicLabelType == -1 || (o as DescriptionTrans).BaseItem.Tags.Contains(musicLabelType) || (musicLabelType == -3 && (o as DescriptionTrans).IsCollected);
+            View.Filter = o => checkedLabelId == -1 || (o as DescriptionTrans).BaseItem.Tags.Contains(checkedLabelId) || (checkedLabelId == -3 && (o as DescriptionTrans).IsCollected);
 
             //监听当前语言变化
             LanguageManager.Instance.CurrentLanguageChanged.Subscribe(lang =>

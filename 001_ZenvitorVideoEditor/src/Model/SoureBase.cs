@@ -19,11 +19,11 @@ namespace Zenvitor.VideoEditor.Model
 
     /// <summary>
     /// Base of every material category: the items, their labels, the filtered view and the
-    /// selection. musicLabelType is the id of the checked label (-1 all, -3 favourites).
+    /// selection. checkedLabelId is the id of the checked label (-1 all, -3 favourites).
     /// </summary>
     internal class SoureBase<T> : ReactiveObjectEx, ISourceBase where T : class
     {
-        protected int musicLabelType = -1;
+        protected int checkedLabelId = -1;
 
         public SoureBase()
         {
@@ -104,7 +104,7 @@ namespace Zenvitor.VideoEditor.Model
         /// </summary>
         public virtual void LabelDataRefresh()
         {
-            musicLabelType = LabelItems.FirstOrDefault(o => o.IsChecked)?.BaseItem?.Id ?? -1;
+            checkedLabelId = LabelItems.FirstOrDefault(o => o.IsChecked)?.BaseItem?.Id ?? -1;
             View?.Refresh();
         }
 
@@ -114,7 +114,7 @@ namespace Zenvitor.VideoEditor.Model
         /// </summary>
         public virtual void Label2DataRefresh()
         {
-            musicLabelType = -1;
+            checkedLabelId = -1;
             LabelItems.ForEach(label => label.IsChecked = label.BaseItem?.Id == -1);
             MusicLabelCurrent2.Value = LabelItems2.FirstOrDefault(o => o.IsChecked);
             LabelView?.Refresh();
