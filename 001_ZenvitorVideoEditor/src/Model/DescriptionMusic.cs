@@ -256,8 +256,8 @@ namespace Zenvitor.VideoEditor.Model
                         source?.AddSelectedItemsToTrack();
                     }, source => source?.Items?.Where(item => item.IsSelected.Value).Any(item =>
                     {
-                        var timeline = OutputMedia.Current.Value; 
-                        return timeline?.Items?.Any(trk => trk.Match(item, ViewModelLocator.Instance.AreaOperating.PointPosition)  == true) ?? false;
+                        var output = OutputMedia.Current.Value; 
+                        return output?.Items?.Any(trk => trk.Match(item, ViewModelLocator.Instance.AreaOperating.PointPosition)  == true) ?? false;
                     }) ==true),
                     CommandParameter = ViewModelLocator.Instance.AreaSource.Music
                 },
