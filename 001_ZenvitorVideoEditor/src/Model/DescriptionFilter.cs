@@ -109,11 +109,11 @@ namespace Zenvitor.VideoEditor.Model
                 var source = ViewModelLocator.Instance?.AreaSource?.Filter;
                 if (source != null)
                 {
-                    var isSelectedItems = source.Items?.Where(item => item?.IsEnabled == true)?.Where(item => item?.IsSelected?.Value == true)?.ToArray();
+                    var selectedItems = source.Items?.Where(item => item?.IsEnabled == true)?.Where(item => item?.IsSelected?.Value == true)?.ToArray();
 
                     // With two or more enabled, selected items, null is passed in place of this
                     // material; with one or none, this material itself is passed.
-                    DescriptionBase desMaterial = (isSelectedItems?.Length > 1) ? null : this;
+                    DescriptionBase desMaterial = (selectedItems?.Length > 1) ? null : this;
                     source.AddSelectedItemsToTrack(desMaterial);
                 }
             }, token);
