@@ -116,14 +116,14 @@ namespace Zenvitor.VideoEditor.Model
                 // "ja" and "el" before the case-insensitive match.
                 key = key == "jp" ? "ja" : key == "gr" ? "el" : key;
 
-                var propertyObj = BaseItem.Language.GetType().GetProperties().FirstOrDefault(o => o.Name.ToUpper() == key.ToUpper());
+                var languageProperty = BaseItem.Language.GetType().GetProperties().FirstOrDefault(o => o.Name.ToUpper() == key.ToUpper());
                 // A matching property that holds an empty string leaves TitleName unchanged. The
                 // blank check below then falls back to Title.
-                if (propertyObj != null && propertyObj.GetValue(BaseItem.Language, null) != null)
+                if (languageProperty != null && languageProperty.GetValue(BaseItem.Language, null) != null)
                 {
-					if (propertyObj.GetValue(BaseItem.Language, null).ToString() != "")
+					if (languageProperty.GetValue(BaseItem.Language, null).ToString() != "")
 					{
-                        TitleName = propertyObj.GetValue(BaseItem.Language, null).ToString();
+                        TitleName = languageProperty.GetValue(BaseItem.Language, null).ToString();
 					}
                 }
                 else
