@@ -657,7 +657,7 @@ namespace Zenvitor.VideoEditor.Model.Export
                 .Select(group => {
                     // A VideoItem is preferred as the representative, then the item with the
                     // smallest AbsoluteLeft.
-                    var item = group.OrderByDescending(item1 => item1, new VideoItemFirstCompare()).ThenBy(o => o.AbsoluteLeft).First();
+                    var item = group.OrderByDescending(candidate => candidate, new VideoItemFirstCompare()).ThenBy(o => o.AbsoluteLeft).First();
                     var source = GetSourceString(item, out string cv, out string ca);
                     return !string.IsNullOrWhiteSpace(source) ? Tuple.Create(group.Key, source, cv, ca) : null;
                 }).Where(tuple => tuple != null).Select(tuple => new KeyValuePair<string, Tuple<string, string, string>>(tuple.Item1, Tuple.Create(tuple.Item2, tuple.Item3, tuple.Item4))).ToArray();
@@ -1000,10 +1000,10 @@ namespace Zenvitor.VideoEditor.Model.Export
 
                             // A lone \n is normalised to \r\n before counting, so "a\nb\r\nc"
                             // counts 2 line breaks.
-                            var defaultText = Regex.Replace(((DescriptionText)text).Items.OfType<SegmentText>().FirstOrDefault().Text.Value, "(?<!\r)\n", "\r\n");
-                            var match = newLine.Matches(defaultText).Count;
-                            if (match > 0) {
-                                newLinesCount = newLinesCount + match;
+                            var firstSegmentText = Regex.Replace(((DescriptionText)text).Items.OfType<SegmentText>().FirstOrDefault().Text.Value, "(?<!\r)\n", "\r\n");
+                            var lineBreakCount = newLine.Matches(firstSegmentText).Count;
+                            if (lineBreakCount > 0) {
+                                newLinesCount = newLinesCount + lineBreakCount;
                             }
                         });
                     if (!string.IsNullOrEmpty(subtileName)) {
@@ -1024,9 +1024,9 @@ namespace Zenvitor.VideoEditor.Model.Export
                 }
 
                 if (items.Any(item => (item as AudioItem)?.DescriptionBase?.Value is DescriptionMusic)) {
-                    var dlcItems = items.OfType<AudioItem>().Where(item => item.DescriptionBase?.Value is DescriptionMusic)
+                    var musicItems = items.OfType<AudioItem>().Where(item => item.DescriptionBase?.Value is DescriptionMusic)
                                         .Select(item => item.DescriptionBase?.Value?.GetBehaviorName()).Where(s => !string.IsNullOrWhiteSpace(s)).ToArray();
-                    behaviorData.Add("musics", dlcItems);
+                    behaviorData.Add("musics", musicItems);
                 }
 
                 if (items.Any(item => (item as VideoItem)?.DescriptionBase?.Value is DescriptionFile)) {
@@ -1036,9 +1036,9 @@ namespace Zenvitor.VideoEditor.Model.Export
                 }
 
                 if (items.Any(item => (item as MediaExtensionItem)?.DescriptionBase?.Value is DescriptionImage)) {
-                    var dlcItems = items.OfType<MediaExtensionItem>().Where(item => item.DescriptionBase?.Value is DescriptionImage)
+                    var imageItems = items.OfType<MediaExtensionItem>().Where(item => item.DescriptionBase?.Value is DescriptionImage)
                                         .Select(item => item.DescriptionBase?.Value?.GetBehaviorName()).Where(s => !string.IsNullOrWhiteSpace(s)).ToArray();
-                    behaviorData.Add("backgroudimage", dlcItems);
+                    behaviorData.Add("backgroudimage", imageItems);
                 }
 
                 // This JSON is only logged. The upload sends trackDic and the behaviour entries
