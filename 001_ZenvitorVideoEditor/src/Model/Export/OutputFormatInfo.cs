@@ -53,9 +53,9 @@ namespace Zenvitor.VideoEditor.Model.Export
                     if (xArray.Length != 2 || yArray.Length != 2)
                         return string.CompareOrdinal(x, y);
 
-                    var compareResult1 = xArray[0].ToDecimal().CompareTo(yArray[0].ToDecimal());
-                    if (compareResult1 != 0)
-                        return compareResult1;
+                    var widthComparison = xArray[0].ToDecimal().CompareTo(yArray[0].ToDecimal());
+                    if (widthComparison != 0)
+                        return widthComparison;
 
                     return xArray[1].ToDecimal().CompareTo(yArray[1].ToDecimal());
                 }
@@ -445,9 +445,9 @@ namespace Zenvitor.VideoEditor.Model.Export
             AllowedVideoBitRates = DefaultVideoBitRate;
 
             var audios = Profile?.Audios?.IsNullOrEmpty() == false
-                    ? Profile.Audios.Select(video =>
+                    ? Profile.Audios.Select(audio =>
                         XmlProfiles.Instance.AudioCodecs.FirstOrDefault(info =>
-                            string.Equals(info.Name, video.Codec, StringComparison.OrdinalIgnoreCase))).ToArray()
+                            string.Equals(info.Name, audio.Codec, StringComparison.OrdinalIgnoreCase))).ToArray()
                     : XmlProfiles.Instance.AudioCodecs;
             AllowedAudioEncoders = audios;
 
