@@ -328,10 +328,9 @@ namespace Zenvitor.VideoEditor.Model.Export
         /// </summary>
         public OutputFormatInfo([NotNull]Profile profile)
         {
-            var obj = this;
             {
-                obj.Profile = profile;
-                obj.Quality = 0;
+                this.Profile = profile;
+                this.Quality = 0;
                 if (Profile?.Type != FormatType.Audio)
                 {
                     var videoProfile = Profile?.Preset?.Default == true
@@ -343,18 +342,18 @@ namespace Zenvitor.VideoEditor.Model.Export
                         : XmlProfiles.Instance.VideoCodecs.FirstOrDefault(info =>
                             info.Type == FormatType.Video && string.Equals(info.Name, videoProfile.Codec,
                                 StringComparison.OrdinalIgnoreCase));
-                    obj.VideoEncoder = videoEncoder?.Value ?? "libx264";
+                    this.VideoEncoder = videoEncoder?.Value ?? "libx264";
                     //  frame rate
-                    obj.VideoFrameRate = videoProfile?.FrameRate?.ToDecimal() ?? 25;
+                    this.VideoFrameRate = videoProfile?.FrameRate?.ToDecimal() ?? 25;
                     //  bit rate
-                    obj.VideoBitRate = videoProfile?.BitRate?.ToInt() ?? 8000;
+                    this.VideoBitRate = videoProfile?.BitRate?.ToInt() ?? 8000;
                     //  frame size
                     var size = OutputMedia.Current.Value?.RenderingSize;
                     if (size != null)
                     {
                         // A ratio within the 0.01 tolerance of 16:9, such as 1920/1080, gives
                         // 1280x720. Any other ratio, such as 4:3, gives 640x480.
-                        obj.VideoFrameSize = ((size.Value.Width / size.Value.Height).ApproxEquals(16d / 9, 0.01))
+                        this.VideoFrameSize = ((size.Value.Width / size.Value.Height).ApproxEquals(16d / 9, 0.01))
                             ? new Size(1280, 720)
                             : new Size(640, 480);
                     }
@@ -374,12 +373,12 @@ namespace Zenvitor.VideoEditor.Model.Export
                     ? null
                     : XmlProfiles.Instance.Channels.FirstOrDefault(info =>
                         string.Equals(info.Name, audioProfile.Channels, StringComparison.OrdinalIgnoreCase));
-                obj.AudioEncoder = audioEncoder?.Value ?? "mp3";
+                this.AudioEncoder = audioEncoder?.Value ?? "mp3";
                 //  sample rate
-                obj.AudioSampleRate = audioProfile?.SampleRate?.ToInt() ?? 44100;
-                obj.AudioChannel = channel?.Value ?? "stereo";
+                this.AudioSampleRate = audioProfile?.SampleRate?.ToInt() ?? 44100;
+                this.AudioChannel = channel?.Value ?? "stereo";
                 //  bit rate
-                obj.AudioBitRate = audioProfile?.BitRate?.ToInt() ?? 256;
+                this.AudioBitRate = audioProfile?.BitRate?.ToInt() ?? 256;
 
                 // WhenAnyValue also emits the current Profile on subscription, so the lists are
                 // rebuilt once more right away, and again on each later Profile change.
