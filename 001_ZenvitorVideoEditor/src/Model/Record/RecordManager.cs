@@ -508,9 +508,9 @@ namespace Zenvitor.VideoEditor.Model.Record
                 return;
 
             //当前trackitem的宽度直接跟随录制时间的增加而变化
-            Decimal fSec = (Decimal)millisecond / 1000;
+            Decimal seconds = (Decimal)millisecond / 1000;
             // Width follows elapsed time in frames, e.g. 2500 ms at 30 fps gives 75 frames.
-            curRecordItem.TrackWidth.Value = Convert.ToDouble((fSec) * TrackBasedObject.FrameRate.Value);
+            curRecordItem.TrackWidth.Value = Convert.ToDouble((seconds) * TrackBasedObject.FrameRate.Value);
 
             // Stops once the right edge is within one frame of the bound, e.g. left 100, width
             // 199.2, bound 300 gives -0.8, so it stops. It does not wait, so this callback returns
@@ -629,11 +629,11 @@ namespace Zenvitor.VideoEditor.Model.Record
                 if (recordItem.Duration.Value <= 1) return;//录制时间小于1帧则不加入轨道
 
                 //如果文件的长度小于left和width的和说明用户选取的范围长度比较短
-                double nTmpNum = rightPosition - (leftPosition + recordItem.TrackWidth.Value);
-                // A negative nTmpNum means the clip overruns the bound. The width is cut by the
+                double remainingRoom = rightPosition - (leftPosition + recordItem.TrackWidth.Value);
+                // A negative remainingRoom means the clip overruns the bound. The width is cut by the
                 // overrun, then rounded up, e.g. left 100, width 205.4, bound 300 gives -5.4 and a
                 // width of 200.
-                recordItem.TrackWidth.Value = Math.Ceiling((nTmpNum < 0.0)?(recordItem.TrackWidth.Value + nTmpNum):recordItem.TrackWidth.Value);
+                recordItem.TrackWidth.Value = Math.Ceiling((remainingRoom < 0.0)?(recordItem.TrackWidth.Value + remainingRoom):recordItem.TrackWidth.Value);
 
                 RecordingTrack.AddItemToTrack(recordItem, leftPosition, 0.0);
 
