@@ -208,23 +208,23 @@ namespace Zenvitor.VideoEditor.Model
             Voice = SupportVoices[0];
         }
         /// <summary>
-        /// Copies another model's choice, so audioToTextSelect and its Voice must not be null.
+        /// Copies another model's choice, so otherModel and its Voice must not be null.
         /// Voice is matched by VoiceIndex, so this model keeps its own TextToAudioSelect instance
         /// rather than the other's.
         /// </summary>
-        public void SelectVoice(TextToAudioSelectModel audioToTextSelect)
+        public void SelectVoice(TextToAudioSelectModel otherModel)
         {
-            Speed = audioToTextSelect.Speed;
+            Speed = otherModel.Speed;
             foreach (var lang in SupportLanguages)
             {
-                if (lang.LanguageName == audioToTextSelect.SelecteLanguage?.LanguageName)
+                if (lang.LanguageName == otherModel.SelecteLanguage?.LanguageName)
                 {
                     SelecteLanguage = lang;
                 }
             }
             foreach (var voice in SupportVoices)
             {
-                if (voice.VoiceIndex == audioToTextSelect.Voice.VoiceIndex)
+                if (voice.VoiceIndex == otherModel.Voice.VoiceIndex)
                 {
                     Voice = voice;
                     return;
