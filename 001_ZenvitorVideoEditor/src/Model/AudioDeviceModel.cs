@@ -88,10 +88,10 @@ namespace Zenvitor.VideoEditor.Model
             get
             {
                 // Matches the stored setting by enum name, case-sensitively.
-                foreach (var i in Enum.GetValues(typeof(enumAudioQuality)) as enumAudioQuality[])
+                foreach (var quality in Enum.GetValues(typeof(enumAudioQuality)) as enumAudioQuality[])
                 {
-                    if (i.ToString() == ConfigFiles.RecAudioQuality)
-                        return i;
+                    if (quality.ToString() == ConfigFiles.RecAudioQuality)
+                        return quality;
                 }
 
                 // An unknown or empty stored value is replaced with the default, so later reads
@@ -205,24 +205,24 @@ namespace Zenvitor.VideoEditor.Model
         /// </summary>
         public static void InitDevice(string GUID)
         {
-            foreach (var i in AudioDevices)
+            foreach (var device in AudioDevices)
             {
                 // System
-                if (i.Type == enumAudioDeviceType.System)
+                if (device.Type == enumAudioDeviceType.System)
                 {
-                    if ((GUID != "" && GUID == i.GUID) ||
-                        (GUID == "" && i.IsDefault == true))
+                    if ((GUID != "" && GUID == device.GUID) ||
+                        (GUID == "" && device.IsDefault == true))
                     {
-                        UsingSystemSoundDevice = i;
+                        UsingSystemSoundDevice = device;
                     }
                 }
                 // Microphone
-                else if (i.Type == enumAudioDeviceType.Microphone)
+                else if (device.Type == enumAudioDeviceType.Microphone)
                 {
-                    if ((GUID != "" && GUID == i.GUID) ||
-                        (GUID == "" && i.IsDefault == true))
+                    if ((GUID != "" && GUID == device.GUID) ||
+                        (GUID == "" && device.IsDefault == true))
                     {
-                        UsingMicrophoneDevice = i;
+                        UsingMicrophoneDevice = device;
                     }
                 }
             }
@@ -253,15 +253,15 @@ namespace Zenvitor.VideoEditor.Model
             // Reset first, so devices that have since been removed clear the flags; null entries
             // are skipped.
             HasAudioRecordingDevice = HasAudioPlaybackDevice = false;
-            foreach (var i in AudioDevices)
+            foreach (var device in AudioDevices)
             {
-                if (i != null)
+                if (device != null)
                 {
-                    if (i.Type == enumAudioDeviceType.System)
+                    if (device.Type == enumAudioDeviceType.System)
                     {
                         HasAudioPlaybackDevice = true;
                     }
-                    else if (i.Type == enumAudioDeviceType.Microphone)
+                    else if (device.Type == enumAudioDeviceType.Microphone)
                     {
                         HasAudioRecordingDevice = true;
                     }
