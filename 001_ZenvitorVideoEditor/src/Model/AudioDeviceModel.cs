@@ -193,10 +193,8 @@ namespace Zenvitor.VideoEditor.Model
 
         public static void InitDevice()
         {// use default device
-            AudioDevice sys = null;
-                
             UsingSystemSoundDevice = null;
-            UsingMicrophoneDevice = sys;
+            UsingMicrophoneDevice = null;
         }
 
         /// <summary>
