@@ -1437,13 +1437,13 @@ namespace Zenvitor.VideoEditor.Model
                     convertTask.in_file = PathExt.GetValidPath(App.RenamedCacheDir, file, "jpg", null);
                     if (convertTask.in_reso_w > convertTask.in_reso_h)
                     {
-                        MediaLib.CaptureImage(info.FullName, 0, convertTask.in_file, (int)(App.IsSupport2K ? 1440 : 1080));
+                        MediaLib.CaptureImage(info.FullName, 0, convertTask.in_file, App.IsSupport2K ? 1440 : 1080);
                     }
                     else
                     {
                         // Portrait images get the larger value: 1080 × 4 / 3 = 1440, or 1440 × 4 /
                         // 3 = 1920 with 2K support.
-                        MediaLib.CaptureImage(info.FullName, 0, convertTask.in_file, (int)((App.IsSupport2K ? 1440 : 1080) * 4 / 3));
+                        MediaLib.CaptureImage(info.FullName, 0, convertTask.in_file, (App.IsSupport2K ? 1440 : 1080) * 4 / 3);
                     }
 
                     ConvertTask.CheckInputMedia(convertTask);
