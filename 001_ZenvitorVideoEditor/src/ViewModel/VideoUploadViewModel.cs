@@ -15,7 +15,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using ApiPassThrough = Zenvitor.VideoEditor.Services;
+using Zenvitor.VideoEditor.Services;
 using CommUtilities = Zenvitor.CommUtilities;
 using Path = System.IO.Path;
 
@@ -70,7 +70,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             this.FilePath = filePath;
             this.Size = size;
             this.Duration = duration;
-            this.uploader = ApiPassThrough.RecCloudService.CreateRecCloudUploader();
+            this.uploader = RecCloudService.CreateRecCloudUploader();
             // Both handlers check the sender, so only events from this instance's own uploader are
             // applied.
             uploader.ProgressChanged += OnProgressChanged;
