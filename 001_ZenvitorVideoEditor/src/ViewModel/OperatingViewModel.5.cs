@@ -670,7 +670,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     // Records whether the item was outside crop mode before the state is forced to
                     // Crop. The editor is refreshed only on that transition, and only when the
                     // item is already the edit target.
-                    var b = item.State.Value != EditState.Crop;
+                    var wasOutsideCrop = item.State.Value != EditState.Crop;
                     item.State.Value = Model.Track.EditState.Crop;
                     var crop = item.Crop;
                     MessageBus.Current.SendMessage(crop, "CropOnTrack");
@@ -683,7 +683,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     }
                     else
                     {
-                        if (b && item is not null)
+                        if (wasOutsideCrop && item is not null)
                         {
                             await SetEditingTask(item);
                         }
@@ -722,7 +722,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     BehaviorHelper.Edit.SetData("EditMosaic", 1);
                     // Same rule as crop: SetEditingTask runs only when the item switches into
                     // mosaic mode while it is already the edit target.
-                    var b = item.State.Value != EditState.Mosaic;
+                    var wasOutsideMosaic = item.State.Value != EditState.Mosaic;
                     item.State.Value = EditState.Mosaic;
                     var mosaic = item.Mosaic;
                     if (mosaic.Items.Count > 0)
@@ -742,7 +742,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     }
                     else
                     {
-                        if (b && item is TrackItem)
+                        if (wasOutsideMosaic && item is TrackItem)
                         {
                             await SetEditingTask(item as TrackItem);
                         }
