@@ -239,7 +239,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 .Subscribe(
                     effect =>
                     {
-                        PlayerService.SetProgress(1, 0);
+                        PlayerService.SetProgress(PlayerService.MainPlayer, 0);
                     },
                     Canceller.Token);
 
@@ -250,7 +250,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 .Where(b => b)
                 .Subscribe(b =>
                 {
-                    var isPlaying = PlayerService.GetPlaying(1) ?? false;
+                    var isPlaying = PlayerService.GetPlaying(PlayerService.MainPlayer) ?? false;
 
                     // Invoke is synchronous, so the subtitle cache is set before the reload
                     // message goes out.

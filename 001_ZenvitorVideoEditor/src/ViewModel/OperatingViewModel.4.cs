@@ -56,7 +56,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 }
                 else
                 {
-                    PlayerService.SetImage(1, OutputMedia.Current.Value?.MediaEditor.Out_Convert_task, null, true);
+                    PlayerService.SetImage(PlayerService.MainPlayer, OutputMedia.Current.Value?.MediaEditor.Out_Convert_task, null, true);
                 }
                 
             }, token, System.Windows.Threading.DispatcherPriority.Normal); }
@@ -114,7 +114,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     // branch ran.
                     VideoTrack.SplitMark = null;
                     //定位播放位置
-                    PlayerService.SetProgress(1, Convert.ToDouble(Convert.ToDecimal(firstItemLeft < 0 ? 0 : firstItemLeft) / TrackBasedObject.FrameRate.Value));
+                    PlayerService.SetProgress(PlayerService.MainPlayer, Convert.ToDouble(Convert.ToDecimal(firstItemLeft < 0 ? 0 : firstItemLeft) / TrackBasedObject.FrameRate.Value));
                 }
                 // The subtitle position is read before the tracks delete their selections. With no
                 // subtitle selected it is 0.
@@ -157,7 +157,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             if (o != null && o is TextItem)// 防止双击控件时出现播放器顿抖问题
             {
                 // After 300 ms the player is set back to PointPosition, on the UI dispatcher.
-                Observable.Timer(TimeSpan.FromMilliseconds(300)).ObserveOnUIDispatcher().Subscribe(p => PlayerService.SetProgress(1, Convert.ToDouble(Convert.ToDecimal(PointPosition) / TrackBasedObject.FrameRate.Value))); 
+                Observable.Timer(TimeSpan.FromMilliseconds(300)).ObserveOnUIDispatcher().Subscribe(p => PlayerService.SetProgress(PlayerService.MainPlayer, Convert.ToDouble(Convert.ToDecimal(PointPosition) / TrackBasedObject.FrameRate.Value))); 
             }
             await EditCommandImpl(o, token);
         }
@@ -221,7 +221,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     // Playback resumes only if the player reports playing, with null taken as not
                     // playing. Image, frame image and text items pause it unless editing is
                     // disabled.
-                    var isPlaying = (this.IsDisabledEditing || !(trackItem is ImageItem || trackItem is FrameImageItem || trackItem is TextItem)) && (PlayerService.GetPlaying(1) ?? false);
+                    var isPlaying = (this.IsDisabledEditing || !(trackItem is ImageItem || trackItem is FrameImageItem || trackItem is TextItem)) && (PlayerService.GetPlaying(PlayerService.MainPlayer) ?? false);
                     MessageBus.Current.SendMessage(new InitSourceParam("Operating EditCommand", this.PointPosition, isPlaying), "InitSource");
                 }
             }, token);
@@ -377,7 +377,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                         this.PointPosition = position;
                         var msg = $"MarkPointChanged sendMessage play.";
                         AnotarLogger.Debug($@"{@""}{msg}");
-                        PlayerService.SetProgress(1, Convert.ToDouble(Convert.ToDecimal(PointPosition) / TrackBasedObject.FrameRate.Value));
+                        PlayerService.SetProgress(PlayerService.MainPlayer, Convert.ToDouble(Convert.ToDecimal(PointPosition) / TrackBasedObject.FrameRate.Value));
                     }
                         
                 }

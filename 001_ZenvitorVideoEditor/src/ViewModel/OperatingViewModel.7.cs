@@ -272,7 +272,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     {
                         // With nothing selected the preview reloads at the current position,
                         // keeping the play state; an unknown state counts as not playing.
-                        var isPlaying = PlayerService.GetPlaying(1).GetValueOrDefault();
+                        var isPlaying = PlayerService.GetPlaying(PlayerService.MainPlayer).GetValueOrDefault();
                         MessageBus.Current.SendMessage(new InitSourceParam("Operating EditingItem", PointPosition, isPlaying), "InitSource");
                     }
                 }

@@ -246,7 +246,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     TrackBasedObject.FrameRate.Value *
                     (decimal) 1000000;
                 var localTime = Convert.ToInt64(time);
-                Services.PlayerService.SetTask(1,
+                Services.PlayerService.SetTask(Services.PlayerService.MainPlayer,
                     OutputMedia.Current.Value.MediaEditor.Out_Convert_task, false,
                     true, localTime, 0, null);
                 return;

@@ -14,7 +14,7 @@ namespace Zenvitor.VideoEditor.ViewModel
         {
             DefaultEmptySize = new Size(PlayWidth, PlayHeight);
             // The main player, id 1, is the one App.OnStartup initialised.
-            _playerServer = PlayerService.GetInstance(1, true);
+            _playerServer = PlayerService.GetInstance(PlayerService.MainPlayer, true);
             Observable.Return(_playerServer).ToPropertyEx(this, model => model.PlayerServer);
             PlayerService.PlayingSize
                 .Select(size => size.IsEmpty ? DefaultEmptySize : size)

@@ -41,7 +41,7 @@ namespace Zenvitor.VideoEditor.ViewModel
 
             this.WhenAnyValue(model => model.RecAudioNoiseReduction).Skip(1).Subscribe(OnRecAudioNoiseReductionChanged, Canceller.Token);
             this.WhenAnyValue(model => model.IsRecordingShow).Skip(1).Subscribe(OnRecordingShowChanged, Canceller.Token);
-            PlayerService.GetInstance(1)?.WhenAnyValue(server => server.Volume).Subscribe(OnVolumeChanged, Canceller.Token);
+            PlayerService.GetInstance(PlayerService.MainPlayer)?.WhenAnyValue(server => server.Volume).Subscribe(OnVolumeChanged, Canceller.Token);
         }
     }
 }

@@ -171,7 +171,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             {
                 TimeString = "00:00:00.000";
                 this.NotifyPropertyChanged();
-                Services.PlayerService.SetPlaying(1, false);
+                Services.PlayerService.SetPlaying(Services.PlayerService.MainPlayer, false);
             }));
         }
 
@@ -287,11 +287,11 @@ namespace Zenvitor.VideoEditor.ViewModel
             isNotChangeVolume = true;
             if (IsReacodingMute)
             {
-                Services.PlayerService.SetVolume(1, 0);
+                Services.PlayerService.SetVolume(Services.PlayerService.MainPlayer, 0);
             }
             else
             {
-                Services.PlayerService.SetVolume(1, Volume);
+                Services.PlayerService.SetVolume(Services.PlayerService.MainPlayer, Volume);
             }
             isNotChangeVolume = false;
         }
@@ -375,14 +375,14 @@ namespace Zenvitor.VideoEditor.ViewModel
             // Sets the microphone level to 100 before recording starts.
             RecAudio.VolumeSet(enumAudioDeviceType.Microphone, 100);
             RecordManager.StartRecording(record);
-            Services.PlayerService.SetPlaying(1, true);
+            Services.PlayerService.SetPlaying(Services.PlayerService.MainPlayer, true);
         }
 
         private static void OnPauseRec(string str)
         {
             if (RecordManager.IsRecording)
             {
-                Services.PlayerService.SetPlaying(1, false);
+                Services.PlayerService.SetPlaying(Services.PlayerService.MainPlayer, false);
                 RecordManager.PauseRecording();
             }
         }
@@ -391,7 +391,7 @@ namespace Zenvitor.VideoEditor.ViewModel
         {
             if (RecordManager.IsRecording)
             {
-                Services.PlayerService.SetPlaying(1, true);
+                Services.PlayerService.SetPlaying(Services.PlayerService.MainPlayer, true);
                 RecordManager.ResumeRecording();
             }
         }
