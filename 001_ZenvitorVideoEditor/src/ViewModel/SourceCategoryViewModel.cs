@@ -376,8 +376,7 @@ namespace Zenvitor.VideoEditor.ViewModel
         {
             get
             {
-                string temp = App.AppdataDir + "\\SourceCloudFlieDlc_" + App.RegionName + ViewModelLocator.Instance.Passport.UserId + ".json";
-                return temp;
+                return App.AppdataDir + "\\SourceCloudFlieDlc_" + App.RegionName + ViewModelLocator.Instance.Passport.UserId + ".json";
             }
         }
         //容器区域
