@@ -218,8 +218,8 @@ namespace Zenvitor.VideoEditor.Helper
 
             // The argument list is one UTF-8 string joined with '|', with "custom" in the input
             // position.
-            byte[] ff = System.Text.Encoding.UTF8.GetBytes("ffmpeg.exe|-i|custom|" + outputPath + "|-y");
-            int okff = FFMpegCommand(ff);
+            byte[] ffmpegArgs = System.Text.Encoding.UTF8.GetBytes("ffmpeg.exe|-i|custom|" + outputPath + "|-y");
+            int ffmpegResult = FFMpegCommand(ffmpegArgs);
             SetRevert(false);
             // Always returns IntPtr.Zero; the ffmpeg result code is not passed on.
             return IntPtr.Zero;
@@ -428,11 +428,11 @@ namespace Zenvitor.VideoEditor.Helper
 
             // Seconds whose __{second}.jpg already exists are not captured again, so repeated
             // calls only fill gaps.
-            var ss = seconds.Where(i => !File.Exists(Path.Combine(dir, $"__{i}.jpg"))).ToArray();
+            var missingSeconds = seconds.Where(i => !File.Exists(Path.Combine(dir, $"__{i}.jpg"))).ToArray();
 
             // When nothing is missing, including an empty input, the native call is skipped.
-            if (ss.Any())
-                CaptureImages(System.Text.Encoding.UTF8.GetBytes(filename), ss, ss.Length, Path.Combine(dir, "_"));
+            if (missingSeconds.Any())
+                CaptureImages(System.Text.Encoding.UTF8.GetBytes(filename), missingSeconds, missingSeconds.Length, Path.Combine(dir, "_"));
 
             // Returns one path per input second, in input order, whether or not that file now
             // exists.
