@@ -115,12 +115,12 @@ namespace Zenvitor.Media.FFMpeg.Edit
         /// </summary>
         public static string WriteScript(string avs_path, string script)
         {
-            string appdate = System.IO.Path.Combine(System.IO.Path.GetTempPath(), @"Zenvitor\Video Editor Studio");
-            if (!System.IO.Directory.Exists(appdate))
+            string scriptFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), @"Zenvitor\Video Editor Studio");
+            if (!System.IO.Directory.Exists(scriptFolder))
             {
-                System.IO.Directory.CreateDirectory(appdate);
+                System.IO.Directory.CreateDirectory(scriptFolder);
             }
-            avs_path = appdate + "\\" + avs_path;
+            avs_path = scriptFolder + "\\" + avs_path;
             try
             {
                 if (System.IO.File.Exists(avs_path))
