@@ -672,23 +672,22 @@ namespace Zenvitor.Media.FFMpeg
         /// </summary>
         public static void SetInputMedia(ConvertTask task, MediaInfomation mediaInfomation)
         {
-            MediaInfomation mi = mediaInfomation;
             task.MediaInfomation = mediaInfomation;
 
-            task.VideoCount = mi.videocount;
-            task.AudioCount = mi.audiocount;
-            task.duration = mi.duration;
-            task.in_reso_w = mi.width;
-            task.in_reso_h = mi.height;
-            task.in_vbitrate = mi.vbitrate;
-            task.in_framerate = mi.framerate;
-            task.in_acname = mi.acname;
-            task.in_abitrate = mi.abitrate;
-            task.in_samplerate = mi.samplerate;
-            task.in_nb_channels = mi.nb_channels;
+            task.VideoCount = mediaInfomation.videocount;
+            task.AudioCount = mediaInfomation.audiocount;
+            task.duration = mediaInfomation.duration;
+            task.in_reso_w = mediaInfomation.width;
+            task.in_reso_h = mediaInfomation.height;
+            task.in_vbitrate = mediaInfomation.vbitrate;
+            task.in_framerate = mediaInfomation.framerate;
+            task.in_acname = mediaInfomation.acname;
+            task.in_abitrate = mediaInfomation.abitrate;
+            task.in_samplerate = mediaInfomation.samplerate;
+            task.in_nb_channels = mediaInfomation.nb_channels;
             task.in_channel_layout = $"{task.in_nb_channels} Channel(s)";
-            task.in_fname = mi.fname;
-            task.in_vfr = mi.vfr;
+            task.in_fname = mediaInfomation.fname;
+            task.in_vfr = mediaInfomation.vfr;
         }
     }
 }
