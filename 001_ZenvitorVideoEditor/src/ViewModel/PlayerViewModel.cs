@@ -257,13 +257,13 @@ namespace Zenvitor.VideoEditor.ViewModel
 
         #region private method
 
-        private void ShowSaveTip(int o)
+        private void ShowSaveTip(int saveState)
         {
             // Property changes run on the UI dispatcher. When there is no Application, nothing
             // happens.
             Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
               {
-                  switch (o)
+                  switch (saveState)
                   {
                       case 0:
                           SaveStateShow = "";
