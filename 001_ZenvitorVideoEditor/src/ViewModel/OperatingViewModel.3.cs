@@ -299,11 +299,11 @@ namespace Zenvitor.VideoEditor.ViewModel
 
                     if (IsPreviewTextMotion.Value)
                     {
-                        var v = item.TrackLeft.Value + item.TrackWidth.Value;
+                        var itemEnd = item.TrackLeft.Value + item.TrackWidth.Value;
                         // During a motion preview, reaching within 1.5 units of the item's end
                         // finishes the preview. For example, an item at 100 with width 40 ends its
                         // preview from 138.5 on.
-                        if (pointPosition >= v - 1.5)
+                        if (pointPosition >= itemEnd - 1.5)
                         {
                             AssCommon.MotionPreview("end");
                         }
@@ -388,7 +388,7 @@ namespace Zenvitor.VideoEditor.ViewModel
         {
             // Numbering runs over the first video track only. Existing tooltips are kept, but the
             // counter still advances past them, so each label matches the item's position.
-            var num = 1;
+            var videoNumber = 1;
             foreach (var track in Model.Export.OutputMedia.Current.Value.Items)
             {
                 if (track is VideoTrack)
@@ -398,8 +398,8 @@ namespace Zenvitor.VideoEditor.ViewModel
                         if (item is VideoItem videoItem)
                         {
                             if (videoItem.TrackToolTip == null)
-                                videoItem.TrackToolTip = $" {LanguageManager.Instance["video"]}{num}";
-                            ++num;
+                                videoItem.TrackToolTip = $" {LanguageManager.Instance["video"]}{videoNumber}";
+                            ++videoNumber;
                         }
                     }
                     // Only the first video track is labelled.
@@ -922,9 +922,9 @@ namespace Zenvitor.VideoEditor.ViewModel
             (videoTrackItem as VideoTrackBaseItem)?.TrackItemsBelow.Clear();
             // The attached list is rebuilt from scratch each call. Only enabled tracks that are
             // neither video nor audio tracks supply attached items.
-            foreach (ITrack trackJ in OutputMedia.Current.Value.Items)
+            foreach (ITrack track in OutputMedia.Current.Value.Items)
             {
-                if (!(trackJ is VideoTrack) && trackJ.IsEnabled && !(trackJ is AudioTrack))
+                if (!(track is VideoTrack) && track.IsEnabled && !(track is AudioTrack))
                 {
                     // An item is attached when its left edge falls in [TrackItemTempLeftValue,
                     // TrackItemTempLeftValue + width) of the main item. Only the left edge is
@@ -932,13 +932,13 @@ namespace Zenvitor.VideoEditor.ViewModel
                     // attached. For example, with a recorded left of 100 and width 50, items
                     // starting at 100 or 149.9 attach and one at 150 does not. A negative recorded
                     // left attaches nothing.
-                    var trackItemJ = trackJ.Items
+                    var attachedItems = track.Items
                         .Where(v => videoTrackItem is VideoTrackBaseItem video &&
                                     video.TrackItemTempLeftValue >= 0 &&
                                     (v.TrackLeft.Value >= video.TrackItemTempLeftValue)
                                     && v.TrackLeft.Value <
                                     video.TrackItemTempLeftValue + videoTrackItem.TrackWidth.Value);
-                    foreach (TrackItem trackItem in trackItemJ)
+                    foreach (TrackItem trackItem in attachedItems)
                     {
                         // This flag stays set here; nothing in this method clears it for items
                         // that are no longer attached.
@@ -974,14 +974,14 @@ namespace Zenvitor.VideoEditor.ViewModel
             {
                 // Every item on the track must be a VideoTrackBaseItem, because the result of the
                 // cast is used directly.
-                foreach (TrackItem trackItemK in (track.Items[j] as VideoTrackBaseItem).TrackItemsBelow)
+                foreach (TrackItem attachedItem in (track.Items[j] as VideoTrackBaseItem).TrackItemsBelow)
                 {
                     // The shift is the distance the main item has moved since its recorded
                     // TrackItemTempLeftValue. For example, a recorded 200 and a current 260 move
                     // every attached item 60 to the right. Calling this again before the recorded
                     // value changes shifts them a second time.
-                    double departure = track.Items[j].TrackLeft.Value - (track.Items[j] as VideoTrackBaseItem).TrackItemTempLeftValue;
-                    trackItemK.TrackLeft.Value += departure;
+                    double shift = track.Items[j].TrackLeft.Value - (track.Items[j] as VideoTrackBaseItem).TrackItemTempLeftValue;
+                    attachedItem.TrackLeft.Value += shift;
                 }
             }
         }
@@ -1010,7 +1010,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             // 100 only touches the moved item and does not collide, but one ending at 101 does.
             // Selected items never count, so items moved together in a multi-selection do not
             // remove each other.
-            var collapsingTrackItem = track
+            var collidingItems = track
                 ?.Items
                 ?.Where(trackItemOld => trackItemOld != null
                                         && trackItem != null
@@ -1033,11 +1033,11 @@ namespace Zenvitor.VideoEditor.ViewModel
             {
                 // With selfStrong the existing colliding items are deleted and the moved item
                 // stays.
-                if (collapsingTrackItem != null && collapsingTrackItem.Count > 0)
-                    track.Delete(collapsingTrackItem);
+                if (collidingItems != null && collidingItems.Count > 0)
+                    track.Delete(collidingItems);
             }
             //碰撞检测并删除碰撞素材——单选
-            else if (collapsingTrackItem.Count > 0)
+            else if (collidingItems.Count > 0)
             {
                 // Without selfStrong the moved item itself is deleted and the items already on the
                 // track are kept.
