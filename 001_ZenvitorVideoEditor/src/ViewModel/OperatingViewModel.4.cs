@@ -75,11 +75,11 @@ namespace Zenvitor.VideoEditor.ViewModel
                     {
                         // Max throws on an empty sequence, so this runs only after the IsEmpty
                         // check. The value is the right edge of the furthest item.
-                        var trackitemmax = OutputMedia.Current.Value.Items.SelectMany(track => track.Items).Max(trackitem => trackitem.TrackLeft.Value + trackitem.TrackWidth.Value);
+                        var furthestItemEnd = OutputMedia.Current.Value.Items.SelectMany(track => track.Items).Max(trackitem => trackitem.TrackLeft.Value + trackitem.TrackWidth.Value);
                         // The guard avoids dividing by zero. TotalWidth 1000, viewport 800 and
                         // furthest edge 1600 give 1000 × 800 / 1600 = 500.
-                        if (trackitemmax > 0)
-                            ViewBoxWidth = TotalWidth * Convert.ToDouble(TrackBasedObject.ViewportWidth.Value) / trackitemmax;
+                        if (furthestItemEnd > 0)
+                            ViewBoxWidth = TotalWidth * Convert.ToDouble(TrackBasedObject.ViewportWidth.Value) / furthestItemEnd;
                     }
                 }
             }, token);
@@ -119,10 +119,10 @@ namespace Zenvitor.VideoEditor.ViewModel
                 // The subtitle position is read before the tracks delete their selections. With no
                 // subtitle selected it is 0.
                 var selectSubtitle = SubtitleSource.Instance.Items.Where(subtitleItem => subtitleItem.IsSelected.Value).FirstOrDefault();
-                var fourSubtitleLeft = selectSubtitle?.TrackLeft.Value ?? 0;
+                var selectedSubtitleLeft = selectSubtitle?.TrackLeft.Value ?? 0;
                 OutputMedia.Current.Value.Items.ForEach(track => track.Delete());
                 SubtitleSource.Instance.SourceRefresh();
-                SubtitleSource.Instance.DeleteSubtitleOperate(fourSubtitleLeft);
+                SubtitleSource.Instance.DeleteSubtitleOperate(selectedSubtitleLeft);
                 // Command availability depends on the selection that just changed.
                 CommandManager.InvalidateRequerySuggested();
 
@@ -349,10 +349,10 @@ namespace Zenvitor.VideoEditor.ViewModel
                         {
                             MarkDownPoints = new ObservableCollection<MarkdownPoint>();
                         }
-                        var markdownpointstransform = MarkDownPoints.Select(item => item.Position).ToList();
+                        var markerPositions = MarkDownPoints.Select(item => item.Position).ToList();
                         // Positions are compared as exact doubles, so a marker at the same frame
                         // is never added twice.
-                        if (markdownpointstransform.Contains(position) == false)//只能插入一次
+                        if (markerPositions.Contains(position) == false)//只能插入一次
                         {
                             MarkDownPoint = new MarkdownPoint {Position = position};
                             MarkDownPoints.Add(MarkDownPoint);
