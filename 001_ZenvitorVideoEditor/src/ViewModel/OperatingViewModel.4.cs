@@ -39,7 +39,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 // the image branch.
                 if (OutputMedia.Current.Value?.IsEmpty.Value == false)
                 {
-                    var position = (long) (o as long? ?? 0);
+                    var position = o as long? ?? 0;
                     if (o is long)
                     {
                         // Microseconds to frames. 2,000,000 µs at 25 fps gives 2 × 25 = 50 frames.
