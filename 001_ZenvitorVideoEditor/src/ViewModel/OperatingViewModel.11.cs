@@ -109,7 +109,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             await Task.Yield();
 
             string s2 = "Operating PasteCommand sendMessage play.";
-            _log.Debug("" + s2);
+            _log.Debug(s2);
 
             // A null parameter on the "InitSource" channel asks for a full source list refresh.
             ReactiveUI.MessageBus.Current.SendMessage<InitSourceParam>(null, "InitSource");
@@ -348,7 +348,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     // can try again.
                     SourceInvalid.Instance.CanReplaceMaterial = true;
                     string s = "ReplaceMaterial! " + ex.ToString();
-                    AnotarLogger.Error("" + s);
+                    AnotarLogger.Error(s);
                 }
             }
         }

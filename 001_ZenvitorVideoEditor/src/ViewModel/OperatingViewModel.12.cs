@@ -54,7 +54,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             if (outputMedia.IsEmpty?.Value != true)
             {
                 string msg = "Preview Begin...";
-                AnotarLogger.Info(string.Empty + msg);
+                AnotarLogger.Info(msg);
                 ConvertTask task = outputMedia.Preview();
                 if (task is not null)
                 {
@@ -107,7 +107,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                         if (double.IsNaN(position))
                         {
                             msg = $"ERROR : position NaN! position value = {position}, FrameRate value = {TrackBasedObject.FrameRate.Value}, maxduration={maxduration}";
-                            AnotarLogger.Error(string.Empty + msg);
+                            AnotarLogger.Error(msg);
                             position = 0.5;
                         }
                         // Frames become microseconds for the player: position / frame rate *
@@ -118,7 +118,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     catch (Exception e)
                     {
                         msg = $"ERROR :position value = {position}, FrameRate value = {TrackBasedObject.FrameRate.Value},maxduration={maxduration} \n {e.ToString()} ";
-                        AnotarLogger.Error(string.Empty + msg);
+                        AnotarLogger.Error(msg);
                     }
                     return;
                 }
@@ -217,7 +217,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             catch (Exception)
             {
                 string msg = $"SetEditingTask: {trackItem}{Environment.NewLine}{trackItem.AbsoluteLeft}, {trackItem.TrackWidth.Value}, {this.PointPosition}";
-                AnotarLogger.Warn(string.Empty + msg);
+                AnotarLogger.Warn(msg);
                 return;
             }
             var outputMedia = OutputMedia.Current.Value;
@@ -338,7 +338,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             else if (AssCommon.SubtitleState == SubtitleState.ToText)
             {
                 string msg = "SubtitleState.ToText start";
-                AnotarLogger.Info(string.Empty + msg);
+                AnotarLogger.Info(msg);
                 AssCommon.SubtitleState = SubtitleState.None;
 
                 AssCommon.SetPreviewAss(trackItem as TextItem, true);
@@ -352,7 +352,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 var _currentPosition = Convert.ToDecimal(this.pointPosition) / TrackBasedObject.FrameRate.Value * 1000000;
                 PlayerService.SetTask(ViewModelLocator.Instance.WindowMain.windowId, OutputMedia.Current.Value.MediaEditor.Out_Convert_task, false, true, Convert.ToInt64(_currentPosition));
                 msg = "SubtitleState.ToText end";
-                AnotarLogger.Info(string.Empty + msg);
+                AnotarLogger.Info(msg);
                 return;
             }
 

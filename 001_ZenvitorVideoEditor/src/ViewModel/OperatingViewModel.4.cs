@@ -376,7 +376,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     {
                         this.PointPosition = position;
                         var msg = $"MarkPointChanged sendMessage play.";
-                        AnotarLogger.Debug($@"{@""}{msg}");
+                        AnotarLogger.Debug(msg);
                         PlayerService.SetProgress(PlayerService.MainPlayer, Convert.ToDouble(Convert.ToDecimal(PointPosition) / TrackBasedObject.FrameRate.Value));
                     }
                         

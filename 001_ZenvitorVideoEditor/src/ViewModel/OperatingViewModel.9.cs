@@ -111,7 +111,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 if (frameRate == offset)
                 {
                     var msg = $"InitObservers frameRare == offset???";
-                    AnotarLogger.Debug(string.Empty + msg);
+                    AnotarLogger.Debug(msg);
                     return 0d;
                 }
                 // This is the inverse of ProgressToPointPosition: 62.5 / 25 − 0.5 = 2 s.
@@ -257,12 +257,12 @@ namespace Zenvitor.VideoEditor.ViewModel
             {
                 //记录轨道CRC
                 string log = $"InternalInitSourceCommandImpl GetCRC Begin...";
-                AnotarLogger.Info(string.Empty + log);
+                AnotarLogger.Info(log);
                 // The CRC of the serialized tracks is the fingerprint used to decide whether the
                 // timeline changed.
                 var crc = output.Items.JsonToString().GetCRC();
                 log = $"InternalInitSourceCommandImpl GetCRC End... crc = {crc}";
-                AnotarLogger.Info(string.Empty + log);
+                AnotarLogger.Info(log);
                 lock(crcChangeLock)
                 {
                     // The first change from the recorded baseline reports TrackOption once. Until
@@ -298,13 +298,13 @@ namespace Zenvitor.VideoEditor.ViewModel
             if (!Model.Track.TrackItemMoveController.IsWorking)
             {
                 string log = $"do playout.";
-                AnotarLogger.Info(string.Empty + log);
+                AnotarLogger.Info(log);
                 await PlayOutputVideo(output, obj as Model.Track.InitSourceParam);
             }
             else
             {
                 string log = $"TrackItemMoveController.IsWorking";
-                AnotarLogger.Info(string.Empty + log);
+                AnotarLogger.Info(log);
             }
         }
     }

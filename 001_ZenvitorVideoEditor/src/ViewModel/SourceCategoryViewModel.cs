@@ -198,7 +198,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             App.ActionManager.RunWithOutUndo(() =>
             {
                 var logmes = "CreateItems";
-                AnotarLogger.Info("" + logmes);
+                AnotarLogger.Info(logmes);
 
                 if (File == null)
                     File = new SourceFile();
