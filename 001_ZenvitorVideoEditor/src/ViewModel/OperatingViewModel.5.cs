@@ -245,15 +245,15 @@ namespace Zenvitor.VideoEditor.ViewModel
                         // item on the same track is selected.
                         if ((item is TextItem))
                         {
-                            bool DelText = false;
+                            bool hasSelectedMedia = false;
                             track.Items.ToList().ForEach(item2 =>
                             {
                                 if (item2.IsSelected.Value == true && item2 is MediaExtensionItem)
                                 {
-                                    DelText = true;
+                                    hasSelectedMedia = true;
                                 }
                             });
-                            if (DelText)
+                            if (hasSelectedMedia)
                             {
                                 item.IsSelected.Value = false;
                             }
@@ -267,15 +267,15 @@ namespace Zenvitor.VideoEditor.ViewModel
                     {
                         if ((item is TextItem))
                         {
-                            bool DelText = false;
+                            bool hasSelectedMedia = false;
                             track.Items.ToList().ForEach(item2 =>
                             {
                                 if (item2.IsSelected.Value == true && item2 is MediaExtensionItem)
                                 {
-                                    DelText = true;
+                                    hasSelectedMedia = true;
                                 }
                             });
-                            if (DelText)
+                            if (hasSelectedMedia)
                             {
                                 item.IsSelected.Value = false;
                             }
@@ -339,7 +339,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 textToSoundConvert.Total = 1;
                 var tokenSource = new CancellationTokenSource();
                 // 每个对象的进度。
-                double point = textToSoundConvert.Total / textlist.Count;
+                double progressPerItem = textToSoundConvert.Total / textlist.Count;
                 var canConvertTime = int.MaxValue;
                 // Conversion is offered only for these five interface languages. Any other
                 // language shows a notice and returns 0.
@@ -374,26 +374,26 @@ namespace Zenvitor.VideoEditor.ViewModel
                 }
                 else
                 {
-                    double tempDuration = 0;
+                    double estimatedDuration = 0;
                     textlist.ForEach(text =>
                     {
-                        tempDuration += Math.Ceiling(GlobalVariable.TextDurationCalculat(((TextItem)text).GetTextData().Length));
+                        estimatedDuration += Math.Ceiling(GlobalVariable.TextDurationCalculat(((TextItem)text).GetTextData().Length));
                     });
                     // Each item's estimated duration is rounded up before summing, so estimates of
                     // 2.1 and 3.4 count as 3 + 4 = 7, not 6. The checked cast throws
                     // OverflowException if the returned limit is beyond the int range. In the
                     // DrateVan branch canConvertTime keeps int.MaxValue, so the check below never
                     // stops that branch.
-                    canConvertTime = checked((int)Math.Ceiling(await GlobalVariable.AudioTextConvertlimit(tempDuration)));
+                    canConvertTime = checked((int)Math.Ceiling(await GlobalVariable.AudioTextConvertlimit(estimatedDuration)));
                 }
                 if (canConvertTime <= 0)
                 {
                     return convertCount;
                 }
-                var paramstest = await ParaSet();
+                var textToAudioPara = await ParaSet();
                 // ParaSet returns null when the voice dialog is not confirmed. In that case no
                 // conversion runs and the method returns 0.
-                if (paramstest != null)
+                if (textToAudioPara != null)
                 {
                     textToSoundConvert.FileName = Localization.Helper.LanguageManager.Instance["is-converting"];
                     await Helper.DialogHostHelper.Show(new View.DialogContainer(textToSoundConvert, Localization.Helper.LanguageManager.Instance["text_to_audio"], "Pop/converting", "")
@@ -408,7 +408,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                             // updates the items and shows dialogs.
                             VideoEditor.Infrastructure.Extension.UIExt.SafeInvoke(Application.Current, new Action(async () =>
                             {
-                                if (paramstest != null)
+                                if (textToAudioPara != null)
                                 {
                                     // The seconds the user agreed to, shown when they run out.
                                     var timeLimit = canConvertTime;
@@ -426,7 +426,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                                         // code. Codes -4 (no time left) and -3 show a message and
                                         // end the whole loop. Any other failure skips only this
                                         // item and the loop continues with the next one.
-                                        var retCode = await ((TextItem)t).TextToAudio(paramstest, canConvertTime);
+                                        var retCode = await ((TextItem)t).TextToAudio(textToAudioPara, canConvertTime);
                                         if (retCode > 0)
                                         {
                                             convertCount++;
@@ -478,7 +478,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                                                 break;
                                             }
                                         }
-                                        textToSoundConvert.Progress += point;
+                                        textToSoundConvert.Progress += progressPerItem;
                                     }
                                     // The bar is forced to the full value even when the loop ended
                                     // early on an error or cancellation. This lets the progress
@@ -640,15 +640,15 @@ namespace Zenvitor.VideoEditor.ViewModel
                 {
                     if (!Services.PlayerService.GetPlaying(PlayerService.MainPlayer).GetValueOrDefault())
                     {
-                        var i = TrackItem.EditingItem.Value as TrackItem;
+                        var editingItem = TrackItem.EditingItem.Value as TrackItem;
                         // Seeks only when the playhead lies outside the item's span [TrackLeft,
                         // TrackLeft + TrackWidth]. Both ends are inclusive, so a playhead exactly
                         // on an edge does not move.
-                        if (!(i.TrackLeft.Value <= PointPosition && i.TrackLeft.Value + i.TrackWidth.Value >= PointPosition))
+                        if (!(editingItem.TrackLeft.Value <= PointPosition && editingItem.TrackLeft.Value + editingItem.TrackWidth.Value >= PointPosition))
                         {
                             // TrackLeft is divided by the frame rate, for example 150 at 30 gives
                             // 5.0. The division is done in decimal and converted back to double.
-                            Services.PlayerService.SetProgress(PlayerService.MainPlayer, Convert.ToDouble(Convert.ToDecimal(i.TrackLeft.Value) / TrackBasedObject.FrameRate.Value)); // 当前编辑片段截取区域的开始点
+                            Services.PlayerService.SetProgress(PlayerService.MainPlayer, Convert.ToDouble(Convert.ToDecimal(editingItem.TrackLeft.Value) / TrackBasedObject.FrameRate.Value)); // 当前编辑片段截取区域的开始点
                         }
                         IsDisabledEditing = false;
                     }
