@@ -197,14 +197,14 @@ namespace Zenvitor.VideoEditor.ViewModel
                 NativeMethods.GetCursorPos(out point);
                 // GetDC(IntPtr.Zero) returns the screen DC, so the pixel under the cursor is read
                 // from the whole desktop. It must be paired with the ReleaseDC call below.
-                IntPtr intPtr = NativeMethods.GetDC(IntPtr.Zero);
-                var color = NativeMethods.GetPixel(intPtr, point.X, point.Y);
+                IntPtr screenDc = NativeMethods.GetDC(IntPtr.Zero);
+                var color = NativeMethods.GetPixel(screenDc, point.X, point.Y);
 
-                NativeMethods.ReleaseDC(IntPtr.Zero, intPtr);
+                NativeMethods.ReleaseDC(IntPtr.Zero, screenDc);
                 Application.Current.SafeInvoke(new Action(() =>
                 {
-                    var track = TrackItem.SelectedItems.OfType<MediaItem>().FirstOrDefault();
-                    if (track != null)
+                    var mediaItem = TrackItem.SelectedItems.OfType<MediaItem>().FirstOrDefault();
+                    if (mediaItem != null)
                     {
                         SetAllItemGreenCurtainColor(color);
                     }
@@ -399,11 +399,11 @@ namespace Zenvitor.VideoEditor.ViewModel
             // no current media, nothing is added.
             var track = media?.Items.FirstOrDefault(trk => trk.Match(item, PointPosition, false, false));
 
-            DescriptionBase temp = null;
+            DescriptionBase copy = null;
             // A JSON round trip with TypeNameHandling.All makes a deep copy that keeps the
             // concrete DescriptionBase type, so the track never receives the caller's instance.
-            App.ActionManager.RunWithOutUndo(() => temp = (DescriptionBase)item.JsonToString(true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All).JsonFromString<object>(null, DefaultValueHandling.Ignore));
-            track?.AddDescriptionToTrack(temp, PointPosition, 0d);
+            App.ActionManager.RunWithOutUndo(() => copy = (DescriptionBase)item.JsonToString(true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All).JsonFromString<object>(null, DefaultValueHandling.Ignore));
+            track?.AddDescriptionToTrack(copy, PointPosition, 0d);
         }
 
         private double ResetPointPosition()
