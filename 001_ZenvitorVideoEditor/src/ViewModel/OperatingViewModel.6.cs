@@ -75,8 +75,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                                 // The pasted text is inserted at SelectionStart and the current
                                 // selection is left in the text.
                                 int index = SelectOutlinedText.SelectionStart;
-                                string str = $"{SelectOutlinedText.Text.Substring(0, index)}{ textStr }{ SelectOutlinedText.Text.Substring(index) }";
-                                SelectOutlinedText.Text = str;
+                                SelectOutlinedText.Text = $"{SelectOutlinedText.Text.Substring(0, index)}{ textStr }{ SelectOutlinedText.Text.Substring(index) }";
                             }
                         }
                     }));
