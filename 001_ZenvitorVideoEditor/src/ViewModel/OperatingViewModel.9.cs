@@ -230,9 +230,9 @@ namespace Zenvitor.VideoEditor.ViewModel
                     Model.Track.EditState.None
                 && !cmd.Contains("Rebuild"))
             {
-                var textitem = Model.Track.TrackItem.EditingItem.Value as
+                var editingItem = Model.Track.TrackItem.EditingItem.Value as
                     Model.Track.TrackItem;
-                if (AssCommon.OnlyIncludeText2(textitem) &&
+                if (AssCommon.OnlyIncludeText2(editingItem) &&
                     AssCommon.LastPreviewType != PreviewType.Preview)
                     return;
             }
