@@ -189,22 +189,22 @@ namespace Zenvitor.VideoEditor.ViewModel
 
             await Application.Current.SafeInvokeAsync(async () =>
             {
-                TrackItem temp = null;
+                TrackItem copy = null;
                 // Project length before the edit, used below to tell whether the adjustment
                 // changed it.
-                decimal frontDuration = OutputMedia.Current.Value.Duration.Value;
+                decimal durationBeforeEdit = OutputMedia.Current.Value.Duration.Value;
                 // Deep-copies the item through JSON so the dialog edits a copy and the original
                 // stays unchanged on cancel. TypeNameHandling.All brings back the concrete
                 // subclass for the cast, and running without undo keeps the copy's setup out of
                 // the undo history.
                 App.ActionManager.RunWithOutUndo(() =>
                 {
-                    temp = (TrackItem)JsonExtension.JsonFromString<object>(
+                    copy = (TrackItem)JsonExtension.JsonFromString<object>(
                         JsonExtension.JsonToString(trackItem, true, true, Formatting.None,
                             DefaultValueHandling.Ignore, TypeNameHandling.All), null, DefaultValueHandling.Ignore);
                 });
 
-                var dialog = new DialogContainer(temp, LanguageManager.Instance["set_duration"], "pop/pop-setting", "")
+                var dialog = new DialogContainer(copy, LanguageManager.Instance["set_duration"], "pop/pop-setting", "")
                 {
                     DialogButton = DialogButton.OKCancel,
                     ContentTemplate = (DataTemplate)Application.Current.Resources["IStartDuration"]
@@ -218,14 +218,14 @@ namespace Zenvitor.VideoEditor.ViewModel
                 // Only the copy's position and width are applied, through the track that holds the
                 // item.
                 OutputMedia.Current.Value.Items.FirstOrDefault(track => track.HasChild(trackItem))
-                    ?.AdjustTrackItem(trackItem, temp.TrackLeft.Value, temp.TrackWidth.Value);
+                    ?.AdjustTrackItem(trackItem, copy.TrackLeft.Value, copy.TrackWidth.Value);
                 if (trackItem is TextItem)
                 {
                     AssCommon.SetPreviewAss(trackItem as TextItem, false);
                     // Text items trigger a rebuild only when the timeline has to be reloaded or
                     // the project length changed. Every other item always triggers one.
                     if (AssCommon.IsLoadTimeLine(new List<TrackItem>() { trackItem }) ||
-                        OutputMedia.Current.Value.Duration.Value != frontDuration)
+                        OutputMedia.Current.Value.Duration.Value != durationBeforeEdit)
                     {
                         MessageBus.Current.SendMessage(new InitSourceParam("EditStartDurationCommand Rebuild", trackItem.TrackLeft.Value, false), "InitSource");
                     }
@@ -262,7 +262,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 // Only media items take a chroma-key colour; other selected items are skipped.
                 if (item is MediaItem)
                 {
-                    Int32 num = 0;
+                    Int32 signedColor = 0;
                     if (color > 2147483647U)
                     {
                         var str = "color is too big, " + color.ToString();
@@ -270,14 +270,14 @@ namespace Zenvitor.VideoEditor.ViewModel
                         // Values above Int32.MaxValue are mapped to color - 4294967296, which
                         // keeps the same 32-bit pattern as a signed number. For example,
                         // 4294967295 gives 2147483648 - 2147483648 - 1 = -1.
-                        num = (Int32)((UInt32)(color - 2147483647U) + -2147483648L - 1L);
+                        signedColor = (Int32)((UInt32)(color - 2147483647U) + -2147483648L - 1L);
                     }
                     else
                     {
-                        num = (Int32)color;
+                        signedColor = (Int32)color;
                     }
 
-                    (item as MediaItem).SetGreenCurtainItemColor(num);
+                    (item as MediaItem).SetGreenCurtainItemColor(signedColor);
                 }
             });
             // Restores the normal cursor once the picked colour has been applied.
