@@ -270,7 +270,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                         // Values above Int32.MaxValue are mapped to color - 4294967296, which
                         // keeps the same 32-bit pattern as a signed number. For example,
                         // 4294967295 gives 2147483648 - 2147483648 - 1 = -1.
-                        signedColor = (Int32)((UInt32)(color - 2147483647U) + -2147483648L - 1L);
+                        signedColor = (Int32)((color - 2147483647U) + -2147483648L - 1L);
                     }
                     else
                     {
