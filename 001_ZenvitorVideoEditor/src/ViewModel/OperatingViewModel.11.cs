@@ -155,22 +155,22 @@ namespace Zenvitor.VideoEditor.ViewModel
                     // The extension is upper-cased (".mp4" becomes ".MP4") before it is looked up
                     // in the association lists, which also decide the dialog filter and the
                     // replacement type.
-                    var name = Path.GetExtension(currentSplitPath.Filename).ToUpper();
+                    var extension = Path.GetExtension(currentSplitPath.Filename).ToUpper();
 
                     var fileDialog = new OpenFileDialog { Multiselect = false, CheckFileExists = true };
                     var filter = "";
                     var type = "";
-                    if (FileAssociation.VideoFiles.Contains(name))
+                    if (FileAssociation.VideoFiles.Contains(extension))
                     {
                         filter = $"(file)|*{FileAssociation.VideoFiles}";
                         type = "Video";
                     }
-                    else if (FileAssociation.AudioFiles.Contains(name))
+                    else if (FileAssociation.AudioFiles.Contains(extension))
                     {
                         filter = $"(file)|*{FileAssociation.AudioFiles}";
                         type = "Audio";
                     }
-                    else if (FileAssociation.ImageFiles.Contains(name))
+                    else if (FileAssociation.ImageFiles.Contains(extension))
                     {
                         filter = $"(file)|*{FileAssociation.ImageFiles}";
                         type = "Image";
@@ -226,21 +226,21 @@ namespace Zenvitor.VideoEditor.ViewModel
 
                         // Every invalid entry with the same missing file name is replaced, so all
                         // timeline clips cut from one source get the new file together.
-                        var spaths = SourceInvalid.Instance.DisplayPaths.Where(o => o.Filename == currentSplitPath.Filename).ToList();
-                        spaths.ForEach(splitPath =>
+                        var matchingPaths = SourceInvalid.Instance.DisplayPaths.Where(o => o.Filename == currentSplitPath.Filename).ToList();
+                        matchingPaths.ForEach(splitPath =>
                         {
-                            TrackItem tempTrackItem = null;
+                            TrackItem replacementItem = null;
                             var clipType = type;
 
                             //跨轨道问题，如果是video或image轨道跨到Audio轨道，则按普通Audio轨道实例化
                             if ((type == "Video") && splitPath.MaterialTrackItem is AudioItem)
                             {
                                 clipType = "Audio";
-                                tempTrackItem = TrackItem.CreateTrackItemDirect(TrackType.Audio, descriptionFile);
+                                replacementItem = TrackItem.CreateTrackItemDirect(TrackType.Audio, descriptionFile);
                             }
                             else
                             {
-                                tempTrackItem = TrackItem.CreateTrackItemDirect(splitPath.MaterialTrackItem.GetTrack().Type, descriptionFile);
+                                replacementItem = TrackItem.CreateTrackItemDirect(splitPath.MaterialTrackItem.GetTrack().Type, descriptionFile);
                             }
 
                             // In the Video and Image cases the clip is updated in place with the
@@ -251,25 +251,25 @@ namespace Zenvitor.VideoEditor.ViewModel
                             switch (clipType)
                             {
                                 case "Video":
-                                    if (tempTrackItem is VideoTrackBaseItem || tempTrackItem is DesignableMediaItem)
+                                    if (replacementItem is VideoTrackBaseItem || replacementItem is DesignableMediaItem)
                                     {
                                         //直接替换素材
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).DescriptionBase.Value = (tempTrackItem as MediaExtensionItem).DescriptionBase.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).OriginalDescriptionFile = (tempTrackItem as MediaExtensionItem).DescriptionBase.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).DescriptionBase.Value = (replacementItem as MediaExtensionItem).DescriptionBase.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).OriginalDescriptionFile = (replacementItem as MediaExtensionItem).DescriptionBase.Value;
 
                                         //参数替换
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).MaskSetting.Width.Value = (tempTrackItem as MediaExtensionItem).MaskSetting.Width.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).MaskSetting.Height.Value = (tempTrackItem as MediaExtensionItem).MaskSetting.Height.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).MaskSetting.Width.Value = (replacementItem as MediaExtensionItem).MaskSetting.Width.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).MaskSetting.Height.Value = (replacementItem as MediaExtensionItem).MaskSetting.Height.Value;
 
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Crop.Width.Value = (tempTrackItem as MediaExtensionItem).Crop.Width.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Crop.Height.Value = (tempTrackItem as MediaExtensionItem).Crop.Height.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Crop.Width.Value = (replacementItem as MediaExtensionItem).Crop.Width.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Crop.Height.Value = (replacementItem as MediaExtensionItem).Crop.Height.Value;
 
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Width.Value = (tempTrackItem as MediaExtensionItem).Width.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Height.Value = (tempTrackItem as MediaExtensionItem).Height.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Top.Value = (tempTrackItem as MediaExtensionItem).Top.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Left.Value = (tempTrackItem as MediaExtensionItem).Left.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Width.Value = (replacementItem as MediaExtensionItem).Width.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Height.Value = (replacementItem as MediaExtensionItem).Height.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Top.Value = (replacementItem as MediaExtensionItem).Top.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Left.Value = (replacementItem as MediaExtensionItem).Left.Value;
 
-                                        var newTrackWidth = (tempTrackItem as MediaExtensionItem).TrackWidth.Value;
+                                        var newTrackWidth = (replacementItem as MediaExtensionItem).TrackWidth.Value;
                                         (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value = (newTrackWidth >= (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value) ? (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value : newTrackWidth;
 
                                         (splitPath.MaterialTrackItem as MediaExtensionItem).innerClipTime.Start_time = 0;
@@ -286,25 +286,25 @@ namespace Zenvitor.VideoEditor.ViewModel
                                     break;
 
                                 case "Image":
-                                    if (tempTrackItem is VideoTrackBaseItem || tempTrackItem is DesignableMediaItem)
+                                    if (replacementItem is VideoTrackBaseItem || replacementItem is DesignableMediaItem)
                                     {
                                         //直接替换素材
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).DescriptionBase.Value = (tempTrackItem as MediaExtensionItem).DescriptionBase.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).OriginalDescriptionFile = (tempTrackItem as MediaExtensionItem).DescriptionBase.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).DescriptionBase.Value = (replacementItem as MediaExtensionItem).DescriptionBase.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).OriginalDescriptionFile = (replacementItem as MediaExtensionItem).DescriptionBase.Value;
 
                                         //参数替换
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).MaskSetting.Width.Value = (tempTrackItem as MediaExtensionItem).MaskSetting.Width.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).MaskSetting.Height.Value = (tempTrackItem as MediaExtensionItem).MaskSetting.Height.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).MaskSetting.Width.Value = (replacementItem as MediaExtensionItem).MaskSetting.Width.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).MaskSetting.Height.Value = (replacementItem as MediaExtensionItem).MaskSetting.Height.Value;
 
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Width.Value = (tempTrackItem as MediaExtensionItem).Width.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Height.Value = (tempTrackItem as MediaExtensionItem).Height.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Top.Value = (tempTrackItem as MediaExtensionItem).Top.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Left.Value = (tempTrackItem as MediaExtensionItem).Left.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Width.Value = (replacementItem as MediaExtensionItem).Width.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Height.Value = (replacementItem as MediaExtensionItem).Height.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Top.Value = (replacementItem as MediaExtensionItem).Top.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Left.Value = (replacementItem as MediaExtensionItem).Left.Value;
 
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value = ((tempTrackItem as MediaExtensionItem).TrackWidth.Value >= (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value) ? (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value : (tempTrackItem as MediaExtensionItem).TrackWidth.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value = ((replacementItem as MediaExtensionItem).TrackWidth.Value >= (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value) ? (splitPath.MaterialTrackItem as MediaExtensionItem).TrackWidth.Value : (replacementItem as MediaExtensionItem).TrackWidth.Value;
 
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Crop.Width.Value = (tempTrackItem as MediaExtensionItem).Crop.Width.Value;
-                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Crop.Height.Value = (tempTrackItem as MediaExtensionItem).Crop.Height.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Crop.Width.Value = (replacementItem as MediaExtensionItem).Crop.Width.Value;
+                                        (splitPath.MaterialTrackItem as MediaExtensionItem).Crop.Height.Value = (replacementItem as MediaExtensionItem).Crop.Height.Value;
                                     }
                                     splitPath.MaterialTrackItem.RaisePropertyChanged("Thumbnail");
                                     splitPath.MaterialTrackItem.RaisePropertyChanged("Text");
@@ -314,19 +314,19 @@ namespace Zenvitor.VideoEditor.ViewModel
                                     break;
 
                                 case "Audio":
-                                    var sam = (splitPath.MaterialTrackItem as AudioItem);
-                                    sam.DescriptionBase.Value = tempTrackItem.DescriptionBase.Value;
+                                    var audioItem = (splitPath.MaterialTrackItem as AudioItem);
+                                    audioItem.DescriptionBase.Value = replacementItem.DescriptionBase.Value;
                                     // The clip keeps the smaller of its current and the new file's
                                     // track width, so a replacement never makes it longer. For
                                     // example, current 120 and new 80 gives 80, while current 120
                                     // and new 200 stays 120.
-                                    sam.TrackWidth.Value = (tempTrackItem.TrackWidth.Value > sam.TrackWidth.Value) ? sam.TrackWidth.Value : tempTrackItem.TrackWidth.Value;
+                                    audioItem.TrackWidth.Value = (replacementItem.TrackWidth.Value > audioItem.TrackWidth.Value) ? audioItem.TrackWidth.Value : replacementItem.TrackWidth.Value;
 
-                                    sam.innerClipTime.Start_time = 0;
-                                    sam.Speed.Value = 1;
+                                    audioItem.innerClipTime.Start_time = 0;
+                                    audioItem.Speed.Value = 1;
 
-                                    sam.RaisePropertyChanged("Thumbnail");
-                                    sam.RaisePropertyChanged("Text");
+                                    audioItem.RaisePropertyChanged("Thumbnail");
+                                    audioItem.RaisePropertyChanged("Text");
                                     splitPath.SetInfo(fname);
 
                                     splitPath.IsChanged = true;
