@@ -84,12 +84,12 @@ namespace Zenvitor.VideoEditor.ViewModel
                         position = PointPosition;
                         playing = PlayerService.GetPlaying(ViewModelLocator.Instance.WindowMain.windowId) ?? false;
                     }
-                    var trackitem = TrackItem.EditingItem.Value as TrackItem;
+                    var editingItem = TrackItem.EditingItem.Value as TrackItem;
                     // When the editing item passes the MathExt.IsClampNeqR range check against its
                     // left edge and width, playback restarts from that item's left edge.
-                    if (trackitem is not null && trackitem.TrackLeft.Value != -1 && MathExt.IsClampNeqR(Convert.ToInt64(position - trackitem.TrackLeft.Value), 0, Convert.ToInt64(trackitem.TrackWidth.Value)))
+                    if (editingItem is not null && editingItem.TrackLeft.Value != -1 && MathExt.IsClampNeqR(Convert.ToInt64(position - editingItem.TrackLeft.Value), 0, Convert.ToInt64(editingItem.TrackWidth.Value)))
                     {
-                        position = trackitem.TrackLeft.Value;
+                        position = editingItem.TrackLeft.Value;
                     }
                     // The playhead is clamped to the longest item end and written back, so the
                     // pointer and the player stay in the same place.
@@ -112,8 +112,8 @@ namespace Zenvitor.VideoEditor.ViewModel
                         }
                         // Frames become microseconds for the player: position / frame rate *
                         // 1,000,000. For example, frame 50 at 25 fps gives 2,000,000.
-                        var _currentPosition = Convert.ToDecimal(position) / TrackBasedObject.FrameRate.Value * 1000000;
-                        PlayerService.SetTask(ViewModelLocator.Instance.WindowMain.windowId, task, playing, true, Convert.ToInt64(_currentPosition));
+                        var positionMicroseconds = Convert.ToDecimal(position) / TrackBasedObject.FrameRate.Value * 1000000;
+                        PlayerService.SetTask(ViewModelLocator.Instance.WindowMain.windowId, task, playing, true, Convert.ToInt64(positionMicroseconds));
                     }
                     catch (Exception e)
                     {
@@ -144,15 +144,15 @@ namespace Zenvitor.VideoEditor.ViewModel
         {
 
 
-            TrackItem trackItemselected = null;
+            TrackItem clickedTrackItem = null;
 
             if (_clickedItem != null)
             {
-                trackItemselected = _clickedItem.Item2;
+                clickedTrackItem = _clickedItem.Item2;
             }
             // Both pending click fields are taken and cleared before any await, so a click that
             // arrives during the awaits below is kept for the next run and not dropped.
-            var deselecteitem = _deselectedItem;
+            var deselectedItem = _deselectedItem;
             _clickedItem = null;
             _deselectedItem = null;
 
@@ -173,9 +173,9 @@ namespace Zenvitor.VideoEditor.ViewModel
 
 
             // Clicking the item that was just deselected does not select it again.
-            if (trackItemselected is not null && trackItemselected != deselecteitem)
+            if (clickedTrackItem is not null && clickedTrackItem != deselectedItem)
             {
-                await TrackItem.SelectThisCommand.Execute(trackItemselected);
+                await TrackItem.SelectThisCommand.Execute(clickedTrackItem);
             }
         }
         #endregion
@@ -204,14 +204,14 @@ namespace Zenvitor.VideoEditor.ViewModel
             await TrackItem.SelectThisCommand.Execute(trackItem);
 
             long trackleft;
-            long trackwidth;
+            long trackRight;
             long ptrPosition;
             try
             {
                 // The bounds are taken in frames. A value that does not fit in a long is logged
                 // and aborts the rest of the method.
                 trackleft = Convert.ToInt64(trackItem.AbsoluteLeft);
-                trackwidth = Convert.ToInt64(trackItem.AbsoluteLeft + trackItem.TrackWidth.Value);
+                trackRight = Convert.ToInt64(trackItem.AbsoluteLeft + trackItem.TrackWidth.Value);
                 ptrPosition = Convert.ToInt64(this.PointPosition);
             }
             catch (Exception)
@@ -226,7 +226,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             InitSourceCRC = outputMedia.Items.JsonToString(true, true, Formatting.None, DefaultValueHandling.Ignore, TypeNameHandling.All).GetCRC();
             // A pointer outside the item's span jumps to the item's left edge, and the designer is
             // redrawn at that position.
-            if (!MathExt.IsClampNeqR(ptrPosition, trackleft, trackwidth))
+            if (!MathExt.IsClampNeqR(ptrPosition, trackleft, trackRight))
             {
                 this.PointPosition = trackleft;
                 ViewModelLocator.Instance.WindowMain.SetDesignerSource(this.PointPosition);
@@ -235,17 +235,17 @@ namespace Zenvitor.VideoEditor.ViewModel
             {
                 if (trackItem is VideoTrackBaseItem)
                 {
-                    var tmpVideoTrackItem = trackItem as VideoTrackBaseItem;
+                    var videoTrackItem = trackItem as VideoTrackBaseItem;
 
                     //显示调色效果
                     MediaLib.SetColorAdjustParamenter(new ColorAdjustContext()
                     {
-                        sat = tmpVideoTrackItem.ConvertSat,
-                        hue = tmpVideoTrackItem.ConvertHue,
-                        bright = tmpVideoTrackItem.ConvertBright,
-                        cont = tmpVideoTrackItem.ConvertCont,
-                        highlights = tmpVideoTrackItem.ConvertHighlights,
-                        shadows = tmpVideoTrackItem.ConvertShadows,
+                        sat = videoTrackItem.ConvertSat,
+                        hue = videoTrackItem.ConvertHue,
+                        bright = videoTrackItem.ConvertBright,
+                        cont = videoTrackItem.ConvertCont,
+                        highlights = videoTrackItem.ConvertHighlights,
+                        shadows = videoTrackItem.ConvertShadows,
                     });
 
 
@@ -349,8 +349,8 @@ namespace Zenvitor.VideoEditor.ViewModel
 
                 // This uses the field rather than the property and seeks in microseconds, as in
                 // the preview path.
-                var _currentPosition = Convert.ToDecimal(this.pointPosition) / TrackBasedObject.FrameRate.Value * 1000000;
-                PlayerService.SetTask(ViewModelLocator.Instance.WindowMain.windowId, OutputMedia.Current.Value.MediaEditor.Out_Convert_task, false, true, Convert.ToInt64(_currentPosition));
+                var positionMicroseconds = Convert.ToDecimal(this.pointPosition) / TrackBasedObject.FrameRate.Value * 1000000;
+                PlayerService.SetTask(ViewModelLocator.Instance.WindowMain.windowId, OutputMedia.Current.Value.MediaEditor.Out_Convert_task, false, true, Convert.ToInt64(positionMicroseconds));
                 msg = "SubtitleState.ToText end";
                 AnotarLogger.Info(msg);
                 return;
@@ -371,8 +371,8 @@ namespace Zenvitor.VideoEditor.ViewModel
                 ?? "en") + voiceType + "ListenTest.mp3");
             if (File.Exists(path))
             {
-                DescriptionFile tokenfile = new(path);
-                await PlayerService.PreviewAndPlayCommand.Execute(tokenfile);
+                DescriptionFile listenTestFile = new(path);
+                await PlayerService.PreviewAndPlayCommand.Execute(listenTestFile);
             }
             else
             {
