@@ -195,7 +195,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 if (!IsDisabledEditing)
                 {
                     #region 轨道选中时，预览
-                    var editingMedia = OutputMedia.Current.Value as OutputMedia;
+                    var editingMedia = OutputMedia.Current.Value;
                     await PlayOutputVideo(editingMedia, new InitSourceParam("SetEditingTask", this.PointPosition, false));
                     #endregion
                 }
