@@ -265,8 +265,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     Int32 signedColor = 0;
                     if (color > 2147483647U)
                     {
-                        var str = "color is too big, " + color.ToString();
-                        AnotarLogger.Info(str);
+                        AnotarLogger.Info("color is too big, " + color.ToString());
                         // Values above Int32.MaxValue are mapped to color - 4294967296, which
                         // keeps the same 32-bit pattern as a signed number. For example,
                         // 4294967295 gives 2147483648 - 2147483648 - 1 = -1.

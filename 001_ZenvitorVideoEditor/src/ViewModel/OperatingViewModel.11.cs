@@ -108,8 +108,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             // rather than inside the paste call.
             await Task.Yield();
 
-            string s2 = "Operating PasteCommand sendMessage play.";
-            _log.Debug(s2);
+            _log.Debug("Operating PasteCommand sendMessage play.");
 
             // A null parameter on the "InitSource" channel asks for a full source list refresh.
             ReactiveUI.MessageBus.Current.SendMessage<InitSourceParam>(null, "InitSource");
@@ -347,8 +346,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     // Errors are logged rather than rethrown, and the flag is restored so the user
                     // can try again.
                     SourceInvalid.Instance.CanReplaceMaterial = true;
-                    string s = "ReplaceMaterial! " + ex.ToString();
-                    AnotarLogger.Error(s);
+                    AnotarLogger.Error("ReplaceMaterial! " + ex.ToString());
                 }
             }
         }

@@ -53,8 +53,7 @@ namespace Zenvitor.VideoEditor.ViewModel
 
             if (outputMedia.IsEmpty?.Value != true)
             {
-                string msg = "Preview Begin...";
-                AnotarLogger.Info(msg);
+                AnotarLogger.Info("Preview Begin...");
                 ConvertTask task = outputMedia.Preview();
                 if (task is not null)
                 {
@@ -106,8 +105,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                         // zero frame rate still throws and lands in the catch below.
                         if (double.IsNaN(position))
                         {
-                            msg = $"ERROR : position NaN! position value = {position}, FrameRate value = {TrackBasedObject.FrameRate.Value}, maxduration={maxduration}";
-                            AnotarLogger.Error(msg);
+                            AnotarLogger.Error($"ERROR : position NaN! position value = {position}, FrameRate value = {TrackBasedObject.FrameRate.Value}, maxduration={maxduration}");
                             position = 0.5;
                         }
                         // Frames become microseconds for the player: position / frame rate *
@@ -117,8 +115,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     }
                     catch (Exception e)
                     {
-                        msg = $"ERROR :position value = {position}, FrameRate value = {TrackBasedObject.FrameRate.Value},maxduration={maxduration} \n {e.ToString()} ";
-                        AnotarLogger.Error(msg);
+                        AnotarLogger.Error($"ERROR :position value = {position}, FrameRate value = {TrackBasedObject.FrameRate.Value},maxduration={maxduration} \n {e.ToString()} ");
                     }
                     return;
                 }
@@ -164,8 +161,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 // only once it is at least 8. A null Duration throws here and is only logged.
                 if(TotalWidth >= 8 && TotalWidth < Convert.ToDouble(OutputMedia.Current.Value.Duration!.Value * frameRate * 4 / 3))
                 {
-                  var  mediaTotalWidth =Convert.ToDouble( OutputMedia.Current.Value.Duration.Value * frameRate * 4 / 3);
-                    TotalWidth = mediaTotalWidth;
+                    TotalWidth = Convert.ToDouble(OutputMedia.Current.Value.Duration.Value * frameRate * 4 / 3);
                 }
 
             }
@@ -216,8 +212,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             }
             catch (Exception)
             {
-                string msg = $"SetEditingTask: {trackItem}{Environment.NewLine}{trackItem.AbsoluteLeft}, {trackItem.TrackWidth.Value}, {this.PointPosition}";
-                AnotarLogger.Warn(msg);
+                AnotarLogger.Warn($"SetEditingTask: {trackItem}{Environment.NewLine}{trackItem.AbsoluteLeft}, {trackItem.TrackWidth.Value}, {this.PointPosition}");
                 return;
             }
             var outputMedia = OutputMedia.Current.Value;
@@ -337,8 +332,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             }
             else if (AssCommon.SubtitleState == SubtitleState.ToText)
             {
-                string msg = "SubtitleState.ToText start";
-                AnotarLogger.Info(msg);
+                AnotarLogger.Info("SubtitleState.ToText start");
                 AssCommon.SubtitleState = SubtitleState.None;
 
                 AssCommon.SetPreviewAss(trackItem as TextItem, true);
@@ -351,8 +345,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 // the preview path.
                 var positionMicroseconds = Convert.ToDecimal(this.pointPosition) / TrackBasedObject.FrameRate.Value * 1000000;
                 PlayerService.SetTask(ViewModelLocator.Instance.WindowMain.windowId, OutputMedia.Current.Value.MediaEditor.Out_Convert_task, false, true, Convert.ToInt64(positionMicroseconds));
-                msg = "SubtitleState.ToText end";
-                AnotarLogger.Info(msg);
+                AnotarLogger.Info("SubtitleState.ToText end");
                 return;
             }
 

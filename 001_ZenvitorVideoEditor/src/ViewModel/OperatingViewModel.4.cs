@@ -375,8 +375,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                     if (Convert.ToDouble(OutputMedia.Current.Value.Duration.Value * TrackBasedObject.FrameRate.Value) > position)
                     {
                         this.PointPosition = position;
-                        var msg = $"MarkPointChanged sendMessage play.";
-                        AnotarLogger.Debug(msg);
+                        AnotarLogger.Debug("MarkPointChanged sendMessage play.");
                         PlayerService.SetProgress(PlayerService.MainPlayer, Convert.ToDouble(Convert.ToDecimal(PointPosition) / TrackBasedObject.FrameRate.Value));
                     }
                         

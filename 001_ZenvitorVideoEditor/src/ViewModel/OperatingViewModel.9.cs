@@ -110,8 +110,7 @@ namespace Zenvitor.VideoEditor.ViewModel
                 if (double.IsNaN(frameRate) || frameRate <= 0d) frameRate = Convert.ToDouble(TrackBasedObject.FrameRate.Value);
                 if (frameRate == offset)
                 {
-                    var msg = $"InitObservers frameRare == offset???";
-                    AnotarLogger.Debug(msg);
+                    AnotarLogger.Debug("InitObservers frameRare == offset???");
                     return 0d;
                 }
                 // This is the inverse of ProgressToPointPosition: 62.5 / 25 − 0.5 = 2 s.
@@ -256,13 +255,11 @@ namespace Zenvitor.VideoEditor.ViewModel
             if(output != null)
             {
                 //记录轨道CRC
-                string log = $"InternalInitSourceCommandImpl GetCRC Begin...";
-                AnotarLogger.Info(log);
+                AnotarLogger.Info("InternalInitSourceCommandImpl GetCRC Begin...");
                 // The CRC of the serialized tracks is the fingerprint used to decide whether the
                 // timeline changed.
                 var crc = output.Items.JsonToString().GetCRC();
-                log = $"InternalInitSourceCommandImpl GetCRC End... crc = {crc}";
-                AnotarLogger.Info(log);
+                AnotarLogger.Info($"InternalInitSourceCommandImpl GetCRC End... crc = {crc}");
                 lock(crcChangeLock)
                 {
                     // The first change from the recorded baseline reports TrackOption once. Until
@@ -297,14 +294,12 @@ namespace Zenvitor.VideoEditor.ViewModel
             // Playout is skipped while a clip move is in progress.
             if (!Model.Track.TrackItemMoveController.IsWorking)
             {
-                string log = $"do playout.";
-                AnotarLogger.Info(log);
+                AnotarLogger.Info("do playout.");
                 await PlayOutputVideo(output, obj as Model.Track.InitSourceParam);
             }
             else
             {
-                string log = $"TrackItemMoveController.IsWorking";
-                AnotarLogger.Info(log);
+                AnotarLogger.Info("TrackItemMoveController.IsWorking");
             }
         }
     }

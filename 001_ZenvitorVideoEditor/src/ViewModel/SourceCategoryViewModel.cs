@@ -197,8 +197,7 @@ namespace Zenvitor.VideoEditor.ViewModel
             // are kept.
             App.ActionManager.RunWithOutUndo(() =>
             {
-                var logmes = "CreateItems";
-                AnotarLogger.Info(logmes);
+                AnotarLogger.Info("CreateItems");
 
                 if (File == null)
                     File = new SourceFile();
