@@ -217,12 +217,12 @@ namespace Zenvitor.VideoEditor.ViewModel
                     // only one source has data, that one is returned alone.
                     if (systemAudioWareData != null && micAudioWareData != null)
                     {
-                        var dataWareDatas = new int[length];
+                        var combinedData = new int[length];
                         for (int i = 0; i < length; i++)
                         {
-                            dataWareDatas[i] = systemAudioWareData[i] + micAudioWareData[i];
+                            combinedData[i] = systemAudioWareData[i] + micAudioWareData[i];
                         }
-                        return dataWareDatas;
+                        return combinedData;
                     }
                     else
                     {
