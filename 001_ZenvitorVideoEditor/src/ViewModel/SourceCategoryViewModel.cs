@@ -129,10 +129,10 @@ namespace Zenvitor.VideoEditor.ViewModel
                            {
                                // Each load gets its own EventLoopScheduler, and so its own thread,
                                // so a slow category does not hold up the others.
-                               EventLoopScheduler task = new EventLoopScheduler();
+                               EventLoopScheduler scheduler = new EventLoopScheduler();
                                try
                                {
-                                   item.LoadMaterial(task);
+                                   item.LoadMaterial(scheduler);
                                }
                                catch (Exception e)
                                {
@@ -144,10 +144,10 @@ namespace Zenvitor.VideoEditor.ViewModel
                        {
                            Task.Run(() =>
                                {
-                                   EventLoopScheduler task = new EventLoopScheduler();
+                                   EventLoopScheduler scheduler = new EventLoopScheduler();
                                    try
                                    {
-                                       (item as SourceFile).BackGroundSourceImage.LoadMaterial(task);
+                                       (item as SourceFile).BackGroundSourceImage.LoadMaterial(scheduler);
                                    }
                                    catch (Exception e)
                                    {
@@ -163,8 +163,8 @@ namespace Zenvitor.VideoEditor.ViewModel
             // so a message that arrives after the selection moved is dropped.
             ReactiveUI.MessageBus.Current.Listen<DescriptionBase>("PreviewSource").OfType<DescriptionDlc>().DistinctUntilChanged().Throttle(TimeSpan.FromMilliseconds(50)).Subscribe(dlc =>
                 {
-                    var temp = Dlc.Items.FirstOrDefault(item => item.IsSelected.Value);
-                    if (dlc == temp)
+                    var selectedDlc = Dlc.Items.FirstOrDefault(item => item.IsSelected.Value);
+                    if (dlc == selectedDlc)
                     {
                         PlayerService.PreviewCommand.Execute(dlc).Subscribe();
                     }
@@ -176,9 +176,9 @@ namespace Zenvitor.VideoEditor.ViewModel
                     var file = Path.Combine(App.AppdataDir, "MediaInfomations.json");
                     if (System.IO.File.Exists(file))
                     {
-                        var str = System.IO.File.ReadAllText(file);
+                        var json = System.IO.File.ReadAllText(file);
                         FileConvertTaskDictionary =
-                            (Dictionary<string, FileConvertTaskInfo>)JsonConvert.DeserializeObject(str,
+                            (Dictionary<string, FileConvertTaskInfo>)JsonConvert.DeserializeObject(json,
                                 typeof(Dictionary<string, FileConvertTaskInfo>));
                     }
                     else
@@ -290,26 +290,26 @@ namespace Zenvitor.VideoEditor.ViewModel
             // A null parameter becomes an empty string and falls through to refreshing the current
             // category. The three keys pick a sub-list of the file category.
             var key = (value ?? "").ToString();
-            var items = Instance;
-            if (items != null)
+            var viewModel = Instance;
+            if (viewModel != null)
             {
-                if (items.Current != null)
+                if (viewModel.Current != null)
                 {
-                    if (items.Current.Value is SourceFile && key == "fileDlcLabel")
+                    if (viewModel.Current.Value is SourceFile && key == "fileDlcLabel")
                     {
-                        (items.Current.Value as SourceFile).DlcFile.LabelDataRefresh();
+                        (viewModel.Current.Value as SourceFile).DlcFile.LabelDataRefresh();
                     }
-                    else if (items.Current.Value is SourceFile && key == "images")
+                    else if (viewModel.Current.Value is SourceFile && key == "images")
                     {
-                        (items.Current.Value as SourceFile).BackGroundSourceImage.LabelDataRefresh();
+                        (viewModel.Current.Value as SourceFile).BackGroundSourceImage.LabelDataRefresh();
                     }
-                    else if (items.Current.Value is SourceFile && key == "cloudDlc")
+                    else if (viewModel.Current.Value is SourceFile && key == "cloudDlc")
                     {
-                        (items.Current.Value as SourceFile).CloudDlcFile.LabelDataRefresh();
+                        (viewModel.Current.Value as SourceFile).CloudDlcFile.LabelDataRefresh();
                     }
                     else
                     {
-                        items.Current.Value.LabelDataRefresh();
+                        viewModel.Current.Value.LabelDataRefresh();
                     }
                 }
             }
@@ -321,19 +321,19 @@ namespace Zenvitor.VideoEditor.ViewModel
             // Expects the view model itself as the parameter; any other value does nothing. For
             // the file category, the dlc sub-list is always the one refreshed, and the selection
             // is cleared, so the menu of a sub-list never takes a file still selected in another.
-            var items = value as SourceCategoryViewModel;
-            if (items != null)
+            var viewModel = value as SourceCategoryViewModel;
+            if (viewModel != null)
             {
-                if (items.Current != null)
+                if (viewModel.Current != null)
                 {
-                    if (items.Current.Value is SourceFile)
+                    if (viewModel.Current.Value is SourceFile)
                     {
-                        items.Current.Value.ClearSelection();
-                        (items.Current.Value as SourceFile).DlcFile.Label2DataRefresh();
+                        viewModel.Current.Value.ClearSelection();
+                        (viewModel.Current.Value as SourceFile).DlcFile.Label2DataRefresh();
                     }
                     else
                     {
-                        items.Current.Value.Label2DataRefresh();
+                        viewModel.Current.Value.Label2DataRefresh();
                     }
                 }
             }
@@ -431,15 +431,15 @@ namespace Zenvitor.VideoEditor.ViewModel
                     // Items whose name ends with "xaml" are taken out only while the JSON is
                     // written, so they never reach the saved file. They are then added back at the
                     // end of File.Items, so their position in the list changes after each save.
-                    var operateList = File?.Items.Where(p => p.Name.EndsWith("xaml")).ToList();
-                    if (operateList != null)
-                        foreach (var item in operateList)
+                    var xamlItems = File?.Items.Where(p => p.Name.EndsWith("xaml")).ToList();
+                    if (xamlItems != null)
+                        foreach (var item in xamlItems)
                         {
                             File.Items.Remove(item);
                         }
                     System.IO.File.WriteAllText(PathSource, File.JsonToString());
-                    if (operateList != null)
-                        foreach (var item in operateList)
+                    if (xamlItems != null)
+                        foreach (var item in xamlItems)
                         {
                             File.Items.Add(item);
                         }
@@ -872,8 +872,8 @@ namespace Zenvitor.VideoEditor.ViewModel
                 }
                 // A click whose original source is the list's ScrollViewer, the empty area of a
                 // category, clears that category's selection and switches the player output.
-                var listItem = args.OriginalSource as ScrollViewer;
-                var sourceItem = listItem?.DataContext as ISourceBase;
+                var scrollViewer = args.OriginalSource as ScrollViewer;
+                var sourceItem = scrollViewer?.DataContext as ISourceBase;
                 if (sourceItem != null)
                 {
                     sourceItem.ClearSelection();
@@ -913,17 +913,17 @@ namespace Zenvitor.VideoEditor.ViewModel
                     else
                     {
                         var target = args.Source as DependencyObject;
-                        var visualTree = target.FindVisualAncestorsByType<ListBox>().FirstOrDefault();
-                        var isFile = visualTree?.ItemsSource == File.View;
-                        var isDlc = visualTree?.ItemsSource == Dlc.View;
-                        var isTrans = visualTree?.ItemsSource == Trans.View;
-                        var isMusic = visualTree?.ItemsSource == Music.View;
-                        var isFilter = visualTree?.ItemsSource == Filter.View;
-                        var isSourceOverLay = visualTree?.ItemsSource == SourceOverLay.View;
-                        var isText = visualTree?.ItemsSource == Text.View;
-                        var isDlcFile = visualTree?.ItemsSource == File.DlcFile.View;
-                        var isDlcFile_bakcimg = visualTree?.ItemsSource == File.BackGroundSourceImage.View;
-                        var isDlcFile_recloud = visualTree?.ItemsSource == File.CloudDlcFile.View;
+                        var listBox = target.FindVisualAncestorsByType<ListBox>().FirstOrDefault();
+                        var isFile = listBox?.ItemsSource == File.View;
+                        var isDlc = listBox?.ItemsSource == Dlc.View;
+                        var isTrans = listBox?.ItemsSource == Trans.View;
+                        var isMusic = listBox?.ItemsSource == Music.View;
+                        var isFilter = listBox?.ItemsSource == Filter.View;
+                        var isSourceOverLay = listBox?.ItemsSource == SourceOverLay.View;
+                        var isText = listBox?.ItemsSource == Text.View;
+                        var isDlcFile = listBox?.ItemsSource == File.DlcFile.View;
+                        var isBackgroundImage = listBox?.ItemsSource == File.BackGroundSourceImage.View;
+                        var isCloudDlc = listBox?.ItemsSource == File.CloudDlcFile.View;
                         // Maps the list under the mouse to a menu type: 1 file, 2 dlc, 3 trans, 4
                         // music, 5 filter, 6 overlay, 7 text, 8 file dlc, 9 background image, 10
                         // cloud dlc. With no ListBox ancestor, every test is false and type 0
@@ -937,8 +937,8 @@ namespace Zenvitor.VideoEditor.ViewModel
                         isFilter ? 5 :
                         isSourceOverLay ? 6 :
                         isText ? 7 :
-                            isDlcFile_bakcimg ? 9 :
-                            isDlcFile_recloud ? 10 
+                            isBackgroundImage ? 9 :
+                            isCloudDlc ? 10 
                         : 0));
                     }
                     // Makes WPF query CanExecute again, so the new menu entries show the right
