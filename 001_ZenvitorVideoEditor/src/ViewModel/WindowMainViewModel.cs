@@ -153,7 +153,7 @@ namespace Zenvitor.VideoEditor.ViewModel
         #region Members used by the views and the other view models
 
         /// <summary>The player that shows the timeline (PlayerService id).</summary>
-        public int windowId { get; } = 1;
+        public int windowId { get; } = Services.PlayerService.MainPlayer;
 
         /// <summary>The home screen, while it is open.</summary>
         public Window StarupWindow { get; set; }
