@@ -976,7 +976,7 @@ namespace Zenvitor.VideoEditor.Infrastructure
                                                                new MenuItemModel(false)
                                                                {
                                                                    TextKey="cut",
-                                                                     Command=ViewModelLocator.Instance.AreaOperating.CopyCommand
+                                                                     Command=ViewModelLocator.Instance.AreaOperating.CutCommand
                                                                },
                                                                new MenuItemModel(false)
                                                                {
