@@ -186,13 +186,13 @@ namespace Zenvitor.VideoEditor.Model.Track
             var draggingTrackItems = dragItemTrack.DragingTrackItems.OrderBy(item => item.TrackLeft.Value);
             mainTrackItems = draggingTrackItems.ToList();
             _allSegments = _allSegments.Where(o=>!o.IsDelete.Value).OrderBy(item => item.TrackLeft.Value).ToList();
-            double minLeft = draggingTrackItems.Min(item => item.TrackLeft.Value);
-            double totalWidth = draggingTrackItems.Sum(item => item.TrackWidth.Value);
             if (draggingTrackItems == null
                 || draggingTrackItems.Count() == 0)
             {
                 return;
             }
+            double minLeft = draggingTrackItems.Min(item => item.TrackLeft.Value);
+            double totalWidth = draggingTrackItems.Sum(item => item.TrackWidth.Value);
             // Target is the rightmost segment whose midpoint, rounded half away from zero, lies
             // strictly left of the mouse. Example: left 40, width 25 gives midpoint 52.5, rounded
             // to 53; a mouse at 53.2 rounds up to 54, so this segment qualifies. Null means the
