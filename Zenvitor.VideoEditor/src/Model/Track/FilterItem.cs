@@ -40,7 +40,7 @@ namespace Zenvitor.VideoEditor.Model.Track
 
         public ReactiveProperty<TimeSpan> TimeSetMaxDuration { get; } = new ReactiveProperty<TimeSpan>(new TimeSpan(0,0,10),  ReactivePropertyMode.DistinctUntilChanged | ReactivePropertyMode.RaiseLatestValueOnSubscribe);
 
-        public ReactiveProperty<TimeSpan> TimeSetMinDuration { get; } = new ReactiveProperty<TimeSpan>(new TimeSpan(0, 0, 0, 50), ReactivePropertyMode.DistinctUntilChanged | ReactivePropertyMode.RaiseLatestValueOnSubscribe);
+        public ReactiveProperty<TimeSpan> TimeSetMinDuration { get; } = new ReactiveProperty<TimeSpan>(new TimeSpan(0, 0, 0, 0, 50), ReactivePropertyMode.DistinctUntilChanged | ReactivePropertyMode.RaiseLatestValueOnSubscribe);
 
         public FilterItem() : this(null) { }
 
