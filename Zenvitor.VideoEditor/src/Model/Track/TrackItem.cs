@@ -1225,7 +1225,7 @@ namespace Zenvitor.VideoEditor.Model.Track
                     trackItem = new TextItem(description);
                     if (itemText.CaptionFile != null)
                     {
-                        trackItem.TrackWidth.Value = itemText.CaptionFile.DurationValue.Seconds * (double)TrackBasedObject.FrameRate.Value;
+                        trackItem.TrackWidth.Value = itemText.CaptionFile.DurationValue.TotalSeconds * (double)TrackBasedObject.FrameRate.Value;
                     }
                     else if(itemText.Duration > 0)
                     {
