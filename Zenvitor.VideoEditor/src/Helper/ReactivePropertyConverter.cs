@@ -51,13 +51,18 @@ namespace Zenvitor.VideoEditor.Helper
             if (existingValue is IReactiveProperty reactiveProperty)
             {
                 var jObject = JObject.Load(reader);
+                // WriteJson saves a value as XAML only when its type is neither serializable nor a
+                // model type; markup found in a file for any other type is not given to the XAML
+                // parser, which can build any object.
+                var savedType = reactiveProperty.GetType().GenericTypeArguments.FirstOrDefault();
+                var savedAsXaml = savedType == null || !(savedType.IsSerializable || savedType.Namespace?.StartsWith("Zenvitor.VideoEditor.Model") == true);
 
                 try
                 {
                     var valueStr = (jObject["Value"] as JValue)?.Value as string;
                     if (valueStr != null)
                     {
-                        if (valueStr.StartsWith("<"))
+                        if (valueStr.StartsWith("<") && (savedAsXaml || string.Equals(valueStr, $"<{{x:Null}}/>")))
                         {
                             try
                             {
@@ -102,7 +107,7 @@ namespace Zenvitor.VideoEditor.Helper
                 }
 
                 var valueToken = jObject["Value"].ToString();
-                if (valueToken.StartsWith("<"))
+                if (valueToken.StartsWith("<") && (savedAsXaml || string.Equals(valueToken, $"<{{x:Null}}/>")))
                 {
                     try
                     {
